@@ -1,0 +1,3 @@
+namespace Belretor.Domain.Contracts;
+
+public sealed record ReorderTimelineTracksRequest(IReadOnlyList<Guid> TrackIds);

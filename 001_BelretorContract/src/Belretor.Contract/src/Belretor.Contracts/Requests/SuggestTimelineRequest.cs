@@ -1,0 +1,3 @@
+namespace Belretor.Domain.Contracts;
+
+public sealed record SuggestTimelineRequest(Guid? BookId = null, Guid? ChapterId = null);

@@ -1,0 +1,3 @@
+namespace Belretor.Domain;
+
+public sealed record CloudTransferRequest(bool ConfirmTransfer);

@@ -1,0 +1,6 @@
+namespace Belretor.Domain.Contracts;
+
+public sealed record CommitImportChapterRequest(
+    string Title,
+    string BodyMarkdown,
+    int? Number = null);

@@ -1,0 +1,2 @@
+namespace Belretor.Domain;
+public sealed record PackWatermark(string Line);

@@ -1,0 +1,6 @@
+namespace Belretor.Domain;
+
+public interface IGoogleFontFetcher
+{
+    Task<IReadOnlyList<FetchedFontFace>> FetchAsync(string family, CancellationToken cancellationToken = default);
+}

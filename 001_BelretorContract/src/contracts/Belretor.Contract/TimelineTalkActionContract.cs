@@ -1,0 +1,11 @@
+namespace Belretor.Domain;
+
+/// <summary>
+/// Lifecycle of a <c>timeline_talk_actions</c> row.
+/// </summary>
+public static class TimelineTalkActionStatuses
+{
+    public const string Pending = "pending";
+    public const string Applied = "applied";
+    public const string Failed = "failed";
+}

@@ -1,0 +1,3 @@
+namespace Belretor.Domain.Contracts;
+
+public sealed record ApplySuggestionRequest(Guid NoteId);

@@ -1,0 +1,6 @@
+namespace Belretor.Domain;
+
+public sealed record CharacterSweepPromptContext(
+    IReadOnlyList<TalkBibleEntry> Characters,
+    string Instruction,
+    string? SeriesTitle);

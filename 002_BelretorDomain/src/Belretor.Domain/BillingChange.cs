@@ -1,0 +1,3 @@
+namespace Belretor.Domain;
+
+public enum BillingChangeKind { Ignore, Subscription, Credits, PeriodReset, CloudSubscription }

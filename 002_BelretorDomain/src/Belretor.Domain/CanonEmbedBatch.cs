@@ -1,0 +1,3 @@
+namespace Belretor.Domain;
+
+public sealed record CanonEmbedBatch(IReadOnlyList<float[]> Vectors, string Model, bool UsedFallback);

@@ -1,0 +1,13 @@
+namespace Belretor.Domain.Entities;
+
+public sealed class IdeaBoardColumn
+{
+    public Guid Id { get; init; }
+    public Guid UserId { get; init; }
+    public Guid SeriesId { get; init; }
+    public required string Title { get; init; }
+    public required string Slug { get; init; }
+    public int SortOrder { get; init; }
+    public DateTimeOffset CreatedAt { get; init; }
+    public DateTimeOffset UpdatedAt { get; init; }
+}

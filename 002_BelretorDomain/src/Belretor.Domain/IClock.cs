@@ -1,0 +1,7 @@
+namespace Belretor.Domain;
+
+/// <summary>Abstract time source.</summary>
+public interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+}

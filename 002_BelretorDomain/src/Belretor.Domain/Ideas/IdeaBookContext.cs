@@ -1,0 +1,3 @@
+namespace Belretor.Domain;
+
+public sealed record IdeaBookContext(Guid Id, string Title, string? Subtitle);

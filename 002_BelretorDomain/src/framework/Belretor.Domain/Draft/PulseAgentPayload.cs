@@ -1,0 +1,6 @@
+namespace Belretor.Domain;
+
+/// <summary>Structured output from the Pulse model pass.</summary>
+public sealed record PulseAgentPayload(
+    string Summary,
+    IReadOnlyList<PulseSampleDraft> Samples);

@@ -1,0 +1,6 @@
+namespace Belretor.Core.Library;
+
+public sealed record LocalChapterSplitResult(
+    LocalSaveStatus Status,
+    LocalChapter? Original,
+    LocalChapter? Next);

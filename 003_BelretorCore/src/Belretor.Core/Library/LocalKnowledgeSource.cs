@@ -1,0 +1,3 @@
+namespace Belretor.Core.Library;
+
+public sealed record LocalKnowledgeSource(Guid BookId, Guid ChapterId, string Hash, int ReadingOrder);

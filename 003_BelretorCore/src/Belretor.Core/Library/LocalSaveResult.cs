@@ -1,0 +1,6 @@
+namespace Belretor.Core.Library;
+
+public sealed record LocalSaveResult(
+    LocalSaveStatus Status,
+    LocalChapter? Current,
+    string? ConflictCopyPath);

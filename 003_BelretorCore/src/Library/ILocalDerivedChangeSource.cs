@@ -1,0 +1,6 @@
+namespace Belretor.Core.Library;
+
+public interface ILocalDerivedChangeSource
+{
+    event Action? DerivedDataChanged;
+}

@@ -1,0 +1,7 @@
+namespace Belretor.Core.Library;
+
+public enum LocalSaveStatus
+{
+    Saved,
+    Conflict
+}

@@ -1,0 +1,3 @@
+namespace Belretor.Desktop.Agents;
+
+public enum DesktopPlatform { Mac, Windows, Linux }

@@ -1,0 +1,13 @@
+using Belretor.AgentTools;
+using Belretor.Core;
+
+namespace Belretor.Desktop.Agents;
+
+public interface IAgentRunService
+{
+    Task<AgentReply> RunAsync(
+        AgentHarness harness,
+        string executablePath,
+        AgentWritingRequest request,
+        CancellationToken cancellationToken);
+}

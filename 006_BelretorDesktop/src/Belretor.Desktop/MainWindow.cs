@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Belretor.Core.Library;
+using Belretor.Desktop.Diagnostics;
+using Belretor.Desktop.ViewModels;
+using AvaloniaEdit;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Editing;
+using AvaloniaEdit.Search;
+using AvaloniaEdit.Rendering;
+using Belretor.Desktop.Agents;
+using Belretor.Desktop.Appearance;
+using Belretor.Desktop.Cloud;
+using Belretor.Desktop.Editing;
+using Belretor.Desktop.Setup;
+using Belretor.Desktop.Spelling;
+using Belretor.Desktop.Views;
+using Belretor.Desktop.Continuity;
+using Belretor.Desktop.Updates;
+
+namespace Belretor.Desktop;
+
+public partial class MainWindow : Window
+{
+    AgentPreferences agentPreferences = new();
+
+    public MainWindow() : this(Array.Empty<string>())
+    {
+    }
+
+    public MainWindow(string[] args)
+        : this(args, new DeskViewModel(null))
+    {
+    }
+
+    private void InitialiseAgents(AgentPreferences preferences)
+    {
+        agentPreferences = preferences;
+        Settings.AgentRequested += async () =>
+        {
+            await OpenAgentWritingAsync();
+        };
+        InitialiseContinuityExecution();
+    }
+
+    private async Task OpenAgentWritingAsync()
+    {
+        ReturnAgentWritingSurfaceAfterClose();
+
+        var actions = agentPreferences.Actions;
+        if (actions.Count == 0)
+        {
+            Settings.AgentsAreUnavailable("Choose at least one agent in Settings before writing with one.");
+            ShowSettings();
+            return;
+        }
+
+        var configurations = new Dictionary<AgentProvider, AgentProviderConfiguration>();
+        foreach (var action in actions)
+        {
+            var provider = ProductConfiguration.AgentLaunches()
+                .First(candidate => candidate.Action == action).Provider;
+            var configuration = await agentPreferences.CreateConfigurationAsync(action);
+            if (configuration is null)
+            {
+                Settings.AgentsAreUnavailable($"Add a key for {provider.Name} before starting it without a tool.");
+                ShowSettings();
+                return;
+            }
+            configurations[provider] = configuration;
+        }
+
+        IEnumerable<AgentProvider> orchestrators = actions.Count == 1
+            ? [ProductConfiguration.AgentLaunches().First(candidate => candidate.Action == actions[0]).Provider]
+            : ProductConfiguration.AgentOrchestrators;
+        var orchestrator = orchestrators.FirstOrDefault(configurations.ContainsKey);
+        if (orchestrator is null)
+        {
+            Settings.AgentsAreUnavailable("Add a key for Claude, Codex, or Gemini before starting a writing agent.");
+            ShowSettings();
+            return;
+        }
+
+        await WritingAgents.StartAsync(activeWritingBook?.Book.Key, activeWritingBook?.Series?.Key,
+            orchestrator, configurations);
+    }
+
+    readonly DeskViewModel desk;
+    readonly AppearancePreferences appearance;
+    readonly IntroductionPreferences introductionPreferences;
+    readonly ReportingPreferences reporting;
+    readonly string installCountPath;
+    readonly string[] startupArgs;
+    bool introductionFromSettings;
+    bool settingsFromBookshelf;
+    bool argumentsStarted;
+    readonly DispatcherTimer autosave = new() { Interval = TimeSpan.FromSeconds(1) };
+    readonly SearchPanel search;
+    bool updating;
+    bool closing;
+    bool focusMode;
+    bool chaptersVisible;
+    bool toolsVisible;
+    string shownTitle = string.Empty;
+    string shownBody = string.Empty;
+    readonly List<Button> commandButtons = [];
+    readonly bool mac = OperatingSystem.IsMacOS();
+    readonly BookReviewView bookReview = new();
+    BookAnalysisService bookAnalysisService = new();
+    CancellationTokenSource? bookAnalysisOperation;
+    Task<LocalBookAnalysisRun>? bookAnalysisTask;
+    ILocalLibrary? bookAnalysisLibrary;
+    BookReviewJob? bookAnalysisJob;
+    Guid? bookAnalysisOriginTurn;
+    LocalBook? bookReviewBook;
+    bool settingsFromBookTools;
+    readonly ProposalQueueView proposalQueue = new();
+    readonly ScrollViewer proposalQueueHost = new()
+    {
+        HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+        Content = new ProposalQueueView(),
+        IsVisible = false
+    };
+    readonly ReturnBreakGesture returnBreaks = new();
+    StringBuilder? typingDuringBreak;
+    string? breakNewline;
+    readonly DispatcherTimer cloudTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    readonly CancellationTokenSource cloudLifetime = new();
+    CloudApiClient? cloudApi;
+    HttpClient? cloudHttp;
+    CloudSyncCoordinator? cloudSync;
+    ICloudCredentialVault? cloudVault;
+    CloudCredentials? cloudCredentials;
+    CloudServiceLinks? cloudLinks;
+    bool cloudBusy;
+    bool cloudSigningIn;
+    bool cloudSigningOut;
+    bool cloudSessionOnly;
+    bool cloudRegistering;
+    bool cloudAccountBusy;
+    Belretor.Core.Cloud.CloudAccountStatus? cloudAccount;
+    CancellationTokenSource? cloudSession;
+    int cloudStorageGeneration;
+    bool cloudStorageBusy;
+    CancellationTokenSource? cloudTransfer;
+    Task? cloudRunning;
+    Guid? selectedCloudLibrary;
+    (Guid Book, Guid Chapter, Type Kind, int? Line)? reportedCloudFailure;
+    CloudConflict? cloudChoice;
+    IReadOnlyList<CloudConflict>? cloudChoices;
+    CloudDeskAlert? cloudAlert;
+    string? cloudProtection;
+    string? cloudHealthyTip;
+    readonly HashSet<string> cloudEnabledLibraries = new(StringComparer.Ordinal);
+    string? CloudSettingsDirectory;
+    string? settingsContinuitySurface;
+    IContinuityAnalysisAdapter continuityAdapter = new UnavailableContinuityAnalysisAdapter();
+    CancellationTokenSource? continuityOperation;
+    readonly CancellationTokenSource continuityLifetime = new();
+    ILocalLibrary? continuityRequestLibrary;
+    ILocalLibrary? continuityStatusLibrary;
+    string? continuityOwnerArea;
+    int continuityConnectionGeneration;
+    Guid continuityOwnerSeries;
+    Guid? continuityOwnerBook;
+    bool continuityOwnerPulse;
+    string? continuityStatusText;
+    string? continuityProgressScope;
+    bool continuityProgressRunning;
+    readonly ContinuitySearchView continuitySearchView = new();
+    Guid? continuitySearchSeries;
+    ContinuitySearchRuntime continuitySearchRuntime = new();
+    ILocalLibrary? continuitySearchLibrary;
+    LocalEmbeddingModelManager continuityModels = new();
+    LocalSemanticSearchPreferences continuitySemanticPreferences = new();
+    int rememberedSelectionStart;
+    int rememberedSelectionLength;
+    long indexNavigation;
+    double chaptersWidth;
+    double toolsWidth;
+    bool applyingPaneSizes;
+    EditorPreferences editorPreferences = new();
+    readonly ParagraphLayout paragraphLayout = new();
+    readonly SceneBreakCentering sceneBreaks = new();
+    readonly CodeFencePresentation codeFences = new();
+    bool manuscriptSource;
+    ReferenceHighlighter? referenceHighlighter;
+    ReferenceLookup referenceLookup = new(new EmptyDictionaryProvider());
+    ReferenceClick? pendingReferenceClick;
+    readonly Dictionary<(Guid Series, Guid Book), int> unreadResults = [];
+    ReportWindow? reportWindow;
+    ReportIdentity? reportIdentity;
+    long reportNavigation;
+    readonly Dictionary<Guid, string> rollBodies = [];
+    readonly DispatcherTimer followTimer = new() { Interval = TimeSpan.FromSeconds(1.6) };
+    readonly DispatcherTimer rollFit = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    int rollTicket;
+    int followGeneration;
+    bool rollActive;
+    bool arranging;
+    bool applyingScroll;
+    bool jumpToChapter;
+    bool focusAfterPreview;
+    bool placingCaret;
+    Guid? mountedChapter;
+    Vector? holdOffset;
+    double? restoredWithinChapter;
+    double fittedRollWidth;
+    int? pendingReveal;
+    string? arrangedChapters;
+    (Guid Manuscript, int Offset)? pendingCaret;
+    ContextMenu? selectionMenu;
+    LocalPassageContext? menuPassage;
+    ILocalLibrary? selectionLibrary;
+    Guid? selectionBook;
+    readonly SeriesGuidanceView seriesGuidance = new();
+    long guidanceNavigation;
+    ILocalLibrary? seriesWorkspaceLibrary;
+    Panel? writingChatParent;
+    bool settingsFromSeries;
+    long seriesNavigation;
+    bool preparingClose;
+    bool updatePrepared;
+    Control? shutdownSurface;
+    bool shutdownSurfaceEnabled;
+    bool resumeAutosave;
+    bool resumeWorkspaceSave;
+    bool resumeCloudTimer;
+    readonly SpellingSession spellingSession;
+    readonly SpellingEngine spellingEngine;
+    readonly DispatcherTimer spellingDelay;
+    SpellingWords personalWords = null!;
+    SpellingSettingsView? spellingSettings;
+    (Guid? Series, Guid? Book) spellingScope;
+    SpellingIssue? spellingCurrent;
+    SpellingIssue? suggestionTarget;
+    int spellingIndex;
+    int? spellingMenuOffset;
+    bool spellingMenuFromPointer;
+    bool spellingClosed;
+    bool toolsBeforeSpelling;
+    bool chaptersBeforeSpelling;
+    bool focusBeforeSpelling;
+    object? tabBeforeSpelling;
+    long suggestionGeneration;
+    readonly TypingPlayback typing = new();
+    DesktopUpdateService? updates;
+    readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(6) };
+    WorkspacePreferences workspacePreferences = new();
+    readonly DispatcherTimer workspaceSave = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    bool restoringWorkspace;
+    bool savingWorkspace;
+}

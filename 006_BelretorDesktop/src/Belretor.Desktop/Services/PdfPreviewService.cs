@@ -1,0 +1,5 @@
+using Avalonia.Media.Imaging;
+
+namespace Belretor.Desktop.Publishing;
+
+public sealed record PdfPagePreview(Bitmap? Image, int PageCount);

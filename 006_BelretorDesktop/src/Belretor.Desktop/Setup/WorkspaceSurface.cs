@@ -1,0 +1,3 @@
+namespace Belretor.Desktop.Setup;
+
+public enum WorkspaceSurface { Writing, Bookshelf, Series }

@@ -1,0 +1,154 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Belretor.Core.Library;
+using Belretor.Desktop.Localization;
+using System.Text.Json;
+
+namespace Belretor.Desktop.Views;
+public partial class ContinuityView {
+  async Task Reload(){
+    ProposalCards.Children.Clear();
+    if(continuity==null){ProposalsPanel.IsVisible=false;return;}
+    var captureOwner=CaptureViewOwner();
+    var sourceLibrary=library;
+    var proposals=await continuity.ListContinuityProposalsAsync(seriesId);
+    if(!captureOwner())return;
+    var visibleProposals=proposals.Where(ProposalMatchesCurrentScope).ToArray();
+    ProposalsPanel.IsVisible=visibleProposals.Length>0;
+    if(library is ILocalAgentProposalLibrary agentReviewLibrary && area!="timeline"){
+      var reviewLibrary=library;
+      var sourceSeries=seriesId;
+      var sourceArea=area;
+      int?legacyOffset=0;
+      for(var page=0;page<legacyProposalPages && legacyOffset.HasValue;page++){
+        var offset=legacyOffset.Value;
+        var reviewPage=await agentReviewLibrary.ListAgentReferenceProposalsPageAsync(sourceSeries,offset,20,"pending",kind:sourceArea=="characters"?"character":"lore-area");
+        if(!captureOwner()||reviewLibrary!=library||sourceSeries!=seriesId||sourceArea!=area)return;
+        foreach(var item in reviewPage.Items)AddSharedProposal(new ProposalReviewCard(reviewLibrary,item));
+        legacyOffset=reviewPage.NextOffset;
+      }
+      if(legacyOffset.HasValue)
+        ProposalCards.Children.Add(ActionButton("Load more proposals",
+          ()=>Reload()));
+    }
+    ProposalsPanel.IsVisible=visibleProposals.Length>0||ProposalCards.Children.Count>0;
+    foreach(var proposal in visibleProposals){
+      if(proposal.Kind!="timeline-event"){AddSharedProposal(new(library,proposal));continue;}
+      if(proposalDrafts.TryGetValue(proposal.Id,out var draft)){
+        draft.RefreshContext();
+        ProposalCards.Children.Add(draft.Card);
+        continue;
+      }
+      var box=new StackPanel{Spacing=10};box.Children.Add(new TextBlock{Text=L10n.T("Pending author approval"),Classes={"label"}}.Text(()=>L10n.T("Pending author approval")));
+      var title=new TextBox{Text=proposal.Title,MaxLength=240};title.Name(()=>L10n.T("Title"));box.Children.Add(title);
+      LocalTimelineEvent? proposedEvent=null;LocalReferenceSource? proposedSource=null;
+      if(proposal.Kind=="timeline-event")proposedEvent=JsonSerializer.Deserialize<LocalTimelineEvent>(proposal.Body);
+      if(proposal.Kind=="reference-source")proposedSource=JsonSerializer.Deserialize<LocalReferenceSource>(proposal.Body);
+      var body=new TextBox{Text=proposedEvent?.Notes??proposedSource?.Note??proposal.Body,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=90,MaxHeight=220
+      };body.Name(()=>L10n.Workspace("Description"));
+      var when=new TextBox{Text=proposedEvent?.When??"",PlaceholderText=L10n.T("When (optional)"),IsVisible=proposedEvent!=null}.Placeholder(()=>L10n.T("When (optional)"));box.Children.Add(when);
+      var duplicates=new StackPanel{Name="PossibleDuplicateEvents",Spacing=8,IsVisible=false};box.Children.Add(duplicates);
+      NumericUpDown?position=null;Button?earlier=null,later=null;var positionChosen=false;var updatingPosition=false;
+      if(proposedEvent!=null){
+        position=new NumericUpDown{Name="ProposalPosition",Minimum=1,Maximum=proposal.VisibleTimelinePlaceholders(),Value=proposal.VisibleTimelinePosition(),Increment=1,FormatString="0",Width=100
+        };position.Name(()=>L10n.Workspace("Position"));
+        var positionActions=new WrapPanel{Classes={"actions"}};
+        positionActions.Children.Add(new TextBlock{
+          Text=L10n.T("Position"),VerticalAlignment=VerticalAlignment.Center
+        }.Text(()=>L10n.Workspace("Position")));
+        positionActions.Children.Add(position);
+        earlier=ActionButton("Earlier",async()=>
+          await MoveProposalTimelinePositionAsync(-1));
+        earlier.Name="ProposalEarlierButton";
+        later=ActionButton("Later",async()=>
+          await MoveProposalTimelinePositionAsync(1));
+        later.Name="ProposalLaterButton";
+        positionActions.Children.Add(earlier);
+        positionActions.Children.Add(later);
+        box.Children.Add(positionActions);
+        position.ValueChanged+=(_,_)=>
+        {if(updatingPosition||!ValidatePositionControl())return;positionChosen=true;update();};
+      }
+      title.TextChanged+=(_,_)=>update();
+      when.TextChanged+=(_,_)=>update();
+      update();
+      box.Children.Add(body);
+      var aliases=new TextBox{
+        Text=proposal.Aliases,
+        PlaceholderText=L10n.T("Other names, separate with commas"),
+        IsVisible=proposal.Kind is "character" or "place" or "lore",
+        MaxLength=4000
+      }.Placeholder(()=>L10n.T("Other names, separate with commas"));
+      box.Children.Add(aliases);
+      Guid? target=proposal.TargetId;LocalBibleEntry?before=null;LocalTimelineEvent? beforeEvent=null;
+      if(target!=null){
+        before=references.FirstOrDefault(r=>r.Id==target);
+        beforeEvent=events.FirstOrDefault(e=>e.Id==target);
+        if(!string.IsNullOrWhiteSpace(proposal.TargetSnapshot)){
+          try{
+            if(proposal.Kind=="timeline-event")
+              beforeEvent=JsonSerializer.Deserialize<LocalTimelineEvent>(proposal.TargetSnapshot);
+            else
+              before=JsonSerializer.Deserialize<LocalBibleEntry>(proposal.TargetSnapshot);
+          }catch(JsonException){}
+        }
+        var beforeText=before==null?beforeEvent==null?"":
+          $"{beforeEvent.When} · {beforeEvent.Title}\n{beforeEvent.Notes}":
+          $"{before.Title}\n{before.BodyMarkdown}";
+        if(beforeText.Length>0)box.Children.Add(new TextBlock{
+          Text=$"{L10n.T("Reference context")}:\n{beforeText}",
+          TextWrapping=TextWrapping.Wrap,MaxHeight=220
+        }.Text(()=>$"{L10n.T("Reference context")}:\n{beforeText}"));
+      }
+      Guid?sourceBook=proposal.BookId;
+      if(sourceBook!=null&&library!=null){
+        var bookTitle=books.FirstOrDefault(b=>b.Id==sourceBook)?.Title??"";
+        Guid?sourceChapter=proposal.ChapterId;
+        string?chapterTitle=sourceChapter is null
+          ?null:(await sourceLibrary!.ListChaptersAsync(sourceBook.Value))
+            .FirstOrDefault(c=>c.Id==sourceChapter)?.Title;
+        if(!captureOwner())return;
+        box.Children.Add(new TextBlock{
+          Text=bookTitle+(chapterTitle is null?"":" · "+chapterTitle),
+          TextWrapping=TextWrapping.Wrap,FontWeight=FontWeight.SemiBold
+        });
+        box.Children.Add(ActionButton("Open exact source",
+          ()=>OpenProposalSourceAsync(proposal)));
+      }
+      box.Children.Add(new TextBlock{
+        Text=proposal.Quote.Length==0
+          ?L10n.T("Author-requested planning")
+          :$"“{proposal.Quote}”",
+        TextWrapping=TextWrapping.Wrap,Classes={"muted"}
+      }.Text(()=>proposal.ReferenceLabel()));
+      if(!string.IsNullOrWhiteSpace(proposal.RequestText))
+        box.Children.Add(new TextBlock{
+          Text=proposal.RequestText,TextWrapping=TextWrapping.Wrap,Classes={"muted"}
+        });
+      var actions=new WrapPanel {Classes={"actions"}};
+      var proposalLibrary=library;
+      var proposalStore=continuity;
+      var proposalSeries=seriesId;
+      var proposalArea=area;
+      Border? card=null;
+      actions.Children.Add(ActionButton("Approve", async()=>
+        await (AreaFor(proposal.Kind)=="lore"?ApplyProposalAsync(proposal.Id)
+          :ApplyTimelineProposalAsync(proposal.Id))));
+      actions.Children.Add(ActionButton("Deny",()=>Decide(proposal.Id,"denied")));
+      actions.Children.Add(ActionButton("Discard changes",
+        ()=>DecideAndClose(proposal.Id)));
+      box.Children.Add(actions);
+      card=Card(box);
+      proposalDrafts[proposal.Id]=new ProposalCardDraft(
+        proposal.Revision,
+        card,
+        ()=>positionChosen,
+        update);
+      ProposalCards.Children.Add(card);
+    }
+  }
+}
