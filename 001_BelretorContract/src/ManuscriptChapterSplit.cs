@@ -250,7 +250,7 @@ public static partial class ManuscriptChapterSplit
     /// not prose echo buried mid-chapter. Markers only trigger a split when
     /// they appear as a whole trimmed line.
     /// </summary>
-    internal static bool LooksLikeOpener(string text)
+    public static bool LooksLikeOpener(string text)
     {
         var trimmed = StripMarkup(text ?? "");
         if (trimmed.Length == 0 || trimmed.Length > 200)
@@ -285,7 +285,7 @@ public static partial class ManuscriptChapterSplit
         return false;
     }
 
-    internal static (int? Number, string Title) ParseHeading(string raw)
+    public static (int? Number, string Title) ParseHeading(string raw)
     {
         var clean = StripMarkup(raw).Trim();
         if (clean.Length == 0)

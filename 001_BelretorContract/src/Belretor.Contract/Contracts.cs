@@ -1,7 +1,5 @@
 namespace Belretor.Domain.Contracts;
 
-using Belretor.Domain.Models;
-
 /// <summary>One recorded correction to a fact, for the revision history.</summary>
 public sealed record FactRevisionDto(Guid Id, string Kind, string Before, string After, DateTimeOffset At);
 

@@ -49,7 +49,7 @@ public static class ImportExtractStatuses
     public static bool IsValid(string value) => !string.IsNullOrWhiteSpace(value) && All.Contains(value);
 
     /// <summary>Uses the same status labels as AI runs.</summary>
-    public static string Label(string value) => AiRunCopy.StatusLabel(value);
+    public static string Label(string value) => TaskCopy.StatusLabel(value);
 }
 
 public static class ImportExtractProposalStatuses

@@ -20,7 +20,7 @@ public static class PlaceProfileMarkdown
     }
 
     public static string Compose(string body, string? region, string? climate, PlaceProfile? profile) =>
-        BibleProfileMarkdown.Render(body, take: null, pace: null, voice: null, region, climate, state: null, avoid: null, place: profile);
+        BibleProfileMarkdown.Render(body, voiceNotes: null, role: null, aliases: null, region, climate, quotes: null, character: null, place: profile);
 
     public static void Split(string? raw, out string remainder, out PlaceProfile profile)
     {
@@ -34,7 +34,7 @@ public static class PlaceProfileMarkdown
         if (!string.IsNullOrWhiteSpace(misc))
             remainder = string.IsNullOrWhiteSpace(remainder) ? misc : misc + "\n\n" + remainder;
 
-        profile = new PlaceProfile(body: "", look: look, atmosphere: atmo);
+        profile = new PlaceProfile(Look: look, Atmosphere: atmo);
     }
 
     static void CutHeading(ref string raw, string heading, out string section)

@@ -4,12 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace Belretor.Domain;
 
-/// <summary>A chapter rendered for a pack: its opener, its body and its blocks.</summary>
-public sealed record ChapterPackHtml(string OpenerHtml, string BodyHtml, IReadOnlyList<PackBlock> Blocks);
-
-/// <summary>One page of a styled preview.</summary>
-public sealed record StyledPreviewPage(string Kind, string Label, string Html);
-
 /// <summary>Entity kinds the canon model understands.</summary>
 public static partial class CanonEntityTypes
 {

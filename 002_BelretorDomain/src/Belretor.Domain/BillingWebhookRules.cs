@@ -75,12 +75,12 @@ public static class BillingWebhookRules
 
         Guid? parsedAuthor = Guid.TryParse(authorId, out var a) && a != Guid.Empty ? a : null;
         return new BillingChange(
-            BillingChangeKind.ResetCredits,
+            BillingChangeKind.PeriodReset,
             eventId, type, parsedAuthor,
             NullIfEmpty(customerId),
             NullIfEmpty(subscriptionId),
-            Headline: "Plan credits period reset",
-            PeriodStart: periodStart,
+            Summary: "Plan credits period reset",
+            CreditsPeriodStart: periodStart,
             InitialSubscriptionPeriod: initialSubscriptionPeriod);
     }
 
@@ -118,8 +118,8 @@ public static class BillingWebhookRules
                 author,
                 NullIfEmpty(customerId),
                 NullIfEmpty(subscriptionId),
-                AddCredits: credits,
-                Headline: $"Credit pack +{credits:N0} for {author:D}");
+                ExtraCredits: credits,
+                Summary: $"Credit pack +{credits:N0} for {author:D}");
         }
 
         var adoptedPlan = BillingCatalog.PlanFromStripeItem(lookupKey, priceId) ?? AuthorPlans.Normalise(plan);
@@ -134,7 +134,7 @@ public static class BillingWebhookRules
             NullIfEmpty(customerId),
             NullIfEmpty(subscriptionId),
             Plan: adoptedPlan,
-            Headline: $"{AuthorPlans.DisplayName(adoptedPlan)} checkout for {author:D}");
+            Summary: $"{AuthorPlans.DisplayName(adoptedPlan)} checkout for {author:D}");
     }
 
     public static BillingChange FromSubscription(
@@ -167,11 +167,11 @@ public static class BillingWebhookRules
             return new BillingChange(
                 BillingChangeKind.Subscription,
                 eventId, type, author, NullIfEmpty(customerId), NullIfEmpty(subscriptionId),
-                Headline: $"Subscription ended ({status})",
+                Summary: $"Subscription ended ({status})",
                 CancelAtPeriodEnd: cancelAtPeriodEnd,
                 PeriodEnd: periodEnd,
                 CanceledAt: canceledAt,
-                StripeStatus: status);
+                SubscriptionStatus: status);
         }
 
         if (!AuthorPlans.IsPaid(planFromLookup))
@@ -189,12 +189,12 @@ public static class BillingWebhookRules
             BillingChangeKind.Subscription,
             eventId, type, author, NullIfEmpty(customerId), NullIfEmpty(subscriptionId),
             Plan: planFromLookup,
-            PauseBilling: shouldPause && AuthorPlans.IsPaid(planFromLookup),
-            Headline: headline,
+            Paused: shouldPause && AuthorPlans.IsPaid(planFromLookup),
+            Summary: headline,
             CancelAtPeriodEnd: cancelAtPeriodEnd,
             PeriodEnd: periodEnd,
             CanceledAt: canceledAt,
-            StripeStatus: status);
+            SubscriptionStatus: status);
     }
 
     public static string EndedPlan(DateTimeOffset createdAt, DateTimeOffset now)

@@ -42,8 +42,8 @@ public static class CharacterCastTalkPrompt
             + $"When the author asks you to change the cast, emit castActions using these MCP tools: {toolLine}.\n"
             + $"{actionRules}\n"
             + "Each castAction: tool, then fields for that tool.\n"
-            + $"{ChatProposalTool.MergeCharacters}: keeperId or keeperTitle (the sheet to keep — prefer the fullest name), sourceIds or sourceTitles (the sheets to fold in). Copy ids from the list. Folded names become aliases. Timeline links and portraits follow the keeper. Never merge two people who only share a common first name when other full names also use it.\n"
-            + $"{ChatProposalTool.UpdateCharacter}: entryId or title to pick the sheet, then optional title, role, aliases, gender, age, origin, lives, appearance, background, personality, skills, flaws, voiceNotes, body, bodyAppend.\n"
+            + $"{DeskMcpCatalog.MergeCharacters}: keeperId or keeperTitle (the sheet to keep — prefer the fullest name), sourceIds or sourceTitles (the sheets to fold in). Copy ids from the list. Folded names become aliases. Timeline links and portraits follow the keeper. Never merge two people who only share a common first name when other full names also use it.\n"
+            + $"{DeskMcpCatalog.UpdateCharacter}: entryId or title to pick the sheet, then optional title, role, aliases, gender, age, origin, lives, appearance, background, personality, skills, flaws, voiceNotes, body, bodyAppend.\n"
             + $"Omit castActions when you are only discussing. At most {4} castActions. Never return a chapter. Never mention tools or JSON in \"reply\".";
     }
 

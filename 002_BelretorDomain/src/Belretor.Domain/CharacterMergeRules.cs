@@ -83,11 +83,11 @@ public static class CharacterMergeRules
             ImageContentType = string.IsNullOrWhiteSpace(keeper.ImageStorageKey)
                 ? sources.FirstOrDefault(source => !string.IsNullOrWhiteSpace(source.ImageStorageKey))?.ImageContentType
                     ?? keeper.ImageContentType
-                : keeper.ImageContentType
+                : keeper.ImageContentType,
+            SortOrder = keeper.SortOrder,
+            CreatedAt = keeper.CreatedAt,
+            UpdatedAt = keeper.UpdatedAt
         };
-        merged.SortOrder = keeper.SortOrder;
-        merged.CreatedAt = keeper.CreatedAt;
-        merged.UpdatedAt = keeper.UpdatedAt;
         merged.StorageKey = keeper.StorageKey;
         return merged;
     }

@@ -455,7 +455,7 @@ public static class StyledPdfPack
                     continue;
                 }
 
-                if (block.CssClass == "message-block" || block.Kind == PackBlockKind.Message)
+                if (block.CssClass == "message-block" || block.Kind == PackBlockKind.Quote)
                 {
                     DrawMessage(block.Text, letter: block.CssClass == "message-block");
                     firstAfterHeading = false;
@@ -604,7 +604,7 @@ public static class StyledPdfPack
             {
                 _page!.SetStrokeColor(154, 154, 146);
                 _page.SetTextAndFillColor(247, 247, 244);
-                _page.DrawRectangle(new PdfPoint(Left + 6, top), ContentWidth - 12, height, 0.6, fillPath: true);
+                _page.DrawRectangle(new PdfPoint(Left + 6, top), ContentWidth - 12, height, 0.6, fill: true);
                 _page.ResetColor();
             }
 
@@ -865,8 +865,8 @@ public static class StyledPdfPack
             var paper = BookStylePaper.Rgb(style.PaperStock);
             if (paper != (255, 255, 255))
             {
-                _page.SetTextAndFillColor(paper.R, paper.G, paper.B);
-                _page.DrawRectangle(new PdfPoint(0, 0), width, height, 0, fillPath: true);
+                _page.SetTextAndFillColor(paper.Red, paper.Green, paper.Blue);
+                _page.DrawRectangle(new PdfPoint(0, 0), width, height, 0, fill: true);
                 _page.ResetColor();
             }
 

@@ -3,19 +3,14 @@ using System.Text.Json.Serialization;
 namespace Belretor.Core.Library;
 
 public sealed record LocalBookAnalysisPlan(Guid Id,Guid BookId,string Status,string Prompt,string Features,int EstimatedChunks,DateTimeOffset CreatedAt,IReadOnlyList<LocalBookAnalysisPlanChunk>Chunks);
-public sealed record LocalBookAnalysisPlanChunk(Guid Id,int Ordinal,string Phase,Guid?ChapterId,string ChapterTitle,string? SourceHash,int Offset,int Length,string TextHash,IReadOnlyList<Guid>Inputs);
-public sealed record LocalBookAnalysisRun(Guid Id,Guid BookId,string BookHash,string Provider,string Model,int DurableSchemaVersion,int PromptsSchemaVersion,int ToolSchemaVersion,string Status,DateTimeOffset CreatedAt,DateTimeOffset UpdatedAt,string? Error,string? ContinuationEndpoint,int EstimatedChunks,IReadOnlyList<Guid>PlanChunkIds,int PlanItemCount);
 public sealed record LocalBookAnalysisUsage(Guid Id,Guid RunId,string StageId,int InputTokens,int OutputTokens,int AttemptCount,DateTimeOffset ReportedAt);
-public sealed record LocalExtractedEvidence(Guid Id,Guid RunId,string Kind,string DisplayText,string? Value,string? Unit,string? RelatedName,Guid ChapterId,Guid ChunkId,string SourceHash,int Offset,string Quote,string? Context);
 public sealed record LocalBookAnalysisStageEvent(DateTimeOffset Time,string Level,string Code,string Title,string Detail,Guid? ChapterId,bool AllowsPartial);
 public interface ILocalBookAnalysisStageReporter{void Report(LocalBookAnalysisStageEvent stageEvent);}
 public sealed record LocalBookAnalysisResult(Guid Id,Guid BookId,string BookHash,int DurableSchemaVersion,int PromptsSchemaVersion,int ToolSchemaVersion,string Status,DateTimeOffset CreatedAt,DateTimeOffset UpdatedAt,string? Summary,string? Error,string? ProviderSnapshotHash,string? ProviderSnapshotJson,string? ContinuationEndpoint,DateTimeOffset? ProviderSnapshotCapturedAt,IReadOnlyList<LocalBookAnalysisStageEvent>StageEvents,IReadOnlyList<LocalReviewNote>ReviewNotes,IReadOnlyList<LocalEntityMention>EntityMentions,IReadOnlyList<LocalReviewTodo>ReviewTodos,IReadOnlyList<LocalConsistencyFinding>Consistency,IReadOnlyList<LocalReviewFinding>ReviewFindings,IReadOnlyList<LocalBookAnalysisPlanChunk>PlanChunks,IReadOnlyList<LocalExtractedEvidence>Evidence,IReadOnlyList<LocalBookAnalysisUsage>Usage);
-public sealed record LocalAnalysisEvidence(Guid ChunkId,Guid ChapterId,string SourceHash,int Offset,string Quote);
 public sealed record LocalReviewNote(Guid Id,string Scope,string Category,string Note,string Quote,Guid? ChapterId,Guid? SceneId);
 public sealed record LocalEntityMention(Guid Id,Guid SceneId,Guid EntityId,string EntityName,string Quote,int Ordinal);
 public sealed record LocalReviewTodo(Guid Id,Guid ChapterId,string Category,string Text);
 public sealed record LocalConsistencyFinding(Guid Id,Guid BookId,string Category,string Title,string Explanation,IReadOnlyList<LocalAnalysisEvidence>Evidence,string Status);
-public sealed record LocalReviewFinding(Guid Id,Guid BookId,string Category,string Title,string Explanation,IReadOnlyList<LocalAnalysisEvidence>Evidence,double ConfidenceScore,string ConfidenceBand,string Severity,string ReviewStatus,string ReviewSource,LocalReviewFindingWriting Writing,IReadOnlyList<Guid>EntityIds,IReadOnlyList<string>AffectedChapterTitles,string Recommendation,string Fingerprint,bool TextChangedSinceEvidence,DateTimeOffset UpdatedAt,string Guidance);
 public sealed record LocalReviewFindingWriting(string StageId,IReadOnlyList<string>Changes,string BestEvidence,string CounterEvidence);
 public static class LocalBookAnalysisRules
 {
@@ -33,5 +28,42 @@ public static class LocalBookAnalysisRules
         Require(p.Phase=="source"
         ?p.ChapterId is{} c&&Id(c)&&Hash64(p.SourceHash!)&&p.Offset>=0&&p.Length is > 0 and <=ChunkCharacters&&p.Inputs.Count==0
         :p.ChapterId is null&&p.SourceHash is null&&p.Offset==0&&p.Length==0&&p.Inputs.Count>0);}
+    /// <summary>Checks the identity, bounded text and exact evidence shape of a durable analysis record.</summary>
+    public static void Validate(object value)
+    {
+        switch (value)
+        {
+            case LocalBookAnalysisRun r:
+                Require(r is not null && Id(r.Id) && Id(r.SeriesId) && Id(r.BookId) && Text(r.Kind, 64) && Text(r.State, 32)
+                    && r.Plan is not null && r.Plan.Select(p => p?.Id).Distinct().Count() == r.Plan.Count && Text(r.AuthorRequest, 8000)
+                    && Text(r.Model, 240) && Text(r.WritingPreferences, 8000) && Text(r.Error, 8000) && r.CreatedAt != default
+                    && r.Revision >= 0 && r.OriginTurnId != Guid.Empty);
+                foreach (var p in r.Plan) Require(p);
+                if (r.SeriesGuidance is not null) LocalSeriesGuidance.ValidateText(r.SeriesGuidance);
+                break;
+            case LocalBookAnalysisChunk c:
+                Require(c is not null && Id(c.Id) && Id(c.RunId) && Id(c.SeriesId) && Id(c.BookId) && c.Plan?.Id == c.Id
+                    && Text(c.Text, ChunkCharacters) && Text(c.State, 32) && c.Summary is not null && Text(c.Error, 8000)
+                    && c.SupportingContextJson is not null && c.Findings is not null && c.Extracted is not null && c.Revision >= 0);
+                Require(c.Plan);
+                foreach (var f in c.Findings)
+                {
+                    Require(f is not null && Id(f.Id) && Text(f.Category, 240) && Text(f.Title, 240) && f.Explanation is not null && f.EntityIds is not null);
+                    Require(f.Evidence);
+                }
+                foreach (var e in c.Extracted)
+                {
+                    Require(e is not null && Id(e.Id) && Text(e.Kind, 64) && Text(e.Name, 240) && Text(e.Aliases, 4000) && Text(e.Claim, 2000) && Text(e.EpistemicStatus, 64));
+                    Require(e.Evidence);
+                }
+                break;
+            case LocalReviewDecision d:
+                Require(d is not null && Id(d.Id) && Id(d.SeriesId) && Id(d.BookId) && Id(d.RunId) && Id(d.FindingId) && Hash64(d.Fingerprint)
+                    && Text(d.Decision, 32) && Text(d.Note, 4000) && d.DecidedAt != default && d.Revision >= 0);
+                break;
+            default:
+                throw new InvalidDataException("Unsupported book analysis record.");
+        }
+    }
     internal static void Require(IReadOnlyList<LocalAnalysisEvidence> list){Require(list is{Count:>0 and <=8});foreach(var e in list)Require(e is not null&&Id(e.ChunkId)&&Id(e.ChapterId)&&Hash64(e.SourceHash)&&e.Offset>=0&&Text(e.Quote,2000)&&e.Quote.Length>0);}
 }

@@ -37,7 +37,7 @@ public static class LocalKnowledgeRules
 
     public static LocalKnowledgeAssertion Assertion(LocalExtractedEvidence e) => new(
         e.EpistemicStatus is "belief" or "inference" ? e.EpistemicStatus : "unknown",
-        e.Claim, null, [], null, "");
+        e.Claim, null, [], null, "", null);
 
     public static IEnumerable<Guid> Entities(LocalKnowledgeAssertion a) =>
         a.KnowerIds.Concat<Guid>(a.BelieverId is { } b ? [b] : []).Concat<Guid>(a.ObjectId is { } o ? [o] : []);

@@ -26,6 +26,11 @@ public interface ILocalContinuityLibrary
     Task<LocalTimelineEvent> SaveTimelineEventAsync(
         LocalTimelineEvent timelineEvent, CancellationToken cancellationToken = default);
     Task DeleteTimelineEventAsync(Guid id, long expectedRevision, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<LocalTimelineBookLink>> ListTimelineBookLinksAsync(
+        Guid timelineEventId, CancellationToken cancellationToken = default);
+    Task<LocalTimelineBookLink> SaveTimelineBookLinkAsync(
+        LocalTimelineBookLink link, CancellationToken cancellationToken = default);
+    Task DeleteTimelineBookLinkAsync(Guid id, long expectedRevision, CancellationToken cancellationToken = default);
     Task ReorderTimelineEventsAsync(Guid seriesId,
         IReadOnlyList<LocalTimelineEvent> orderedEvents, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<LocalContinuityProposal>> ListContinuityProposalsAsync(

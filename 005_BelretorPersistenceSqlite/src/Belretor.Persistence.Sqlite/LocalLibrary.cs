@@ -81,7 +81,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary, ILocalBookAnalysi
     public Task<IReadOnlyList<LocalAgentTurn>> ListAgentTurnsAsync(
         Guid bookId,
         CancellationToken cancellationToken = default) =>
-        Within(() => db.Query<string>(
+        Within<IReadOnlyList<LocalAgentTurn>>(() => db.Query<string>(
             "SELECT payload FROM agent_turns WHERE book_id=@book ORDER BY created_at,id",
             new { book = bookId.ToString() }).Select(ReadAgentTurn)
             .Select(t => t.State == "running" ? t with { State = "interrupted" } : t).ToArray(),

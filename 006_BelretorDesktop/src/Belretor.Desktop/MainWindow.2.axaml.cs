@@ -128,7 +128,7 @@ public partial class MainWindow
             var series = SeriesWorkspace.IsVisible || Settings.IsVisible && settingsFromSeries;
             var surface = series ? WorkspaceSurface.Series
                 : Bookshelf.IsVisible || Settings.IsVisible && settingsFromBookshelf ? WorkspaceSurface.Bookshelf
-                : WorkspaceSurface.Desk;
+                : WorkspaceSurface.Writing;
             var location = new WorkspaceLocation(
                 desk.Library.DirectoryPath,
                 desk.Book?.Id,
@@ -164,7 +164,7 @@ public partial class MainWindow
         restoringWorkspace = true;
         try
         {
-            if (!await desk.OpenLibraryAsync(location.LibraryPath)) return;
+            if (!await desk.OpenLibraryAsync(location.LibraryPath, false)) return;
             await LibraryOpenedAsync();
             if (desk.Books.FirstOrDefault(b => b.Id == location.BookId) is not { } book)
             {
@@ -189,7 +189,7 @@ public partial class MainWindow
             ShowDesk();
             if (toolsVisible && desk.Library is { } restoredLibrary
                 && SelectionChat.CaptureCurrentChapter?.Invoke() is { } scope)
-                await SelectionChat.AttachScopeAsync(restoredLibrary, Belretor.Core.Library.LocalAgentScope.From(scope), scope);
+                await SelectionChat.AttachScopeAsync(restoredLibrary, Belretor.Core.Library.LocalAgentScope.From(scope), scope, false);
             if (sameChapter is not null)
             {
                 var start = Math.Clamp(location.SelectionStart, 0, Editor.Document.TextLength);

@@ -243,7 +243,7 @@ public partial class MainWindow : Window
 				Find();
 				break;
 			case DeskAction.CheckSpelling:
-				await CheckSpellingAsync();
+				await FocusSpellingAsync();
 				break;
 			case DeskAction.Undo:
 				Editor.Undo();
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
 					ApplyPanes();
 				}
 				else
-					await OpenBookIndexAsync(bookIndex.Area);
+					await RouteBookIndexAsync(null, bookIndex.Area, null);
 				break;
 			case DeskAction.WritingTools:
 				if (toolsVisible && DeskGrid.IsVisible && ToolsTabs.SelectedItem != SpellingTab)

@@ -12,12 +12,7 @@ using Belretor.Desktop.Localization;
 using Belretor.Desktop.ViewModels;
 using Belretor.Domain;
 using Belretor.Persistence.Sqlite;
-using Belretor.Core.Search;
-using Belretor.Core.Web;
 using Belretor.Desktop.Diagnostics;
-using Belretor.Core.Text;
-using Belretor.Core.Documents;
-using Belretor.Desktop.Runtime;
 using AvaloniaEdit;
 using AvaloniaEdit.Highlighting;
 

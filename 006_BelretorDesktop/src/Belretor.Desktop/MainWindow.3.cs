@@ -26,30 +26,14 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
-using Belretor.Agent;
 using Belretor.AgentTools;
 using Belretor.Contract;
-using Belretor.Core.Agent;
-using Belretor.Core.Consistency;
-using Belretor.Core.Canon;
 using Belretor.Core.Library;
-using Belretor.Core.Marketplace;
 using Belretor.Desktop.Editing;
-using Belretor.Desktop.Favicon;
-using Belretor.Desktop.Previewing;
 using Belretor.Desktop.Diagnostics;
-using Belretor.Core.Dictionary;
-using Belretor.Desktop.Interop;
 using Belretor.Desktop.Localization;
-using Belretor.Core.Logging;
-using Belretor.Core.Model;
-using Belretor.Core.Security;
-using Belretor.Core.Studio;
 using Belretor.Persistence.Sqlite;
-using Belretor.Desktop.Audio;
-using Belretor.Desktop.Remote;
 using Belretor.Desktop.Setup;
-using Belretor.Desktop.Sync;
 using Belretor.Desktop.Views;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
@@ -80,7 +64,7 @@ public sealed partial class MainWindow : Window
         bookIndex.ChapterRequested += async chapter => await RunAsync(() => desk.SelectChapterAsync(chapter));
         bookIndex.Saved += async () => await GuardIndexAsync(desk.RefreshReferencesAsync);
         bookIndex.Error += text => desk.SetNotice(text);
-        bookIndex.EvidenceRequested += async entry => await GuardIndexAsync(() => OpenContinuityInspectorAsync(entry.SeriesId,
+        bookIndex.EvidenceRequested += async entry => await GuardIndexAsync(() => OpenContinuity(entry.SeriesId,
             entry.EntryType == "character" ? "characters" : "lore", entry.Id));
         bookIndex.DiscussRequested += async entry => await GuardIndexAsync(() => DiscussReferenceAsync(entry));
         desk.ReferencesChanged += async () => await GuardIndexAsync(bookIndex.ReloadAsync);
@@ -122,7 +106,7 @@ public sealed partial class MainWindow : Window
         ApplyPanes();
         ToolsTabs.SelectedItem = ChatTab;
         supporting = CaptureSupportingNavigation();
-        await SelectionChat.AttachScopeAsync(library, new LocalAgentScope(library.Info.Id, entry.SeriesId), null, true, true);
+        await SelectionChat.AttachScopeAsync(library, new LocalAgentScope(library.Info.Id, entry.SeriesId, "series"), null, true, true);
         if (!supporting()) return;
         SelectionChat.PrepareReferenceContext(entry);
         SelectionChat.PrepareQuestion(L10n.T("Discuss this reference."));
@@ -258,7 +242,7 @@ public sealed partial class MainWindow : Window
         if (SelectionChat.Scope is null && desk.Library is { } library && SelectionChat.CaptureCurrentChapter?.Invoke() is { } current)
             await SelectionChat.AttachScopeAsync(library, LocalAgentScope.From(current), current, true, true);
         else if (SelectionChat.ConversationId is { } conversation)
-            await SelectionChat.RefreshStoredResultsAsync(conversation);
+            await SelectionChat.RestoreRetryConversationAsync(conversation);
         ReadCurrentResults();
     }
 

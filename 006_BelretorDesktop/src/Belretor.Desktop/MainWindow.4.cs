@@ -3,19 +3,15 @@ using System.IO.Pipes;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Belretor.Core.Agents;
-using Belretor.Core.Intelligence;
-using Belretor.Core.Export;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
 using Belretor.Desktop.Editing;
+using Belretor.Desktop.Library;
 using Belretor.Desktop.Localization;
 using Belretor.Desktop.Views;
-using Belretor.Persistence.Sqlite.Library;
 using Microsoft.Win32;
 using AvaloniaEdit;
 using AvaloniaEdit.Highlighting.Xshd;
-using Belretor.Domain.Chapters;
 
 namespace Belretor.Desktop;
 
@@ -106,7 +102,7 @@ public partial class MainWindow : Window
         referencePopup.IsOpen = true;
     }
 
-    Task OpenSeriesReferenceAsync(Guid? seriesId = null) => OpenBookIndexAsync(Belretor.Desktop.Views.BookIndexArea.Reference, null, seriesId);
+    Task OpenSeriesReferenceAsync(Guid? seriesId = null) => RouteBookIndexAsync(seriesId, Belretor.Desktop.Views.BookIndexArea.Characters, null);
 
     async void RefreshAfterReferenceSave()
     {
@@ -163,7 +159,7 @@ public partial class MainWindow : Window
         await store.SaveAgentTurnAsync(turn);
         if (!ReferenceEquals(owner, desk.Library)) return;
         SelectionChat.RememberStoredTurn(conversation.Value, turn.Question, false);
-        await SelectionChat.RefreshStoredResultsAsync(conversation.Value);
+        await SelectionChat.RestoreRetryConversationAsync(conversation.Value);
         MarkReportResult(owner, book.Id);
     }
 
@@ -330,7 +326,7 @@ public partial class MainWindow : Window
         ShowDesk(); focusMode = false; toolsVisible = true;
         if (Bounds.Width < 1180) chaptersVisible = false;
         ApplyPanes(); ToolsTabs.SelectedItem = ChatTab;
-        await SelectionChat.AttachScopeAsync(library, new(library.Info.Id, book.SeriesId, "book", book.Id), autostart: true, preserveVisibleStart: true);
+        await SelectionChat.AttachScopeAsync(library, new(library.Info.Id, book.SeriesId, "book", book.Id), null, true);
         if (!ReferenceEquals(library, desk.Library) || SelectionChat.Scope?.BookId != book.Id) return;
         SelectionChat.PrepareFindingContext(finding);
         SelectionChat.PrepareQuestion(L10n.T("Discuss this review concern."));

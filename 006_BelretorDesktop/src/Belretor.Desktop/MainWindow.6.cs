@@ -5,8 +5,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Belretor.Core.Export;
-using Belretor.Contract.Proposals;
 using Belretor.Core.Library;
 using Belretor.Desktop.Localization;
 using Belretor.Desktop.Spelling;
@@ -46,7 +44,7 @@ try
 var language=editorPreferences.Current.SpellingLanguage;
 var suggestions=await Task.Run(()=>SpellingSuggestions(issue,language)).ConfigureAwait(true);
 if(spellingClosed||scope!=CurrentSpellingScope||!spellingSession.IsCurrent(issue,Editor.Text)||language!=editorPreferences.Current.SpellingLanguage)return;
-menu.ItemsSource=suggestions.Count!=0?suggestions.Select(suggestion=>SuggestionItem(issue,scope,suggestion)).ToArray():new[]{new MenuItem{Header=L10n.T("No suggestions"),IsEnabled=false}};
+menu.ItemsSource=suggestions.Count!=0?suggestions.Select(suggestion=>SuggestionMenuItem(issue,scope,suggestion)).ToArray():new[]{new MenuItem{Header=L10n.T("No suggestions"),IsEnabled=false}};
 }
 catch(Exception ex) when(ex is IOException or ArgumentException or InvalidOperationException)
 {
@@ -82,13 +80,13 @@ var book=desk.Book;
 var chapter=desk.Session?.Current;
 if(book is null||chapter is null)return;
 var scope=kind=="passage"?CapturePassage():new LocalPassageContext(library.Info.Id,book.SeriesId,book.Id,chapter.Id,desk.Session.Title,Editor.Text,0,Editor.Text.Length){WholeChapter=true};
-if(scope is not null)await SelectionChat.AttachScopeAsync(library,LocalAgentScope.From(scope),scope,autoSend:true,useBookEditorTools:true).ConfigureAwait(true);
+if(scope is not null)await SelectionChat.AttachScopeAsync(library,LocalAgentScope.From(scope),scope,false).ConfigureAwait(true);
 }else
 {
 var book=desk.Book;
 var series=book?.SeriesId??bookIndex.SeriesId;
 if(series is null||(kind=="book"&&book is null))return;
-await SelectionChat.AttachScopeAsync(library,new(library.Info.Id,series.Value,kind,kind=="book"?book?.Id:null),autoSend:true,useBookEditorTools:true).ConfigureAwait(true);
+await SelectionChat.AttachScopeAsync(library,new(library.Info.Id,series.Value,kind,kind=="book"?book?.Id:null),null,false).ConfigureAwait(true);
 }
 }
 async Task<bool> PullBookPageAsync(string area)

@@ -141,7 +141,7 @@ public partial class MainWindow
             ShowBookMenu(book);
         };
         Bookshelf.BookContinuityRequested += async (book, area) => await OpenSeriesWorkspaceAsync(book.SeriesId, area);
-        BookTools.NavigationRequested = NavigateBookToolsAsync;
+        BookTools.NavigationRequested = PullBookPageAsync;
         SelectionChat.ResultsAvailable += () =>
         {
             if (desk.Library is { } library && SelectionChat.Scope?.BookId is { } source)
@@ -199,7 +199,7 @@ public partial class MainWindow
         bool guard = true, Control? surface = null)
     {
         if (book is not null && desk.Book?.Id != book.Id) await OpenShelfBookAsync(book);
-        if (area != "book") await NavigateBookToolsAsync(area);
+        if (area != "book") await PullBookPageAsync(area);
         else { ShowDesk(); ShowBookMenu(null); }
     }
 

@@ -128,7 +128,7 @@ public partial class MainWindow
         {
             try
             {
-                await LoadAndArrangeAsync(ticket);
+                await RollReferenceTextAsync(ticket);
             }
             catch (Exception problem)
             {

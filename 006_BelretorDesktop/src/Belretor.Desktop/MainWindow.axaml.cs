@@ -8,11 +8,8 @@ using Belretor.Desktop.Cloud;
 using Belretor.Desktop.Diagnostics;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Resources;
-using Belretor.Desktop.Security;
 using Belretor.Desktop.Setup;
 using Belretor.Desktop.Spelling;
-using Belretor.Desktop.UpdateBanner;
 using Belretor.Desktop.Updates;
 using Belretor.Desktop.Views;
 using Avalonia;
@@ -27,18 +24,8 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Belretor.AgentTools;
-using Belretor.AgentTools.Desk;
 using Belretor.Core.Library;
 using Belretor.Desktop.ViewModels;
-using Belretor.Domain.Cloud;
-using Belretor.Domain.Onboarding;
-using Belretor.Domain.ReleaseNotes;
-using Belretor.Persistence.Cloud;
-using Belretor.Persistence.Updates;
-using Belretor.Domain.Diagnostics;
-using Belretor.Domain.Library;
-using Belretor.Domain.Library.Import;
-using Belretor.Domain.Updates;
 using Sentry;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
@@ -50,65 +37,6 @@ namespace Belretor.Desktop;
 
 public partial class MainWindow : Window
 {
-    private readonly AgentPreferences agentPreferences = new();
-    private readonly DispatcherTimer autosave = new() { Interval = TimeSpan.FromSeconds(5) };
-    private readonly DeskViewModel desk;
-    private readonly List<Button> commandButtons = new();
-    private readonly bool mac = OperatingSystem.IsMacOS();
-    private string shownTitle = "", shownBody = "";
-    private readonly AppearancePreferences appearance;
-    private BookReviewView bookReview = new();
-    private readonly ProposalQueueView proposalQueue = new();
-    private readonly ScrollViewer proposalQueueHost = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-    private readonly IntroductionPreferences introductionPreferences;
-    private readonly ReportingPreferences reporting;
-    private readonly ReturnBreakGesture returnBreaks = new();
-    private readonly string breakNewline = "\n";
-    private readonly DispatcherTimer cloudTimer = new() { Interval = CloudPollInterval };
-    private readonly CancellationTokenSource cloudLifetime = new();
-
-    private readonly CloudServiceLinks cloudLinks = new(null, null, null);
-
-    private readonly CancellationTokenSource cloudSession = new();
-    private CloudConflict[] cloudChoices = [];
-    private string cloudProtection = "";
-    private readonly HashSet<string> cloudEnabledLibraries = [];
-
-    // -- Local cloud --------------------------------------------------------------
-    private string CloudSettingsDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Belretor", "cloud");
-    private readonly CancellationTokenSource continuityLifetime = new();
-    private string continuityOwnerArea = "timeline";
-    private string continuityStatusText = "";
-    private string continuityProgressScope = "";
-    private readonly ContinuitySearchView continuitySearchView = new();
-    private double chaptersWidth = 260, toolsWidth = 420;
-    private readonly ParagraphLayout paragraphLayout = new();
-    private readonly SceneBreakCentering sceneBreaks = new();
-    private readonly CodeFencePresentation codeFences = new();
-    private readonly ReferenceLookup referenceLookup = new([]);
-    private readonly Dictionary<(Guid Book, Guid Chapter), int> unreadResults = [];
-    private readonly AvaloniaEdit.Search.SearchPanel search;
-    private readonly Dictionary<Guid,string> rollBodies = [];
-    private readonly DispatcherTimer followTimer = new() { Interval = TimeSpan.FromMilliseconds(70) };
-    private readonly DispatcherTimer rollFit = new() { Interval = TimeSpan.FromMilliseconds(40) };
-    private int followGeneration;
-    private bool jumpToChapter;
-    private double fittedRollWidth = double.NaN;
-    private Vector? holdOffset;
-    private int? pendingReveal;
-    private readonly SeriesGuidanceView seriesGuidance = new();
-    private readonly SpellingSession spellingSession = new(null);
-    private readonly SpellingEngine spellingEngine = new();
-    private readonly DispatcherTimer spellingDelay = new() { Interval = TimeSpan.FromMilliseconds(550) };
-    private readonly TypingPlayback typing = new();
-    private readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(1) };
-    private bool updatePrepared;
-
-    private readonly DispatcherTimer workspaceSave = new() { Interval = TimeSpan.FromMilliseconds(750) };
-    private WorkspacePreferences workspacePreferences;
-    private readonly string[] startupArgs;
-    private bool argumentsStarted, chaptersVisible, toolsVisible, updating;
 
     public MainWindow(
         string[] args,
@@ -223,7 +151,7 @@ public partial class MainWindow : Window
         search = SearchPanel.Install(Editor);
         var searchLanguage = new Belretor.Desktop.Localization.SearchLocalization(search);
         Closed += (_, _) => searchLanguage.Dispose();
-        Editor.DocumentChanged += Editor_DocumentChanged;
+        Editor.DocumentChanged += EditorDocumentChanged;
         if (Editor.Document is { } document)
             document.Changed += Document_Changed;
         commandButtons.AddRange(this.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is string));
@@ -297,7 +225,7 @@ public partial class MainWindow : Window
         {
             await RunAsync(async () =>
             {
-                if (await desk.OpenLibraryAsync(startupArgs[1]))
+                if (await desk.OpenLibraryAsync(startupArgs[1], false))
                     await LibraryOpenedAsync();
             });
         }

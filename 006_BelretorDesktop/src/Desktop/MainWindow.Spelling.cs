@@ -6,7 +6,6 @@ using Avalonia.Platform.Storage;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Rendering;
 using Belretor.Core.Library;
-using Belretor.Core.Services;
 using Belretor.Desktop.Spelling;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.Views;
@@ -87,7 +86,7 @@ public partial class MainWindow
         SpellingPanel.IgnoreRequested += (issue, all) => { if (spellingSession.IsCurrent(issue, Editor.Text)) spellingSession.Ignore(issue, all); };
         SpellingPanel.LearnRequested += issue => LearnSpelling(issue.Word);
         SpellingPanel.NavigateRequested += NavigateSpelling;
-        SpellingPanel.RunRequested += async () => await CheckSpellingAsync();
+        SpellingPanel.RunRequested += async () => await FocusSpellingAsync();
         SpellingPanel.DoneRequested += () => FinishSpelling(navigation: false);
         SpellingPanel.SettingsRequested += () =>
         {
@@ -337,7 +336,7 @@ public partial class MainWindow
                 ItemsSource = new[] { new MenuItem { Header = L10n.T("Checking spelling…"), IsEnabled = false } }
             };
             items.Add(suggestions);
-            _ = FillSpellingMenuAsync(suggestions, issue, scope);
+            _ = LoadSuggestionsAsync(issue, scope, suggestions);
             Item("Ignore once", () =>
             {
                 if (spellingSession.IsCurrent(issue, Editor.Text)) spellingSession.Ignore(issue);

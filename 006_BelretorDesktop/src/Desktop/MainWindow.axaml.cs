@@ -91,7 +91,7 @@ public partial class MainWindow : Window
                 cloudEnabledLibraries.Remove(credentials.AuthorId.ToString("N") + ":" +
                     recovered.LibraryId.ToString("N"));
                 SaveCloudChoices();
-                if (await desk.OpenLibraryAsync(destination))
+                if (await desk.OpenLibraryAsync(destination, false))
                     await LibraryOpenedAsync();
                 Settings.CloudControls.SetProtection(
                     "Recovery complete. Cloud sync is off for this copy. Review it before enabling sync.", null);
@@ -287,11 +287,11 @@ public partial class MainWindow : Window
         }
         if (area is "characters" or "lore")
         {
-            await OpenBookIndexAsync(area == "characters"
-                ? BookIndexArea.People : BookIndexArea.Locations, entryId, requestedSeries);
+            await RouteBookIndexAsync(requestedSeries, area == "characters"
+                ? BookIndexArea.Characters : BookIndexArea.Lore, entryId);
             return;
         }
-        await OpenContinuityInspectorAsync(requestedSeries, area, entryId);
+        await OpenContinuity(requestedSeries, area, entryId);
     }
 
     private async Task OpenPulseAsync(LocalBook book, bool guard = true)
@@ -322,7 +322,7 @@ public partial class MainWindow : Window
             await RunContinuityAnalysisAsync(series, books, false, runId);
         ContinuityStopRequested += () => continuityOperation?.Cancel();
         Continuity.AgentRequestRequested += async (series, area, question) =>
-            await RunSeriesAgentRequestAsync(series, area, question);
+            await AskContinuityAgentAsync(series, area, question);
         Continuity.PropertyChanged += async (_, e) =>
         {
             if (e.Property == IsVisibleProperty && Continuity.IsVisible)

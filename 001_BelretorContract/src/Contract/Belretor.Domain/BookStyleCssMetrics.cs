@@ -30,11 +30,11 @@ public static class BookStyleCssMetrics
         var height = ReadIn(css, "--print-page-height") ?? pageHeight;
 
         var result = style with { BodySizePt = Clamp(bodySize, 8m, 18m), LineHeight = Clamp(leading, 1.0m, 2.5m) };
-        result.PageSize = MatchPageSize(width, height) ?? style.PageSize;
-        result.MarginTopIn = Clamp(ReadIn(css, "--print-margin-top") ?? style.MarginTopIn, 0.25m, 2.0m);
-        result.MarginBottomIn = Clamp(ReadIn(css, "--print-margin-bottom") ?? style.MarginBottomIn, 0.25m, 2.0m);
-        result.MarginInsideIn = Clamp(ReadIn(css, "--print-margin-inside") ?? style.MarginInsideIn, 0.25m, 2.0m);
-        result.MarginOutsideIn = Clamp(ReadIn(css, "--print-margin-outside") ?? style.MarginOutsideIn, 0.25m, 2.0m);
+        result = result with { PageSize = MatchPageSize(width, height) ?? style.PageSize };
+        result = result with { MarginTopIn = Clamp(ReadIn(css, "--print-margin-top") ?? style.MarginTopIn, 0.25m, 2.0m) };
+        result = result with { MarginBottomIn = Clamp(ReadIn(css, "--print-margin-bottom") ?? style.MarginBottomIn, 0.25m, 2.0m) };
+        result = result with { MarginInsideIn = Clamp(ReadIn(css, "--print-margin-inside") ?? style.MarginInsideIn, 0.25m, 2.0m) };
+        result = result with { MarginOutsideIn = Clamp(ReadIn(css, "--print-margin-outside") ?? style.MarginOutsideIn, 0.25m, 2.0m) };
         return result;
     }
 

@@ -76,8 +76,8 @@ public static class ArcRoundRules
     /// still fresh enough that another caller should not re-send.
     public static bool AlreadyContacted(string? mailStatus, DateTimeOffset? mailedAt = null, DateTimeOffset? now = null)
     {
-        if (mailStatus == ArcMailStatuses.Sent || mailStatus == ArcMailStatuses.Stub) return true;
-        if (mailStatus != ArcMailStatuses.Sending || mailedAt is null) return false;
+        if (mailStatus == MailStatuses.Sent || mailStatus == MailStatuses.Stub) return true;
+        if (mailStatus != MailStatuses.Sending || mailedAt is null) return false;
         var at = now ?? DateTimeOffset.UtcNow;
         return at - mailedAt.Value < SendClaimLease;
     }

@@ -50,7 +50,7 @@ public static class PulseHeatmap
 
             var points = row.Vertices.OrderBy(v => v.X)
                 .Select(v => (x: (v.X - start) / span * 1000,
-                              y: plotTop + (1 - PulseTracks.Clamp(v.Value) / 10) * plotHeight))
+                              y: plotTop + (1 - PulseTracks.Clamp(v.Value) / 10d) * plotHeight))
                 .ToList();
 
             string line;

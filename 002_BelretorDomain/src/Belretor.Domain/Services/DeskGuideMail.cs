@@ -116,12 +116,12 @@ public static class DeskGuideMail
         pieces.AddRange(body);
 
         if (MailLayout.IsSafeHttpLink(draft.Link))
-            pieces.Add(new(Link: draft.Link, ButtonLabel: draft.LinkLabel));
+            pieces.Add(new(ButtonUrl: draft.Link, ButtonLabel: draft.LinkLabel));
         if (MailLayout.IsSafeHttpLink(draft.SecondLink))
-            pieces.Add(new(Link: draft.SecondLink, ButtonLabel: draft.SecondLabel));
+            pieces.Add(new(ButtonUrl: draft.SecondLink, ButtonLabel: draft.SecondLabel));
 
         return MailLayout.Letter(
-            title: draft.Subject,
+            subject: draft.Subject,
             heading: heading,
             pieces: pieces,
             footer: "These notes go only to authors who asked for product news.",
@@ -134,5 +134,5 @@ public static class DeskGuideMail
     private static MailLayout.LetterPiece Piece(string paragraph) => new(paragraph);
 
     private static MailLayout.LetterPiece Image(string contentId, string alt) => new(
-        ImageUrl: DeskGuideShots.Cid(contentId), ImageAlt: alt);
+        ImageSrc: DeskGuideShots.Cid(contentId), ImageAlt: alt);
 }

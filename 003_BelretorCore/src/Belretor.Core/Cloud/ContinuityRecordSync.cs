@@ -11,7 +11,7 @@ namespace Belretor.Core.Cloud;
 
 public static class ContinuityRecords
 {
-    public static bool IsKind(string kind) => kind is "series-guidance" or "knowledge-entity" or "knowledge-claim" or "knowledge-decision" or "book-analysis-run" or "book-analysis-chunk" or "review-decision" or "chat-thread" or "reference-source" or "timeline-event" or "pulse-run" or "pulse-decision" or "timeline-run" or "continuity-source-chunk" or "continuity-proposal";
+    public static bool IsKind(string kind) => kind is "series-guidance" or "knowledge-entity" or "knowledge-claim" or "knowledge-decision" or "book-analysis-run" or "book-analysis-chunk" or "review-decision" or "chat-thread" or "reference-source" or "timeline-event" or "pulse-run" or "pulse-decision" or "timeline-run" or "continuity-source-chunk" or "continuity-proposal" or "timeline-book-link";
 
     public static object Decode(string kind, string payload)
     {
@@ -34,6 +34,7 @@ public static class ContinuityRecords
                 "continuity-source-chunk" => JsonSerializer.Deserialize<LocalContinuitySourceChunk>(payload),
                 "pulse-decision" => JsonSerializer.Deserialize<LocalPulseDecision>(payload),
                 "continuity-proposal" => JsonSerializer.Deserialize<LocalContinuityProposal>(payload),
+                "timeline-book-link" => JsonSerializer.Deserialize<LocalTimelineBookLink>(payload),
                 _ => throw new InvalidDataException("This continuity format is unsupported. Update Belretor before syncing.")
             } ?? throw new InvalidDataException("A continuity record is missing.");
             LocalContinuityRules.Validate(value);
@@ -60,6 +61,7 @@ public static class ContinuityRecords
         LocalPulseRun r => (r.Id, r.SeriesId, r.BookId, r.Revision),
         LocalTimelineRun r => (r.Id, r.SeriesId, null, r.Revision),
         LocalContinuityProposal p => (p.Id, p.SeriesId, p.BookId, p.Revision),
+        LocalTimelineBookLink l => (l.Id, l.SeriesId, l.BookId, l.Revision),
         _ => throw new InvalidDataException("Unsupported continuity identity.")
     };
 
@@ -116,6 +118,7 @@ public static class ContinuityRecords
                 foreach (var chunk in r.Plan) yield return "book-analysis-chunk/" + chunk.Id;
                 break;
             case LocalBookAnalysisChunk k: yield return "book-analysis-run/" + k.RunId; break;
+            case LocalTimelineBookLink l: yield return "timeline-event/" + l.TimelineEventId; break;
             case LocalReviewDecision d: yield return "book-analysis-run/" + d.RunId; break;
             case LocalAgentConversation c:
                 if (c.Scope.ChapterId is { } chat) yield return "chapter/" + chat;

@@ -41,4 +41,13 @@ public sealed record LocalKnowledgeDecisionEntry(
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<LocalAuthorRecordReconciliation>? Reconciliations { get; init; }
+
+    /// <summary>A rejection or correction is the author's approved override of the extraction.</summary>
+    [JsonIgnore]
+    public string State => Decision is "rejected" or "corrected" ? LocalKnowledgeApprovalState.Approved : Decision;
+}
+
+public static class LocalKnowledgeApprovalState
+{
+    public const string Approved = "approved";
 }

@@ -12,3 +12,6 @@ public sealed record LocalTimelineEvent(
     IReadOnlyList<Guid> CharacterIds,
     IReadOnlyList<Guid> LoreIds,
     long Revision = 0);
+
+/// <summary>A book a timeline event belongs to, beyond its own source book.</summary>
+public sealed record LocalTimelineBookLink(Guid Id, Guid SeriesId, Guid TimelineEventId, Guid BookId, long Revision = 0);

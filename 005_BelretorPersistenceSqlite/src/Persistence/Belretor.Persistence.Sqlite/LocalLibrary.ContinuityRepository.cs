@@ -203,29 +203,8 @@ public sealed partial class LocalLibrary {
         }, cancellationToken);
 
     public Task<LocalPulseRun> DecidePulsePointAsync(Guid runId, Guid pointId, long expectedRunRevision, long expectedDecisionRevision,
-        LocalPulsePoint? replacement, CancellationToken cancellationToken = default) => Within(() => {
-            var run = FindContinuity<LocalPulseRun>("pulse-run", runId) ?? throw new InvalidDataException("Unknown Pulse run.");
-            if (run.State != "running" || run.Revision != expectedRunRevision) throw new InvalidDataException("Pulse review changed.");
-            var calculatedId = LocalContinuityAnalysisRules.CalculatedPointId(pointId);
-            bool calculated = LocalContinuityAnalysisRules.IsCalculatedPointId(pointId);
-            var active = run.Points.FirstOrDefault(p => p.Id == pointId) ?? (calculated ? run.Points.FirstOrDefault(p => p.Id == calculatedId) : null)
-                ?? throw new InvalidDataException("Unknown Pulse point.");
-            replacement ??= LocalContinuityAnalysisRules.OriginalPoint(pointId, run.Points, run.Decisions);
-            if (replacement is null || replacement.Id != pointId || replacement.Source != "author") throw new InvalidDataException("Only the exact original point can be restored.");
-            var existing = run.Decisions.FirstOrDefault(d => d.PointId == pointId);
-            // Replay: the caller raced against a concurrent submission that already
-            // committed this exact drop/restore. Return the fresh authoritative run
-            // (which carries the new decision revision for subsequent edits) and avoid
-            // double-appending undo history. Genuinely-new stale edits still fail the guard above.
-            if (existing is not null && existing.Revision == expectedDecisionRevision && point(existing.Replacement) == point(replacement)) return run;
-            var undo = existing is null ? active : LocalContinuityAnalysisRules.OriginalPoint(pointId, run.Points, run.Decisions)!;
-            var decision = new LocalPulseDecision(pointId, replacement, (existing?.UndoHistory ?? []).Append(undo).ToArray(),
-                (existing?.RedoHistory ?? []).Where(p => point(p) != point(replacement)).ToArray(), expectedDecisionRevision + 1);
-            using var tx = db.BeginTransaction();
-            StoreContinuity(decision, tx); ProjectPulseDecision(pointId, tx);
-            var updated = run with { Decisions = ReadContinuityRecords<LocalPulseDecision>("pulse-decision", "book_id", run.BookId), Revision = run.Revision + 1 };
-            StoreContinuity(updated, tx); tx.Commit(); return updated;
-        }, cancellationToken);
+        LocalPulsePoint? replacement, CancellationToken cancellationToken = default) =>
+        Within(() => EditPulsePointCore(runId, expectedRunRevision, pointId, replacement, expectedDecisionRevision), cancellationToken);
 
     /// <summary>All agent conversations for a series, optionally narrowed to one book.
     /// First projects turns that have no conversation yet into per-book conversations,
@@ -269,23 +248,8 @@ public sealed partial class LocalLibrary {
 
     /// <summary>One bounded page of a conversation's turns, oldest-first within the page.</summary>
     public Task<LocalAgentTurnPage> ListAgentTurnsPageAsync(Guid conversationId, int limit = 20,
-        LocalAgentTurnCursor? before = null, CancellationToken cancellationToken = default) => Within(() => {
-        if (limit < 1 || limit > 50) throw new ArgumentOutOfRangeException(nameof(limit), "A turn page holds 1 to 50 turns.");
-        if (before is not null && before.Before == default) throw new ArgumentException("The turn cursor needs a time.", nameof(before));
-        var page = db.Query<(string Id, string Payload)>("""
-            SELECT Id, Payload FROM agent_turns
-            WHERE conversation_id=@conversationId
-              AND (@Before IS NULL OR created_at<@Before OR (created_at=@Before AND id>@Id))
-            ORDER BY created_at DESC,id ASC LIMIT @Fetch
-            """, new {
-                conversationId = conversationId.ToString(), Before = before?.Before == null ? null : DateTimeOffset.Parse(before.Before).ToUniversalTime().ToString("O"),
-                before?.Id, Fetch = limit + 1
-            })
-            .Select(r => ReadAgentTurn(r.Payload)).ToArray();
-        var turns = page.Take(limit).OrderBy(surgery => surgery.CreatedAt).ToArray();
-        return new LocalAgentTurnPage(turns, page.Length > limit,
-            page.Take(limit).LastOrDefault() is { } oldest ? LocalAgentTurnCursor.For(oldest) : null);
-    }, cancellationToken);
+        LocalAgentTurnCursor? before = null, CancellationToken cancellationToken = default) =>
+        Within(() => ReadAgentTurnPage(conversationId, before, limit), cancellationToken);
 
     private void ValidateConversationScope(LocalAgentScope scope) {
         scope.ValidateIdentity();

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dapper;
-using Belretor.Core.Book;
 using Belretor.Core.Cloud;
 using Belretor.Core.Library;
 using Microsoft.Data.Sqlite;

@@ -45,7 +45,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary
                 throw new InvalidDataException("Chunk outside immutable plan.");
             StoreContinuity(chunk, tx);
         }
-        ContinuityRecords.ValidateAnalysisGraph(storedRun, chunks, discardedStale: false);
+        ContinuityRecords.ValidateAnalysisGraph(storedRun, chunks, requirePortable: false);
         tx.Commit();
         return storedRun;
     }, cancellationToken);
@@ -71,7 +71,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary
                 .Where(c => c.RunId == run.Id).ToArray();
             if (run.State == "complete")
                 ContinuityRecords.ValidateAnalysisGraph(
-                    run, chunks, discardedStale: false);
+                    run, chunks, requirePortable: false);
             using var tx = db.BeginTransaction();
             var stored = StoreContinuity(run, tx);
             tx.Commit();
@@ -113,7 +113,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary
                 .Select(c => c.Id == chunk.Id ? chunk : c)
                 .ToArray();
             ContinuityRecords.ValidateAnalysisGraph(
-                run, chunks, discardedStale: false);
+                run, chunks, requirePortable: false);
             using var tx = db.BeginTransaction();
             var stored = StoreContinuity(chunk, tx);
             tx.Commit();
@@ -322,7 +322,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary
         if (current.Revision != draft.ExpectedRevision || current.ContentHash != draft.ExpectedContentHash)
             return Conflict(current, draft.BodyMarkdown, draft.Title);
         if (draft.Source == "autosave" && current.BodyMarkdown == draft.BodyMarkdown && current.Title == draft.Title)
-            return new LocalSaveResult(LocalSaveStatus.Saved, current);
+            return new LocalSaveResult(LocalSaveStatus.Saved, current, null);
         using (var tx = db.BeginTransaction())
         {
             InsertIntent(current, draft.Title, draft.BodyMarkdown, draft.Source, true, tx);

@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 
+using Avalonia.Interactivity;
+
 namespace Belretor.Desktop.Appearance;
 
 public static class ComboBoxWheel

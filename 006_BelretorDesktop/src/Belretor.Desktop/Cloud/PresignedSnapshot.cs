@@ -53,7 +53,7 @@ public static class PresignedSnapshot
         try
         {
             json = CloudSnapshotFraming.Open(key, bytes,
-                CloudSnapshotFraming.SnapshotScope(authorId, libraryId, pointer.SnapshotId.Value));
+                CloudSnapshotFraming.SnapshotScope(authorId, libraryId, pointer.SnapshotId.Value), CloudEnvelope.DataKey);
             var body = System.Text.Json.JsonSerializer.Deserialize<SnapshotBody>(json);
             if (body is not { Version: 1, State: { } state } || state.LibraryId != libraryId || state.ProtocolVersion != 1)
                 throw new InvalidDataException("Cloud download could not be read.");

@@ -38,7 +38,7 @@ public sealed class OnnxEmbeddingService : IContinuityEmbeddingService, IDisposa
             {
                 ct.ThrowIfCancellationRequested();
                 using var fs = File.OpenRead(Path.Combine(modelManager.ModelDirectory, "sentencepiece.bpe.model"));
-                tokenizer = SentencePieceTokenizer.Create(fs, addBeginOfSentence: false, addEndOfSentence: false,
+                tokenizer = SentencePieceTokenizer.Create(fs, addBeginningOfSentence: false, addEndOfSentence: false,
                     specialTokens: new Dictionary<string,int>{["<s>"]=500000,["<pad>"]=500001,["</s>"]=500002,["<unk>"]=500003,["<mask>"]=500004});
                 using var options = new SessionOptions { IntraOpNumThreads = 2, InterOpNumThreads = 1 };
                 session = new InferenceSession(Path.Combine(modelManager.ModelDirectory, "model.onnx"), options);

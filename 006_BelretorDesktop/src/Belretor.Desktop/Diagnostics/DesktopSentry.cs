@@ -136,9 +136,9 @@ public static partial class DesktopSentry
                version.All(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_' or '+');
     }
 
-    internal static string OsFamily() => OperatingSystem.IsMacOS() ? "macOS"
-        : OperatingSystem.IsLinux() ? "Linux"
-        : OperatingSystem.IsWindows() ? "Windows" : "other";
+    internal static string OsFamily() => System.OperatingSystem.IsMacOS() ? "macOS"
+        : System.OperatingSystem.IsLinux() ? "Linux"
+        : System.OperatingSystem.IsWindows() ? "Windows" : "other";
 
     private static bool IsOne(SentryMetric metric)
     {
@@ -228,7 +228,7 @@ public static partial class DesktopSentry
         })];
         safe.Contexts.Runtime.Name = ".NET";
         safe.Contexts.Runtime.Version = Environment.Version.ToString();
-        safe.Contexts.OperatingSystem.Name = OperatingSystem.IsMacOS()
+        safe.Contexts.OperatingSystem.Name = System.OperatingSystem.IsMacOS()
             ? "macOS" : System.Runtime.InteropServices.RuntimeInformation.OSDescription;
         safe.Contexts.OperatingSystem.Version = Environment.OSVersion.Version.ToString();
         safe.SetTag("belretor.client", "desktop");

@@ -74,7 +74,7 @@ internal sealed class ParagraphGapElement(double width, double height, double ba
 {
     public override bool HandlesLineBorders => true;
 
-    public override int GetNextCaretPosition(int visualColumn, LogicalDirection direction, CaretPositioningMode mode) => -1;
+    public override int GetNextCaretPosition(int visualColumn, AvaloniaEdit.Document.LogicalDirection direction, CaretPositioningMode mode) => -1;
 
     public override TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context)
     {

@@ -220,7 +220,7 @@ public sealed class DeskViewModel : INotifyPropertyChanged
  Chapters[Chapters.IndexOf(old)] = new(chapter.Id, chapter.BookId, chapter.Title, chapter.SortOrder, chapter.Revision,
  Regex.Matches(chapter.BodyMarkdown, @"\S+").Count);
  }
- public async Task ReloadAsync() { if (Session is null) return; await Session.ReloadAsync(); PublishDraftReplacement(); await RefreshRevisionsAsync(); if (Session.State == Editing.ManuscriptState.Clean && Library is not null && Book is not null) { var chapters = await Library.ListChaptersAsync(Book.Id); Chapters.Clear(); foreach (var c in chapters) Chapters.Add(c); } }
+ public async Task ReloadAsync() { if (Session is null) return; await Session.ReloadAsync(); PublishDraftReplacement(); await RefreshRevisionsAsync(); if (Session.State == Editing.ManuscriptState.Saved && Library is not null && Book is not null) { var chapters = await Library.ListChaptersAsync(Book.Id); Chapters.Clear(); foreach (var c in chapters) Chapters.Add(c); } }
  void PublishDraftReplacement() { Revisions.Clear(); DraftReplaced?.Invoke(); Notify(); }
  public async Task RefreshAfterCloudAsync()
  {

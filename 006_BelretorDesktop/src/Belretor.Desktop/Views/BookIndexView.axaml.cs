@@ -230,7 +230,7 @@ public partial class BookIndexView : UserControl
         {
             if (version == generation)
                 Error?.Invoke(L10n.Error(ex).ToString());
-            return same ? BookIndexOpenResult.Loaded : BookIndexOpenResult.LibraryOnly;
+            return same ? BookIndexOpenResult.KeptPrevious : BookIndexOpenResult.Failed;
         }
         if (version != generation)
             return BookIndexOpenResult.Failed;
@@ -501,15 +501,15 @@ public partial class BookIndexView : UserControl
             if (owner is ILocalProposalQueueLibrary queue)
             {
                 var durable = await queue.ListContinuityProposalsPageAsync(id, 0, 20, "pending",
-                    entryType: kind);
+                    kind: kind);
                 if (!Current(owner, id, version))
                     return;
                 var legacy = await queue.ListAgentReferenceProposalsPageAsync(id, 0, 20, "pending",
-                    null, existingEntryType: kind == "lore" ? "lore-area" : kind);
+                    null, kind: kind == "lore" ? "lore-area" : kind);
                 if (!Current(owner, id, version))
                     return;
                 var places = kind == "lore"
-                    ? await queue.ListContinuityProposalsPageAsync(id, 0, 20, "pending", entryType: "place")
+                    ? await queue.ListContinuityProposalsPageAsync(id, 0, 20, "pending", kind: "place")
                     : new LocalContinuityProposalPage(Array.Empty<LocalContinuityProposal>(), null);
                 count = durable.Items.Count + legacy.Items.Count + places.Items.Count;
                 more = durable.NextOffset.HasValue || legacy.NextOffset.HasValue || places.NextOffset.HasValue;

@@ -107,7 +107,6 @@ public partial class ContinuityView : UserControl
     private void OpenAgentSetupFromComposer(object? _,RoutedEventArgs __)=>AgentSetupRequested?.Invoke();
     private bool ForEventBook(SourceChoice b)=>(b.Id==null)==(timelineEvent?.BookId==null)&&(b.Id==null||b.Id.Value==timelineEvent!.BookId!.Value);
     private bool ForEventChapter(SourceChoice c)=>(c.Id==null)==(timelineEvent?.ChapterId==null)&&(c.Id==null||c.Id.Value==timelineEvent!.ChapterId!.Value);
-    private string Saved()=>L10n.T(area=="timeline"?"Event saved.":"Reference saved.");
     private string? Source(Guid id)=>books.FirstOrDefault(b=>b.Id==id)?.Title;
     private bool IsPending(LocalContinuityProposal p)=>p.State=="pending"&&ProposalInArea(p);
 }

@@ -19,6 +19,15 @@ public partial class ImportBookWindow : Window
     private bool saving;
     private bool saveAttempted;
 
+    public ImportBookWindow()
+    {
+        InitializeComponent();
+        Opened += Window_Opened;
+        Closing += Window_Closing;
+        Closed += Window_Closed;
+        KeyDown += Window_KeyDown;
+    }
+
     public ImportBookWindow(
         Func<CancellationToken, Task<BookImportPreview>> load,
         IReadOnlyList<LocalSeries> series,

@@ -14,7 +14,7 @@ public partial class MainWindow : Window
             await ImportBookAsync(id);
     }
 
-    private async Task<bool> OpenSupportingSurfaceAsync(SeriesIndexView index, Control body, string title)
+    private async Task<bool> OpenSupportingSurfaceAsync(BookIndexView index, Control body, string title)
     {
         var canReplace = CaptureSupportingNavigation();
         var seriesId = SeriesWorkspace.SeriesId;
@@ -28,9 +28,9 @@ public partial class MainWindow : Window
     private async void ShowEntryChat(LocalBibleEntry entry) => await ShowSeriesChatAsync(entry);
 
     private async void InspectEntry(LocalBibleEntry entry) =>
-        await OpenContinuityInspectorAsync(entry.SeriesId, entry.EntryType == "character" ? "characters" : "lore", entry.Id);
+        await OpenContinuity(entry.SeriesId, entry.EntryType == "character" ? "characters" : "lore", entry.Id);
 
-    private async void OpenSeriesProposals(SeriesIndexView index, string kind)
+    private async void OpenSeriesProposals(BookIndexView index, string kind)
     {
         var library = desk.Library;
         if (library is null || index.SeriesId is not { } seriesId || !await index.CanLeaveAsync())

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Belretor.Core.Library;
-using Belretor.Desktop.Services;
 using Belretor.Desktop.ViewModels;
 using Belretor.Domain;
 using Avalonia.Interactivity;

@@ -257,7 +257,7 @@ public partial class PulseView : UserControl {
 		}
 	}
 
-	private async Task RefreshStructureAsync() {
+	private async Task LoadStructureAsync() {
 		ILocalLibrary? owner = library;
 		if (owner == null) {
 			return;

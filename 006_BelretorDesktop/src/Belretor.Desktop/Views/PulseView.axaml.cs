@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Belretor.Core.Library;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Services;
 
 namespace Belretor.Desktop.Views;
 

@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using Belretor.AgentTools;
 using Belretor.Core.Library;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Localization.Rewrite;
-using Belretor.Domain.StyleAnalysis;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Belretor.Core.Library;
-using Belretor.Core.Pulse;
 using Belretor.Desktop.Agents;
 using Belretor.Desktop.Localization;
 
@@ -100,8 +99,8 @@ public partial class SelectionChatView : UserControl
             };
             LocalAgentRules.Validate(updated);
             if (request.Store is not ILocalLibrary ownerLibrary
-                || !await ReportAvailableAsync(
-                    ownerLibrary, updated.EffectiveScope, link))
+                || !await ReportLinkAvailableAsync(
+                    link, updated.EffectiveScope, ownerLibrary))
                 throw new InvalidDataException(
                     "This report is not available in the captured book.");
             await request.Store.SaveAgentTurnAsync(updated);
@@ -299,7 +298,7 @@ public partial class SelectionChatView : UserControl
             history = [];
             earlier = null;
             ConversationHistory.IsVisible = false;
-            await LoadConversationAsync();
+            await ReadRecentAsync(false);
         }
         catch (Exception error)
         {
@@ -338,11 +337,11 @@ public partial class SelectionChatView : UserControl
     private async void NewChat_Click(object? sender, RoutedEventArgs e)
     {
         ChatMenuButton.Flyout?.Hide();
-        await NewConversationAsync();
+        await SwitchConversationAsync(false);
     }
 
     private async void Earlier_Click(object? sender, RoutedEventArgs e) =>
-        await LoadConversationAsync(true);
+        await ReadRecentAsync(true);
 
     private async void Retry_Click(object? sender, RoutedEventArgs e)
     {
@@ -353,7 +352,7 @@ public partial class SelectionChatView : UserControl
             // its chapter were valid for the selected series.
             await AttachScopeCoreAsync(owner, selected, context, true, Action, true);
         else if (historyError is not null)
-            await LoadConversationAsync();
+            await ReadRecentAsync(false);
         else await CheckConnectionAsync(true);
     }
 
@@ -375,7 +374,7 @@ public partial class SelectionChatView : UserControl
     }
 
     private async void ConfirmClear_Click(object? sender, RoutedEventArgs e) =>
-        await NewConversationAsync(true);
+        await SwitchConversationAsync(true);
 
     private async void History_Changed(object? sender, SelectionChangedEventArgs e)
     {

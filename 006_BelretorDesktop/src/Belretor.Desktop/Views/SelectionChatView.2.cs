@@ -14,7 +14,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
-using Belretor.Desktop.Agents.Wire;
 using Belretor.Desktop.Localization;
 
 namespace Belretor.Desktop.Views;
@@ -127,7 +126,7 @@ public partial class SelectionChatView : UserControl
         if (passage?.WholeChapter == true && !preparingScope)
             StatusText.Text = L10n.T("This whole chapter is only context for general questions. Mention a passage for exact editing.");
         if (!preparingScope)
-            ChatControlsHost.IsVisible = true;
+            ContextControlsHost.IsVisible = true;
         RenderConversation();
         UpdateAvailability();
         if (focusComposer) QuestionText.Focus();

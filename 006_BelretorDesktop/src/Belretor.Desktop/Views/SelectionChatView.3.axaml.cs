@@ -58,20 +58,11 @@ public partial class SelectionChatView : UserControl
         preferences.Changed -= RefreshModel;
     }
 
+    private struct ApplyGeneration { public long version; public Belretor.Core.Library.ILocalLibrary? sourceLibrary; public Guid? threadId; }
+
     private bool Current(ref ApplyGeneration apply)
         => apply.version == generation && ReferenceEquals(apply.sourceLibrary, library)
         && apply.threadId == conversation?.Id;
-
-private void NewChat_Click(object? sender, RoutedEventArgs e)
-    {
-        // Discard a book edit the author never confirmed, drop the
-        // structured-flow route, refresh availability, then focus the
-        // question.
-        ForgetUnconfirmedBookEdit();
-        ClearRoute();
-        UpdateAvailability();
-        QuestionText.Focus();
-    }
 
     private void FocusQuestion()
     {

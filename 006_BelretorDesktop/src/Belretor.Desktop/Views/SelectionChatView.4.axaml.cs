@@ -6,7 +6,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Belretor.Core.Library;
-using Belretor.Desktop.Controls;
 using Belretor.Desktop.Localization;
 
 namespace Belretor.Desktop.Views;
@@ -111,7 +110,7 @@ public partial class SelectionChatView : UserControl
                     ?? await conversations.CreateAgentConversationAsync(selectedScope, L10n.T("New chat"));
             }
             if (loadGeneration != generation) return;
-            await LoadConversationAsync(false);
+            await ReadRecentAsync(false);
             if (loadGeneration != generation || historyError != null) return;
             RetainedProposals.IsVisible = false;
             var entries = await entriesTask.WaitAsync(TimeSpan.FromSeconds(15));

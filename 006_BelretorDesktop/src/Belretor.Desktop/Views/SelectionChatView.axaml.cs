@@ -3,9 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
-using Belretor.Desktop.Jobs;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Models;
 
 namespace Belretor.Desktop.Views;
 
@@ -27,7 +25,7 @@ public partial class SelectionChatView
                 return;
             }
 
-            await LoadConversationAsync(preserveDraft: false);
+            await ReadRecentAsync(false);
             if (!IsCurrent())
             {
                 return;
@@ -389,7 +387,7 @@ public partial class SelectionChatView
         attachedFinding = attachedReference = null;
         AttachedContextHost.Content = null;
         AttachedContextHost.IsVisible = false;
-        await LoadConversationAsync(preserveDraft: true);
+        await ReadRecentAsync(false);
     }
 
     private static string ScopeLabel(LocalPassageContext source) => L10n.F(

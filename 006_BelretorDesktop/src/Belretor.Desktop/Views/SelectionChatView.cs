@@ -93,7 +93,7 @@ public partial class SelectionChatView : UserControl
         PendingProposalsButton.Content = L10n.T("Review suggestions");
         PendingProposalsButton.IsVisible = loaded.Any(p => p.State == "pending")
             || sourceLibrary is ILocalProposalQueueLibrary;
-        await RefreshReportsAsync(sourceLibrary, version);
+        await RefreshReportAvailabilityAsync(sourceLibrary, version);
     }
     private async Task RefreshQueueDecisionAsync()
     {

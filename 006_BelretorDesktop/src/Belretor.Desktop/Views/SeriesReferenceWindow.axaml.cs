@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Belretor.Core.Library;
-using Belretor.Desktop.Components;
 using Avalonia.Interactivity;
 using Belretor.Desktop.Localization;
 

@@ -22,11 +22,9 @@ public partial class SpellingSettingsView : UserControl
 
     private SpellingWords words = new(null);
     private EditorOptions current = new(
-        LiveSpelling: false, SafeAutocorrect: true, FormattingMarksVisible: true, Ruler: true,
-        Justified: true, Print: false, SpellingLanguage: "en-GB", SpellingGuideShown: false,
-        AiInlineSuggestions: "off", AiSuggestionDelayMs: 60, DocumentPreset: "novel",
-        ParagraphSpacing: 1.4, ParagraphIndentationCm: 0, FontSizeDelta: 0, EditorFontSize: 18,
-        EditorFontFamily: "Georgia", EditorLineWidthDip: 656);
+        LiveSpelling: false, SpellingLanguage: "en-GB",
+        LineHeight: 1.4, FirstLineIndentEm: 0, FontSize: 18,
+        FontFamily: "Georgia", ColumnWidth: 656);
     private bool updating;
     private string status = "";
 

@@ -23,16 +23,8 @@ public partial class TypographySettingsView : UserControl
     /// The copy of these options the view currently holds, starting from the defaults.
     /// </summary>
     private EditorOptions current = new(
-        SpellOnType: false,
-        WritingAssist: true,
-        SemanticPaint: true,
-        AutoEmDash: true,
-        SentenceCapitalization: true,
-        BalancedPunctuation: false,
-        Locale: "en-GB",
-        ReplaceSuggestedWords: false,
-        CorrectTypos: "off",
-        SessionGoal: 60,
+        LiveSpelling: false,
+        SpellingLanguage: "en-GB",
         ParagraphMode: "novel",
         LineHeight: 1.4,
         ParagraphSpacingEm: 0,

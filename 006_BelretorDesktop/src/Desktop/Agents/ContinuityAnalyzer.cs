@@ -4,7 +4,6 @@ using System.Text.Json;
 using Belretor.AgentTools;
 using Belretor.Contract;
 using Belretor.Domain;
-using Belretor.Domain.Persistence;
 using Belretor.Persistence.Sqlite;
 
 namespace Belretor.Desktop.Agents;

@@ -80,7 +80,7 @@ public partial class SelectionChatView : UserControl
             return control;
         }
 
-        var chatDisclosure = CreateChatDisclosureTheme();
+        var chatDisclosure = CreateDisclosureExpanderTheme();
         Resources.Add("ChatDisclosure", chatDisclosure);
 
         Styles.Add(new Style(x => x.OfType<ToggleButton>().Class("chatDisclosureToggle"))
@@ -92,7 +92,7 @@ public partial class SelectionChatView : UserControl
                 new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("MutedInk")),
                 new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 new Setter(TemplatedControl.BorderBrushProperty, Brushes.Transparent),
-                new Setter(TemplatedControl.TemplateProperty, CreateDisclosureToggleTemplate()),
+                new Setter(TemplatedControl.TemplateProperty, CreateChevronHeaderTemplate()),
             },
         });
         Styles.Add(new Style(x => x.OfType<ToggleButton>().Class("chatDisclosureToggle").Class(":checked")
@@ -263,7 +263,7 @@ public partial class SelectionChatView : UserControl
                                     {
                                         IsVisible = false,
                                         HorizontalAlignment = HorizontalAlignment.Stretch,
-                                        ItemTemplate = CreateAgentItemTemplate(),
+                                        ItemTemplate = CreateNameItemTemplate(),
                                     },
                                     "AgentPicker")),
                                 (ModelText = Named(
@@ -313,7 +313,7 @@ public partial class SelectionChatView : UserControl
                             {
                                 IsVisible = false,
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                                ItemTemplate = CreateHistoryItemTemplate(),
+                                ItemTemplate = CreateTitleDetailsItemTemplate(),
                             },
                             "ConversationHistory")),
                     },
@@ -511,7 +511,7 @@ public partial class SelectionChatView : UserControl
                                                                                     {
                                                                                         IsVisible = false,
                                                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
-                                                                                        ItemTemplate = CreateTargetItemTemplate(),
+                                                                                        ItemTemplate = CreateTitleItemTemplate(),
                                                                                     },
                                                                                     "TargetPicker")),
                                                                             },
@@ -641,11 +641,11 @@ public partial class SelectionChatView : UserControl
             },
         };
 
-        QuestionText.Resources.Add("TextControlBorderBrushFocused", CreateComposerFocusedBorderBrush());
-        QuestionText.Resources.Add("TextControlBorderBrushPointerOver", CreateComposerPointerOverBorderBrush());
+        QuestionText.Resources.Add("TextControlBorderBrushFocused", CreateTransparentBrush());
+        QuestionText.Resources.Add("TextControlBorderBrushPointerOver", CreateTransparentBrush());
 
         NewChatButton.Click += NewChat_Click;
-        HistoryButton.Click += History_Click;
+        HistoryButton.Click += OpenChatMenu;
         ClearChatButton.Click += ClearChat_Click;
         ContextButton.Click += ShowContext_Click;
         SetupButton.Click += Setup_Click;

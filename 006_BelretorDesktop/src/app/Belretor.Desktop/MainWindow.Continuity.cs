@@ -22,35 +22,15 @@ using Avalonia.Themes.Fluent;
 using Belretor.Contract;
 using Belretor.Domain;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Voice;
 using Belretor.Desktop.Spelling;
 using Belretor.Desktop.Updates;
 using Belretor.Desktop.Agents;
-using Belretor.Desktop.Authors;
-using Belretor.Desktop.Configuration;
 using Belretor.Desktop.Continuity;
-using Belretor.Desktop.Contracts;
-using Belretor.Desktop.Editor;
 using Belretor.Desktop.Editing;
-using Belretor.Desktop.Extraction;
-using Belretor.Desktop.Ideas;
 using Belretor.Desktop.Library;
-using Belretor.Desktop.Litellm;
-using Belretor.Desktop.Recovery;
-using Belretor.Desktop.Reporting;
-using Belretor.Desktop.Runtime;
-using Belretor.Desktop.Sources;
-using Belretor.Desktop.State;
 using Belretor.Desktop.Storage;
-using Belretor.Desktop.Studies;
-using Belretor.Desktop.Sync;
 using Belretor.Desktop.Views;
-using Belretor.Desktop.Voices;
-using Belretor.Desktop.Writers;
-using Belretor.Desktop.Assistant;
-using Belretor.Desktop.Workspace;
 using Belretor.Core.Library;
-using Belretor.Persistence.Sqlite.Recovery;
 namespace Belretor.Desktop;
 
 public partial class MainWindow
@@ -93,7 +73,7 @@ public partial class MainWindow
     {
         if (Settings.IsVisible) ReturnFromSettings();
         else if (SeriesWorkspace.IsVisible) { if (await CanLeaveBookToolsAsync()) ShowDesk(); }
-        else if (BookTools.IsVisible) await NavigateBookToolsAsync("write");
+        else if (BookTools.IsVisible) await PullBookPageAsync("write");
         else ShowDesk();
     }
 
@@ -212,7 +192,7 @@ public partial class MainWindow
         bookReview.ReferenceRequested += async (id, kind) =>
         {
             if (bookReviewBook is not { } book || !await CloseReportAsync()) return;
-            await OpenBookIndexAsync(kind == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, id, book.SeriesId);
+            await RouteBookIndexAsync(book.SeriesId, kind == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, id);
         };
         bookReview.DiscussRequested += async finding => await DiscussReviewFindingAsync(finding);
         bookReview.ApplyEdit = ApplyReviewEditAsync;

@@ -25,7 +25,7 @@ public static class ReviewStatuses
         value is Running or Complete or Failed or NotConfigured;
 
     /// <summary>Short website label aligned with ai-run-copy.json.</summary>
-    public static string Label(string value) => AiRunCopy.StatusLabel(value);
+    public static string Label(string value) => TaskCopy.StatusLabel(value);
 
     public static bool CanDelete(string status) =>
         IsValid(status) && !AiRunStatuses.IsRunning(status);

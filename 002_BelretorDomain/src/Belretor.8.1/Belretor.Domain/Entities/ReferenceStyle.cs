@@ -59,11 +59,11 @@ public sealed record ImportStyle(
         BookStyleElements.Serialise(dto.Elements),
         (dto.Fonts ?? []).Select(f => new ImportStyleFont(
             f.Family, f.Source, f.GoogleFamily,
-            (f.Faces ?? []).Select(face => new ImportStyleFace(face.Weight, face.Italic, face.FileName, face.Format, face.Base64)).ToList())).ToList(),
+            (f.Faces ?? []).Select(face => new ImportStyleFaceDto(face.Weight, face.Italic, face.FileName, face.Format, face.Base64)).ToList())).ToList(),
         dto.Summary);
 }
 
 /// <summary>One font (Google family or user upload) with its loaded faces.</summary>
 public sealed record ImportStyleFont(
     string Family, string Source, string GoogleFamily,
-    IReadOnlyList<ImportStyleFace> Faces);
+    IReadOnlyList<ImportStyleFaceDto> Faces);

@@ -375,7 +375,7 @@ internal static partial class EpubStyleImport
         const int MaxFacesPerFamily = 8;
         const int MaxFontBytes = 2 * 1024 * 1024;
 
-        var families = new Dictionary<string, List<ImportStyleFace>>(StringComparer.OrdinalIgnoreCase);
+        var families = new Dictionary<string, List<Contracts.ImportStyleFaceDto>>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var (path, bytes) in fonts)
         {
@@ -393,12 +393,12 @@ internal static partial class EpubStyleImport
             if (!families.TryGetValue(family, out var faces))
             {
                 if (families.Count >= MaxFonts) continue;
-                faces = new List<ImportStyleFace>();
+                faces = new List<Contracts.ImportStyleFaceDto>();
                 families[family] = faces;
             }
             if (faces.Count >= MaxFacesPerFamily) continue;
 
-            faces.Add(new ImportStyleFace(
+            faces.Add(new Contracts.ImportStyleFaceDto(
                 BookFontRules.GuessWeight(fileName),
                 BookFontRules.GuessItalic(fileName),
                 fileName,

@@ -380,7 +380,7 @@ internal static partial class DocxImport
         {
             var id = link.Id?.Value;
             var relationship = _part?.HyperlinkRelationships.FirstOrDefault(r => r.Id == id);
-            return MarkdownHref.TrySanitize(relationship?.Uri.OriginalString, out var sanitized, allowMailto: false)
+            return MarkdownHref.TrySanitize(relationship?.Uri.OriginalString, out var sanitized, allowRelative: false)
                 ? sanitized : null;
         }
 

@@ -227,19 +227,19 @@ public static class ReviewPrompt
             return draft with { Quote = null, SpanStart = null, SpanEnd = null, ChapterId = null };
         }
 
-        var hit = ReviewApply.Locate(chapters, draft.ChapterId, draft.Quote);
+        var hit = ReviewApply.Locate(chapters, draft.ChapterId, draft.Quote, null, null);
         if (hit is null)
         {
             return draft with { Quote = draft.Quote.Trim(), SpanStart = null, SpanEnd = null, ChapterId = null };
         }
 
-        var chapter = chapters.First(c => c.Id == hit.Value.ChapterId);
+        var chapter = chapters.First(c => c.Id == hit.Value.ReviewChapterId);
         return draft with
         {
-            ChapterId = hit.Value.ChapterId,
-            SpanStart = hit.Value.Start,
-            SpanEnd = hit.Value.End,
-            Quote = chapter.Body[hit.Value.Start..hit.Value.End],
+            ChapterId = hit.Value.ReviewChapterId,
+            SpanStart = hit.Value.SpanStart,
+            SpanEnd = hit.Value.SpanEnd,
+            Quote = chapter.Body[hit.Value.SpanStart..hit.Value.SpanEnd],
         };
     }
 

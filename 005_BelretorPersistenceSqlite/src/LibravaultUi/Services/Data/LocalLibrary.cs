@@ -45,7 +45,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary, ILocalBookAnalysi
             return saved;
         }, cancellationToken);
 
-    public Task<IReadOnlyList<LocalTimelineRun>> ListTimelineRunsAsync(Guid seriesId, CancellationToken cancellationToken = default) => Within(() =>
+    public Task<IReadOnlyList<LocalTimelineRun>> ListTimelineRunsAsync(Guid seriesId, CancellationToken cancellationToken = default) => Within<IReadOnlyList<LocalTimelineRun>>(() =>
     {
         RequireReferenceSeries(seriesId);
         return ReadContinuityRecords<LocalTimelineRun>("timeline-run", "series_id", seriesId)
@@ -97,7 +97,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary, ILocalBookAnalysi
         Within(() => { DeleteContinuity("reference-source", id, expectedRevision); return true; }, cancellationToken);
 
     public Task DeleteTimelineEventAsync(Guid id, long expectedRevision, CancellationToken cancellationToken = default) =>
-        Within(() => { DeleteContinuity("timeline-event", id, expectedRevision); return true; }, cancellationToken);
+        Within(() => { DeleteContinuity("timeline-event", id, expectedRevision); foreach (var link in TimelineBookLinks(id)) DeleteContinuity("timeline-book-link", link.Id, link.Revision); return true; }, cancellationToken);
 
     /// <summary>Stages a reviewable change only when its server-built evidence, target, and version still agree.</summary>
     public Task<LocalContinuityProposal> StageContinuityProposalAsync(LocalContinuityProposal proposal, CancellationToken cancellationToken = default) =>
@@ -106,98 +106,7 @@ public sealed partial class LocalLibrary : ILocalAgentLibrary, ILocalBookAnalysi
     /// <summary>Accepts or dismisses a proposal after preserving enough author context to recover an earlier decision.</summary>
     public Task<LocalContinuityProposal> DecideContinuityProposalAsync(Guid id, bool accept, LocalReferenceEdit? edit = null,
         CancellationToken cancellationToken = default) =>
-        Within(() =>
-        {
-            var proposal = FindContinuity<LocalContinuityProposal>("continuity-proposal", id) ?? throw new KeyNotFoundException();
-            if (proposal.State != "pending")
-            {
-                if (proposal.State != (accept ? "accepted" : "dismissed")) throw new InvalidDataException("This suggestion already has a different author decision.");
-                if (accept && proposal.AcceptedId is { } savedTarget)
-                {
-                    if (FindContinuity<LocalTimelineEvent>("timeline-event", savedTarget) is { } savedEvent)
-                    {
-                        if (proposal.TargetId != savedTarget || proposal.Kind != "timeline-event" || proposal.BookId != savedEvent.BookId
-                            || proposal.ChapterId != savedEvent.ChapterId || proposal.SourceHash != savedEvent.SourceHash
-                            || proposal.Quote != savedEvent.Quote || proposal.Title != savedEvent.Title || proposal.Body != savedEvent.Detail)
-                            throw new InvalidDataException("The saved Timeline event differs from the confirmed suggestion.");
-                        return proposal;
-                    }
-                    if (FindBible(savedTarget) is { } savedEntry)
-                    {
-                        if (proposal.TargetId != savedTarget || proposal.Kind != savedEntry.EntryType
-                            || !proposal.AcceptedRevision.HasValue || savedEntry.Revision < proposal.AcceptedRevision.Value
-                            || proposal.AcceptedRevision == 1 && savedEntry.Revision > 1 && LocalContinuityRules.PortableHash(savedEntry) != proposal.Body)
-                            throw new InvalidDataException("The saved Wiki entry differs from the confirmed suggestion.");
-                        return proposal;
-                    }
-                    if (FindContinuity<LocalReferenceSource>("reference-source", savedTarget) is not { } savedSource
-                        || proposal.TargetId != savedTarget || proposal.Kind != "reference-source" || proposal.Body != (savedSource with { Revision = 0 }).CanonicalJson)
-                        throw new InvalidDataException("The saved Reference source differs from the confirmed suggestion.");
-                    return proposal;
-                }
-                return proposal;
-            }
-            ValidateContinuityScope(proposal.SeriesId, proposal.BookId, proposal.ChapterId);
-            if (proposal.SourceChunkId is { } chunkId)
-            {
-                var chunk = FindContinuity<LocalContinuitySourceChunk>("continuity-source-chunk", chunkId)
-                    ?? throw new InvalidDataException("Proposal evidence chunk no longer exists.");
-                if (chunk.SeriesId != proposal.SeriesId || chunk.BookId != proposal.BookId || chunk.ChapterId != proposal.ChapterId
-                    || chunk.SourceHash != proposal.SourceHash
-                    || proposal.SourceOffset is not { } offset || offset < chunk.Offset || offset > chunk.Offset + chunk.Text.Length - proposal.Quote.Length
-                    || !chunk.Text.AsSpan(offset - chunk.Offset, proposal.Quote.Length).SequenceEqual(proposal.Quote))
-                    throw new InvalidDataException("Proposal evidence differs from its retained passage.");
-            }
-            else if (proposal.ChapterId is { } chapter)
-            {
-                ValidateContinuityEvidence(chapter, proposal.Quote, proposal.SourceHash);
-            }
-            ValidateProposalTarget(proposal, false);
-            if (accept)
-            {
-                if (proposal.Kind == "timeline-event" && ReadContinuity<LocalTimelineEvent>(proposal.Body) is { } evidence)
-                    ValidateEventLinks(evidence);
-                if (proposal.Kind == "reference-source" && ReadContinuity<LocalReferenceSource>(proposal.Body) is { } sourceEvidence)
-                    ValidateSourceLinks(sourceEvidence);
-            }
-            using var transaction = db.BeginTransaction();
-            LocalBibleEntry? savedBible = null;
-            if (accept)
-            {
-                if (proposal.Kind == "timeline-event")
-                {
-                    var candidate = ReadContinuity<LocalTimelineEvent>(proposal.Body) ?? throw new InvalidDataException("Timeline suggestion has no event.");
-                    var saved = FindContinuity<LocalTimelineEvent>("timeline-event", id);
-                    var sort = candidate.SortOrder;
-                    if (saved == null)
-                        sort = ReadContinuityRecords<LocalTimelineEvent>("timeline-event", "series_id", proposal.SeriesId)
-                            .Count(e => e.BookId == proposal.BookId && e.SortOrder < sort);
-                    var remaining = ReadContinuityRecords<LocalTimelineEvent>("timeline-event", "series_id", proposal.SeriesId)
-                        .Where(e => saved == null || e.Id != id).ToList();
-                    remaining.Insert(Math.Clamp(sort, 0, remaining.Count), candidate);
-                    for (var i = 0; i < remaining.Count; i++)
-                        if (remaining[i].Id == id) StoreContinuity(candidate with { SortOrder = i }, transaction);
-                        else if (remaining[i].SortOrder != i) StoreContinuity(remaining[i] with { SortOrder = i }, transaction);
-                }
-                else if (proposal.Kind == "reference-source")
-                {
-                    var candidate = ReadContinuity<LocalReferenceSource>(proposal.Body) ?? throw new InvalidDataException("Reference Source suggestion is invalid.");
-                    StoreContinuity(candidate with { Id = proposal.Id, SeriesId = proposal.SeriesId }, transaction);
-                }
-                else
-                {
-                    var referenceEdit = edit ?? throw new InvalidDataException("A Wiki suggestion needs its final title, description, and details.");
-                    savedBible = AcceptContinuityReference(proposal, referenceEdit, transaction);
-                }
-            }
-            var next = proposal with {
-                State = accept ? "accepted" : "dismissed", AcceptedId = accept ? (proposal.Kind == "reference-source" ? proposal.Id : savedBible?.Id ?? proposal.TargetId) : null,
-                AcceptedRevision = accept && proposal.AcceptedRevision is null ? savedBible?.Revision : proposal.AcceptedRevision,
-                DecidedAt = DateTimeOffset.UtcNow, Revision = proposal.Revision + 1 };
-            var decided = StoreContinuity(next, transaction);
-            transaction.Commit();
-            return decided;
-        }, cancellationToken);
+        Within(() => ReviewContinuityProposal(id, accept, edit), cancellationToken);
 
     private LocalContinuityProposal StageContinuityProposalCore(LocalContinuityProposal proposal, bool suppressDismissed,
         bool requireCurrentSource = false)

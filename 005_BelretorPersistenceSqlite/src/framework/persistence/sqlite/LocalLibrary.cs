@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using Belretor.Core.Analysis;
 using Belretor.Core.Cloud;
 using Belretor.Core.Library;
 
@@ -15,9 +14,6 @@ namespace Belretor.Persistence.Sqlite;
 
 public sealed partial class LocalLibrary : ILocalLibrary, ILocalAgentLibrary, ILocalBookAnalysisLibrary, ICloudSyncLibrary, ILocalContinuityLibrary, ILocalConversationLibrary, IAsyncDisposable, ILocalKnowledgeLibrary, ILocalSeriesGuidanceLibrary, ILocalProposalQueueLibrary, ILocalAgentProposalLibrary, ILocalProposalReviewLibrary, ILocalDerivedChangeSource
 {
-	private readonly LibraryFiles files;
-	private readonly SqliteConnection db;
-	public const int MaximumPublishingFontBytes = 20 * 1024 * 1024;
 	private static readonly UTF8Encoding PublishingUtf8 = new(false);
 
 	/// <summary>Saves an identified source image. A book may contain 512 images and 100 MB in total.</summary>
@@ -52,7 +48,7 @@ public sealed partial class LocalLibrary : ILocalLibrary, ILocalAgentLibrary, IL
 		var bytes = source.Bytes.ToArray();
 		if (extension == ".pdf"
 			? !bytes.AsSpan().StartsWith("%PDF-"u8)
-			: !bytes.AsSpan().StartsWith([0x50, 0x4B, 0x03, 0x04])) throw new ArgumentException("The publication reference does not match its EPUB or PDF file type.", nameof(source));
+			: !bytes.AsSpan().StartsWith(new byte[] { 0x50, 0x4B, 0x03, 0x04 })) throw new ArgumentException("The publication reference does not match its EPUB or PDF file type.", nameof(source));
 		var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 		return Within(() =>
 		{
@@ -262,7 +258,7 @@ ON CONFLICT(book_id,file_name) DO UPDATE SET family=excluded.family,weight=exclu
 			&& !font.LicenceText.Contains("Permission is hereby granted, free of charge", StringComparison.OrdinalIgnoreCase))
 			throw new ArgumentException("This font licence is unsupported. Choose a font supplied with its original OFL, Apache 2.0 or MIT notice.");
 		var bytes = font.Bytes; if (bytes.Length < 12 || bytes.Length > MaximumPublishingFontBytes) throw new ArgumentException("Choose a complete font smaller than 20 MB.");
-		var detected = bytes.AsSpan().StartsWith([0x00, 0x01, 0x00, 0x00]) ? "truetype" : bytes.AsSpan().StartsWith("OTTO"u8) ? "opentype" : bytes.AsSpan().StartsWith("wOFF"u8) ? "woff" : bytes.AsSpan().StartsWith("wOF2"u8) ? "woff2" : "";
+		var detected = bytes.AsSpan().StartsWith(new byte[] { 0x00, 0x01, 0x00, 0x00 }) ? "truetype" : bytes.AsSpan().StartsWith("OTTO"u8) ? "opentype" : bytes.AsSpan().StartsWith("wOFF"u8) ? "woff" : bytes.AsSpan().StartsWith("wOF2"u8) ? "woff2" : "";
 		var supplied = font.Format?.ToLowerInvariant() switch { "ttf" => "truetype", "otf" => "opentype", var value => value };
 		var declaredExtension = Path.GetExtension(font.FileName).ToLowerInvariant();
 		if (detected == "" || detected != supplied || declaredExtension != (detected == "truetype" ? ".ttf" : detected == "opentype" ? ".otf" : "." + detected)) throw new ArgumentException("The font filename, format and font bytes must agree.");

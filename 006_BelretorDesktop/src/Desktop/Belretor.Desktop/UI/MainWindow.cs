@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         BindPath(ChapterPicker, ItemsControl.ItemsSourceProperty, "Chapters");
         ChapterPicker.SelectionChanged += Chapter_Changed;
         SetTranslated(ChapterPicker, AutomationProperties.NameProperty, "chapters");
-        ChapterPicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateChapterItem());
+        ChapterPicker.ItemTemplate = TitleWordCountTemplate;
         chaptersContent.Children.Add(ChapterPicker);
 
         var newChapterButton = new Button {
@@ -542,7 +542,7 @@ public partial class MainWindow : Window
         BindPath(SavedPassagePicker, ItemsControl.ItemsSourceProperty, "SavedPassages");
         SavedPassagePicker.SelectionChanged += SavedPassage_Changed;
         SetTranslated(SavedPassagePicker, AutomationProperties.NameProperty, "saved-passages");
-        SavedPassagePicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSavedPassageItem());
+        SavedPassagePicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSearchHitTemplate());
         savedPassageList.Children.Add(SavedPassagePicker);
         var savedPassagesEmpty = new TextBlock {
             Classes = { "muted" },
@@ -604,7 +604,7 @@ public partial class MainWindow : Window
         BindPath(RevisionPicker, ItemsControl.ItemsSourceProperty, "Revisions");
         RevisionPicker.SelectionChanged += Revision_Changed;
         SetTranslated(RevisionPicker, AutomationProperties.NameProperty, "saved-revisions");
-        RevisionPicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateRevisionItem());
+        RevisionPicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRevisionTemplate());
         revisions.Children.Add(RevisionPicker);
 
         var revisionActions = new StackPanel { Spacing = 8, Margin = new Thickness(0, 16, 0, 0) };

@@ -32,7 +32,7 @@ public partial class MainWindow
             toolsVisible = true;
             ToolsTabs.SelectedItem = ReferencesTab;
             ApplyPanes();
-            ScheduleSessionSave();
+            ScheduleWorkspaceSave();
         };
         SelectionChat.PrepareAccept = PrepareChatAcceptanceAsync;
         selectionMenu = new ContextMenu();

@@ -6,7 +6,6 @@ using Belretor.Core.Library;
 using Belretor.Domain;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Projects;
 
 namespace Belretor.Desktop.Views;
 
@@ -142,9 +141,9 @@ public partial class PulseView : UserControl
         var page = 0;
         void render()
         {
-            PulseHistoryList.Children.Clear();
+            PulseDecisionHistory.Children.Clear();
             foreach (var entry in entries.Skip(page * size).Take(size))
-            PulseHistoryList.Children.Add(new TextBlock
+            PulseDecisionHistory.Children.Add(new TextBlock
             {
                 Text = entry.At.ToString("g") + " · " + LocalizeDecision(entry.Decision) + " · " + entry.Track,
                 TextWrapping = Avalonia.Media.TextWrapping.Wrap
@@ -153,7 +152,7 @@ public partial class PulseView : UserControl
             {
                 var more = new Button { Content = L10n.T("Load more"), [!Button.ContentProperty] = L10n.Bind(() => L10n.T("Load more")) };
                 more.Click += (_, _) => { page++; render(); };
-                PulseHistoryList.Children.Add(more);
+                PulseDecisionHistory.Children.Add(more);
             }
         }
         render();

@@ -51,9 +51,9 @@ public partial class SelectionChatView
         foreach (var entry in presence) availableReports[entry.Key] = entry.Value;
     }
 
-    async Task RestoreRetryConversationAsync(Guid id)
+    public async Task RestoreRetryConversationAsync(Guid id)
     {
-        if (conversation?.Id == id && !IsRunning) await LoadConversationAsync(false);
+        if (conversation?.Id == id && !IsRunning) await ReadRecentAsync(false);
     }
 
     async void ResetScene_Click(object? sender, RoutedEventArgs e)

@@ -8,7 +8,6 @@ using Belretor.Contract;
 using Belretor.Core.Library;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Services;
 
 namespace Belretor.Desktop.Views;
 

@@ -139,7 +139,7 @@ public sealed class DesktopUpdateService : IDisposable
             request.CancelAfter(TimeSpan.FromSeconds(15));
 
             preferences.Set(Options with { LastAttempt = now });
-            using var response = await http.GetAsync("https://downloads.example/downloads/stable.json", HttpCompletionOption.ResponseHeadersRead, request.Token);
+            using var response = await http.GetAsync(Environment.GetEnvironmentVariable("BELRETOR_UPDATE_FEED") ?? "https://downloads.example/downloads/stable.json", HttpCompletionOption.ResponseHeadersRead, request.Token);
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 Available = null;

@@ -275,25 +275,6 @@ public partial class ContinuityView : UserControl
         }
     }
 
-    private async Task RenderTimelineRunsAsync()
-    {
-        Runs.Children.Clear();
-        if (continuity is null || library is null || timelineEvent is null) return;
-        var books = await library.ListBooksAsync();
-        foreach (var link in await continuity.ListTimelineBookLinksAsync(timelineEvent.Id))
-        {
-            var panel = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) }, Margin = new Thickness(0, 0, 0, 8) };
-            panel.Children.Add(new TextBlock { Text = BookLabel(books.FirstOrDefault(b => b.Id == link.BookId)?.Title ?? L10n.T("A removed book"), $"{link.RunCount} {L10n.T("run(s)")}"), Foreground = Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap });
-            var jump = Tile(L10n.T("Jump to paragraph"), async () => { var open = await OpenSource!(link.BookId, null); Status.Text = open ? L10n.T("Reference opened in the book workspace.") : L10n.T("Reference opened in Books."); if (open) RequestReaderFocus?.Invoke(); }); Grid.SetColumn(jump, 1); panel.Children.Add(jump);
-            var remove = Tile(L10n.T("Remove"), async () =>
-            {
-                try { await continuity.DeleteTimelineBookLinkAsync(link.Id, link.Revision); }
-                catch (SqliteOperationException ex) when (ex.Code == SqliteOperationError.Conflict) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); }
-                await RenderTimelineRunsAsync(); Saved?.Invoke();
-            }, true); Grid.SetColumn(remove, 2); panel.Children.Add(remove);
-            Runs.Children.Add(Card(panel));
-        }
-    }
     private async Task RenderProposalsAsync()
     {
         if (!ShowSharedProposals || !(OwnsLibrary?.Invoke(library!) ?? true))

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Controls;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
-using Belretor.Desktop.Services;
 using Belretor.Desktop.Localization;
 
 namespace Belretor.Desktop.Views;

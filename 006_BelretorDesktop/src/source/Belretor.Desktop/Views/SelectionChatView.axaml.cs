@@ -13,9 +13,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 
 using Belretor.Core.Library;
-using Belretor.Core.Provider;
 using Belretor.Desktop.Localization;
-using Belretor.Desktop.Services;
 using Belretor.Domain;
 
 namespace Belretor.Desktop.Views;

@@ -6,7 +6,7 @@ namespace Belretor.Desktop.Views;
 
 public partial class PulseView
 {
-	private async Task SavePoint_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+	private async Task SavePointAsync()
 	{
 		if (busy || run is null || continuity is null || PointChapter.SelectedItem is not ChapterChoice chapter || PointTrack.SelectedItem is not TrackChoice track) return;
 		busy = true;

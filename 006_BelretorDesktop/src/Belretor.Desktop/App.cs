@@ -10,7 +10,7 @@ using Avalonia.Media  ;
 using Belretor.Desktop.Views;
 namespace Belretor.Desktop
 {
-    public class App: global::Avalonia.Application
+    public partial class App: global::Avalonia.Application
     {
         private Views.AboutWindow? aboutWindow;
         private System.Threading.Mutex? installerGuard;
