@@ -314,8 +314,14 @@ public partial class MainWindow
 
     private void DeskPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        UpdateControls();
-        SyncRollWithChapters();
+        if (ReferenceEquals(selectionLibrary, desk.Library) && selectionBook == desk.Book?.Id) return;
+        reportNavigation++;
+        selectionLibrary = desk.Library;
+        selectionBook = desk.Book?.Id;
+        var scope = SelectionChat.Scope;
+        if (scope?.Kind != "series" || scope.LibraryId != desk.Library?.Info.Id || scope.SeriesId != desk.Book?.SeriesId)
+            SelectionChat.ClearScope();
+        menuPassage = null;
     }
 
     private void ControlsChanged(object? sender, EventArgs e)

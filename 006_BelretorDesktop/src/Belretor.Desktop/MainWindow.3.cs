@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
     {
         var list = new StackPanel { Spacing = 2, MinWidth = 230 };
         if (target is not null) list.Children.Add(new TextBlock { Text = target.Title, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(10), MaxWidth = 300 });
-        void Add(string label, DeskAction action) => list.Children.Add(ActionButton(label, action));
+        void Add(string label, DeskAction action) => list.Children.Add(ActionButton(label, action, target));
         Add("Review", DeskAction.Review);
         Add("Pulse", DeskAction.Pulse);
         Add("Timeline", DeskAction.Timeline);

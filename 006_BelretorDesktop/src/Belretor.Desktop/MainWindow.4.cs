@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
 using Belretor.Desktop.Editing;
@@ -93,9 +94,9 @@ public partial class MainWindow : Window
         var card = new ReferenceCard(hits.Select(h => h.Entry).ToArray());
         card.CloseRequested += () => referencePopup.IsOpen = false;
         card.OpenRequested += (entry, editable) =>
-        { referencePopup.IsOpen = false; _ = OpenReferenceAsync(entry.EntityType, entry.EntityId, editable); };
+        { referencePopup.IsOpen = false; _ = RouteBookIndexAsync(entry.SeriesId, entry.EntryType == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, entry.Id); };
         card.DiscussRequested += entry =>
-        { referencePopup.IsOpen = false; _ = DiscussReferenceAsync(entry, library, chapter); };
+        { referencePopup.IsOpen = false; _ = DiscussReferenceAsync(entry); };
         referencePopup.Child = card;
         referencePopup.Placement = PlacementMode.BottomEdgeAlignedLeft;
         referencePopup.PlacementRect = new Avalonia.Rect(point, new Avalonia.Size(1, 6));
@@ -250,7 +251,7 @@ public partial class MainWindow : Window
         var harness = AgentHarness.All.FirstOrDefault(h => h.Id == agentPreferences.Preferred) ?? AgentHarness.All.First(h => h.Id == "codex");
         bookReview.SetConnection(L10n.F("Agent: {0} · Model: {1}", harness.Name,
             agentPreferences.ModelFor(harness.Id) ?? L10n.T("Provider default")));
-        await bookReview.OpenAsync(library, book, persistDefault: true);
+        await bookReview.OpenAsync(library, book, true);
         if (!navigation()) return;
         var runId = link.RunId ?? (library is ILocalBookAnalysisLibrary analyses
             ? (await analyses.ListBookAnalysisRunsAsync(book.Id)).FirstOrDefault(x => x.Kind == "review")?.Id : null);
@@ -291,7 +292,7 @@ public partial class MainWindow : Window
                 .SelectMany(c => c.Findings).Any(f => f.Id == finding.Id && f.Edit == expectedEdit))
             return false;
         if (!OwnsReviewAction(reportWindow, library, book, run) ||
-            !(await library.ListChaptersAsync(book.Id)).Any(c => c.Id == finding.ChapterId) ||
+            !(await library.ListChaptersAsync(book.Id)).Any(c => c.Id == expectedEdit.Source.ChapterId) ||
             !OwnsReviewAction(reportWindow, library, book, run))
             return false;
         var chapter = await library.ReadChapterAsync(expectedEdit.Source.ChapterId);

@@ -42,7 +42,7 @@ async Task LoadSuggestionsAsync(SpellingIssue issue,(Guid?,Guid?) scope,MenuItem
 try
 {
 var language=editorPreferences.Current.SpellingLanguage;
-var suggestions=await Task.Run(()=>SpellingSuggestions(issue,language)).ConfigureAwait(true);
+var suggestions=await Task.Run(()=>SpellingSuggestions(language,issue)).ConfigureAwait(true);
 if(spellingClosed||scope!=CurrentSpellingScope||!spellingSession.IsCurrent(issue,Editor.Text)||language!=editorPreferences.Current.SpellingLanguage)return;
 menu.ItemsSource=suggestions.Count!=0?suggestions.Select(suggestion=>SuggestionMenuItem(issue,scope,suggestion)).ToArray():new[]{new MenuItem{Header=L10n.T("No suggestions"),IsEnabled=false}};
 }
@@ -93,7 +93,7 @@ async Task<bool> PullBookPageAsync(string area)
 {
 if(desk.Busy||desk.Library is not {} library)return false;
 var book=desk.Book;
-var series=(await library.ListSeriesAsync().ConfigureAwait(true)).FirstOrDefault(candidate=>book?.SeriesId==candidate.Id||candidate.Members.Any(member=>member.BookId==book?.Id))??(await library.ListSeriesAsync().ConfigureAwait(true)).FirstOrDefault();
+var series=(await library.ListSeriesAsync().ConfigureAwait(true)).FirstOrDefault(candidate=>book?.SeriesId==candidate.Id)??(await library.ListSeriesAsync().ConfigureAwait(true)).FirstOrDefault();
 if(area=="write")
 {
 if(!await CanLeaveBookToolsAsync().ConfigureAwait(true))return false;

@@ -49,7 +49,7 @@ public partial class MainWindow
         UpdateHeaderIdentity(); UpdateControls();
         ScheduleWorkspaceSave();
         Dispatcher.UIThread.Post(() =>
-            _ = RunAsync(RefreshBookshelfAsync, announceSuccess: false),
+            _ = RunAsync(RefreshBookshelfAsync),
             DispatcherPriority.Loaded);
     }
 
@@ -179,7 +179,30 @@ public partial class MainWindow
         SelectionChat.SourceRequested += async (book, chapter) => { if (await CloseReportAsync()) await OpenContinuitySourceAsync(book, chapter, null, false); };
         Continuity.PrepareProposalSource = PrepareProposalSourceAsync;
         Continuity.OwnsLibrary = source => !closing && ReferenceEquals(source, desk.Library);
-        SelectionChat.ScopeRequested += async kind => await ChooseChatScopeAsync(kind);
+        SelectionChat.ScopeRequested += async kind => await LaunchAsync(kind);
+    }
+
+    private async Task OpenContinuitySourceAsync(Guid bookId, Guid? chapterId, int? offset = null,
+        bool toolPrepared = false, Func<bool>? owns = null)
+    {
+        if (desk.Library is not { } library || desk.Busy) return;
+        if (!toolPrepared && !await PrepareProposalSourceAsync()) return;
+        if (desk.Books.FirstOrDefault(b => b.Id == bookId) is not { } book)
+        {
+            desk.SetNotice(L10n.M("That book is no longer in this library."));
+            return;
+        }
+        var chapters = await library.ListChaptersAsync(bookId);
+        var chapter = chapterId is null ? chapters.FirstOrDefault() : chapters.FirstOrDefault(c => c.Id == chapterId);
+        if (!await desk.SelectExactSourceAsync(book, chapter,
+                () => ReferenceEquals(library, desk.Library) && owns?.Invoke() != false)) return;
+        ShowDesk();
+        if (offset is { } at && desk.Session?.Current?.Id == chapterId)
+        {
+            Editor.CaretOffset = Math.Clamp(at, 0, Editor.Document.TextLength);
+            RevealCaret();
+        }
+        FocusManuscript();
     }
 
     private async Task<bool> PrepareProposalSourceAsync()

@@ -56,47 +56,10 @@ public partial class MainWindow : Window
         InitialiseContinuityExecution();
     }
 
-    private async Task OpenAgentWritingAsync()
-    {
-        ReturnAgentWritingSurfaceAfterClose();
-
-        var actions = agentPreferences.Actions;
-        if (actions.Count == 0)
-        {
-            Settings.AgentsAreUnavailable("Choose at least one agent in Settings before writing with one.");
-            ShowSettings();
-            return;
-        }
-
-        var configurations = new Dictionary<AgentProvider, AgentProviderConfiguration>();
-        foreach (var action in actions)
-        {
-            var provider = ProductConfiguration.AgentLaunches()
-                .First(candidate => candidate.Action == action).Provider;
-            var configuration = await agentPreferences.CreateConfigurationAsync(action);
-            if (configuration is null)
-            {
-                Settings.AgentsAreUnavailable($"Add a key for {provider.Name} before starting it without a tool.");
-                ShowSettings();
-                return;
-            }
-            configurations[provider] = configuration;
-        }
-
-        IEnumerable<AgentProvider> orchestrators = actions.Count == 1
-            ? [ProductConfiguration.AgentLaunches().First(candidate => candidate.Action == actions[0]).Provider]
-            : ProductConfiguration.AgentOrchestrators;
-        var orchestrator = orchestrators.FirstOrDefault(configurations.ContainsKey);
-        if (orchestrator is null)
-        {
-            Settings.AgentsAreUnavailable("Add a key for Claude, Codex, or Gemini before starting a writing agent.");
-            ShowSettings();
-            return;
-        }
-
-        await WritingAgents.StartAsync(activeWritingBook?.Book.Key, activeWritingBook?.Series?.Key,
-            orchestrator, configurations);
-    }
+    // "Use" on an agent card: Belretor writes with an agent through the
+    // selection chat of the open chapter (the copy here named an API-key
+    // launcher, ProductConfiguration/WritingAgents, that this product has not).
+    private async Task OpenAgentWritingAsync() => await ShowWritingChatAsync();
 
     readonly DeskViewModel desk;
     readonly AppearancePreferences appearance;
@@ -119,7 +82,7 @@ public partial class MainWindow : Window
     readonly List<Button> commandButtons = [];
     readonly bool mac = OperatingSystem.IsMacOS();
     readonly BookReviewView bookReview = new();
-    BookAnalysisService bookAnalysisService = new();
+    BookAnalysisService? bookAnalysisService;
     CancellationTokenSource? bookAnalysisOperation;
     Task<LocalBookAnalysisRun>? bookAnalysisTask;
     ILocalLibrary? bookAnalysisLibrary;
@@ -183,10 +146,10 @@ public partial class MainWindow : Window
     bool continuityProgressRunning;
     readonly ContinuitySearchView continuitySearchView = new();
     Guid? continuitySearchSeries;
-    ContinuitySearchRuntime continuitySearchRuntime = new();
+    ContinuitySearchRuntime? continuitySearchRuntime;
     ILocalLibrary? continuitySearchLibrary;
-    LocalEmbeddingModelManager continuityModels = new();
-    LocalSemanticSearchPreferences continuitySemanticPreferences = new();
+    LocalEmbeddingModelManager? continuityModels;
+    LocalSemanticSearchPreferences? continuitySemanticPreferences;
     int rememberedSelectionStart;
     int rememberedSelectionLength;
     long indexNavigation;
@@ -203,6 +166,8 @@ public partial class MainWindow : Window
     ReferenceClick? pendingReferenceClick;
     readonly Dictionary<(Guid Series, Guid Book), int> unreadResults = [];
     ReportWindow? reportWindow;
+    Control? reportBody;
+    ReportWindow? shelfWindow, setupWindow, pulseEnsureReport;
     ReportIdentity? reportIdentity;
     long reportNavigation;
     readonly Dictionary<Guid, string> rollBodies = [];
@@ -222,7 +187,7 @@ public partial class MainWindow : Window
     double fittedRollWidth = double.NaN;
     int? pendingReveal;
     string? arrangedChapters;
-    (Guid Manuscript, int Offset)? pendingCaret;
+    (Guid chapterId, int offset)? pendingCaret;
     ContextMenu? selectionMenu;
     LocalPassageContext? menuPassage;
     ILocalLibrary? selectionLibrary;

@@ -297,7 +297,7 @@ public partial class MainWindow : Window
     private async Task OpenPulseAsync(LocalBook book, bool guard = true)
     {
         if (desk.Library is null || desk.Busy || (guard && !await CanLeaveBookToolsAsync())) return;
-        await OpenRequestedReportAsync(new LocalAgentReportLink("pulse", book.Id));
+        await OpenRequestedReportAsync(new LocalAgentReportLink("pulse", book.Id, null));
     }
 
     private void ShowContinuitySurface(bool pulse) => ShowDesk();

@@ -111,10 +111,10 @@ public sealed class BookImportPreview
             {
                 FrontMatterMarkdown = KeepPublicationMatter ? ReviewedMatter("front_matter") : "",
                 BackMatterMarkdown = KeepPublicationMatter ? ReviewedMatter("back_matter") : ""
-            }
+            },
+            PublishingFonts = publication?.Fonts ?? [],
+            PublishingImages = publication?.Images ?? []
         };
-        request.PublishingFonts = publication?.Fonts ?? [];
-        request.PublishingImages = publication?.Images ?? [];
         return request;
     }
 

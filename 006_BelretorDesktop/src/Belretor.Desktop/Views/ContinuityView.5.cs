@@ -16,7 +16,7 @@ public partial class ContinuityView : UserControl
     // Saves the author's edits to a proposal and approves it, provided the
     // proposal's source chapter is still the one it was made from.
     private async Task ApproveEditedProposalAsync(LocalContinuityProposal proposal, ILocalLibrary? proposalLibrary,
-        Guid? proposalSeries, string proposalArea, ILocalLibrary proposalStore, ProposalReviewCard card,
+        Guid? proposalSeries, string proposalArea, ILocalContinuityLibrary proposalStore, Border card,
         TextBox title, TextBox aliases, TextBox body, TextBox when, NumericUpDown? position,
         LocalTimelineEvent? proposedEvent, LocalReferenceSource? proposedSource)
     {

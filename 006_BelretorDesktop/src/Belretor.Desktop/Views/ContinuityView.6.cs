@@ -23,7 +23,7 @@ using Window = Avalonia.Controls.Window;
 namespace Belretor.Desktop.Views;
 public partial class ContinuityView : UserControl
 {
-    private async Task LoadAsync(Guid? selectId = null)
+    private async Task ReloadAsync(Guid? selectId)
     {
         if (library is null) return;
         var capture = CaptureViewOwner();
@@ -39,7 +39,7 @@ public partial class ContinuityView : UserControl
         this.books = bookItems.Where(b => b.SeriesId == series).OrderBy(b => b.SortOrder).ToArray();
         this.events = eventsResult.OrderBy(e => e.SortOrder).ThenBy(e => e.Id).ToArray();
         changing = true;
-        LiveTranslation.SetText(ContinuityAreaTitle, () => LiveTranslation.Product.Continuity);
+        LiveTranslation.SetText(ContinuityAreaTitle, () => L10n.T(area switch { "timeline" => "Timeline", "lore" => "Lore", _ => "Characters" }));
         TimelinePanel.IsVisible = area == "timeline";
         Kind.IsVisible = Aliases.IsVisible = area != "timeline";
         Kind.IsEnabled = area == "lore";
@@ -52,7 +52,7 @@ public partial class ContinuityView : UserControl
         SourceBook.SelectedIndex = 0;
         EventBook.ItemsSource = new SourceChoice[] { new(null, "No book") }.Concat(books.Select(b => new SourceChoice(b.Id, b.Title))).ToArray();
         Filter();
-        object? selected = Entries.Items.Cast<object>().FirstOrDefault(item => selectId is not null && item is LocalBibleEntry reference && reference.Id == selectId) ?? Entries.Items.Cast<object>().FirstOrDefault();
+        object? selected = Entries.Items.Cast<object>().FirstOrDefault(item => selectId is not null && (item is LocalBibleEntry reference && reference.Id == selectId || item is LocalTimelineEvent timelineEvent && timelineEvent.Id == selectId)) ?? Entries.Items.Cast<object>().FirstOrDefault();
         Entries.SelectedItem = selected;
         changing = false;
         await LoadSelectionAsync(selected);

@@ -13,7 +13,7 @@ namespace Belretor.Desktop.Views;
 
 public partial class ContinuityView : UserControl
 {
-    async Task LoadKnowledgeFactsAsync()
+    async Task RenderKnowledgeAsync()
     {
         var renderVersion = ++knowledgeRenderVersion;
         var data = library as ILocalKnowledgeLibrary;

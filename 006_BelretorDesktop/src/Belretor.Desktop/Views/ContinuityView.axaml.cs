@@ -33,35 +33,36 @@ public partial class ContinuityView : UserControl
     private Expander TimelineSourceHistory(LocalTimelineRun run)
     {
         var disclosure=LiveTranslation.Header(new Expander{Header=L10n.T("Analysed passages"),HorizontalContentAlignment=HorizontalAlignment.Stretch},()=>L10n.T("Analysed passages"));
-        var owner=library;
+        var owner=continuity;
         disclosure.Expanding+=async(_,_)=>{
-            if(disclosure.Content is not null)return;
-            var history=await owner!.LoadTimelineSourceHistoryAsync(run.Id,CancellationToken.None);
+            if(disclosure.Content is not null||owner is null)return;
+            var history=await owner.ListContinuitySourceChunksAsync(run.SeriesId,run.Id,CancellationToken.None);
             var list=new StackPanel{Spacing=8};
             void RenderRows(){
                 list.Children.Clear();
-                foreach(var source in history.Sources)list.Children.Add(new Border{Classes={"advisory"},Child=new TextBlock{Text=source.BookTitle+" · "+source.SourceTitle,TextWrapping=TextWrapping.Wrap}});
+                foreach(var source in history)list.Children.Add(new Border{Classes={"advisory"},Child=new TextBlock{Text=Source(source.BookId)+" · "+source.ChapterTitle,TextWrapping=TextWrapping.Wrap}});
             }
             RenderRows();
-            var refresh=new Button{Content=LiveTranslation.Text(L10n.T("Load latest passages")),MinWidth=44,MinHeight=44,Padding=new Thickness(12,9),VerticalAlignment=VerticalAlignment.Center};
-            AutomationProperties.SetName(refresh,LiveTranslation.Text(L10n.T("Load latest passages")));
+            var refresh=new Button{Content=L10n.T("Load latest passages"),MinWidth=44,MinHeight=44,Padding=new Thickness(12,9),VerticalAlignment=VerticalAlignment.Center};
+            AutomationProperties.SetName(refresh,L10n.T("Load latest passages"));
             async Task Refresh(){
                 refresh.IsEnabled=false;
                 try{
-                    var delta=await owner.LoadTimelineSourceDeltaAsync(run.Id,history.Watermark,CancellationToken.None);
-                    history=new(delta.Watermark,history.Sources.Concat(delta.Sources).OrderBy(source=>source.ExtractionSetId).ToArray());
+                    var latest=await owner.ListContinuitySourceChunksAsync(run.SeriesId,run.Id,CancellationToken.None);
+                    var added=latest.Count-history.Count;
+                    history=latest;
                     RenderRows();
-                    if(delta.Sources.Count==0){
+                    if(added==0){
                         if(!refresh.Classes.Contains("toolbar-status-complete"))refresh.Classes.Add("toolbar-status-complete");
-                        AutomationProperties.SetName(refresh,LiveTranslation.Text(L10n.T("You already have the latest timeline passages.")));
+                        AutomationProperties.SetName(refresh,L10n.T("You already have the latest timeline passages."));
                         await Task.Delay(1600);
                         refresh.Classes.Remove("toolbar-status-complete");
-                        AutomationProperties.SetName(refresh,LiveTranslation.Text(L10n.T("Load latest passages")));
+                        AutomationProperties.SetName(refresh,L10n.T("Load latest passages"));
                     }
                 }finally{refresh.IsEnabled=true;}
             }
             refresh.Click+=async(_,_)=>await GuardAsync(Refresh);
-            var bar=new DockPanel();DockPanel.SetDock(refresh,Dock.Right);bar.Children.Add(refresh);bar.Children.Add(new TextBlock{Text=L10n.T("Analysed passages:")+" "+history.Sources.Count,TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center});
+            var bar=new DockPanel();DockPanel.SetDock(refresh,Dock.Right);bar.Children.Add(refresh);bar.Children.Add(new TextBlock{Text=L10n.T("Analysed passages:")+" "+history.Count,TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center});
             list.Children.Insert(0,bar);
             disclosure.Content=list;
         };

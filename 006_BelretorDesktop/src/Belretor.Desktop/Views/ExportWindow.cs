@@ -57,7 +57,7 @@ public partial class ExportWindow : Window
 
     private void WindowKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Escape) return;
+        if (e.Key != Avalonia.Input.Key.Escape) return;
         e.Handled = true;
         if (busy)
         {

@@ -26,6 +26,8 @@ public partial class ImportBookWindow : Window
         Closing += Window_Closing;
         Closed += Window_Closed;
         KeyDown += Window_KeyDown;
+        PreviewEditor.TextChanged += PreviewEditor_TextChanged;
+        PreviewEditor.TextArea.Caret.PositionChanged += Caret_PositionChanged;
     }
 
     public ImportBookWindow(

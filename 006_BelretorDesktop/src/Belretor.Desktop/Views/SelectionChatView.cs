@@ -127,6 +127,7 @@ public partial class SelectionChatView : UserControl
     public Func<LocalPassageContext?>? CaptureSelectedPassage { get; set; }
     public bool IsRunning => preparingScope || operation is not null;
     public bool HasScope => scope is not null;
+    public bool HasAcceptedReferences => durableProposals.Any(p => p.State == "accepted");
     public Func<LocalPassageContext, Task<bool>>? PrepareAccept { get; set; }
     private string Action => (ActionPicker.SelectedItem as Choice)?.Action ?? "ask";
     public SelectionChatView() : this(new AgentSetupService(), new AgentRunService()) { }

@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SetContinuityProgress(string text, bool running)
+    private void SetContinuityProgress(string text, bool running = false)
     {
         continuityStatusText = text;
         continuityProgressRunning = running;
@@ -78,6 +78,13 @@ public partial class MainWindow : Window
         Pulse.SetAnalysisStatus(currentPulse ? label : "", running, currentPulse);
         ContinuityGlobalStatus.Text = running ? label : "";
         RefreshContinuityProgressVisibility();
+    }
+
+    private void UpdateContinuityProgress(ContinuityAnalysisProgress progress)
+    {
+        if (ReferenceEquals(continuityStatusLibrary, desk.Library))
+            SetContinuityProgress(L10n.F("Reading {0} · {1} of {2}", progress.ChapterTitle,
+                progress.CompletedChunks, progress.TotalChunks), true);
     }
 
     private void RefreshContinuityProgressVisibility()

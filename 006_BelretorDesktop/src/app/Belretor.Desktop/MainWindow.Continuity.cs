@@ -236,7 +236,7 @@ public partial class MainWindow
     }
 
     private Task OpenBookReviewAsync(LocalBook book) =>
-        OpenReportAsync(new LocalAgentReportLink("review", book.Id));
+        OpenReportAsync(new LocalAgentReportLink("review", book.Id, null));
 
     private async Task<LocalBookAnalysisRun?> StartBookAnalysisAsync(
         LocalBook book, string kind, Guid? retry,
@@ -254,12 +254,12 @@ public partial class MainWindow
             bookAnalysisOriginTurn = captured is null ? null : Guid.Parse(captured.RequestId);
             try
             {
-                var selectedHarness = harness ?? AgentHarness.All.FirstOrDefault(h => h.Id == agentPreferences.HarnessId)
+                var selectedHarness = harness ?? AgentHarness.All.FirstOrDefault(h => h.Id == agentPreferences.Preferred)
                     ?? AgentHarness.All.First(h => h.Id == "codex");
                 var model = captured is null ? agentPreferences.ModelFor(selectedHarness.Id) : captured.ModelId;
                 var writingPreferences = captured?.WritingPreferences ?? agentPreferences.WritingPreferences;
                 var progress = new Progress<BookAnalysisProgress>(snapshot =>
-                    bookReview.UpdateProgress(job, snapshot));
+                    ReportBookAnalysisProgress(library, cancel, job, snapshot));
                 var seriesGuidance = captured?.SeriesGuidance
                     ?? await SeriesGuidanceSnapshot.ReadAsync(library, book.SeriesId, cancel.Token);
                 var configuredPath = path ?? agentPreferences.PathFor(selectedHarness.Id);
@@ -290,7 +290,7 @@ public partial class MainWindow
                 var retrieval = library is ILocalKnowledgeLibrary ? SearchRuntime(library) : null;
                 if (retrieval is not null) await retrieval.InitialiseAsync(cancel.Token);
                 Guid? originTurn = captured is null ? null : Guid.Parse(captured.RequestId);
-                bookAnalysisService = new BookAnalysisService(library, analysis, retrieval?.Search){ RunCreated = run => RememberAnalysisRunAsync(run, originTurn) };
+                bookAnalysisService = new BookAnalysisService(library, analysis, retrieval?.Search){ RunCreated = run => RegisterReviewResultAsync(originTurn, run) };
                 bookAnalysisTask = bookAnalysisService.RunAsync(book.Id, kind, adapter, progress, retry,
                     cancel.Token, captured?.Question ?? L10n.T(kind == "review" ? "Review this book" : kind == "characters" ? "Extract characters" : "Build the lore"),
                     model ?? "Provider default", writingPreferences, captured?.SourceHashes, bookAnalysisOriginTurn, seriesGuidance);
@@ -347,8 +347,8 @@ public partial class MainWindow
         if (desk.Library is not { } library) return false;
         var modal = reportWindow;
         var run = bookReview.SelectedRunId;
-        bool Owns() => bookReview.OwnsDisplayed(book, run) &&
-            ReferenceEquals(reportWindow, modal) && ReferenceEquals(desk.Library, library) && AwaitingReport;
+        bool Owns() => bookReviewBook?.Id == book.Id && bookReview.SelectedRunId == run &&
+            ReferenceEquals(reportWindow, modal) && ReferenceEquals(desk.Library, library) && reportIdentity is { Kind: "review" };
         if (!Owns() || !await OpenExactContinuitySourceAsync(book, evidence, Owns) || !Owns()) return false;
         await modal!.RequestCloseAsync();
         FocusManuscript();

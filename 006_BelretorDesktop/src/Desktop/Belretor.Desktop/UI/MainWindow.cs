@@ -41,6 +41,7 @@ public partial class MainWindow : Window
     private TextEditor Editor;
     private TabControl ToolsTabs;
     private TabItem ChatTab, SpellingTab;
+    private readonly Panel NamePrompt = new() { IsVisible = false }, RenameBookPrompt = new() { IsVisible = false };
     private SelectionChatView SelectionChat;
     private SpellingView SpellingPanel;
     private Popup ReferencePopup;

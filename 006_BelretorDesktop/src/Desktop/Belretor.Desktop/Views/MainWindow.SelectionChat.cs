@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Input;
+using AvaloniaEdit.Editing;
+using CommunityToolkit.Mvvm.Input;
 using Belretor.Core.Library;
 using Belretor.Desktop.Agents;
 using Belretor.Desktop.Editing;
@@ -30,7 +32,7 @@ public partial class MainWindow
         {
             if (!SelectionChat.HasAcceptedReferences) return;
             toolsVisible = true;
-            ToolsTabs.SelectedItem = ReferencesTab;
+            ToolsTabs.SelectedItem = ChatTab;
             ApplyPanes();
             ScheduleWorkspaceSave();
         };
@@ -41,7 +43,7 @@ public partial class MainWindow
         Editor.AddHandler(PointerPressedEvent, SelectionPointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Editor.AddHandler(KeyDownEvent, SelectionKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         desk.PropertyChanged += DeskPropertyChanged;
-        Closed += (_, _) => { desk.PropertyChanged -= DeskPropertyChanged; themes.Removed -= AppThemesChanged; };
+        Closed += (_, _) => desk.PropertyChanged -= DeskPropertyChanged;
         RefreshSelectionLabels();
         RefreshSelectionMenu();
     }
@@ -56,7 +58,7 @@ public partial class MainWindow
         var items = new List<Control>();
         AddSpellingMenu(items);
         void Action(string id, DeskAction action, bool enabled) => items.Add(
-            new MenuItem { Header = L10n.T(id), IsEnabled = enabled, Command = new RelayCommand(async () => await RunDeskActionAsync(action)) });
+            new MenuItem { Header = L10n.T(id), IsEnabled = enabled, Command = new RelayCommand(async () => await ExecuteAsync(action)) });
         Action("Ask Belretor", DeskAction.AskBelretor, apply);
         Action("Extract Character…", DeskAction.ExtractCharacter, apply);
         Action("Update Character…", DeskAction.UpdateCharacter, apply);

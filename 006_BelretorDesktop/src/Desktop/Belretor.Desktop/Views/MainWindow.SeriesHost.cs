@@ -14,17 +14,17 @@ public partial class MainWindow
         SeriesWorkspace.AreaRequested += area =>
             _ = OpenSeriesWorkspaceAsync(SeriesWorkspace.SeriesId!.Value, area);
         SeriesWorkspace.ChatRequested += () => _ = ShowSeriesChatAsync();
-        SeriesWorkspace.NewBookRequested += seriesId => _ = CreateBookAsync(seriesId);
-        SeriesWorkspace.ImportRequested += seriesId => _ = ImportBooksAsync(seriesId);
+        SeriesWorkspace.NewBookRequested += seriesId => _ = NewBookAsync(seriesId);
+        SeriesWorkspace.ImportRequested += seriesId => _ = ImportBookAsync(seriesId);
         SeriesWorkspace.SettingsRequested += OpenSettings;
 
         var index = SeriesWorkspace.ReferenceIndex;
-        index.OwnsLibrary = source => ReferenceEquals(source, desk.Library) || !source.IsOpen;
-        index.PresentReference = async (dialog, title) => await ShowReportDialogAsync(dialog, title);
+        index.OwnsLibrary = source => ReferenceEquals(source, desk.Library);
+        index.PresentReference = async (dialog, title) => await OpenSupportingSurfaceAsync(index, dialog, title);
         index.DiscussRequested += entry => _ = ShowSeriesChatAsync(entry);
-        index.EvidenceRequested += entry => _ = ShowReferenceEvidenceAsync(entry);
-        index.PendingReviewRequested += content => _ = OpenEvidenceWorkbenchAsync(content);
-        index.Saved += ScheduleChapterIntelligence;
+        index.EvidenceRequested += entry => InspectEntry(entry);
+        index.PendingReviewRequested += content => OpenSeriesProposals(index, content);
+        index.Saved += async () => await GuardIndexAsync(desk.RefreshReferencesAsync);
         index.Error += message => desk.SetNotice(message);
         desk.ReferencesChanged += WritingReferenceChanged;
         Closed += (_, _) =>
@@ -32,6 +32,8 @@ public partial class MainWindow
             desk.ReferencesChanged -= WritingReferenceChanged;
         };
     }
+
+    private async void WritingReferenceChanged() => await GuardIndexAsync(SeriesWorkspace.ReferenceIndex.ReloadAsync);
 
     private async Task<bool> CanLeaveSeriesWorkspaceAsync()
     {

@@ -13,7 +13,7 @@ namespace Belretor.Desktop.Views;
 
 public partial class ContinuityView : UserControl
 {
-    private async Task RenderReferenceMentionsAsync()
+    private async Task RenderSourcesAsync()
     {
         ConfirmedSources.Children.Clear();
         DetectedMentions.Children.Clear();
@@ -21,16 +21,15 @@ public partial class ContinuityView : UserControl
         var captured = reference;
         IReadOnlyList<LocalReferenceSource> all = await continuity.ListReferenceSourcesAsync(seriesId);
         LocalReferenceSource[] confirmed = all.Where(source =>
-            source.ReferenceId == captured.Id
-            && !books.All(book => book.Id != source.BookId)
-            && (source.ChapterId is null || books.SelectMany(book => book.Chapters).Any(chapter => chapter.Id == source.ChapterId))).ToArray();
+            source.EntryId == captured.Id
+            && !books.All(book => book.Id != source.BookId)).ToArray();
         if (reference != captured) return;
         foreach (LocalBook book in books)
         {
             IReadOnlyList<LocalChapterSummary> chapterSummaries = await library.ListChaptersAsync(book.Id);
             foreach (LocalReferenceSource source in confirmed.Where(source => source.BookId == book.Id))
             {
-                LocalChapter? chapter = source.ChapterId is Guid chapterId ? await library.ReadChapterAsync(chapterId) : null;
+                LocalChapter? chapter = source.ChapterId is Guid chapterId && chapterSummaries.Any(c => c.Id == chapterId) ? await library.ReadChapterAsync(chapterId) : null;
                 var stack = new StackPanel { Spacing = 5 };
                 stack.Children.Add(LiveTranslation.Text(new TextBlock
                 {
@@ -42,10 +41,11 @@ public partial class ContinuityView : UserControl
                 if (source.SourceHash is not null && source.SourceHash != chapter?.ContentHash)
                     stack.Children.Add(LiveTranslation.Text(new TextBlock { Text = L10n.T("Source changed — review this quotation."), Classes = { "muted" }, TextWrapping = TextWrapping.Wrap }, () => L10n.T("Source changed — review this quotation.")));
                 var actions = new WrapPanel { Classes = { "actions" } };
-                Button open = ActionButton("Open source", async () => await OpenReferenceSourceAsync(book.Id, source.ChapterId));
+                Button open = ActionButton("Open source", async () => { if (await CanLeaveAsync()) SourceRequested?.Invoke(book.Id, source.ChapterId); });
                 Button remove = ActionButton("Remove reference", async () =>
                 {
-                    if (await continuity.RemoveReferenceSourceAsync(source.Id)) await RenderReferenceMentionsAsync();
+                    await continuity.DeleteReferenceSourceAsync(source.Id, source.Revision);
+                    await RenderSourcesAsync(); Saved?.Invoke();
                 });
                 actions.Children.Add(open); actions.Children.Add(remove);
                 stack.Children.Add(actions);
@@ -56,14 +56,14 @@ public partial class ContinuityView : UserControl
             {
                 if (confirmed.Any(source => source.ChapterId == summary.Id)) continue;
                 LocalChapter? chapter = await library.ReadChapterAsync(summary.Id);
-                ReferenceMention? mention = mentions.Find(chapter.BodyMarkdown).FirstOrDefault(item => item.Reference.Id == captured.Id);
+                ReferenceMention? mention = mentions.Find(chapter.BodyMarkdown).FirstOrDefault(item => item.Entry.Id == captured.Id);
                 if (mention is null) continue;
                 var stack = new StackPanel { Spacing = 6 };
                 stack.Children.Add(LiveTranslation.Text(new TextBlock { Text = L10n.T("Mention found") + " · " + book.Title + " · " + chapter.Title, TextWrapping = TextWrapping.Wrap }, () => L10n.T("Mention found") + " · " + book.Title + " · " + chapter.Title));
                 stack.Children.Add(ActionButton("Confirm reference", async () =>
                 {
-                    await continuity.CreateReferenceSourceAsync(reference.Id, book.Id, chapter.Id, null, mention.Snippet);
-                    await RenderReferenceMentionsAsync();
+                    await continuity.SaveReferenceSourceAsync(new LocalReferenceSource(Guid.NewGuid(), seriesId, captured.Id, book.Id, chapter.Id, "", chapter.BodyMarkdown.Substring(mention.Start, mention.Length), chapter.ContentHash));
+                    await RenderSourcesAsync(); Saved?.Invoke();
                 }));
                 DetectedMentions.Children.Add(Card(stack));
             }
@@ -82,7 +82,7 @@ public partial class ContinuityView : UserControl
         if (!view()) return;
         foreach (LocalTimelineRun run in runs.OrderByDescending(r => r.CreatedAt))
         {
-            string scope = string.Join(", ", run.BookIds.Select(BookTitle).Where(title => title.Length > 0));
+            string scope = string.Join(", ", run.BookIds.Select(id => Source(id) ?? "").Where(title => title.Length > 0));
             TimelineRuns.Children.Add(LiveTranslation.Text(new TextBlock
             {
                 Text = run.Plan.Count > 0
@@ -102,5 +102,10 @@ public partial class ContinuityView : UserControl
                 TimelineRuns.Children.Add(button);
             }
         }
+    }
+
+    private void ContinueTimelineRun(LocalTimelineRun run)
+    {
+        if (agentAvailable && !analysisRunning) TimelineRetryRequested?.Invoke(run.SeriesId, run.BookIds, run.Id);
     }
 }

@@ -13,7 +13,7 @@ namespace Belretor.Desktop.Views;
 public partial class ContinuityView
 {
     /// <summary>Locks the editing surface while <paramref name="action"/> runs; a second call while busy is ignored.</summary>
-    private async Task RunBusyAsync(Func<Task> action)
+    private async Task GuardAsync(Func<Task> action)
     {
         if (busy) return;
         busy = true;

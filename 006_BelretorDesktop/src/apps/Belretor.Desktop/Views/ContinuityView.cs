@@ -34,26 +34,13 @@ public partial class ContinuityView : UserControl
     }
 
     public Task ReloadAsync() => ReloadAsync(null);
-    private async Task ReloadAsync(Guid? selectId)
-    {
-        if (library is null) return;
-        var requested = seriesId; var requestedArea = area;
-        IReadOnlyList<object> result = area == "timeline" ? await library.ListTimelineEventsAsync(seriesId) : await library.ListBibleEntriesAsync(seriesId);
-        if (requested != seriesId || requestedArea != area) return;
-        if (area == "timeline") { events = result.Cast<LocalTimelineEvent>().ToArray(); references = []; }
-        else { references = result.Cast<LocalBibleEntry>().Where(e => e.EntryType is not ("event" or "source") && !LocalContinuityRules.HasMigratedEvents(e.BodyMarkdown)).ToArray(); events = []; }
-        Filter();
-        var sourceItem = selectId is null ? null : (object?)events.FirstOrDefault(e => e.Id == selectId) ?? references.FirstOrDefault(e => e.Id == selectId);
-        if (sourceItem is not null) Entries.SelectedItem = sourceItem; else await LoadSelectionAsync(Entries.SelectedItem);
-    }
-
     private void Filter()
     {
         var query = Search.Text?.Trim() ?? "";
         var oldChange = changing; changing = true;
         Entries.ItemsSource = area == "timeline"
             ? events.Where(e => query.Length == 0 || $"{e.Title} {e.When}".Contains(query, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToArray()
-            : references.Where(e => query.Length == 0 || $"{e.Title} {e.Aliases}".Contains(query, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToArray();
+            : references.Where(e => (area == "characters" ? e.EntryType == "character" : e.EntryType is "place" or "lore") && (query.Length == 0 || $"{e.Title} {e.Aliases}".Contains(query, StringComparison.OrdinalIgnoreCase))).Cast<object>().ToArray();
         Entries.SelectedItem = reference as object ?? timelineEvent; changing = oldChange;
     }
 
@@ -62,6 +49,11 @@ public partial class ContinuityView : UserControl
         if (selected is LocalTimelineEvent ev)
         {
             reference = null; timelineEvent = ev; EventPanel.IsVisible = area == "timeline"; ActionPanel.IsVisible = true; DeleteEventButton.IsVisible = true; SourcePanel.IsVisible = false;
+            var was = changing; changing = true;
+            EventBook.SelectedItem = EventBook.Items.OfType<SourceChoice>().FirstOrDefault(ForEventBook);
+            await LoadChaptersAsync(EventBook, EventChapter);
+            EventChapter.SelectedItem = EventChapter.Items.OfType<SourceChoice>().FirstOrDefault(ForEventChapter);
+            changing = was;
         }
         else if (selected is LocalBibleEntry entry)
         {
@@ -70,100 +62,34 @@ public partial class ContinuityView : UserControl
             await RenderSourcesAsync();
         }
         else { reference = null; timelineEvent = null; EventPanel.IsVisible = false; ActionPanel.IsVisible = false; DeleteEventButton.IsVisible = false; SourcePanel.IsVisible = false; }
-        oldEditorArea = area; EntryTitle.Text = reference?.Title ?? timelineEvent?.Title ?? ""; Aliases.Text = reference?.Aliases ?? ""; Notes.Text = reference?.BodyMarkdown ?? timelineEvent?.Notes ?? ""; When.Text = timelineEvent?.When ?? "";
-        EntryType = reference?.EntryType ?? (area == "characters" ? "character" : "lore");
+        EntryTitle.Text = reference?.Title ?? timelineEvent?.Title ?? ""; Aliases.Text = reference?.Aliases ?? ""; Notes.Text = reference?.BodyMarkdown ?? timelineEvent?.Notes ?? ""; When.Text = timelineEvent?.When ?? "";
+        Kind.SelectedItem = Kind.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag as string == (reference?.EntryType ?? (area == "characters" ? "character" : "lore")));
         await RenderKnowledgeAsync();
-        await ShowLegacyProposalsAsync();
-        libraryVersion++;
-    }
-
-    private async Task GuardAsync(Func<Task> action)
-    {
-        if (saving || !await CanLeaveAsync()) return;
-        saving = true; var canceled = false; await ConfirmCurrentDraftAsync();
-        try { await action(); canceled = true; }
-        finally { saving = false; if (!canceled) changing = true; Entries.SelectedItem = reference as object ?? timelineEvent; changing = false; }
+        await RenderProposalsAsync();
     }
 
     private async Task SaveAsync()
     {
-        if (reference is null && timelineEvent is null || !await EnsureCurrentDraftAsync()) return;
-        var ownsLibrary = OwnsLibrary; if (ownsLibrary?.Invoke(library!) == false) return;
-        await GuardAsync(async () =>
+        if (library is null || OwnsLibrary?.Invoke(library) == false) return;
+        var title = (EntryTitle.Text ?? "").Trim();
+        if (title.Length == 0) { Status.Text = L10n.T("A title of reasonable length is required."); return; }
+        var save = CaptureViewOwner();
+        if (area == "timeline")
         {
-            var title = new LocalBookText(LocalBookText.Canonicalize(EntryTitle.Text ?? ""));
-            var when = new LocalBookText(LocalBookText.Canonicalize(When.Text ?? ""));
-            var notesText = new LocalBookText(LocalBookText.Canonicalize(Notes.Text ?? ""));
-            if (title is null || when is null || notesText is null || string.IsNullOrWhiteSpace(title.Value)) { Status.Text = L10n.T("A title of reasonable length is required."); return; }
-            var notesChanged = notesText.Value != ((reference?.BodyMarkdown ?? timelineEvent?.Notes ?? "").Replace("\r\n", "\n"));
-            if (notesChanged && OnBeforeGenerationBoundaryAsync is not null && await OnBeforeGenerationBoundaryAsync((library is not null && !(OwnsLibrary?.Invoke(library) == false)) ? library : null) == false) return;
-            if (notesChanged) library = await EnsureLibraryAsync();
-            if (library is null) return;
-            var save = CaptureViewOwner(); var oldNotes = (reference?.BodyMarkdown ?? timelineEvent?.Notes ?? "").Replace("\r\n", "\n");
-            if (notesChanged && OnGenerationBoundaryAsync is not null) await OnGenerationBoundaryAsync(library);
-            await RunSyncMutationAsync(save, LocalizedMutationMessage.Create("The continuity entry changed.", this, "The continuity entry changed."), library =>
+            if (continuity is null) return;
+            timelineEvent = await continuity.SaveTimelineEventAsync((timelineEvent ?? new LocalTimelineEvent(Guid.NewGuid(), seriesId, "", "", "", events.Count, null, null, [], [])) with
             {
-                if (area == "timeline") timelineEvent = (timelineEvent ?? new LocalTimelineEvent(Guid.NewGuid(), seriesId, null) { Revision = 0 }).With(
-                    title: title, when: when!,
-                    bookId: SelectedBook(EventBook), chapterId: SelectedChapter(EventChapter), characterIds: SelectedLinks(linkChecks, LocalContinuityRules.KindCharacter), loreIds: SelectedLinks(linkChecks, LocalContinuityRules.KindLore), notes: notesText);
-                else reference = (reference ?? new LocalBibleEntry(Guid.NewGuid(), seriesId, null, seed?.EntryType ?? "lore", "", "", "") { Revision = 0 }).With(
-                    title: title, entryType: seed?.EntryType ?? EntryType, aliases: string.IsNullOrWhiteSpace(Aliases.Text) ? null : new LocalBibleText(Aliases.Text ?? ""), bodyMarkdown: notesText);
-                if (area == "timeline") timelineEvent = library.SaveTimelineEventAsync(timelineEvent!).AwaitCompletion(); else reference = library.SaveBibleEntryAsync(reference!).AwaitCompletion();
-                var savedTitle = reference?.Title ?? timelineEvent?.Title ?? ""; var savedNotes = reference?.BodyMarkdown ?? timelineEvent?.Notes ?? "";
-                foreach (var ctx in continuitySilentContexts) ctx.AppendLocalStatement(savedTitle + "\n" + savedNotes, "co.belretor.local.continuity/v1");
-                continuityContext?.AppendLocalStatement(savedTitle + "\n" + savedNotes, "co.belretor.local.continuity/v1");
-                foreach (var proposal in proposalDrafts.Values.Where(d => d.CardVisible() && d.SourceDiagnostic is null).ToArray())
-                    proposal.Save();
-                if (selectedProposal is not null && proposalDrafts.TryGetValue(selectedProposal.Id, out var draft) && !draft.CardVisible() && draft.SourceDiagnostic is null) draft.Save();
-                saveResult = UiOperationResult.Saved();
-                var version = ReferenceEquals(library, continuityContext?.Library) ? (continuityContext?.Version ?? 0) : 0;
-                if (notesChanged && version == 0) library.SaveDerivedMemory(new LocalMemory(Guid.NewGuid(), seriesId, null, "co.belretor.local.continuity/v1", "local-continuity-notes", null, version + 1, MemoryVisibility.AuthorNotes, notesText!.Value));
-            }, inMemoryRefresh =>
-            {
-                if (currentProcess != (library, viewOpening)) return Task.CompletedTask;
-                if (selectedEvidence is not null)
-                {
-                    kept = knowledgeEntries.Contains(reference) && knowledgeKindFilter == "keep";
-                    foreach (var deletedId in applicationDeletedEntries.Intersect(knowledgeEntries.Select(entry => entry.Id)).ToArray())
-                    {
-                        if (!knowledgeEntries.Any(entry => entry.Id == deletedId))
-                            applicationDeletedEntries.Remove(deletedId);
-                    }
-                }
-                ApplyKnowledgeEntryFilter();
-                RenderKnowledge(scroll);
-                revisionText.Text = reference?.Revision.ToString() ?? timelineEvent?.Revision.ToString() ?? "";
-                SourceNote.Text = SourceQuote.Text = "";
-                saving = true; Entries.SelectedItem = reference as object ?? timelineEvent; saving = false;
-                if (reference is not null || timelineEvent is not null)
-                {
-                    var modelId = continuityContext?.Version >= 0 ? continuityContext.Library : library;
-                    var kind = reference is not null ? "reference" : "event";
-                    var id = reference?.Id ?? timelineEvent.Id;
-                    var hash = reference is not null ? LocalContinuityRules.PortableHash(reference) : LocalContinuityRules.PortableHash(timelineEvent!);
-                    if (continuityContext is not null) continuityContext.ContinuityEntryStatus = "syncing";
-                    Action<bool> updateStatus = value => { if (continuityContext is not null && OwnsLibrary?.Invoke(modelId) != false && (applicationMemorySaved || (currentProcess.Library == library && currentProcess.Opening == viewOpening))) continuityContext.ContinuityEntryStatus = value ? "complete" : "uncertain"; };
-                    Action reset = () => updateStatus(false);
-                    setContinuityContextStatus = updateStatus;
-                    Action<object> update = value => { if (OwnsLibrary?.Invoke(library) == false) return; if (notesChanged && continuityContext?.Library == library) { library.SaveDerivedMemory(value); continuityContext.Version = ((LocalMemory)value).Version; applicationMemorySaved = true; } else updateStatus(true); setContinuityContextStatus = null; };
-                    Action<Exception> failure = _ => reset();
-                    var queued = enqueueModelContext(modelId, updateStatus, failure, async token =>
-                    {
-                        ContinuityKnowledgeSnapshot? snapshot = null;
-                        if (library is ILocalKnowledgeLibrary data)
-                        {
-                            snapshot = await ContinuityKnowledgeSnapshot.CaptureAsync(data, seriesId, kind, id, hash, token);
-                            if (!snapshot.Reliable && kind != "reference")
-                                snapshot = ContinuityKnowledgeSnapshot.Unreliable(kind, id, hash);
-                        }
-                        return new ScopedPreviewWorkingState(promptBuilder, continuityContext, library, token) { ReferenceSnapshot = snapshot }.SaveReferenceMemory();
-                    }, update);
-                    if (!queued)
-                        reset();
-                }
-                saveResult.EntryReloadRequired = reference?.Id == priorReference?.Id && timelineEvent?.Id == priorEvent?.Id; return Task.CompletedTask;
+                Title = title, When = When.Text ?? "", Notes = Notes.Text ?? "",
+                BookId = EventPanel.IsVisible ? SelectedBook(EventBook) : timelineEvent?.BookId,
+                ChapterId = EventPanel.IsVisible ? SelectedChapter(EventChapter) : timelineEvent?.ChapterId
             });
-        });
+        }
+        else reference = await library.SaveBibleEntryAsync(new LocalBibleDraft(reference?.Id, seriesId, area == "characters" ? "character" : EntryType,
+            title, Notes.Text ?? "", Aliases.Text ?? "", reference?.Revision ?? 0));
+        if (!save()) return;
+        await ReloadAsync(reference?.Id ?? timelineEvent?.Id);
+        Saved?.Invoke();
+        LiveTranslation.SetText(Status, () => L10n.T(area == "timeline" ? "Event saved." : "Reference saved."));
     }
 
     private async Task ReconcileSavedContextAsync(bool allow)
@@ -255,57 +181,12 @@ public partial class ContinuityView : UserControl
         SourceNote.Text = SourceQuote.Text = ""; await RenderSourcesAsync(); Saved?.Invoke(); LiveTranslation.SetText(Status, () => L10n.T("Reference confirmed."));
     }
 
-    private async Task RenderSourcesAsync()
-    {
-        Sources.Children.Clear();
-        if (continuity is null || reference is null) return;
-        var books = await library?.ListBooksAsync()!;
-        foreach (var source in await continuity.ListReferenceSourcesAsync(reference.Id))
-        {
-            var panel = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) }, Margin = new Thickness(0, 0, 0, 8) };
-            var text = new TextBlock { Text = BookLabel(books.FirstOrDefault(b => b.Id == source.BookId)?.Title ?? L10n.T("A removed book"), source.Quote, source.PassageChanged), Foreground = Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap }; panel.Children.Add(text);
-            var jump = Tile(L10n.T("Jump to paragraph"), async () => { var open = await OpenSource!(source.BookId, source.ChapterId); Status.Text = open ? L10n.T("Reference opened in the book workspace.") : L10n.T("Reference opened in Books."); if (open) RequestReaderFocus?.Invoke(); }); Grid.SetColumn(jump, 1); panel.Children.Add(jump);
-            var remove = Tile(L10n.T("Remove"), async () =>
-            {
-                try { await continuity.DeleteReferenceSourceAsync(source.Id, source.Revision); }
-                catch (SqliteOperationException ex) when (ex.Code == SqliteOperationError.Conflict) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); }
-                await RenderSourcesAsync(); Saved?.Invoke();
-            }, true); Grid.SetColumn(remove, 2); panel.Children.Add(remove);
-            Sources.Children.Add(Card(panel));
-        }
-    }
-
-    private async Task RenderProposalsAsync()
-    {
-        if (!ShowSharedProposals || !(OwnsLibrary?.Invoke(library!) ?? true))
-        {
-            ((Panel)ProposalCards).Children.Clear();
-            ProposalCards.IsVisible = false;
-            return;
-        }
-        var cards = ProposalCards.Children;
-        cards.Clear();
-        if (library is not ILocalProposalLibrary proposals)
-            return;
-        var request = (library, seriesId, area, opening, Search.Text?.Trim() ?? "", reference?.Id, timelineEvent?.Id);
-        var page = await proposals.ListProposalsAsync(seriesId, ContributorArea(), new LocalProposalListQuery(ProposalStatus.Pending, 0, 25));
-        if (request != (library, seriesId, area, opening, Search.Text?.Trim() ?? "", reference?.Id, timelineEvent?.Id))
-            return;
-        ProposalCards.IsVisible = page.Count > 0;
-        ProposalCards.IsEnabled = true;
-        foreach (var proposal in page.Where(ProposalInArea).Take(25))
-        {
-            var card = new ProposalReviewCard(proposal);
-            AddSharedProposal(card);
-        }
-    }
-
     private void AddSharedProposal(ProposalReviewCard card)
     {
         var sourceLibrary = library;
         var series = seriesId;
         var sourceArea = area;
-        card.CanAct = () => (OwnsLibrary?.Invoke(sourceLibrary!) ?? true) && OwnsServices?.Invoke(sourceLibrary!, null, seriesId) != false;
+        card.CanAct = () => CanActOnProposal(sourceLibrary, series, sourceArea, card);
         card.StatusChanged = message => { if ((OwnsLibrary?.Invoke(sourceLibrary!) ?? true) && area == sourceArea) Status.Text = message; };
         card.PrepareSource = async () =>
         {
@@ -315,35 +196,15 @@ public partial class ContinuityView : UserControl
                 LegacyProposals.IsEnabled = true;
                 return false;
             }
-            if (Dirty || saving)
+            if (Dirty || busy)
             {
                 card.StatusChanged?.Invoke(L10n.T("Save your notes before revising a suggestion."));
                 return false;
             }
             return true;
         };
-        card.OpenSource = async (bookId, chapterId) =>
-        {
-            var opened = OpenSource is not null && await OpenSource(bookId, chapterId);
-            card.StatusChanged?.Invoke(opened ? L10n.T("Reference opened in the book workspace.") : L10n.T("Reference opened in Books."));
-            if (opened) RequestReaderFocus?.Invoke();
-        };
-        card.OpenReference = async (kind, title) =>
-        {
-            if (sourceLibrary is null || series != seriesId || area != sourceArea)
-            {
-                card.StatusChanged?.Invoke(L10n.T("Your place changed before review finished."));
-                return;
-            }
-            if (await CanLeaveAsync())
-            {
-                changing = true;
-                Entries.SelectedItem = null; reference = null; timelineEvent = null;
-                await LoadSelectionAsync(null);
-                EntryTitle.Text = title;
-                changing = false;
-            }
-        };
+        card.OpenSource = (bookId, chapterId) => OpenSource(sourceLibrary, series, bookId, chapterId);
+        card.OpenReference = (id, kind) => OpenProposalSourceAsync(sourceLibrary, series, card, id, kind);
         card.Changed = async () =>
         {
             if (sourceLibrary is null || series != seriesId || area != sourceArea)
@@ -351,8 +212,7 @@ public partial class ContinuityView : UserControl
                 card.StatusChanged?.Invoke(L10n.T("Your place changed before review finished."));
                 return;
             }
-            proposalDrafts.Remove(card.Proposal.Id);
-            card.Dispose();
+            proposalDrafts.Remove(card.ProposalId);
             await ReloadAsync();
             Saved?.Invoke();
         };
@@ -414,11 +274,11 @@ public partial class ContinuityView : UserControl
             prompt.Children.Add(LiveTranslation.Text(new TextBlock
             {
                 Text = L10n.T("This event is not linked to any book yet."),
-                Foreground = Muted,
+                Classes = { "muted" },
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             }, () => L10n.T("This event is not linked to any book yet.")));
-            var link = Tile(L10n.T("Link a book"), async () =>
+            var link = ActionButton(L10n.T("Link a book"), async () =>
             {
                 if (Runs.Children.OfType<Panel>().FirstOrDefault(p => p.Margin.Left == 18) is { } existing) Runs.Children.Remove(existing);
                 var picker = new StackPanel { Spacing = 4, Margin = new Thickness(18, 4, 0, 8) };
@@ -428,7 +288,7 @@ public partial class ContinuityView : UserControl
                     var check = new CheckBox { Content = book.Title, IsChecked = false };
                     AutomationProperties.SetName(check, book.Title); boxes.Add(check); picker.Children.Add(check);
                 }
-                var save = Tile(L10n.T("Save new links"), async () =>
+                var save = ActionButton(L10n.T("Save new links"), async () =>
                 {
                     try
                     {
@@ -436,13 +296,13 @@ public partial class ContinuityView : UserControl
                             await continuity.SaveTimelineBookLinkAsync(new LocalTimelineBookLink(Guid.NewGuid(), seriesId, timelineEvent.Id, id));
                         await RenderTimelineRunsAsync();
                     }
-                    catch (SqliteOperationException ex) when (ex.Code == SqliteOperationError.Conflict) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().FirstOrDefault(p => p.Margin.Left == 18) is { } stale) Runs.Children.Remove(stale); }
+                    catch (InvalidDataException) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().FirstOrDefault(p => p.Margin.Left == 18) is { } stale) Runs.Children.Remove(stale); }
                     Saved?.Invoke();
                 });
                 picker.Children.Add(save);
                 var closeIndex = Runs.Children.Count - 1; Runs.Children.Insert(closeIndex, picker);
             }); Grid.SetColumn(link, 2);
-            var close = Tile(L10n.T("Close"), async () => { await RenderTimelineRunsAsync(); }, true); Grid.SetColumn(close, 1);
+            var close = ActionButton(L10n.T("Close"), async () => { await RenderTimelineRunsAsync(); }); Grid.SetColumn(close, 1);
             prompt.Children.Add(close);
             Runs.Children.Add(prompt);
             prompt.Children.Add(link);
@@ -455,7 +315,7 @@ public partial class ContinuityView : UserControl
             var check = new CheckBox { Content = book.Title, IsChecked = false };
             AutomationProperties.SetName(check, book.Title); boxes.Add(check); picker.Children.Add(check);
         }
-        var save = Tile(L10n.T("Save links"), async () =>
+        var save = ActionButton(L10n.T("Save links"), async () =>
         {
             try
             {
@@ -465,7 +325,7 @@ public partial class ContinuityView : UserControl
                 foreach (var id in selected.Where(id => linked.All(l => l.BookId != id))) await continuity.SaveTimelineBookLinkAsync(new LocalTimelineBookLink(Guid.NewGuid(), seriesId, timelineEvent.Id, id));
                 await RenderTimelineRunsAsync();
             }
-            catch (SqliteOperationException ex) when (ex.Code == SqliteOperationError.Conflict) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().LastOrDefault() is { } stale) Runs.Children.Remove(stale); }
+            catch (InvalidDataException) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().LastOrDefault() is { } stale) Runs.Children.Remove(stale); }
             Saved?.Invoke();
         });
         picker.Children.Add(save);

@@ -5,7 +5,6 @@ public interface ILocalLibrary : IAsyncDisposable
     string DirectoryPath { get; }
     LocalLibraryInfo Info { get; }
     string? UpgradeBackupPath { get; }
-    bool IsOpen { get; }
 
     Task<IReadOnlyList<LocalSeries>> ListSeriesAsync(CancellationToken cancellationToken = default);
     Task<LocalSeries> CreateSeriesAsync(string title, CancellationToken cancellationToken = default);

@@ -22,7 +22,7 @@ public partial class ExportWindow : Window
     private CancellationTokenSource? operation;
     private CancellationTokenSource? previewOperation;
     private LocalPublishingSettings? settings;
-    private BookStyle style = LocalPublicationService.Style(null, Guid.Empty);
+    private BookStyle style = new();
     private Dictionary<string, BookStyleType> elements = new(StringComparer.Ordinal);
     private IReadOnlyList<LocalPublishingFont> fonts = [];
     private string? role;
