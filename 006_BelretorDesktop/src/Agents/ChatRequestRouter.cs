@@ -17,7 +17,7 @@ public sealed record ChatRequestRoute(string Kind, string AuthorRequest, Guid Bo
 
 public sealed class ChatRequestRouter(ILocalLibrary library, ILocalContinuityLibrary continuity, IContinuityAgentRunService? runner = null)
 {
-    public LocalKnowledgeLens Lens { get; init; } = new();
+    public LocalKnowledgeLens Lens { get; init; } = new(null, null, null);
 
     public string? ModelId { get; init; }
 

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using Belretor.Core.Library;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.ViewModels;
@@ -179,10 +180,7 @@ public partial class MainWindow : Window
 			case DeskAction.SearchContinuity:
 				if (desk.Library is { } library &&
 					(await library.ListSeriesAsync()).FirstOrDefault(series =>
-					string.Equals(
-						series.Manifest.Id.ToString(),
-						desk.Book?.Book?.Series,
-						StringComparison.OrdinalIgnoreCase)) is { } owningSeries)
+					series.Id == desk.Book?.SeriesId) is { } owningSeries)
 				{
 					await OpenContinuitySearchAsync(owningSeries, desk.Book);
 				}
@@ -345,72 +343,7 @@ public partial class MainWindow : Window
 		var library = desk.Library;
 		if (selection is null || session is null || library is null || Editor.IsReadOnly)
 			return;
-		await RunAsync(async () =>
-		{
-			var move = await SavedPassageMove.PrepareAsync(
-				library, session, books, bookshelf, reports, selection, Path.Combine(Path.GetTempPath(), "belretor-move-" + Guid.NewGuid().ToString("N") + ".belretortransaction"));
-			if (move is null)
-			{
-				desk.SetNotice(L10n.M("This passage no longer exactly matches the current manuscript."));
-				return;
-			}
-			if (session.OriginalText != Editor.Text && !await desk.FlushAsync())
-				return;
-			input = true;
-			Editor.Document.Replace(selection.Start, selection.Length, "");
-			input = false;
-			session.UpdateDraft(Editor.Text);
-			var reportView = SavedPassageMove.Report(move.Report);
-			if (Modal is not ReportView current || current.Report.Id != move.Report.Id ||
-				move.Report.Updated > current.Report.Updated)
-			{
-				var fresh = await reports.ListAsync(session.Chapter.Id);
-				CoverReport? liveSource =
-					fresh.FirstOrDefault(report => report.MetadataPath == move.Report.MetadataPath) ??
-					fresh.FirstOrDefault(report => report.Role == move.Report.Role &&
-						report.SourceHash == move.Report.SourceHash && report.Id == move.Report.Id);
-				if (liveSource is not null)
-				{
-					CoverReport moved = await SavedPassageMove.RebaseAsync(
-						reports, liveSource, session.Chapter.Id, move);
-					reportView = SavedPassageMove.Report(moved);
-				}
-			}
-			if (desk.Session is not null && await desk.Session.Gate.WaitAsync(0))
-			{
-				try
-				{
-					desk.Session.Current.Manifest.Reports.Add(SavedPassageMove.Reference(move.Report));
-					await library.SaveChapterAsync(desk.Session.Current, default);
-					await TransactionRecovery.RefreshAsync();
-				}
-				finally
-				{
-					desk.Session.Gate.Release();
-				}
-			}
-			SetModal(reportView, DeskAction.UnresolvedIssues);
-			UpdateSaveIndicator();
-			await bookIndex.RefreshChaptersAsync();
-			await ShowTransactionRecoveryAsync();
-			if (move.ReportWasOutsideTransaction)
-			{
-				Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-				{
-					if (reportWindow?.DataContext is not ReportView view || view.Report.Id != move.Report.Id)
-						return;
-					_ = RunAsync(async () =>
-					{
-						await reports.RetireAsync(move.Report);
-						if (desk.Session is { } current &&
-							await SavedPassageMove.RemoveRecordAsync(library, current, move.Report))
-							await bookIndex.RefreshChaptersAsync();
-						CloseModal();
-						await ShowReportsAsync(DeskAction.SavedPassages);
-					});
-				});
-			}
-		});
+		await RunAsync(() => MoveSelectionToSavedPassagesAsync(library, session, selection));
 	}
 
 	private void Revision_Changed(object? sender, SelectionChangedEventArgs e) => UpdateControls();
@@ -420,7 +353,7 @@ public partial class MainWindow : Window
 		await RunAsync(async () =>
 		{
 			if (SavedPassagePicker.SelectedItem is SavedPassageView view)
-				await DeskDialogs.PreviewSavedPassageAsync(reportWindow ?? this, view.SavedPassage);
+				await DeskDialogs.PreviewSavedPassageAsync((Window?)reportWindow ?? this, view.SavedPassage);
 		}, false);
 
 	private async void InsertSavedPassage_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -441,7 +374,7 @@ public partial class MainWindow : Window
 		await RunAsync(async () =>
 		{
 			if (RevisionPicker.SelectedItem is LocalChapterRevision revision)
-				await DeskDialogs.PreviewAsync(reportWindow ?? this, revision);
+				await DeskDialogs.PreviewAsync((Window?)reportWindow ?? this, revision);
 			else
 				desk.SetNotice(L10n.M("Select a saved revision first."));
 		});
@@ -454,7 +387,7 @@ public partial class MainWindow : Window
 				desk.SetNotice(L10n.M("Select a saved revision first."));
 				return;
 			}
-			if (await DeskDialogs.ConfirmAsync(reportWindow ?? this, L10n.T("Restore this revision?"),
+			if (await DeskDialogs.ConfirmAsync((Window?)reportWindow ?? this, L10n.T("Restore this revision?"),
 				L10n.T("Replace your draft with this revision? Your current draft will be saved in revision history first."),
 				L10n.T("Restore revision")))
 				await desk.RestoreAsync(revision);
@@ -496,50 +429,19 @@ public partial class MainWindow : Window
 			Close();
 	}
 
+	// Desk commands route through OnKeyDown; this tunnel handler keeps the
+	// gestures no command owns: Esc on the index pane, the Series
+	// workspace's tab cycling and the dock focus ring.
 	private async void Shortcut(object? sender, KeyEventArgs e)
 	{
-		if (e.Key == Key.Tab && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == 0)
+		if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && chaptersVisible && BookIndex.IsKeyboardFocusWithin)
 		{
-			if (ReferenceEquals(e.Source, Editor) || ReferenceEquals(e.Source, Editor.TextArea))
-				return;
-			var control = e.Source as Control;
-			FocusNavigationDirection? direction = e.Key == Key.Tab
-				? e.KeyModifiers.HasFlag(KeyModifiers.Shift)
-					? FocusNavigationDirection.Previous
-					: FocusNavigationDirection.Next
-				: null;
-			while (control is not null && direction is not null)
-			{
-				if (KeyboardNavigation.GetTabNavigation(control) == KeyboardNavigationMode.Contained &&
-					control.MoveFocus(new TraversalRequest(direction.Value)))
-				{
-					e.Handled = true;
-					return;
-				}
-				control = control.Parent as Control;
-			}
-		}
-		if (e.Key == Key.Escape)
-		{
-			if (modal is not null) { await CloseReportAsync(); e.Handled = true; return; }
-			if (Continuity.IsVisible) { ReturnFromContinuity(); e.Handled = true; return; }
-			if (Pulse.IsVisible) { ReturnFromPulse(); e.Handled = true; return; }
-			if (bookIndex.Area is { } area && bookIndex.IsOpen) { ReturnFromBookIndex(area); e.Handled = true; return; }
-			if (BookImportProgress.IsOpen || reviewWindow is not null) { e.Handled = true; return; }
-			if (uiPreferences.Current.EscapeClosePrioritization)
-			{
-				bool ui = SeriesWorkspace.IsVisible || Settings.IsVisible || Introduction.IsVisible;
-				bool context = books.Selected is not null || series.Selected is not null || SeriesReport is not null || modal is not null || Continuity.IsVisible || Pulse.IsVisible || Timeline.IsVisible || reviewWindow is not null || bookHub.IsOpen || bookIndex.IsOpen || BookImportProgress.IsOpen || Window.OpenedWindows.Any(window =>
-						window is ReportWindow or SeriesReferenceWindow or ChatWindow or SeriesChatWindow or ContinuityWindow or ReviewWindow or TimelineWindow or BookImportProgressWindow or BookDraftsWindow or BookChaptersWindow or ExportWindow or DeskCommandsWindow or AgentWritingWindow);
-				if (!ui && !context) return;
-				if (ui) { ReturnFromContextualSurfaces(); e.Handled = true; return; }
-				if (books.Selected is not null) { ReturnToBookshelf(); e.Handled = true; return; }
-				if (series.Selected is not null || SeriesReport is not null) { ReturnToSeriesDetail(); e.Handled = true; return; }
-				if (reviewWindow is { } review) { review.Close(); e.Handled = true; return; }
-				var dialog = Window.OpenedWindows.FirstOrDefault(window =>
-					window is ReportWindow or SeriesReferenceWindow or ChatWindow or SeriesChatWindow or ContinuityWindow or ReviewWindow or TimelineWindow or BookImportProgressWindow or BookDraftsWindow or BookChaptersWindow or ExportWindow or DeskCommandsWindow or AgentWritingWindow);
-				if (dialog is not null) { dialog.Close(); e.Handled = true; return; }
-			}
+			e.Handled = true;
+			if (!await bookIndex.CanLeaveAsync()) return;
+			chaptersVisible = false;
+			ApplyPanes();
+			FocusManuscript();
+			return;
 		}
 		if (SeriesWorkspace.IsVisible &&
 			((e.KeyModifiers == KeyModifiers.Control && e.Key == Key.Tab) ||
@@ -547,14 +449,10 @@ public partial class MainWindow : Window
 				(e.Key == Key.Tab || e.Key == Key.L ||
 				 e.Key == Key.Oem6 || e.Key == Key.OemCloseBrackets))))
 		{
-			if (!await SeriesWorkspace.CanLeaveAsync())
-			{
-				e.Handled = true;
-				return;
-			}
-			e.Handled = SeriesWorkspace.CycleTab(e.KeyModifiers.HasFlag(KeyModifiers.Shift));
-			if (e.Handled)
-				return;
+			e.Handled = true;
+			if (await CanLeaveSeriesWorkspaceAsync())
+				SeriesWorkspace.CycleTab(e.KeyModifiers.HasFlag(KeyModifiers.Shift) && e.Key == Key.Tab);
+			return;
 		}
 		if (e.Key == Key.Tab &&
 			(e.KeyModifiers & ~KeyModifiers.Shift) == (KeyModifiers.Control | KeyModifiers.Alt))
@@ -562,10 +460,20 @@ public partial class MainWindow : Window
 			int direction = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1;
 			if (DockFocusRing(direction))
 				e.Handled = true;
-			return;
 		}
-		if (TryResolveShortcut(e, out var action))
-			await ExecuteAsync(action);
+	}
+
+	// Ctrl+Alt+Tab: moves focus to the next visible pane (index, manuscript, writing tools).
+	private bool DockFocusRing(int direction)
+	{
+		Control[] ring = new Control[] { LibraryPane, Editor, ToolsTabs }.Where(c => c.IsEffectivelyVisible).ToArray();
+		if (ring.Length == 0) return false;
+		var focused = FocusManager?.GetFocusedElement() as Visual;
+		var current = Array.FindIndex(ring, c => focused is not null && (ReferenceEquals(c, focused) || c.IsVisualAncestorOf(focused)));
+		var next = ring[((current < 0 ? (direction > 0 ? -1 : 0) : current) + direction + ring.Length) % ring.Length];
+		if (ReferenceEquals(next, Editor)) { FocusManuscript(); return true; }
+		return next.GetVisualDescendants().OfType<InputElement>()
+			.FirstOrDefault(c => c.Focusable && c.IsEffectivelyVisible && c.IsEffectivelyEnabled)?.Focus(NavigationMethod.Tab) == true;
 	}
 
 	public void OpenSettings() => ShowSettings(true);

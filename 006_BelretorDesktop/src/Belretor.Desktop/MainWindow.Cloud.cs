@@ -52,7 +52,7 @@ public partial class MainWindow
             { BaseAddress = links.Api, Timeout = TimeSpan.FromSeconds(45) };
             cloudApi = new(cloudHttp);
             cloudSync = new(cloudApi, Path.Combine(CloudSettingsDirectory, "checkpoints"));
-            cloudVault = new("com.belretor.cloud." + links.Api.Host);
+            cloudVault = new CloudCredentialVault("com.belretor.cloud." + links.Api.Host);
             try
             {
                 var enabled = Path.Combine(CloudSettingsDirectory, "enabled-libraries.json");

@@ -8,6 +8,9 @@ public sealed record AgentReply(string Reply, string? Replacement = null)
     public string? Continuation { get; init; }
 
     public IReadOnlyList<LocalChapterEditProposal>? ChapterEdits { get; init; }
+
+    /// <summary>The reply's raw "references" array (character/place/lore proposals), when it has one.</summary>
+    public string? References { get; init; }
 }
 
 /// <summary>An agent run that could not give a usable answer; <see cref="NeedsSignIn"/> sends the author to Settings.</summary>

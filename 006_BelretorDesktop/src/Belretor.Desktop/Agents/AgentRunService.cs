@@ -25,7 +25,9 @@ public sealed class AgentRunService : IStreamingAgentRunService
             string? continuation = request.AllowContinuation && root.TryGetProperty("continuation", out var continuationValue)
                 && continuationValue.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(continuationValue.GetString())
                 && continuationValue.GetString()!.Length <= 8000 ? continuationValue.GetString() : null;
-            reply = new AgentReply(text, replacement) { Continuation = continuation };
+            reply = new AgentReply(text, replacement) { Continuation = continuation,
+                References = root.TryGetProperty("references", out var references) && references.ValueKind == JsonValueKind.Array
+                    ? references.GetRawText() : null };
         }
         catch (Exception error) when (error is JsonException or InvalidOperationException or KeyNotFoundException)
         {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Belretor.AgentTools;
 using Belretor.Core.Library;
 
 namespace Belretor.Desktop.Agents;
@@ -38,61 +39,59 @@ public sealed class ContinuityAnalysisService
         LocalPulseRun? run = null;
         try
         {
-            var guidance = await CaptureGuidanceAsync(
-                (await _library.ListBooksAsync(cancellationToken)).Single(x => x.Id == bookId).SeriesId, cancellationToken);
-            run = retryRunId is null ? await _continuity.StartPulseRunAsync(bookId, "Pulse " + DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm"),
-                guidance.RevisionHash, cancellationToken) :
-                (await _continuity.ListPulseRunsAsync(bookId, cancellationToken)).Single(x => x.Id == retryRunId.Value);
-            if (retryRunId is not null && (run.State is not ("failed" or "cancelled" or "interrupted") ||
-                run.GuidanceRevisionHash != guidance.RevisionHash)) throw new InvalidDataException(
-                "Only an unchanged incomplete Pulse attempt can be retried.");
+            var book = (await _library.ListBooksAsync(cancellationToken)).Single(x => x.Id == bookId);
+            var guidance = await CaptureGuidanceAsync(book.SeriesId, cancellationToken);
             var chapters = await ChaptersAsync(new[] { bookId }, cancellationToken);
             if (chapters.Count == 0) throw new InvalidDataException("No content is available for an initial pulse.");
-            var old = (await _continuity.ListPulsePointsAsync(bookId, cancellationToken)
-                .ConfigureAwait(false));
-            var oldRun = retryRunId is null ? null : (await _continuity.ListPulseRunsAsync(bookId, cancellationToken))
-                .Single(x => x.Id == retryRunId.Value);
-            var retained = oldRun is null ? new Dictionary<Guid, LocalPulsePoint>() :
-                old.Where(p => p.Source == "author").ToDictionary(p => p.ChapterId, p => p with
-                {
-                    SourceHash = p.SourceHash ?? oldRun.SourceHashes.GetValueOrDefault(p.ChapterId),
-                });
             var hashes = chapters.ToDictionary(c => c.Id, c => c.ContentHash);
-            if (oldRun is not null) EnsureRetry(oldRun.State, oldRun.SourceHashes, hashes);
-            run = await _continuity.SavePulseRunAsync(run! with { State = "running", SourceHashes = hashes, Error = null }, cancellationToken);
-            ContinuityToolBroker broker = new(_library, _continuity, guidance);
+            IReadOnlyList<LocalContinuitySourceChunk> sources;
+            if (retryRunId is null)
+            {
+                var id = Guid.NewGuid();
+                sources = Sources(id, book.SeriesId, chapters, "pulse");
+                run = await _continuity.CreatePulseAnalysisAsync(new LocalPulseRun(id, book.SeriesId, bookId, "running", "", hashes, [], [], "",
+                    DateTimeOffset.UtcNow) { WritingPreferences = SeriesGuidanceSnapshot.Portable(guidance.Overall),
+                    SeriesGuidance = SeriesGuidanceSnapshot.Portable(guidance.Series), Plan = sources.Select(s => s.Id).ToArray() },
+                    sources, cancellationToken);
+            }
+            else
+            {
+                run = (await _continuity.ListPulseRunsAsync(bookId, cancellationToken)).Single(x => x.Id == retryRunId.Value);
+                if (run.State is not ("failed" or "cancelled" or "interrupted") || !SameGuidance(run.WritingPreferences, run.SeriesGuidance, guidance))
+                    throw new InvalidDataException("Only an unchanged incomplete Pulse attempt can be retried.");
+                EnsureRetry(run.State, run.SourceHashes, hashes);
+                await EnsureOrderedPlanAsync(book.SeriesId, run.Id, run.Plan, chapters, cancellationToken);
+                run = await _continuity.SavePulseRunAsync(run with { State = "running", Error = "" }, cancellationToken);
+                sources = await _continuity.ListContinuitySourceChunksAsync(book.SeriesId, run.Id, cancellationToken);
+            }
+            await using ContinuityToolBroker broker = new(_library, _continuity);
             int counter = 0;
-            foreach (var ch in chapters)
+            foreach (var chunk in run.Plan.Select(id => sources.Single(s => s.Id == id)))
             {
                 counter++;
-                var reused = retained.GetValueOrDefault(ch.Id);
-                if (reused?.SourceHash is not null && reused.SourceHash == ch.ContentHash)
+                var ch = chapters.Single(c => c.Id == chunk.ChapterId);
+                if (chunk.Complete)
                 {
-                    progress?.Report(new(counter, chapters.Count, reused.Score, reused.Label, ch.Title + " unchanged"));
+                    progress?.Report(new(run.Id, "pulse", counter, sources.Count, ch.Title + " unchanged"));
                     continue;
                 }
-                var session = await broker.StartAsync(run.Id, cancellationToken);
-                var result = await _adapter.AnalyseChapterAsync(session, ch, cancellationToken);
-                Apply(session, result);
-                await broker.VerifyCompleteAsync(session, cancellationToken,
-                    ContinuityAnalysisRules.IsPulseWrite, x => ContinuityAnalysisRules.IsPulseWrite(x.ToolName));
-                await _continuity.SavePulsePointAsync(ch.Id, result.Score, result.Label, ch.ContentHash, CancellationToken.None);
-                var unsaved = broker.DrainPendingProposals();
-                if (unsaved.Count != 1) throw new InvalidDataException("The agent did not submit one point.");
-                progress?.Report(new(counter, chapters.Count, result.Score, result.Label, ch.Title));
+                await EnsureCurrentAsync(ch, cancellationToken);
+                using var session = await broker.OpenSessionAsync(Scope(chunk, ["read_chapter_passage", "submit_pulse_analysis_chunk"])
+                    with { PulseRunId = run.Id, PulseChunkKey = chunk.Key }, cancellationToken);
+                var passage = Passage(chunk, guidance);
+                var result = await _adapter.AnalyseAsync(passage, session, cancellationToken);
+                await broker.RequirePassageReadAsync(session.Capability, chunk.ChapterId, chunk.Offset, chunk.Text.Length, cancellationToken);
+                if (!await CompleteAsync(chunk, cancellationToken))
+                    await broker.CallAsync(session.Capability, "submit_pulse_analysis_chunk", ContinuityWire.Element(new
+                    {
+                        chapterId = chunk.ChapterId, sourceHash = chunk.SourceHash, chunkKey = chunk.Key, passageOffset = chunk.Offset,
+                        passageLength = chunk.Text.Length, summary = result.Summary, points = result.Points,
+                    }), cancellationToken);
+                if (!await CompleteAsync(chunk, cancellationToken)) throw new InvalidDataException("The agent did not submit this passage.");
+                progress?.Report(new(run.Id, "pulse", counter, sources.Count, ch.Title));
             }
-            progress?.Report(new(1, 1, 0, "pending", "Finalising initial pulse"));
-            var finalSession = await broker.FinalizeAsync(run.Id, cancellationToken);
-            var finalResult = await _adapter.AnalyseChapterAsync(finalSession, chapters[^1], cancellationToken);
-            Apply(finalSession, finalResult);
-            var referenced = ContinuityToolBroker.ValidateFinalEvidence(finalResult.Evidence!,
-                (await _continuity.ListContinuityEvidenceSnapshotsAsync(bookId, run.Id, cancellationToken)).ToDictionary(x => x.Id));
-            await broker.VerifyCompleteAsync(finalSession, cancellationToken, ContinuityAnalysisRules.IsPulseWrite,
-                x => ContinuityAnalysisRules.IsPulseWrite(x.ToolName));
-            var final = await _continuity.SavePulseRunAsync(run with { State = "completed", Verdict = finalResult.Verdict!,
-                EvidenceIds = referenced }, cancellationToken);
-            await _continuity.ActivatePulseRunAsync(bookId, run.Id, CancellationToken.None);
-            return final;
+            var final = (await _continuity.ListPulseRunsAsync(bookId, cancellationToken)).Single(x => x.Id == run.Id);
+            return await _continuity.SavePulseRunAsync(final with { State = "complete" }, cancellationToken);
         }
         catch (Exception error)
         {
@@ -100,8 +99,8 @@ public sealed class ContinuityAnalysisService
             {
                 var state = cancellationToken.IsCancellationRequested ? "cancelled" :
                     error is ContinuityHandoffException { State: not null } handoff ? (string)handoff.State! : "failed";
-                await _continuity.SavePulseRunAsync(run with { State = state,
-                    Error = Failure(error) }, CancellationToken.None);
+                await _continuity.SavePulseRunAsync((await _continuity.ListPulseRunsAsync(run.BookId, CancellationToken.None))
+                    .Single(x => x.Id == run.Id) with { State = state, Error = Failure(error) }, CancellationToken.None);
             }
             throw;
         }
@@ -117,76 +116,55 @@ public sealed class ContinuityAnalysisService
         try
         {
             var guidance = await CaptureGuidanceAsync(seriesId, cancellationToken);
-            run = retryRunId is null ? await _continuity.StartTimelineRunAsync(seriesId, bookIds,
-                "Timeline " + DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm"), guidance.RevisionHash, cancellationToken) :
-                (await _continuity.ListTimelineRunsAsync(seriesId, cancellationToken)).Single(x => x.Id == retryRunId.Value);
-            if (retryRunId is not null && (run.State is not ("failed" or "cancelled" or "interrupted") ||
-                run.GuidanceRevisionHash != guidance.RevisionHash)) throw new InvalidDataException(
-                "Only an unchanged incomplete Timeline attempt can be retried.");
             var chapters = await ChaptersAsync(bookIds, cancellationToken);
             if (chapters.Count == 0) throw new InvalidDataException("No content is available for Timeline extraction.");
             var hashes = chapters.ToDictionary(c => c.Id, c => c.ContentHash);
-            bool resume = retryRunId is not null && run.SourceHashes.Count == hashes.Count &&
-                !run.SourceHashes.Any(p => !hashes.TryGetValue(p.Key, out var hash) || hash != p.Value);
-            if (retryRunId is not null) EnsureRetry(run.State, run.SourceHashes, hashes);
-            var sources = resume
-                ? await _continuity.ListContinuitySourceChunksAsync(seriesId, run.Id, cancellationToken)
-                : Sources(run.Id, seriesId, chapters, "timeline");
-            if (resume) await EnsureOrderedPlanAsync(seriesId, run.Id, run.SourcePlanIds, chapters, cancellationToken);
+            IReadOnlyList<LocalContinuitySourceChunk> sources;
+            if (retryRunId is null)
+            {
+                var id = Guid.NewGuid();
+                sources = Sources(id, seriesId, chapters, "timeline");
+                run = await _continuity.CreateTimelineAnalysisAsync(new LocalTimelineRun(id, seriesId, bookIds.Distinct().ToArray(), "running",
+                    hashes, [], "", DateTimeOffset.UtcNow) { WritingPreferences = SeriesGuidanceSnapshot.Portable(guidance.Overall),
+                    SeriesGuidance = SeriesGuidanceSnapshot.Portable(guidance.Series), Plan = sources.Select(s => s.Id).ToArray() },
+                    sources, cancellationToken);
+            }
             else
             {
-                await _continuity.PersistContinuitySourceChunksAsync(sources, cancellationToken);
-                await _continuity.AttemptAccessFor(_library)(seriesId, run.Id, seriesId, chapters.Select(c => c.Id).ToArray(),
-                    guidance.RevisionHash, "initializing", cancellationToken);
+                run = (await _continuity.ListTimelineRunsAsync(seriesId, cancellationToken)).Single(x => x.Id == retryRunId.Value);
+                if (run.State is not ("failed" or "cancelled" or "interrupted") || !SameGuidance(run.WritingPreferences, run.SeriesGuidance, guidance))
+                    throw new InvalidDataException("Only an unchanged incomplete Timeline attempt can be retried.");
+                EnsureRetry(run.State, run.SourceHashes, hashes);
+                await EnsureOrderedPlanAsync(seriesId, run.Id, run.Plan, chapters, cancellationToken);
+                run = await _continuity.SaveTimelineRunAsync(run with { State = "running", Error = "" }, cancellationToken);
+                sources = await _continuity.ListContinuitySourceChunksAsync(seriesId, run.Id, cancellationToken);
             }
-            run = resume ? await _continuity.SaveTimelineRunAsync(run, cancellationToken) :
-                await _continuity.SaveTimelineRunAsync(run! with { State = "running", SourceHashes = hashes,
-                SourcePlanIds = sources.ToDictionary(s => s.Id, s => s.ChapterId), Error = null }, cancellationToken);
-            bool resumeBeforeExtraction = resume;
-            var old = await _continuity.ListTimelineEventsAsync(seriesId, cancellationToken);
+            await using ContinuityToolBroker broker = new(_library, _continuity);
             int processed = 0;
-            foreach (var ch in chapters)
+            foreach (var chunk in run.Plan.Select(id => sources.Single(s => s.Id == id)))
             {
-                foreach (var (off, len) in ContinuityAnalysisRules.Passages(ch.BodyMarkdown))
-                {
-                    if (resume && processed < sources.Count && sources[processed].ChapterId == ch.Id &&
-                        sources[processed].Offset == off)
-                        { processed++; continue; }
-                    cancellationToken.ThrowIfCancellationRequested();
-                    await EnsureCurrentAsync(ch, cancellationToken);
-                    ContinuityToolBroker broker = new(_library, _continuity, guidance);
-                    var session = await broker.StartAsync(run.Id, cancellationToken);
-                    var chunk = new LocalContinuitySourceChunk(ContinuityToolBroker.StableId($"{run.Id}:source:{ch.Id}:{off}"),
-                        run.Id, seriesId, ch.BookId, ch.Id, ch.Title, ch.ContentHash, off,
-                        Regex.Matches(ch.BodyMarkdown[..off], @"\S+").Count, ch.BodyMarkdown[off..(off + len)], "timeline",
-                        false, "", 0);
-                    progress?.Report(new(processed, sources.Count, 0, "agent", "Analysing " + ch.Title));
-                    var result = await _adapter.ExtractTimelineAsync(session, chunk, cancellationToken);
-                    Apply(session, result);
-                    await broker.VerifyCompleteAsync(session, cancellationToken,
-                    ContinuityToolBroker.ValidateTimelineSave, x => ContinuityToolBroker.ValidateTimelineSave(x.ToolName),
-                    processed == 0 && !resumeBeforeExtraction);
-                    var unsaved = broker.DrainPendingProposals();
-                    if (unsaved.Count != result.Events!.Count) throw new InvalidDataException(
-                        "The agent result was not represented by complete saved proposals.");
-                    processed++; progress?.Report(new(processed, sources.Count, 0, "agent", ch.Title));
-                }
+                var ch = chapters.Single(c => c.Id == chunk.ChapterId);
+                if (chunk.Complete) { processed++; continue; }
+                cancellationToken.ThrowIfCancellationRequested();
+                await EnsureCurrentAsync(ch, cancellationToken);
+                var scope = Scope(chunk, ["read_chapter_passage", "list_characters", "list_lore",
+                    "list_timeline_events", "get_timeline_event", "propose_timeline_event_create", "propose_timeline_event_update"])
+                    with { RequireManuscriptEvidence = true, ExplicitDraftInput = true };
+                using var session = await broker.OpenSessionAsync(scope, cancellationToken);
+                progress?.Report(new(run.Id, "timeline", processed, sources.Count, "Analysing " + ch.Title));
+                var result = await _adapter.AnalyseAsync(Passage(chunk, guidance), session, cancellationToken);
+                await broker.RequirePassageReadAsync(session.Capability, chunk.ChapterId, chunk.Offset, chunk.Text.Length, cancellationToken);
+                var unsaved = (await _continuity.ListContinuityProposalsAsync(seriesId, cancellationToken))
+                    .Where(p => p.SourceChunkId == chunk.Id && p.RequestId.StartsWith(scope.RequestId + ":", StringComparison.Ordinal))
+                    .Select(p => p.Id).ToArray();
+                if (unsaved.Length != result.Events.Count) throw new InvalidDataException(
+                    "The agent result was not represented by complete saved proposals.");
+                await _continuity.CompleteContinuitySourceChunkAsync(seriesId, run.Id, chunk.Id, result.Summary[..Math.Min(result.Summary.Length, 4000)],
+                    [], unsaved, cancellationToken);
+                processed++; progress?.Report(new(run.Id, "timeline", processed, sources.Count, ch.Title));
             }
-            var finalProposals = await _continuity.ListContinuityProposalsAsync(seriesId, run.Id,
-                LocalProposalLayers.PendingAndApproved, cancellationToken);
-            var clusters = TimelineRealizer.Reconcile(old, finalProposals);
-            await _continuity.ReconcileTimelineClustersAsync(seriesId, run.Id, clusters, cancellationToken);
-            await _continuity.AttemptAccessFor(_library)(seriesId, run.Id, seriesId,
-                chapters.Select(c => c.Id).ToArray(), guidance.RevisionHash, "finalizing", cancellationToken);
-            ContinuityToolBroker final = new(_library, _continuity, guidance);
-            var finalSession = await final.StartAsync(run.Id, cancellationToken);
-            var finalResult = await _adapter.ReconcileTimelineAsync(finalSession, run, cancellationToken);
-            Apply(finalSession, finalResult);
-            await final.VerifyCompleteAsync(finalSession, cancellationToken,
-                x => true, x => ContinuityToolBroker.ValidateTimelineSave(x.ToolName));
-            return await _continuity.SaveTimelineRunAsync(final.TimelineRun! with { State = "completed",
-                Verdict = finalResult.Verdict!, Narrative = finalResult.Narrative,
-                Clusters = clusters.ToDictionary(k => k.Key, v => v.Value) }, cancellationToken);
+            var final = (await _continuity.ListTimelineRunsAsync(seriesId, cancellationToken)).Single(x => x.Id == run.Id);
+            return await _continuity.SaveTimelineRunAsync(final with { State = "complete" }, cancellationToken);
         }
         catch (Exception error)
         {
@@ -194,8 +172,8 @@ public sealed class ContinuityAnalysisService
             {
                 var state = cancellationToken.IsCancellationRequested ? "cancelled" :
                     error is ContinuityHandoffException { State: not null } handoff ? (string)handoff.State! : "failed";
-                await _continuity.SaveTimelineRunAsync(run with { State = state,
-                    Error = Failure(error) }, CancellationToken.None);
+                await _continuity.SaveTimelineRunAsync((await _continuity.ListTimelineRunsAsync(run.SeriesId, CancellationToken.None))
+                    .Single(x => x.Id == run.Id) with { State = state, Error = Failure(error) }, CancellationToken.None);
             }
             throw;
         }
@@ -264,6 +242,25 @@ public sealed class ContinuityAnalysisService
     }
 
     private static string ChunkKey(LocalChapter chapter, int offset) => chapter.Id.ToString("N") + ":" + offset;
+
+    private static bool SameGuidance(string? overall, string? series, AgentGuidanceSnapshot guidance) =>
+        overall == SeriesGuidanceSnapshot.Portable(guidance.Overall) && series == SeriesGuidanceSnapshot.Portable(guidance.Series);
+
+    /// <summary>A tool grant for exactly one planned passage of a run.</summary>
+    private static ContinuityRequestScope Scope(LocalContinuitySourceChunk chunk, string[] tools) =>
+        new(chunk.SeriesId, [chunk.BookId], [chunk.ChapterId], tools, chunk.Id.ToString("N") + ":" + Guid.NewGuid().ToString("N"),
+            chunk.Kind == "pulse" ? "Pulse interpretation" : "Timeline extraction")
+        {
+            PassageRanges = [new(chunk.ChapterId, chunk.Offset, chunk.Text.Length)], SourceRunId = chunk.RunId, SourceChunkId = chunk.Id,
+            ExpectedSourceHashes = new Dictionary<Guid, string> { [chunk.ChapterId] = chunk.SourceHash },
+        };
+
+    private static ContinuityAnalysisPassage Passage(LocalContinuitySourceChunk chunk, AgentGuidanceSnapshot guidance) =>
+        new(chunk.Kind, chunk.RunId, chunk.SeriesId, chunk.BookId, chunk.ChapterId, chunk.ChapterTitle, chunk.SourceHash, chunk.Offset,
+            chunk.Text.Length, chunk.Key) { Guidance = guidance, FirstWord = chunk.FirstWord, WordCount = Regex.Matches(chunk.Text, @"\S+").Count };
+
+    private async Task<bool> CompleteAsync(LocalContinuitySourceChunk chunk, CancellationToken ct) =>
+        (await _continuity.ListContinuitySourceChunksAsync(chunk.SeriesId, chunk.RunId, ct)).Single(c => c.Id == chunk.Id).Complete;
 
     private static void EnsureRetry(string state, IReadOnlyDictionary<Guid, string> oldHashes, IReadOnlyDictionary<Guid, string> hashes)
     {

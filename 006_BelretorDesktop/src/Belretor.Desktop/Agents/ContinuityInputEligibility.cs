@@ -124,6 +124,35 @@ internal sealed partial class ContinuityInputEligibility(ILocalLibrary library, 
             finally { readingChunks.Remove(chunk.Id); }
         }
 
+        /// <summary>The claims a completed chunk was given as supporting context, or null when its
+        /// source or context no longer stands under this scope.</summary>
+        private IReadOnlyList<Guid>? ReadChunkInputs(LocalBookAnalysisChunk chunk,
+            IReadOnlyDictionary<Guid, LocalBookAnalysisChunk> chunks)
+        {
+            var sources = BookAnalysisService.SourceChunks(chunk.Plan, chunks);
+            if (sources.Any(s => !scope.ChapterIds.Contains(s.Plan.ChapterId!.Value)
+                    || OverriddenInput(s.Plan.ChapterId!.Value, s.Plan.SourceHash, s.Plan.Offset, s.Plan.Length))
+                || chunk.Findings.SelectMany(f => f.Evidence).Concat(chunk.Extracted.SelectMany(e => e.Evidence))
+                    .Any(e => !ExactSource(e, sources)))
+                return null;
+            if (chunk.SupportingContextJson.Length == 0) return [];
+            using var context = JsonDocument.Parse(chunk.SupportingContextJson);
+            var root = context.RootElement;
+            if (!Shape(root, "source", "pov", "books", "chapters", "selectedTarget", "supplementalReferences", "claims", "retrieval", "history")
+                || !root.GetProperty("source").TryGetProperty("schema", out var schema) || schema.GetString() != BoundaryVersion
+                || Restricted && root.GetProperty("chapters").EnumerateArray().Any(c =>
+                    !c.TryGetProperty("id", out var id) || !scope.ChapterIds.Contains(id.GetGuid())))
+                return null;
+            var retrieval = root.GetProperty("retrieval");
+            var used = root.GetProperty("claims").EnumerateArray()
+                .Concat(retrieval.TryGetProperty("results", out var results) ? results.EnumerateArray() : []);
+            var ids = new List<Guid>();
+            foreach (var item in used)
+                if (item.TryGetProperty("ClaimIds", out var claimIds) || item.TryGetProperty("claimIds", out claimIds))
+                    ids.AddRange(claimIds.EnumerateArray().Select(id => id.GetGuid()));
+            return ids.Distinct().ToArray();
+        }
+
         private bool OverriddenInput(Guid chapterId, string hash, int offset, int length)
             => overriddenSources.Any(e => e.ChapterId == chapterId
                 && (e.SourceHash != hash

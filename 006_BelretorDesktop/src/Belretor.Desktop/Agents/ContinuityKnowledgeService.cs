@@ -264,7 +264,7 @@ public sealed class ContinuityKnowledgeService
             int? offset = 0;
             while (offset.HasValue)
             {
-                var page = await legacy.ListAgentReferenceProposalsPageAsync(grant.SeriesId, offset.Value, 50, "accepted", ct: ct);
+                var page = await legacy.ListAgentReferenceProposalsPageAsync(grant.SeriesId, offset.Value, 50, "accepted", cancellationToken: ct);
                 foreach (var item in page.Items)
                 {
                     if (item.Proposal.AcceptedEntryId is { } accepted)
@@ -435,8 +435,8 @@ public sealed class ContinuityKnowledgeService
             LocalKnowledgeProjection? projection = null;
             if (assertion(claim) is var decision)
             {
-                projection = new LocalKnowledgeProjection(decision.Value.Value,
-                    decision.Value.Kind, claim.Evidence, [id], true);
+                projection = new LocalKnowledgeProjection(decision.Value.Text,
+                    decision.Value.Truth, claim.Evidence, [id], true);
             }
             return projection;
         }

@@ -13,7 +13,7 @@ public static class ContinuityPassageSegmenter
     {
         int Tokens(string text) => embedding.Identity is null
             ? text.Length / 4 + 5
-            : embedding.CountTokens(text);
+            : embedding.CountTokens(text, false);
         var result = new List<ContinuityTextWindow>();
         for (var start = 0; start < body.Length;)
         {
@@ -88,7 +88,7 @@ public sealed class ContinuitySearchController : IAsyncDisposable
     private Guid? bookId;
 
     public ContinuitySearchController(ILocalLibrary library, ContinuitySearchService search)
-    { this.library = library; this.search = search; Lens = new(); Status = ""; }
+    { this.library = library; this.search = search; Lens = new(null, null, null); Status = ""; }
 
     public LocalKnowledgeLens Lens { get; private set; }
     public ContinuitySearchResult? Result { get; private set; }
@@ -102,7 +102,7 @@ public sealed class ContinuitySearchController : IAsyncDisposable
         var series_ = await library.ListSeriesAsync();
         if (!series_.Any(s => s.Id == series)) throw new InvalidDataException("Choose a series.");
         Cancel();
-        seriesId = series; bookId = book; Lens = new(); Result = null; Scope = null; Status = "";
+        seriesId = series; bookId = book; Lens = new(null, null, null); Result = null; Scope = null; Status = "";
         Changed?.Invoke();
     }
 

@@ -30,16 +30,26 @@ public partial class ContinuityView : UserControl
         var decisions = await data.ListKnowledgeDecisionsAsync(ownerSeries);
         var grant = await service.CaptureAsync(ownerSeries);
         if (!Active()) return;
-        ExtractedEvidenceCards.Children.Clear();
-        foreach (var claim in claims.Where(c => !c.Superseded))
+        // Saves an author decision, then re-renders (KnowledgeDecisionSave in ContinuityView.3.cs).
+        Task Decide(Guid claimId, Func<Task> save) => GuardAsync(async () =>
         {
-            var entity = entities.Single(e => e.Id == claim.SubjectId);
+            await save();
+            if (!Active()) return;
+            knowledgeDrafts.Remove(claimId);
+            await RenderKnowledgeAsync();
+            LiveTranslation.SetText(Status, () => L10n.T("Author knowledge decision saved."));
+            Saved?.Invoke();
+        });
+        ExtractedEvidenceCards.Children.Clear();
+        foreach (var claim in claims)
+        {
+            var entity = entities.Single(e => e.Id == claim.EntityId);
             var decision = decisions.FirstOrDefault(d => d.ClaimId == claim.Id);
             var value = decision?.Current.Correction ?? claim.Assertion;
             if (!knowledgeDrafts.TryGetValue(claim.Id, out var facts) || !facts.Dirty) knowledgeDrafts[claim.Id] = facts = new(value, entities, claims, claim.Id);
             if (facts.Dirty && facts.Card is not null) { ExtractedEvidenceCards.Children.Add(facts.Card); continue; }
             var stack = new StackPanel { Spacing = 9 };
-            stack.Children.Add(Label(entity.Name, bold: true));
+            stack.Children.Add(Label(entity.Name, heading: true));
             stack.Children.Add(LiveTranslation.Text(Label(L10n.T("Provisional identity · matching names may refer to different people.")), () => L10n.T("Provisional identity · matching names may refer to different people.")));
             if (entity.Kind == "character")
             {
@@ -47,18 +57,13 @@ public partial class ContinuityView : UserControl
                 var choices = new[] { new IdentityChoice(null, "Unlinked identity") }.Concat(chars.Select(e => new IdentityChoice(e.Id, e.Title))).ToArray();
                 var links = new ComboBox { Name = "KnowledgeCharacterLink", HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = choices };
                 LiveTranslation.Name(links, () => L10n.T("Link to saved character"));
-                links.SelectedItem = links.Items.OfType<IdentityChoice>().FirstOrDefault(c => c.Id == entity.ProjectIdentityId) ?? links.Items[0];
+                links.SelectedItem = links.Items.OfType<IdentityChoice>().FirstOrDefault(c => c.Id == entity.ReferenceId) ?? links.Items[0];
                 var saveLink = LiveTranslation.Content(new Button { Name = "KnowledgeSaveCharacterLink", Tag = entity.Id, Content = L10n.T("Save identity link") }, () => L10n.T("Save identity link"));
                 saveLink.Click += async (_, _) =>
                 {
                     if (!Active()) return;
-                    bool ok; string error;
-                    if (links.SelectedItem is not IdentityChoice character || character.Id == null)
-                        (ok, error) = await LibraryActionRunner.Run(service.UnlinkCharacterAsync(ownerSeries, entity.Id));
-                    else
-                        (ok, error) = await LibraryActionRunner.Run(service.LinkCharacterAsync(ownerSeries, entity.Id, character.Id.Value));
-                    if (!Active()) return;
-                    await ReloadAfterKnowledgeMutationAsync(ok, error);
+                    var character = (links.SelectedItem as IdentityChoice)?.Id;
+                    await Decide(claim.Id, () => data.SaveKnowledgeEntityAsync(entity with { ReferenceId = character }));
                 };
                 stack.Children.Add(LiveTranslation.Text(Label(L10n.T("Link to saved character")), () => L10n.T("Link to saved character")));
                 stack.Children.Add(links);
@@ -76,35 +81,29 @@ public partial class ContinuityView : UserControl
             {
                 var row = new StackPanel { Spacing = 5 };
                 row.Children.Add(Label($"“{evidence.Quote}”"));
-                var entry = await analysis.ListBookAnalysisChunksAsync(claim.RunId);
-                var chapterTitle = entry.First(c => c.Plan.ChapterOrdinal == evidence.ChapterOrdinal).Plan.ChapterTitle;
+                var chapters = await owner.ListChaptersAsync(claim.BookId);
+                var chapterTitle = chapters.FirstOrDefault(c => c.Id == evidence.ChapterId)?.Title ?? "";
                 row.Children.Add(Label(chapterTitle));
-                row.Children.Add(LiveTranslation.Header(new Expander { Header = L10n.T("Source details"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = LiveTranslation.Text(Label(""), () => $"{chapterTitle} · {evidence.Section} · {evidence.ChapterOrdinal} · “{evidence.Quote}”") }, () => L10n.T("Source details")));
+                row.Children.Add(LiveTranslation.Header(new Expander { Header = L10n.T("Source details"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = LiveTranslation.Text(Label(""), () => L10n.F("Original source: {0} · UTF16 {1} · {2}", chapterTitle, evidence.Offset, evidence.SourceHash)) }, () => L10n.T("Source details")));
                 var eligible = await service.EvidenceEligibleAsync(grant, [evidence]);
                 var open = LiveTranslation.Content(new Button { Name = "KnowledgeOpenSource", Tag = claim.Id, Content = L10n.T("Open exact source"), IsEnabled = eligible }, () => L10n.T("Open exact source"));
-                open.Click += (_, _) =>
+                open.Click += async (_, _) =>
                 {
-                    if (!Active()) return;
-                    var selected = grant.Chapters.Values.FirstOrDefault(c => c.Plan.BookId == claim.BookId && c.Plan.ChapterOrdinal == evidence.ChapterOrdinal);
-                    if (selected is null)
-                    {
-                        status.Text = L10n.T("Source is no longer eligible for the current active context.");
-                        return;
-                    }
-                    var storyId = string.IsNullOrWhiteSpace(selected.Plan.StoryId) ? LocalMetadata.StoryId : selected.Plan.StoryId;
-                    navigator("WorkspaceReview", (LocalMetadata.ExactIdentityArea, new ExactStoryIdentity(storyId, claim.BookId, selected.Plan.ChapterOrdinal, evidence.Quote)));
+                    if (!Active() || !await CanLeaveAsync()) return;
+                    if (OpenKnowledgeSource is null || !await OpenKnowledgeSource(claim.BookId, evidence))
+                        LiveTranslation.SetText(Status, () => L10n.T("This source changed or was removed. The original quotation is retained."));
                 };
                 row.Children.Add(open);
                 if (!eligible)
                 {
                     row.Children.Add(LiveTranslation.Text(Label(L10n.T("Historical evidence · unavailable to current context")), () => L10n.T("Historical evidence · unavailable to current context")));
-                    bool currentBookActive = (await owner.ListChaptersAsync(claim.BookId)).Any(c => c.Ordinal == evidence.ChapterOrdinal);
+                    bool currentBookActive = chapters.Any(c => c.Id == evidence.ChapterId);
                     if (currentBookActive)
                     {
                         var openChapter = LiveTranslation.Content(new Button { Name = "KnowledgeOpenCurrentChapter", Content = L10n.T("Open current chapter") }, () => L10n.T("Open current chapter"));
-                        openChapter.Click += (_, _) =>
+                        openChapter.Click += async (_, _) =>
                         {
-                            if (Active()) navigator(workspaceArea, null);
+                            if (Active() && await CanLeaveAsync()) SourceRequested?.Invoke(claim.BookId, evidence.ChapterId);
                         };
                         row.Children.Add(openChapter);
                     }
@@ -141,23 +140,12 @@ public partial class ContinuityView : UserControl
             save.Click += async (_, _) =>
             {
                 if (!Active()) return;
-                if (!facts.Ready()) return;
-                var input = facts.Correction(claim);
-                var (ok, error) = await LibraryActionRunner.Run(service.CorrectFactAsync(ownerSeries, claim.Id, input!));
-                if (!Active()) return;
-                await ReloadAfterKnowledgeMutationAsync(ok, error);
+                await Decide(claim.Id, () => data.DecideKnowledgeAsync(claim.Id, "corrected", facts.Assertion(), facts.Note.Text ?? "", decision?.Revision ?? 0));
             };
-            Task change(string decision) => service.DecideAsync(ownerSeries, claim.Id, decision);
-            async void Decide(string decision)
-            {
-                if (!Active()) return;
-                var (ok, error) = await LibraryActionRunner.Run(change(decision));
-                if (!Active()) return;
-                await ReloadAfterKnowledgeMutationAsync(ok, error);
-            }
-            reject.Click += (_, _) => Decide("rejected");
-            confirm.Click += (_, _) => Decide("confirmed");
-            reopen.Click += (_, _) => Decide("unconfirmed");
+            Task change(string choice) => Decide(claim.Id, () => data.DecideKnowledgeAsync(claim.Id, choice, null, facts.Note.Text ?? "", decision?.Revision ?? 0));
+            reject.Click += async (_, _) => { if (Active()) await change("rejected"); };
+            confirm.Click += async (_, _) => { if (Active()) await change("confirmed"); };
+            reopen.Click += async (_, _) => { if (Active()) await change("unconfirmed"); };
             if (!Active()) return;
             facts.Card = new Border { Classes = { "settingsCard" }, Padding = new Thickness(16), Child = stack };
             ExtractedEvidenceCards.Children.Add(facts.Card);

@@ -44,6 +44,8 @@ public partial class ContinuityView : UserControl
     public event Action<Guid, IReadOnlyList<Guid>, Guid>? TimelineRetryRequested;
 
     public Guid SeriesId => seriesId;
+    // Forgets the shown series when its window closes, so late loads are dropped and the next open starts afresh.
+    public void SelectSeries(Guid id) => seriesId = id;
     public bool IsBusy => busy;
     public string AnalysisStatus => Status.Text ?? "";
     public string Area => area;

@@ -27,6 +27,16 @@ public sealed class ChatComposer : TextBox
 
     protected override Type StyleKeyOverride => typeof(TextBox);
 
+    public ChatComposer()
+    {
+        AddHandler(KeyDownEvent, OnComposerKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        KeyUp += OnComposerKeyUp;
+        LostFocus += OnComposerLostFocus;
+    }
+
+    /// <summary>Forgets a held or composition-closing Enter, so the next Enter submits.</summary>
+    public void ClearUnsent() => enterHeld = committing = false;
+
     /// <summary>Raised for Enter, or Meta/Control+Enter, pressed outside an
     /// input-method composition and not held down.</summary>
     public event Action? SubmitRequested;

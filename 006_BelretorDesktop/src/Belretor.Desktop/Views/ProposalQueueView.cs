@@ -169,6 +169,16 @@ public sealed partial class ProposalQueueView : UserControl
             && (wanted is null || proposalState == wanted)
             && (bookKey is null || bookId?.ToString() == bookKey);
     }
+    void Render()
+    {
+        cards.Children.Clear();
+        if (library is not { } sourceLibrary) return;
+        foreach (var proposal in durable.Where(p => Matches(p.Kind, p.BookId, p.State)))
+            Add(new ProposalReviewCard(sourceLibrary, proposal));
+        foreach (var proposal in legacy.Where(p => Matches(p.Proposal.EntryType, p.BookId, p.Proposal.State)))
+            Add(new ProposalReviewCard(sourceLibrary, proposal));
+        earlier.IsVisible = nextDurable is not null || nextLegacy is not null;
+    }
     void Add(ProposalReviewCard card)
     {
         var sourceLibrary = library; var series = seriesId; var hostOwner = OwnsHost; var presentation = ownership;

@@ -43,7 +43,7 @@ public partial class PulseView : UserControl
         PulseDecisionHistory.Children.Clear();
         if (PulseDecisionDisclosure.IsExpanded) RenderDecisionHistory();
         currentChapterHashes = currentBodies.ToDictionary(entry => entry.Key, entry => entry.Value.ContentHash);
-        var map = sources.ToDictionary(source => source.ChunkId);
+        var map = sources.ToDictionary(source => source.Id);
         var ordered = renderRun.Plan.Where(map.ContainsKey).Select(id => map[id]).ToArray();
         var chapterBodies = currentBodies.ToDictionary();
         // The chapter rail and chronological tracks share this axis. When the stored
@@ -53,16 +53,17 @@ public partial class PulseView : UserControl
         var renderChapters = currentChapters;
         if (ordered.Length > 0)
         {
-            renderChapters = ordered.GroupBy(source => source.SourceId).Select(group =>
+            renderChapters = ordered.GroupBy(source => source.ChapterId).Select(group =>
             {
                 var first = group.First();
                 var live = currentChapters.FirstOrDefault(candidate => candidate.Id == group.Key);
-                int wordCount = live?.WordCount ?? group.Sum(source => source.WordCount);
+                int wordCount = live?.WordCount ?? group.Sum(source => source.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length);
                 return new LocalChapterSummary(
+                    first.ChapterId,
                     chapterBodies.GetValueOrDefault(group.Key)?.BookId ?? renderBook.Id,
-                    first.SourceId,
                     live?.Title ?? L10n.T("Removed chapter"),
-                    live?.Position ?? int.MaxValue,
+                    live?.SortOrder ?? int.MaxValue,
+                    live?.Revision ?? 0,
                     wordCount);
             }).ToArray();
         }
@@ -70,7 +71,7 @@ public partial class PulseView : UserControl
         bool changed = renderRun.SourceHashes.Count != liveIds.Count()
             || renderRun.SourceHashes.Any(pair =>
                 currentChapterHashes.TryGetValue(pair.Key, out var hash) && hash != pair.Value)
-            || (ordered.Length > 0 && !ordered.Select(source => source.SourceId).Distinct().SequenceEqual(liveIds));
+            || (ordered.Length > 0 && !ordered.Select(source => source.ChapterId).Distinct().SequenceEqual(liveIds));
         UpdateRetry();
         PulseResults.IsVisible = true;
         PulsePoints.Children.Clear();
@@ -81,24 +82,24 @@ public partial class PulseView : UserControl
             PulseInterpretationDisclosure.IsExpanded = true;
         }
         LiveTranslation.SetText(PulseInterpretationDate, () =>
-            RenderedAt is { } time
-                ? L10n.T("Last rendered {0}", time.ToLocalTime().ToString("g", CultureInfo.CurrentCulture))
+            renderRun.CreatedAt is { } time
+                ? L10n.F("Last rendered {0}", time.ToLocalTime().ToString("g", CultureInfo.CurrentCulture))
                 : L10n.T("Not rendered yet"));
         PulseOriginalOutput.Children.Clear();
-        var originalOrdered = ordered.Where(source => source.Kind == LocalChunkKind.Chapter).ToArray();
+        var originalOrdered = ordered.Where(source => source.Kind == "pulse").ToArray();
         originalSources = originalOrdered;
         originalSourcePage = 0;
         if (PulseOriginalDisclosure.IsExpanded) LoadOriginalOutputPage();
-        var latestChapters = ordered.Where(source => source.Kind == LocalChunkKind.Chapter).ToArray();
+        var latestChapters = ordered.Where(source => source.Kind == "pulse").ToArray();
         var latestPassage = latestChapters.Length == 1 ? latestChapters[0] : null;
         LiveTranslation.SetText(PulseSummarySource, () => latestPassage is not null
-            ? L10n.T("Summary of {0}", latestPassage.Excerpt)
+            ? L10n.F("Summary of {0}", latestPassage.ChapterTitle)
             : L10n.T("Summary"));
         PulseSummarySource.IsVisible = renderRun.Summary.Length > 0;
         PulseSummary.Text = renderRun.Summary;
-        LiveTranslation.SetText(PulseCoverage, () => L10n.T("{0} passage analyses · {1} words",
-            renderRun.CoveredPassages, renderRun.CoveredWords.ToString("N0", CultureInfo.CurrentCulture)));
-        LiveTranslation.SetText(PulseFreshness, () => !RenderedAt.HasValue ? L10n.T("Status: queued")
+        LiveTranslation.SetText(PulseCoverage, () => L10n.F("{0} passage analyses · {1} words",
+            renderRun.CompletedChunks.Count, ordered.Where(source => renderRun.CompletedChunks.Contains(source.Key)).Sum(source => source.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length).ToString("N0", CultureInfo.CurrentCulture)));
+        LiveTranslation.SetText(PulseFreshness, () => renderRun.State == "running" ? L10n.T("Status: queued")
             : changed ? L10n.T("Status: outdated")
             : L10n.T("Status: current"));
         if (renderRun.Error.Length > 0)
@@ -109,7 +110,7 @@ public partial class PulseView : UserControl
         {
             double width = Math.Max(150, chapter.WordCount * 1200.0 / total);
             var button = new Button { Content = new TextBlock { Text = chapter.Title, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, Width = width, MinHeight = 52 };
-            button.Click += (_, _) => { selectedChapter = chapter.Id; selectedScene = null; ChapterSelectionRequested?.Invoke(chapter.Id); Render(); };
+            button.Click += async (_, _) => { if (await CanLeaveAsync()) SourceRequested?.Invoke(renderBook.Id, chapter.Id); };
             chapterTrack.Children.Add(button);
         }
         PulseCanvas.Children.Add(chapterTrack);
@@ -123,9 +124,9 @@ public partial class PulseView : UserControl
                 var marker = new Button { Content = "│", Width = 22, Height = 26,
                     Padding = new Avalonia.Thickness(0), Classes = { "quiet" } };
                 LiveTranslation.Tip(marker, () => L10n.T("Open this scene in the manuscript"));
-                LiveTranslation.Name(marker, () => L10n.T("Open scene at {0}", scene.OffsetWords));
+                LiveTranslation.Name(marker, () => L10n.F("Open scene at {0}", scene.OffsetWords));
                 Canvas.SetLeft(marker, Math.Clamp(scene.OffsetWords * width / Math.Max(1, chapter.WordCount), 0, width - 22));
-                marker.Click += (_, _) => { selectedChapter = chapter.Id; selectedScene = scene.Id; ChapterSelectionRequested?.Invoke(chapter.Id); Render(); };
+                marker.Click += async (_, _) => { if (await CanLeaveAsync()) SourcePositionRequested?.Invoke(renderBook.Id, chapter.Id, scene.OffsetWords); };
                 row.Children.Add(marker);
             }
             sceneTrack.Children.Add(row);
@@ -153,16 +154,16 @@ public partial class PulseView : UserControl
                     Canvas.SetLeft(marker, Math.Clamp(point.OffsetWords / (double)Math.Max(1, chapter.WordCount) * (width - 30), 0, width - 30));
                     Canvas.SetTop(marker, 56 - point.Value * 5.2);
                     ToolTip.SetTip(marker, point.Note);
-                    LiveTranslation.Name(marker, () => L10n.T("Pulse {0}: {1}/10", L10n.T(
+                    LiveTranslation.Name(marker, () => L10n.F("Pulse {0}: {1}/10", L10n.T(
                             char.ToUpperInvariant(point.Track[0]) + point.Track[1..]), point.Value));
-                    marker.Click += (_, _) => { selectedChapter = chapter.Id; selectedScene = point.SceneId; chapterBodyHash = currentBodies[chapter.Id].ContentHash; ChapterSelectionRequested?.Invoke(chapter.Id); PassageSelected?.Invoke(Passage(chapter.Id, point.OffsetWords, 200), point.Track); Render(); };
+                    marker.Click += async (_, _) => await OpenPointSourceAsync(renderBook.Id, point, chapterBodies.GetValueOrDefault(point.ChapterId));
                     lane.Children.Add(marker);
                 }
                 rowLane.Children.Add(lane);
             }
             PulseCanvas.Children.Add(rowLane);
         }
-        foreach (var point in renderRun.Points.OrderBy(point => CanonicalChapterIndex(point.ChapterId))
+        foreach (var point in renderRun.Points.OrderBy(point => renderChapters.Select(chapter => chapter.Id).ToList().IndexOf(point.ChapterId))
             .ThenBy(point => point.OffsetWords))
         {
             var panel = new StackPanel { Spacing = 6 };
@@ -187,13 +188,13 @@ public partial class PulseView : UserControl
                 }, () => L10n.T("Out of date — the manuscript has changed since this analysis.")));
             var gap = new WrapPanel { Classes = { "actions" } };
             var edit = LiveTranslation.Content(new Button { Content = L10n.T("Edit point"), Classes = { "quiet", "compact" } }, () => L10n.T("Edit point"));
-            edit.Click += (_, _) => EditPointRequested?.Invoke(point);
+            edit.Click += async (_, _) => { if (await CanLeaveAsync()) LoadPoint(point); };
             gap.Children.Add(edit);
             var source = LiveTranslation.Content(new Button { Content = L10n.T("Open source"), Classes = { "quiet", "compact" } }, () => L10n.T("Open source"));
-            source.Click += (_, _) => { selectedChapter = point.ChapterId; selectedScene = point.SceneId; chapterBodyHash = currentBodies[point.ChapterId].ContentHash; ChapterSelectionRequested?.Invoke(point.ChapterId); PassageSelected?.Invoke(Passage(point.ChapterId, point.OffsetWords), point.Track); };
+            source.Click += async (_, _) => await OpenPointSourceAsync(renderBook.Id, point, chapterBodies.GetValueOrDefault(point.ChapterId));
             gap.Children.Add(source);
             var remove = LiveTranslation.Content(new Button { Content = L10n.T("Remove point"), Classes = { "quiet", "compact" } }, () => L10n.T("Remove point"));
-            remove.Click += (_, _) => RemovePointRequested?.Invoke(point);
+            remove.Click += async (_, _) => await RemovePointAsync(point);
             gap.Children.Add(remove);
             panel.Children.Add(gap);
             PulsePoints.Children.Add(new Border { Classes = { "settingsCard" }, Padding = new Avalonia.Thickness(14), Child = panel });

@@ -14,22 +14,6 @@ using Belretor.Domain;
 namespace Belretor.Desktop.Views;
 
 public partial class PulseView : UserControl {
-	private sealed partial class PointRow {
-		internal async void OpenPoint(object? sender, RoutedEventArgs? e) {
-			if (await hml.hky.CanLeaveAsync()) {
-				hml.hky.LoadPoint(point);
-			}
-		}
-
-		internal async void OpenPointSource(object? sender, RoutedEventArgs? e) {
-			await hml.hky.OpenPointSourceAsync(hml.renderBook.Id, point, hml.chapterBodies.GetValueOrDefault(point.ChapterId));
-		}
-
-		internal async void RemovePoint(object? sender, RoutedEventArgs? e) {
-			await hml.hky.RemovePointAsync(point);
-		}
-	}
-
 	private sealed class PointChoiceMatch {
 		public LocalPulsePoint? point;
 

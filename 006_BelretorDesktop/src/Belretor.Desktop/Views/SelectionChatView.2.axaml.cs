@@ -77,7 +77,7 @@ public partial class SelectionChatView : UserControl
     }
 
     public void FocusComposer() =>
-        Dispatcher.UIThread.Post(FocusQuestionText, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(FocusQuestion, DispatcherPriority.Loaded);
 
     public event Action<ProposalQueueView>? ProposalReviewRequested;
 
@@ -350,7 +350,7 @@ public partial class SelectionChatView : UserControl
             // This branch is the acquisition retry. Reusing IsReopen would
             // copy a passage snapshot onto a different book route whenever
             // its chapter were valid for the selected series.
-            await AttachScopeCoreAsync(owner, selected, context, true, Action, true);
+            await SetScopeAsync(selected, context, Action, owner, true, true);
         else if (historyError is not null)
             await ReadRecentAsync(false);
         else await CheckConnectionAsync(true);

@@ -68,7 +68,7 @@ public partial class SelectionChatView : UserControl
     }
 
     public void Cancel() { InvalidatePendingRequest(); _ = SettleCancelledAsync(); operation = null; }
-    public async Task SettleForShutdownAsync() { InvalidatePendingRequest(); await StopRequestAsync(persist: false); }
+    public async Task SettleForShutdownAsync() { InvalidatePendingRequest(); await StopRequestAsync(); }
     private void InvalidatePendingRequest()
     {
         ForgetUnconfirmedBookEdit();
@@ -88,31 +88,31 @@ public partial class SelectionChatView : UserControl
     }
 
     public Task AttachAsync(ILocalLibrary sourceLibrary, LocalPassageContext passage, string action, bool preserveQuestion = false) =>
-        AttachScopeCoreAsync(sourceLibrary, LocalAgentScope.From(passage), passage, preserveQuestion, action, focusComposer: true);
+        SetScopeAsync(LocalAgentScope.From(passage), passage, action, sourceLibrary, preserveQuestion, focusComposer: true);
 
     public Task AttachScopeAsync(ILocalLibrary sourceLibrary, LocalAgentScope selectedScope,
         LocalPassageContext? source, bool preserveQuestion, bool focusComposer = true) =>
-        AttachScopeCoreAsync(sourceLibrary, selectedScope, source, preserveQuestion, action: "ask", focusComposer);
+        SetScopeAsync(selectedScope, source, "ask", sourceLibrary, preserveQuestion, focusComposer);
 
     private async Task AttachScopeCoreAsync(ILocalLibrary sourceLibrary, LocalAgentScope selectedScope,
         LocalPassageContext? passage, bool preserveQuestion, string action, bool focusComposer = true)
     {
         InvalidatePendingRequest();
         library = sourceLibrary;
-        scope = selectedScope.Normalized();
+        scope = selectedScope;
         context = null;
         history = [];
         references = [];
         durableProposals = [];
         RetainedProposals.IsVisible = false;
-        ReviewQueue.SetQueue(null);
+        ReviewQueue.Invalidate();
         installation = null;
         ConversationHistory.ItemsSource = null;
         if (!preserveQuestion)
             QuestionText.Text = string.Empty;
         QuestionText.ClearUnsent();
         SourceText.Text = StatusText.Text = ReplyText.Text = ScopeText.Text = string.Empty;
-        PassageText.Text = passage?.WholeChapter == true ? passage.Passage.Markdown : passage?.Passage.Text ?? string.Empty;
+        PassageText.Text = passage?.Passage ?? string.Empty;
         PassageCard.IsVisible = ScopeText.IsVisible = true;
         PassageCard.IsExpanded = false;
         PassageCard.Header = passage is null
@@ -278,23 +278,6 @@ public partial class SelectionChatView : UserControl
     }
 
     private async void Send_Click(object? sender, RoutedEventArgs e) => await SendAsync();
-    private async void Rephrase_Click(object? sender, RoutedEventArgs e)
-    {
-        if (generation != undoNavigationGeneration) return;
-        var question = QuestionText.Text; QuestionText.Text = UndoLastReply();
-        try
-        {
-            await SendAsync();
-            if (rememberedBookEdit is not null && rememberedBookEdit == redoBookQuestion)
-                rememberedBookEdit = question;
-        }
-        catch
-        {
-            if (generation == undoNavigationGeneration)
-                QuestionText.Text = question;
-            throw;
-        }
-    }
     private void NoteStoredTurn(string question, bool bookEdit)
     {
         if (rememberedBookEdit is null || bookEdit || question == rememberedBookEdit) return;
@@ -308,410 +291,168 @@ public partial class SelectionChatView : UserControl
     public void PrepareAnalysisQuestion(string kind, string question) { preparedAnalysis = (kind, question); PrepareQuestion(question); }
     private async Task SendAsync(bool requireReplacement = false, CapturedChatSettings? confirmedSettings = null)
     {
-        var scopeGeneration = generation;
-        await OperateChatAsync(scopeGeneration, async (ownerGeneration, _) =>
-        {
-        ContextPassageCard? requestCard = null;
-        BookQuestionRoute? requestRoute = null;
-        RoutedIntent? requestResolved = null;
-        string? requestContent = null;
-        var requestBook = false;
-        var started = false;
-        var retainTruncation = false;
-        LocalPassageContext? source = null;
-        LocalPassageContext? requestSource = null;
-        ILocalAgentLibrary? conversations = null;
+        if (!RefreshSelectedPassage() || operation is not null || library is not ILocalAgentLibrary store
+            || library is not { } sourceLibrary || scope is not { } selected
+            || AgentPicker.SelectedItem is not AgentHarness agent || installation?.Path is not { } path) return;
+        var question = QuestionText.Text ?? "";
+        if (string.IsNullOrWhiteSpace(question)) return;
+        var version = generation;
+        var threadId = conversation?.Id;
+        bool IsCurrent() => version == generation && ReferenceEquals(sourceLibrary, library) && threadId == conversation?.Id;
+        CapturedChatSettings settings;
+        preparingScope = true;
+        UpdateAvailability();
         try
         {
-            var pendingRoute = routing ?? routeCts?.Task;
-            if (pendingRoute is not null)
+            if (PrepareScope is not null && !await PrepareScope())
             {
-                if (routing is null) StatusText.Text = L10n.T("Understanding your request…");
-                try { await pendingRoute; } catch (OperationCanceledException) when (generation != ownerGeneration) { return false; } catch { }
+                if (IsCurrent()) StatusText.Text = L10n.T("Could not prepare the chapter context.");
+                return;
             }
-            source = context; var sourceScope = scope;
-            if (library is not ILocalAgentLibrary agentLibrary || sourceScope is null || installation?.Found != true || installation.Account == AgentAccountState.SignedOut || ownerGeneration != generation) return false;
-            conversations = agentLibrary;
-            requestSource = source;
-            var agent = (AgentPicker.SelectedItem as AgentHarness)!;
-            requestCard = preparedCard;
-            preparedCard = null;
-            if (pendingUndo is not null) pendingUndo.NewerReplyAccepted = true;
-            pendingUndo = null;
-            ReviewQueue.Invalidate();
-            var completedUndo = requestCard is null ? await undo.RequestForThreadAsync(library, conversation?.Id) : null;
-            if (ownerGeneration != generation) return false;
-            PendingTurn.IsVisible = true; Progress.IsVisible = true; EarlierButton.IsEnabled = false; UpdateAvailability();
-            if (preparedBookEdit is null) preparedBookEdit = (QuestionText.Text.Trim(), DraftFingerprint());
-            var completedSnapshot = requestCard is null ? await BookEditSnapshot.CaptureAsync(library as ILocalBookEditLibrary, completedUndo!.Value.Event, ownerCts!.Token) : null;
-            if (ownerGeneration != generation) return false;
-            if (completedSnapshot is not null && !HasPendingBookEdit(ownerGeneration)) return false;
-            var replacementPrepared = false;
-            if (requireReplacement && !examplesReplaced)
-            {
-                var replacement = await examples.RequestAsync(() => true);
-                if (ownerGeneration != generation)
-                {
-                    if (replacement.Replacement is { Error: null, Replaced: true, Content: { } content } route)
-                        await undo.RestoreCanceledReplacementAsync(library, route.ConversationId, route.UserTurn, route.EventType, content, route.RequestText, route.RequestHash, completedSnapshot?.RunId, route.AnalysisAttempt);
-                    return false;
-                }
-                if (replacement.Replacement is { Error: null, Replaced: true, Content: { } replaced } replacedRoute)
-                {
-                    var response = JsonSerializer.Serialize(new LocalAgentResponse("update-chapter", null, T(examples.Kind == "examples" ? "Example" : "Rule"), replaced, null), JsonDefaults.Indented);
-                    conversations.RecordCorrectionVisible(replacedRoute.UserContent!, response, replacedRoute.EventType!, replacedRoute.RequestText!, replacedRoute.RequestHash!, replacedRoute.ConversationId);
-                    completedUndo = new UndoReplyRequest(replacedRoute.EventType!, replacedRoute.RequestText!, replacedRoute.RequestHash!, replacementPrepared: true, analysisAttempt: replacedRoute.AnalysisAttempt);
-                    replacementPrepared = true;
-                }
-                else if (replacement.IgnoreTemplateValidation)
-                {
-                    FileComparer = new DraftComparer(examples.After, DraftFingerprint());
-                    caps[examples.Key] = examples.After;
-                }
-                else return false;
-            }
-            var question = BuildQuestion(); if (ownerGeneration != generation) return false;
-            if (string.IsNullOrWhiteSpace(question)) return false;
-            var replyDirect = ReplyText.SelectedText;
-            if (string.IsNullOrWhiteSpace(replyDirect)) replyDirect = ReplyText.Text;
-            if (ownerGeneration != generation)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                return false;
-            }
-            ReplyText.IsVisible = true;
-            var capturedSettings = confirmedSettings ?? await CaptureChatSettingsAsync(source);
-            if (capturedSettings is null)
-            {
-                if (ownerGeneration == generation && source is not null)
-                {
-                    await RestorePreparedBookEditAsync(ownerGeneration);
-                    StatusText.Text = L10n.T("Could not prepare the chapter context.");
-                }
-                return false;
-            }
-            if (ownerGeneration != generation)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                return false;
-            }
-            if (!IsAttachedPlot(replyDirect, source)) finalChoice = replyDirect; ReplyText.IsVisible = true;
-            var replyUntracked = ReplyText.SelectedText;
-            if (string.IsNullOrWhiteSpace(replyUntracked)) replyUntracked = ReplyText.Text;
-            if (ownerGeneration != generation)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                return false;
-            }
-            if (!IsAttachedPlot(replyUntracked, source)) finalChoice = replyUntracked;
-            StatusText.Text = L10n.T("Preparing the conversation…");
-            var storedQuestion = requestSource is not null && requestSource.WholeChapter
-                ? string.Format(CultureInfo.CurrentCulture, L10n.T("Whole chapter attached{0}."), scope.AttachmentSuffix()) + Environment.NewLine + QuestionText.Text.Trim()
-                : requestSource is not null
-                    ? string.Format(CultureInfo.CurrentCulture, L10n.T("Passage 1 of {0} attached{1}."), Math.Max(1, requestSource.PassageNumber),
-                        scope.AttachmentSuffix()) + Environment.NewLine + QuestionText.Text.Trim()
-                    : QuestionText.Text.Trim();
-            capturedSettings = capturedSettings with { StoredQuestion = storedQuestion };
-            if (ownerGeneration != generation)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                return false;
-            }
-            requestSource = source;
-            started = true;
-            var selectedIntent = selectedIntentFor(Action);
-            requestResolved = requestRoute?.Normalized()
-                ?? ResolvedPlan(Action, bookQuestion: false, selectedIntent, requestSource?.WholeChapter == true, null);
-            requestBook = false;
-            if (requestResolved.Kind == RoutedIntentKind.Book)
-            {
-                if (BookAnalysisRequested is null || sourceScope.Kind != LocalAgentScope.SeriesKind)
-                    throw new InvalidOperationException(L10n.T("Full-book answers are unavailable in this library."));
-                profileExchange = new ExecutionProfileExchange<AgentHarness>(this);
-                requestBook = true;
-                requestContent = question;
-                return await FinishBookRequestAsync(agent, Action, question, selectedIntent, requestResolved, profileExchange, ownerGeneration, BookAnalysisRequested, suppressReplay: false, capturedSettings with { StoredQuestion = ApplyBookRequest(capturedSettings.StoredQuestion) });
-            }
-            var completedPlanGeneration = requestResolved.Generation;
-            if (ownerGeneration != generation)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                return false;
-            }
-            var completedRetainedScope = retainedScope;
-            var completedRetainedContext = retainedContext;
-            var settingsForGeneration = capturedSettings;
-            var completedPrepared = preparedAnalysis;
-            var cts = ownerCts; var timeout = new System.Timers.Timer(TimeSpan.FromSeconds(Math.Max(1, settingsForGeneration.RequestTimeoutMinutes) * 60.0)) { AutoReset = false };
-            timeout.Elapsed += (_, _) => UIThreadAssert(() => { if (generation == ownerGeneration && !cts!.IsCancellationRequested) { StatusText.Text = L10n.T("The agent request timed out. The conversation is still open."); Cancel(); } });
-            timeout.Start();
-            LocalAgentTurn completed;
-            try
-            {
-                var model = await JsonSerializer.DeserializeAsync<LocalAgentModelContract>(testAgentStream ?? settingsForGeneration.Agent.Transport.CreateResultStream(testReply)!,
-                    new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true }, cts!.Token) ?? throw new InvalidOperationException(L10n.T("The agent returned an empty reply."));
-                var reusablePreparedAnalysis = completedPrepared is not null
-                    && completedPlanGeneration == this.prepareCancellation?.Generation
-                    && this.prepareCancellation.BeginApply(ownerGeneration);
-                if (!reusablePreparedAnalysis)
-                    model = model with { Kind = "read" };
-                var responseValidator = updateResponseValidator ?? ((_, _) => (true, ""));
-                var modelForStorage = model;
-                var validated = await UpdateValidationCoordinator.ValidateAndAssignAsync(
-                    ownerGeneration,
-                    () => ownerGeneration == generation && requestSource == source,
-                    () => responseValidator(modelForStorage, sourceScope),
-                    ownerCts!.Token);
-                (bool Accepted, string Message) = validated.Result;
-                if (!validated.CurrentBeforeCallback || ownerGeneration != generation || requestSource != source)
-                    return false;
-                var storedKind = this.prepareCancellation is not null ? "update-book" : model.Kind;
-                if (selectedIntent is not AgentProfileKind.Read and not
-                    AgentProfileKind.Prepare || (!Accepted && this.prepareCancellation is null))
-                {
-                    var applied = JsonSerializer.Serialize(model with { Kind = AgentResponseTransport.KindForPlot(storedKind) }, JsonDefaults.Indented);
-                    var result = Accepted ? await (library as ILocalProposalWorkLibrary)!.StoreFileChangeProposalIfCurrentAsync(
-                        ownerGeneration,
-                        settingsForGeneration.Timeline.Id,
-                        settingsForGeneration.Workflow.Id,
-                        settingsForGeneration.Agent.Id,
-                        () => ownerGeneration == generation && requestSource == source,
-                        branch => library is ILocalAgentLocatorLibrary locators
-                            ? locators.GetAgentConversationByLocatorAsync(sourceScope.Locator(), branch, cts!.Token)
-                            : library.GetAgentConversationAsync(sourceScope.BookId!.Value, branch, cts!.Token),
-                        async (branch, ct) => this.prepareCancellation is not null || library is not ILocalAgentLocatorLibrary locators
-                            ? await library.CreateAgentConversationAsync(this.prepareCancellation?.Target.BookId ?? sourceScope.BookId!.Value, this.prepareCancellation?.Timeline.Id ?? settingsForGeneration.Timeline.Id, this.prepareCancellation?.Workflow.Id ?? settingsForGeneration.Workflow.Id, this.prepareCancellation is null ? settingsForGeneration.Agent.Id : "codex", branch, TextSource.Snapshot((await library.GetChapterEditAsync(sourceScope.BookId!.Value, sourceScope.ChapterId!.Value, ct))?.Markdown ?? "", "untrusted-book"), ct)
-                            : await locators.CreateAgentConversationForLocatorAsync(sourceScope.Locator(), this.prepareCancellation?.Target ?? sourceScope.Target(), this.prepareCancellation?.Timeline.Id ?? settingsForGeneration.Timeline.Id, this.prepareCancellation?.Workflow.Id ?? settingsForGeneration.Workflow.Id, this.prepareCancellation is null ? settingsForGeneration.Agent.Id : "codex", branch, TextSource.Snapshot((await library.GetChapterEditAsync((await library.GetChapterAsync(sourceScope.ChapterId!.Value, ct))!.BookId, sourceScope.ChapterId.Value, ct))?.Markdown ?? "", "untrusted-book"), ct),
-                        async (branchConversationId, ct) => { if (this.prepareCancellation is ChapterExtractionPurpose extraction) await ChapterExtraction.FailClaimedIfCurrentAsync(library, extraction, branchConversationId, sourceScope.BookId!.Value, sourceScope.ChapterId!.Value, ct); },
-                        conversationId => LatestBookEditProposal(conversationId, storedQuestion, question, applied, capturedSettings),
-                        (branchConversationId, ct) => completedRetainedScope is null
-                            ? Task.FromResult(false)
-                            : RetainPreviousFileProposalsInBranchAsync(completedRetainedContext!.Chapter.Id, branchConversationId, ownerGeneration, ct),
-                        cts!.Token)
-                    : ConversationThread.StoredProposal.Rejected;
-                    if (result.Invalidated || ownerGeneration != generation)
-                        return false;
-                    if (result.Stored && completedRetainedScope is not null && requestSource is not null)
-                        durableProposals = await library.ListCurrentProposalsForPassageAsync(requestSource.Chapter.Id, cts.Token);
-                    if (result.Stored) { var v = await undo.RequestForThreadAsync(library, result.ConversationId); if (v is not null) { var a = v.Value; v = a with { BookEditSnapshot = completedSnapshot }; conversations.RecordVisible(result.UserContent!, result.AssistantContent!, a.EventType, a.RequestText, a.RequestHash, result.ConversationId); completedUndo = v; } }
-                    if (this.prepareCancellation is null)
-                        completed = Accepted ? ConversationThread.StoredProposal.Accepted(result.ConversationId) : ConversationThread.StoredProposal.Rejected;
-                    else if (result.Stored)
-                        completed = ConversationThread.StoredProposal.Accepted(result.ConversationId);
-                    else if (Accepted)
-                        return false;
-                    else
-                        try
-                        {
-                            completed = await localThreads.AppendFailedBookUpdateAsync(
-                                library,
-                                localThreadScope,
-                                turn => PreviewGeneratedAsync(turn, DraftFingerprint(), ownerGeneration),
-                                ownerGeneration,
-                                () => ownerGeneration == generation,
-                                BookQuestionRoute.ModelStates.RetainedPreview,
-                                ConversationThread.UnsureBookUpdateMessage,
-                                preparedQuestion: storedQuestion,
-                                preparedResponse: applied,
-                                conversationId: conversation?.Id,
-                                cancellation: cts!.Token);
-                        }
-                        catch when (generation == ownerGeneration)
-                        {
-                            return false;
-                        }
-                    if (result.Invalidated || generation != ownerGeneration)
-                        return false;
-                    if (this.prepareCancellation is not null
-                        && requestSource?.Chapter is { } chapter
-                        && result.ConversationId.HasValue)
-                        await ChapterExtraction.CommitAsync(library!, chapter.BookId, chapter.Id, result.ConversationId.Value, $"{this.prepareCancellation.Timeline.Id}-{ownerGeneration}", DraftFingerprint());
-                }
-                else
-                {
-                    var completedPreview = requestSource is not null
-                        ? await library.SavePendingAsync(requestSource.Id, DraftFingerprint(), storedQuestion, question, JsonSerializer.Serialize(model with { Kind = NormalizeModelKind(model.Kind, Action, source?.WholeChapter == true) }), capturedSettings.Timeline.Id, capturedSettings.Workflow.Id, capturedSettings.Agent.Id, ownerCts!.Token, capturedSettings.RequestBudget) : null;
-                    if (preparedBookEdit is not null && completedPreview is { ConversationId: { } editorConversationId })
-                    {
-                        conversations.RecordVisible(storedQuestion, JsonSerializer.Serialize(model with { Kind = NormalizeModelKind(model.Kind, Action, source?.WholeChapter == true) }), SelectedUndoEvent(Action), question, preparedBookEdit.Value.RequestHash, editorConversationId);
-                        var promotedUndo = (await undo.RequestForTurnAsync(library, editorConversationId, editorConversationId, null, storedQuestion, ownerCts.Token))!.Value;
-                        promotedUndo = promotedUndo with { BookEditSnapshot = completedSnapshot, RequestText = preparedBookEdit.Value.RequestText, PopulatesComposer = preparedBookEdit.Value.PopulatesComposer };
-                        if (preparedBookEdit.Value.Fingerprint == completedPreview.Fingerprint)
-                            completedUndo = promotedUndo with { ReplyText = completedPreview.Editor };
-                        else
-                        {
-                            await undo.SupersedeWithPromotedDraftAsync(library, promotedUndo, ownerCts.Token);
-                            RetainInUndo();
-                        }
-                    }
-                    completed = ConversationThread.StoredProposal.Rejected;
-                }
-            }
-            catch (OperationCanceledException) when (cts!.IsCancellationRequested)
-            {
-                if (replacementPrepared)
-                    await undo.RestoreCanceledReplacementAsync(library, conversation?.Id, ConversationThread.LatestUserTurn(history), completedUndo!.Value.EventType, replyDirect!, completedUndo.Value.RequestText, completedUndo.Value.RequestHash, completedSnapshot?.RunId, completedUndo.Value.AnalysisAttempt);
-                if (generation != ownerGeneration)
-                    return false;
-                throw;
-            }
-            finally { timeout.Stop(); timeout.Dispose(); }
-            if (ownerGeneration != generation) return false;
-            if (!completed.ReplaceDraftAndIgnorePreview) finalChoice = replyDirect;
-            var validAnalysis = true;
-            if (preparedAnalysis.HasValue && completed.AgentSucceeded)
-            {
-                var prepared = preparedAnalysis.Value; preparedAnalysis = null;
-                validAnalysis = prepared.Kind == "completed-book-edit";
-                if (!DraftFingerprint().Equals(prepared.Kind))
-                {
-                    FileComparer = new DraftComparer(prepared.Question, DraftFingerprint());
-                    caps[prepared.Kind] = prepared.Question;
-                }
-            }
-            if (ownerGeneration != generation) return false;
-            var restored = UndoActive(source);
-            if (!restored)
-            {
-                if (!completed.ReplaceDraftAndIgnorePreview)
-                    FileComparer = new DraftComparer(replyDirect, DraftFingerprint());
-                else if (source is null && ActiveBookQuestionRoute() is { State: BookQuestionRoute.ModelStates.RetainedPreview } retainedRoute && retainedScope is not null
-                    && localThreads.VerifyPreviewProvenance(previewProvenance, completed.ConversationId, DraftFingerprint(), retainedRoute.ConversationRequestSequence))
-                    await PreviewGeneratedAsync(history[^1], DraftFingerprint(), ownerGeneration);
-                else
-                    RetainInUndo();
-            }
-            if (ownerGeneration != generation) return false;
-            var stored = library is not null && completed.ConversationId.HasValue
-                ? (await conversations.GetThreadAsync((await library.GetChapterAsync(source?.Chapter.Id ?? sourceScope.ChapterId!.Value, ownerCts!.Token))!.BookId, completed.ConversationId.Value, ownerCts.Token))?.Turns ?? [] : [..history];
-            if (ownerGeneration != generation) return false;
-            if (!validAnalysis)
-            {
-                await FailureRecovery.CancelAndMaybeRestoreAsync(OperateChatAsync, library, completed.ConversationId, preparedAnalysis!.Value.Kind, ownerGeneration);
-                if (generation != ownerGeneration) return false;
-                stored = library is not null && completed.ConversationId.HasValue
-                    ? (await conversations.GetThreadAsync((await library.GetChapterAsync(source?.Chapter.Id ?? sourceScope.ChapterId!.Value, ownerCts!.Token))!.BookId, completed.ConversationId.Value, ownerCts.Token))?.Turns ?? [] : [..history];
-                AddFailure(stored, L10n.T("The full-book findings do not support a safe chapter edit. No reference was changed."));
-                QuestionText.Text = string.Empty;
-                QuestionText.ClearUnsent();
-            }
-            else if (history.Count == 0)
-            {
-                AddFailure(stored, L10n.T(completed.AgentSucceeded ? "The agent replied without visible text. No proposal was created." : "The agent timed out. Reconnect or increase the chat timeout in Settings."));
-            }
-            StatusText.Text = completed.ChapterUnchanged == true ? L10n.T("No chapter change is ready.")
-                : completed.BookChanged == true ? L10n.T("Book update ready. Preview and accept it.")
-                : completed.AgentSucceeded
-                    ? (source is null && requestBook ? L10n.T("Answer ready.") : L10n.T("Reply ready."))
-                    : L10n.T("ℹ The agent timed out. Reconnect or increase the chat timeout in Settings.");
-            completedUndo ??= library is null || source is null ? null : await undo.RequestForTurnAsync(library, completed.ConversationId, source.Chapter.Id);
-            if (completedUndo is not null && completedSnapshot is not null)
-            {
-                var a = completedUndo.Value;
-                completedUndo = a with { BookEditSnapshot = await BookEditSnapshot.AttachNewCreationAsync(library as ILocalBookEditLibrary, a.EventType, completedSnapshot, ownerCts.Token) };
-                await undo.PersistSnapshotIfCurrentAsync(library, sourceScope.BookId!.Value, ownerCts.Token);
-            }
-            undoRequest = completedUndo;
-            UpdateUndoState();
-            if (stored.Count > 0) QueueStoredReports(stored, ownerGeneration); else availableReports.Clear();
-            RenderPendingProposals(stored, source?.PassageFingerprint, completed.ConversationId, ownerGeneration); RenderReports(); ShowTurn(null);
-            ProposalGroup.IsExpanded = changedGroups.Count > 0;
-            retainTruncation = IsHistoryTruncated && limitResetGeneration != ownerGeneration;
-            return true;
+            settings = confirmedSettings ?? new CapturedChatSettings(preferences.WritingPreferences,
+                sourceLibrary is ILocalSeriesGuidanceLibrary guidance
+                    ? (await guidance.GetSeriesGuidanceAsync(selected.SeriesId))?.Text ?? "" : "",
+                preferences.ModelFor(agent.Id) ?? "", agent, path, SupportingLens);
+            // A book question is routed first: review, extraction, Pulse and book-wide edits are confirmed before they run.
+            if (confirmedSettings is null && !requireReplacement && Action == "ask" && preparedAnalysis is null
+                && preparedBookEdit is null && IsCurrent() && await TryRouteBookRequestAsync(selected, question, settings)) return;
         }
-        catch (OperationCanceledException) when (ownerCts?.IsCancellationRequested == true)
+        catch (Exception exception)
         {
-            if (requestCard is not null)
-            {
-                PendingTurn.IsVisible = false;
-                var response = JsonSerializer.Serialize(new LocalAgentResponse("unsure-card", ThreadStatus.Failed, "", ConversationThread.CanceledGenerationMessage, [], ReplayTurnVersion: 2), JsonDefaults.Indented);
-                cardPreview = requestCard.Value.Editor;
-                conversations!.RecordCorrectionVisible(requestCard.Value.UserContent, response, JsonSerializer.Serialize(requestCard.Value.ModelRequest, JsonDefaults.Indented), requestCard.Value.Fingerprint, requestCard.Value.Draft, requestCard.Value.Checkpoint, requestCard.Value.Generation, requestCard.Value.ConversationId);
-                await FailCardAsync(requestCard.Value.Fingerprint, requestCard.Value.ConversationId, response);
-            }
-            StatusText.Text = L10n.T("Request stopped. No proposal created.");
-            throw;
-        }
-        catch (Exception ex) when (ownerGeneration == generation)
-        {
-            var window = ConversationThread.FailureWindow(history, started, requestSource is not null);
-            try
-            {
-                var checkpointBounded = await BookEditRecovery.FailPreparedBookEditAsync(library, preparedBookEdit, requestRoute, started, DraftFingerprint(),
-                    (route, draft, ct) => localThreads.AppendQuestionChecklistAsync(library!, route, routed => SnapshotFingerprint(scope ?? LocalAgentScope.From(requestSource ?? source!)) == routed.Fingerprint && draft() != routed.Draft, BookState(draft), draft, ownerGeneration, () => ownerGeneration == generation, ownerCts!.Token));
-                if (started && generation == ownerGeneration && !checkpointBounded
-                    && localThreads.RouteCheckpointReplayFailed(CheckpointReplayDirectionForFailure(ex, requestResolved)))
-                    await HandleBookEditCheckpointFailureAsync(requestResolved!, question: true);
-            }
-            catch when (generation != ownerGeneration)
-            {
-                return false;
-            }
-            if (generation != ownerGeneration) return false;
-            await RestorePreparedBookEditAsync(ownerGeneration);
-            if (library is not null && started)
-                history = [..await ConversationThread.LoadFailedWindowAsync(library, scope ?? LocalAgentScope.From(requestSource ?? source!),
-                    async ct => (await conversations!.GetThreadAsync((await library.GetChapterAsync(requestSource?.Chapter.Id ?? source!.Chapter.Id, ct))!.BookId, conversation!.Id, ct))!.Turns, window, ownerCts!.Token)];
-            PendingTurn.IsVisible = false;
-            var clean = new string((ex.Message ?? "").Where(c => c is '\r' or '\n' or '\t' || !char.IsControl(c)).ToArray());
-            var raw = string.IsNullOrWhiteSpace(clean) ? ex.GetType().Name : clean;
-            var restore = generation == ownerGeneration && raw.Length <= 3000 && raw.Contains("Restore or Archive", StringComparison.OrdinalIgnoreCase) ? raw : null;
-            if (requestBook && restore is null)
-            {
-                if (!localThreads.AcceptsTextEdits(replyText: false, library, conversation?.Id, DraftFingerprint(), () => ownerGeneration == generation))
-                    return false;
-                history = [..await localThreads.AppendPlainFailureAsync(library!, scope ?? LocalAgentScope.From(requestSource ?? source!), async ct =>
-                    (await conversations!.GetThreadAsync((await library!.GetChapterAsync(requestSource?.Chapter.Id ?? source!.Chapter.Id, ct))!.BookId, conversation!.Id, ct))!.Turns,
-                    requestContent ?? QuestionText.Text.Trim(), L10n.T("Could not finish the request."), BookQuestionRoute.ModelStates.Failed, ownerGeneration, () => ownerGeneration == generation, ownerCts!.Token)];
-            }
-            else if (library is not null && preparedBookEdit is not null)
-            {
-                if (!localThreads.AcceptsTextEdits(replyText: false, library, conversation?.Id, DraftFingerprint(), () => ownerGeneration == generation))
-                    return false;
-                var failedWindow = history.ToList();
-                conversations!.InterruptActiveCorrection(failedWindow, preparedBookEdit.Value.Question, preparedBookEdit.Value.RequestText, restore ?? ConversationThread.VisibleGenerationMessage, conversation!.Id);
-                history = [.. failedWindow];
-                AddFailure(failedWindow, restore ?? ConversationThread.VisibleGenerationMessage);
-            }
-            else if (!restore.HasFailedVisibleTranscript())
-            {
-                if (!localThreads.AcceptsTextEdits(replyText: false, library, conversation?.Id, DraftFingerprint(), () => ownerGeneration == generation))
-                    return false;
-                var failure = new LocalAgentResponse("unsure-feedback", ThreadStatus.Failed,
-                    restore ?? ConversationThread.VisibleGenerationMessage, null, []);
-                var assistant = JsonSerializer.Serialize(failure, JsonDefaults.Indented);
-                RecordCapturedExchange(requestContent ?? QuestionText.Text.Trim(), assistant);
-                conversations?.RecordVisible(requestContent ?? QuestionText.Text.Trim(), assistant);
-                if (source is not null && library is not null && conversation is not null)
-                    _ = library.AppendTurnAsync(conversation.Id,
-                        restore is null ? CancellationToken.None : CancellationToken.None,
-                        role: "user", prompt: requestContent ?? QuestionText.Text.Trim(),
-                        draftFingerprint: DraftFingerprint());
-                AddFailure(history, restore ?? ConversationThread.VisibleGenerationMessage);
-            }
-            retainTruncation = history.Count == ConversationThread.ModelWindowSize && conversations is not null && (conversations.VisibleThreadId == conversation?.Id || (!started && conversations.IsClosedTranscript && conversations.ClosedThreadId == conversation?.Id)) && limitResetGeneration != ownerGeneration;
-            ShowTurn(null);
-            StatusText.Text = restore ?? L10n.T(requestBook ? "The request did not finish. It is in this conversation." : "The agent request did not finish. It is in this conversation.");
-            return false;
+            if (IsCurrent()) StatusText.Text = L10n.Error(exception).ToString();
+            return;
         }
         finally
         {
-            requestBook = false;
-            if ((ownerGeneration == generation || requestCard is not null) && ownerCts is not null)
+            preparingScope = false;
+            UpdateAvailability();
+        }
+        if (!IsCurrent()) return;
+        var source = context;
+        var action = source is null ? "ask" : Action;
+        var target = TargetPicker.SelectedItem as LocalBibleEntry;
+        var analysis = preparedAnalysis;
+        var bookEdit = preparedBookEdit;
+        preparedAnalysis = null;
+        preparedBookEdit = null;
+        var cancel = new CancellationTokenSource();
+        var request = new ActiveRequest(store, new LocalAgentTurn(Guid.NewGuid(), source!, action, question.Trim(), "running", "",
+            [], timeProvider.GetUtcNow())
+        { ConversationId = conversation?.Id, Scope = conversation is null && source is not null ? null : selected }, cancel);
+        activeRequest = request;
+        operation = cancel;
+        requestModel = settings.Model.Length == 0 ? null : settings.Model;
+        PendingSourceText.Text = source is null ? ScopePicker.Content?.ToString() ?? "" : ScopeLabel(source);
+        PendingQuestionText.Text = question.Trim();
+        ReplyText.Text = "";
+        PendingTurn.IsVisible = true;
+        StatusText.Text = "";
+        RenderConversation();
+        ScrollConversation(true);
+        RefreshModel();
+        UpdateAvailability();
+        try
+        {
+            await store.SaveAgentTurnAsync(request.Turn, cancel.Token);
+            request.Stored.TrySetResult(true);
+            NoteStoredTurn(question, bookEdit is not null);
+            var writing = (source is not null
+                ? SelectionRequests.Build(source, action, question, references, history, target)
+                : await BuildScopeRequestAsync(selected, question)) with
             {
-                ResetControl(ownerCts, retainTruncation);
-                UpdateUndoState();
-                RenderPendingProposals(null, completed: requestCard?.Fingerprint);
-                RenderReports();
-                UpdateAvailability();
+                RequestId = request.Turn.Id.ToString("N"),
+                ConversationId = conversation?.Id,
+                WritingPreferences = settings.Preferences,
+                SeriesGuidance = settings.SeriesGuidance,
+                ModelId = requestModel,
+                RequireReplacement = requireReplacement,
+                AllowContinuation = action == "ask" && source is { WholeChapter: true },
+                ReferenceContextId = attachedReference,
+                FindingContextId = attachedFinding,
+                BookEditInstruction = bookEdit?.Instruction,
+            };
+            var progress = new Progress<string>(text =>
+            {
+                if (ReferenceEquals(activeRequest, request)) ReplyText.Text = text;
+            });
+            AgentReply reply;
+            if (source is null && bookEdit is not null)
+                reply = await BookChapterEdits.CollectAsync(sourceLibrary, runner, agent, path, writing, progress, cancel.Token);
+            else if (source is null && analysis is { } prepared && BookAnalysisRequested is { } analyse)
+            {
+                var run = await analyse(writing, agent, path, prepared.Item1);
+                reply = new AgentReply(L10n.F("Book analysis: {0}. Open Review for coverage, findings, evidence and history.",
+                    L10n.T(run.State)) + (run.Error.Length > 0 ? " " + run.Error : ""));
+            }
+            else
+            {
+                // Book-aware runs read the library through the continuity tools; otherwise the plain one-turn runner.
+                IAgentRunService writer = sourceLibrary is ILocalContinuityLibrary continuity && ContinuitySearch is { } search
+                    && await search(sourceLibrary) is { } service
+                    ? new ContinuityWritingRunService(sourceLibrary, continuity)
+                    {
+                        Search = service, OrdinaryRunner = runner, AnalysisRequested = BookAnalysisRequested,
+                        ReportResultRequested = RegisterReportResultAsync,
+                    }
+                    : runner;
+                reply = writer is IStreamingAgentRunService streaming
+                    ? await streaming.RunAsync(agent, path, writing, progress, cancel.Token)
+                    : await writer.RunAsync(agent, path, writing, cancel.Token);
+            }
+            IReadOnlyList<LocalReferenceProposal> proposals = source is null ? []
+                : SelectionRequests.Parse(source, action, reply.References ?? "", target, references);
+            await FinishRequestAsync(request, request.Turn with
+            {
+                State = "complete",
+                Reply = reply.Reply,
+                Proposals = proposals,
+                ManuscriptProposal = source is null || action != "ask" ? null
+                    : source.WholeChapter
+                        ? reply.Continuation is { } addition ? new LocalManuscriptProposal(Guid.NewGuid(), addition) { Append = true } : null
+                        : reply.Replacement is { } replacement ? new LocalManuscriptProposal(Guid.NewGuid(), replacement) : null,
+                ChapterEdits = source is null ? reply.ChapterEdits : null,
+            });
+            if (IsCurrent())
+            {
+                if (QuestionText.Text == question) QuestionText.Text = "";
+                ClearAttachedContext();
             }
         }
-        }, requireReplacement);
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            var message = exception is AgentRunException { NeedsSignIn: true }
+                ? L10n.T("Sign in to the agent in Settings to continue.") : L10n.Error(exception).ToString();
+            if (request.Stored.Task is { IsCompletedSuccessfully: true, Result: true })
+                await FinishRequestAsync(request, request.Turn with { State = "failed", Reply = message });
+            if (IsCurrent()) StatusText.Text = message;
+        }
+        finally
+        {
+            request.Stored.TrySetResult(false);
+            if (ReferenceEquals(activeRequest, request))
+            {
+                activeRequest = null;
+                operation = null;
+                requestModel = null;
+                PendingTurn.IsVisible = false;
+                if (refreshPreferred) { refreshPreferred = false; Configure(preferences); } else RefreshModel();
+            }
+        }
+        if (!IsCurrent()) return;
+        try
+        {
+            history = await ReadRecentAsync(sourceLibrary, selected.BookId);
+            await RefreshDurableProposalsAsync();
+            if (!IsCurrent()) return;
+            RenderConversation();
+            ScrollConversation(true);
+        }
+        catch (Exception exception)
+        {
+            if (IsCurrent()) StatusText.Text = L10n.Error(exception).ToString();
+        }
+        finally { UpdateAvailability(); }
     }
 
     private void RefreshHistory(Guid? select = null) => RenderConversation();

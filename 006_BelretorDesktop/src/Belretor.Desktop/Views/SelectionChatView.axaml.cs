@@ -19,7 +19,7 @@ public partial class SelectionChatView
         bool IsCurrent() => version == generation && sourceLibrary == library && threadId == conversation?.Id;
         try
         {
-            await StopRequestAsync(persistExact: true);
+            await StopRequestAsync();
             if (!IsCurrent())
             {
                 return;
@@ -174,7 +174,7 @@ public partial class SelectionChatView
             StatusText.Text = "";
             return false;
         }
-        var harness = AgentProfileAssist.Current;
+        if (AgentPicker.SelectedItem is not AgentHarness harness || installation?.Path is not { } path) return false;
         var version = generation;
         var sourceLibrary = library;
         var threadId = conversation?.Id;
@@ -190,7 +190,9 @@ public partial class SelectionChatView
         }
         try
         {
-            var route = await router(question, selected.Book, harness, SupportingLens.Id, tokenSource.Token);
+            if ((await sourceLibrary!.ListBooksAsync(tokenSource.Token)).FirstOrDefault(b => b.Id == selected.BookId) is not { } book)
+                return false;
+            var route = await router(question, book, harness, path, tokenSource.Token);
             if (tokenSource.IsCancellationRequested || version != generation ||
                 !ReferenceEquals(sourceLibrary, library) || threadId != conversation?.Id)
             {
@@ -201,7 +203,7 @@ public partial class SelectionChatView
                 StatusText.Text = "";
                 return false;
             }
-            ShowRouteCard(selected.Book, route, sourceLibrary, threadId, version, settings);
+            ShowRouteCard(book, route, sourceLibrary, threadId, version, settings);
             return false;
         }
         catch (OperationCanceledException)
@@ -221,6 +223,10 @@ public partial class SelectionChatView
             return false;
         }
     }
+
+    // Narrows the chat to the given kind of scope while keeping the library and series it is in.
+    private void RememberScope(LocalAgentScope value) =>
+        scope = scope is null ? value : scope with { Kind = value.Kind, BookId = value.BookId, ChapterId = value.ChapterId };
 
     private void ShowRouteCard(LocalBook book, ChatRequestRoute route, ILocalLibrary owner,
         Guid? thread, long version, CapturedChatSettings settings)
@@ -283,7 +289,7 @@ public partial class SelectionChatView
                 Scope = conversation is null && context is not null ? null : selected
             };
             await agents.SaveAgentTurnAsync(turn);
-            NoteStoredTurn(question);
+            NoteStoredTurn(question, false);
             // A notice is not a submission. Only the exact question being acknowledged may clear the draft.
             if (QuestionText.Text == question)
             {
@@ -315,7 +321,7 @@ public partial class SelectionChatView
         ClearRoute();
 
         await AttachScopeAsync(pending.Library, new LocalAgentScope(
-            pending.Library.Info.Id, pending.Book.SeriesId, "book", pending.Book.Id, null));
+            pending.Library.Info.Id, pending.Book.SeriesId, "book", pending.Book.Id, null), null, false);
         if (!ReferenceEquals(library, pending.Library) || scope?.BookId != pending.Book.Id ||
             conversation?.Id != pending.Conversation)
         {
@@ -332,7 +338,7 @@ public partial class SelectionChatView
         {
             PrepareAnalysisQuestion(route.Kind, route.AuthorRequest);
         }
-        await SendAsync(rewriteDraft: false, pending.Settings);
+        await SendAsync(false, pending.Settings);
     }
 
     public event Action? CloseRequested;
@@ -375,7 +381,7 @@ public partial class SelectionChatView
         // Only the attached passage is removed; the manuscript itself is never modified.
         routing?.Cancel(); var gen = generation; var sourceLibrary = library; var thread = conversation?.Id;
         bool accepted;
-        try { accepted = await StopRequestAsync(persistExact: false); }
+        try { await StopRequestAsync(); accepted = true; }
         catch { return; }
         if (gen != generation || !ReferenceEquals(sourceLibrary, library) || thread != conversation?.Id)
         {

@@ -39,7 +39,7 @@ public partial class SelectionChatView : UserControl
     private long attachment;
     private bool preparingScope;
     private (string, string)? preparedAnalysis;
-    private (string, string)? preparedBookEdit;
+    private (string Instruction, string Authored)? preparedBookEdit;
     private string? rememberedBookEdit;
     private Guid? attachedReference;
     private Guid? attachedFinding;
@@ -55,7 +55,7 @@ public partial class SelectionChatView : UserControl
     private bool changingThread;
     private bool clearConfirmation;
     private string? historyError;
-    private readonly Dictionary<(string, string), (AgentInstallation, DateTimeOffset)> probeCache = new();
+    private readonly Dictionary<(string, string), (AgentInstallation Installation, DateTimeOffset CheckedAt)> probeCache = new();
     private ActiveRequest? activeRequest;
     private (string, string)? probeKey;
     public event Action<string>? ScopeRequested;
@@ -129,7 +129,11 @@ public partial class SelectionChatView : UserControl
     public bool HasScope => scope is not null;
     public bool HasAcceptedReferences => durableProposals.Any(p => p.State == "accepted");
     public Func<LocalPassageContext, Task<bool>>? PrepareAccept { get; set; }
-    private string Action => (ActionPicker.SelectedItem as Choice)?.Action ?? "ask";
+    private string Action
+    {
+        get => (ActionPicker.SelectedItem as Choice)?.Action ?? "ask";
+        set => ActionPicker.SelectedItem = ActionPicker.Items.OfType<Choice>().FirstOrDefault(c => c.Action == value) ?? ActionPicker.SelectedItem;
+    }
     public SelectionChatView() : this(new AgentSetupService(), new AgentRunService()) { }
     public SelectionChatView(IAgentSetupService setup, IAgentRunService runner, TimeProvider? timeProvider = null)
     {

@@ -55,6 +55,13 @@ public partial class SeriesWorkspaceView : UserControl
         SeriesChatButton.Classes.Set("active", ChatVisible);
     }
 
+    /// <summary>Ctrl+Tab: the next reference area (Shift: the previous one).</summary>
+    public void CycleTab(bool back)
+    {
+        string[] areas = ["characters", "lore", "timeline"];
+        AreaRequested?.Invoke(areas[(Array.IndexOf(areas, Area) + (back ? areas.Length - 1 : 1)) % areas.Length]);
+    }
+
     public void MountTimeline(Control timeline) => Mount(SeriesTimelineHost, timeline);
 
     public void MountChat(Control chat)

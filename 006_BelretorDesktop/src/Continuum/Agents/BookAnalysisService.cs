@@ -1,3 +1,4 @@
+using Belretor.AgentTools;
 using Belretor.Core.Library;
 using System.Text.Json;
 
@@ -22,6 +23,110 @@ public sealed class BookAnalysisService
         analysisLibrary = analysis;
         searchService = search;
     }
+
+    /// <summary>Runs a whole-book review or extraction: one agent checkpoint per planned chunk through the tool broker,
+    /// sources first, then the synthesis levels. A retry reuses the unchanged completed checkpoints of the earlier run.
+    /// Stopping keeps finished checkpoints; the run is returned with its final state.</summary>
+    public async Task<LocalBookAnalysisRun> RunAsync(Guid bookId, string kind, IBookAnalysisAdapter adapter,
+        IProgress<BookAnalysisProgress>? progress, Guid? retry, CancellationToken cancellationToken, string request,
+        string model, string preferences, IReadOnlyDictionary<Guid, string>? sourceHashes = null, Guid? originTurnId = null,
+        string? seriesGuidance = null)
+    {
+        if (!await active.WaitAsync(0, cancellationToken)) throw new InvalidOperationException("An analysis is active.");
+        LocalBookAnalysisRun? run = null;
+        try
+        {
+            var book = (await localLibrary.ListBooksAsync(cancellationToken)).Single(b => b.Id == bookId);
+            IReadOnlyDictionary<Guid, LocalBookAnalysisChunk> previous = new Dictionary<Guid, LocalBookAnalysisChunk>();
+            if (retry is { } retryId)
+            {
+                var earlier = (await analysisLibrary.ListBookAnalysisRunsAsync(bookId, cancellationToken)).Single(r => r.Id == retryId);
+                if (earlier.State is not ("failed" or "partial" or "paused" or "cancelled" or "interrupted"))
+                    throw new InvalidDataException("Only an unfinished analysis can be resumed.");
+                (kind, request, model, preferences, seriesGuidance, originTurnId) = (earlier.Kind, earlier.AuthorRequest, earlier.Model,
+                    earlier.WritingPreferences, earlier.SeriesGuidance, earlier.OriginTurnId);
+                previous = (await analysisLibrary.ListBookAnalysisChunksAsync(retryId, cancellationToken)).ToDictionary(c => c.Id);
+            }
+            var chapters = new List<LocalChapter>();
+            foreach (var summary in (await localLibrary.ListChaptersAsync(bookId, cancellationToken)).OrderBy(c => c.SortOrder))
+            {
+                var chapter = await localLibrary.ReadChapterAsync(summary.Id, cancellationToken);
+                if (sourceHashes is not null && sourceHashes.TryGetValue(chapter.Id, out var hash) && hash != chapter.ContentHash)
+                    throw new InvalidDataException("The chapter changed after the request was prepared. Send again to use the saved version.");
+                if (!string.IsNullOrWhiteSpace(chapter.BodyMarkdown)) chapters.Add(chapter);
+            }
+            var (planned, chunks) = Plan(book, kind, chapters, request, model, preferences, seriesGuidance);
+            run = await analysisLibrary.CreateBookAnalysisAsync(planned with { OriginTurnId = originTurnId }, chunks, cancellationToken);
+            if (RunCreated is not null) await RunCreated(run);
+            if (run.State == "empty") return run;
+            run = await analysisLibrary.SaveBookAnalysisRunAsync(run with { State = "running" }, cancellationToken);
+            var contexts = localLibrary is ILocalKnowledgeLibrary ? new ContinuityContextService(localLibrary, searchService) : null;
+            await using var broker = new ContinuityToolBroker(localLibrary, (ILocalContinuityLibrary)localLibrary, null, searchService);
+            var all = (await analysisLibrary.ListBookAnalysisChunksAsync(run.Id, cancellationToken)).ToDictionary(c => c.Id);
+            var mapped = new Dictionary<Guid, Guid>();
+            var submit = run.Kind == "review" ? "submit_review_chunk" : "submit_extraction_chunk";
+            var done = 0;
+            foreach (var planChunk in run.Plan)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var chunk = all[planChunk.Id];
+                var sources = SourceChunks(chunk.Plan, all);
+                var inputs = chunk.Plan.Inputs.Select(id => all[id]).ToArray();
+                var supporting = contexts is null ? "" :
+                    (await SupportingAsync(contexts, run, chunk, sources, all, cancellationToken)).ContextJson ?? "";
+                var reused = previous.Values.FirstOrDefault(p => CanReuse(p, chunk, mapped, supporting));
+                if (reused is not null)
+                {
+                    mapped[reused.Id] = chunk.Id;
+                    LocalAnalysisEvidence Map(LocalAnalysisEvidence e) => e with { ChunkId = mapped[e.ChunkId] };
+                    chunk = await analysisLibrary.SaveBookAnalysisChunkAsync(chunk with
+                    {
+                        SupportingContextJson = supporting, State = "complete", Summary = reused.Summary, Error = "",
+                        Findings = reused.Findings.Select(f => f with { Evidence = f.Evidence.Select(Map).ToArray(),
+                            Edit = f.Edit is null ? null : f.Edit with { Source = Map(f.Edit.Source) } }).ToArray(),
+                        Extracted = reused.Extracted.Select(e => e with { Evidence = e.Evidence.Select(Map).ToArray() }).ToArray(),
+                    }, cancellationToken);
+                }
+                else
+                {
+                    chunk = await analysisLibrary.SaveBookAnalysisChunkAsync(chunk with { SupportingContextJson = supporting }, cancellationToken);
+                    using var session = await broker.OpenSessionAsync(new ContinuityRequestScope(run.SeriesId, [run.BookId],
+                        sources.Select(s => s.Plan.ChapterId!.Value).Distinct().ToArray(), Tools(chunk.Plan.Phase, submit),
+                        run.Id.ToString("N") + ":" + chunk.Id.ToString("N"), run.AuthorRequest)
+                    {
+                        AnalysisRunId = run.Id, AnalysisChunkId = chunk.Id,
+                        PassageRanges = chunk.Plan.Phase == "source" ? [new(chunk.Plan.ChapterId!.Value, chunk.Plan.Offset, chunk.Plan.Length)] : [],
+                    }, cancellationToken);
+                    var output = await adapter.AnalyseAsync(new BookAnalysisRequest(run.Kind, run, chunk, sources, inputs)
+                        { SupportingContextJson = supporting }, session, cancellationToken);
+                    if ((await analysisLibrary.ListBookAnalysisChunksAsync(run.Id, cancellationToken)).Single(c => c.Id == chunk.Id).State != "complete")
+                        await broker.CallAsync(session.Capability, submit, ContinuityWire.Element(new { runId = run.Id, chunkId = chunk.Id, output }),
+                            cancellationToken);
+                    chunk = (await analysisLibrary.ListBookAnalysisChunksAsync(run.Id, cancellationToken)).Single(c => c.Id == chunk.Id);
+                    if (chunk.State != "complete") throw new InvalidDataException("The agent did not submit this checkpoint.");
+                }
+                all[chunk.Id] = chunk;
+                await StageExtractionProposalsAsync(run, chunk, cancellationToken);
+                progress?.Report(new(run.Id, ++done, run.Plan.Count, chunk.Plan.Phase, chunk.Plan.ChapterTitle ?? ""));
+            }
+            return run = await analysisLibrary.SaveBookAnalysisRunAsync(await LatestAsync(run, cancellationToken) with { State = "complete" },
+                cancellationToken);
+        }
+        catch (Exception error) when (run is not null && run.State != "complete")
+        {
+            var state = cancellationToken.IsCancellationRequested ? stopState : "failed";
+            return await analysisLibrary.SaveBookAnalysisRunAsync(await LatestAsync(run, CancellationToken.None) with
+            {
+                State = state,
+                Error = state != "failed" ? "" : error is InvalidDataException or AgentRunException ? error.Message
+                    : "The agent could not finish this checkpoint. Completed output was preserved; retry is explicit.",
+            }, CancellationToken.None);
+        }
+        finally { active.Release(); }
+    }
+
+    async Task<LocalBookAnalysisRun> LatestAsync(LocalBookAnalysisRun run, CancellationToken ct) =>
+        (await analysisLibrary.ListBookAnalysisRunsAsync(run.BookId, ct)).Single(r => r.Id == run.Id);
 
     async Task StageExtractionProposalsAsync(
         LocalBookAnalysisRun run, LocalBookAnalysisChunk chunk, CancellationToken ct)
@@ -71,7 +176,7 @@ public sealed class BookAnalysisService
         IReadOnlyList<LocalBookAnalysisChunk> sources, IReadOnlyDictionary<Guid, LocalBookAnalysisChunk> all, CancellationToken ct)
     {
         var chapters = sources.Select(c => c.Plan.ChapterId!.Value).Distinct().ToArray();
-        var scope = await contexts.CaptureAsync(run.SeriesId, [run.BookId], chapters, new(), ct);
+        var scope = await contexts.CaptureAsync(run.SeriesId, [run.BookId], chapters, new(null, null, null), ct);
         scope = scope.Intersect([run.BookId], chapters, sources.Select(c => new ContinuitySourceRange(c.Plan.ChapterId!.Value, c.Plan.Offset, c.Plan.Length)).ToArray());
         var text = chunk.Plan.Phase == "source" ? chunk.Text : string.Join("\n", chunk.Plan.Inputs.Select(id => all[id].Summary));
         var end = Math.Min(text.Length, 256);

@@ -659,7 +659,7 @@ public partial class SelectionChatView : UserControl
         EarlierButton.Click += Earlier_Click;
         TargetSearch.TextChanged += TargetSearch_Changed;
         TargetPicker.SelectionChanged += Target_Changed;
-        RephraseButton.Click += Rephrase_Click;
+        RephraseButton.Click += RephraseButton_Click;
         RemoveContextButton.Click += RemoveContext_Click;
         AttachButton.Click += Attach_Click;
         StopButton.Click += Stop_Click;

@@ -328,7 +328,7 @@ public partial class MainWindow
                     ? "Some changes are waiting to sync. Local writing stays available; Belretor will try again automatically."
                     : outcome.BackedUpAt is { } backedUp ? "Last Cloud backup: " + backedUp.ToLocalTime().ToString("g") : "No Cloud backup has been confirmed.",
                 outcome.Conflicts,
-                alert: outcome.Conflicts.Count > 0 ? CloudDeskAlert.Choice : outcome.Deferred ? CloudDeskAlert.Syncing : CloudDeskAlert.None);
+                alert: outcome.Conflicts.Count > 0 ? CloudDeskAlert.Conflict : outcome.Deferred ? CloudDeskAlert.Deferred : CloudDeskAlert.None);
             if (outcome.Conflicts.Count == 0 && !outcome.Deferred)
             {
                 ShowSavedChapter();
@@ -356,8 +356,8 @@ public partial class MainWindow
                         : "Cloud sync paused. Saved changes remain on this computer and will be checked again automatically.",
                     retainChoices: true,
                     alert: error is CloudApiException paused && paused.StatusCode == System.Net.HttpStatusCode.InsufficientStorage
-                        ? CloudDeskAlert.Paused
-                        : CloudDeskAlert.ConnectionProblem);
+                        ? CloudDeskAlert.StorageFull
+                        : CloudDeskAlert.Failed);
             }
         }
         finally

@@ -41,7 +41,7 @@ public partial class PulseView : UserControl
         {
             if (book?.Id != requestedBook || editingPoint?.Id != requestedPoint || !PulseInterpretationDisclosure.IsVisible)
                 return;
-            BringIntoView(PulseInterpretationDisclosure);
+            PulseInterpretationDisclosure.BringIntoView();
             if (PointChapter.IsEnabled)
                 PointChapter.Focus();
             else if (PointTrack.IsEnabled)
@@ -122,11 +122,11 @@ public partial class PulseView : UserControl
     void LoadOriginalOutputPage()
     {
         foreach (var source in originalSources.Skip(originalSourcePage).Take(20))
-            PulseOriginalOutput.Children.Add(new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap }.Text(() => source.ChapterTitle + "\n" + source.Summary + "\n" + string.Join("\n", source.Points.Select(p => L10n.T(char.ToUpperInvariant(p.Track[0]) + p.Track[1..]) + " · " + p.Value + "/10 · " + p.Note))));
+            PulseOriginalOutput.Children.Add(LiveTranslation.Text(new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap }, () => source.ChapterTitle + "\n" + source.Summary + "\n" + string.Join("\n", (run?.Points ?? []).Where(p => p.Evidence?.ChunkId == source.Id).Select(p => L10n.T(char.ToUpperInvariant(p.Track[0]) + p.Track[1..]) + " · " + p.Value + "/10 · " + p.Note))));
         originalSourcePage += Math.Min(20, originalSources.Count - originalSourcePage);
         if (originalSourcePage < originalSources.Count)
         {
-            var more = new Button { Content = L10n.T("Load more passages") }.Content(() => L10n.T("Load more passages"));
+            var more = LiveTranslation.Content(new Button { Content = L10n.T("Load more passages") }, () => L10n.T("Load more passages"));
             more.Click += (_, _) => { PulseOriginalOutput.Children.Remove(more); LoadOriginalOutputPage(); };
             PulseOriginalOutput.Children.Add(more);
         }
@@ -143,14 +143,14 @@ public partial class PulseView : UserControl
         {
             PulseDecisionHistory.Children.Clear();
             foreach (var entry in entries.Skip(page * size).Take(size))
-            PulseDecisionHistory.Children.Add(new TextBlock
+            PulseDecisionHistory.Children.Add(LiveTranslation.Text(new TextBlock
             {
-                Text = entry.At.ToString("g") + " · " + LocalizeDecision(entry.Decision) + " · " + entry.Track,
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap
-            }.Muted());
+                TextWrapping = Avalonia.Media.TextWrapping.Wrap, Classes = { "muted" }
+            }, () => entry.At.LocalDateTime.ToString("g") + " · " + L10n.T(entry.Action == "remove" ? "Remove point" : "Your interpretation") + " · "
+                + L10n.T(char.ToUpperInvariant(entry.Point.Track[0]) + entry.Point.Track[1..]) + " " + entry.Point.Value + "/10\n" + entry.Point.Note));
             if (page * size + size < entries.Length)
             {
-                var more = new Button { Content = L10n.T("Load more"), [!Button.ContentProperty] = L10n.Bind(() => L10n.T("Load more")) };
+                var more = LiveTranslation.Content(new Button { Content = L10n.T("Load more") }, () => L10n.T("Load more"));
                 more.Click += (_, _) => { page++; render(); };
                 PulseDecisionHistory.Children.Add(more);
             }
@@ -162,19 +162,19 @@ public partial class PulseView : UserControl
 
     void InitialiseStructure()
     {
-        PulseWordsLabel.Text(() => L10n.T("Words"));
-        PulseChaptersLabel.Text(() => L10n.T("Chapters"));
-        PulseScenesLabel.Text(() => L10n.T("Scenes"));
-        PulseDialogueLabel.Text(() => L10n.T("Estimated dialogue share"));
-        PulseMeasurementSource.Text(() => L10n.T("Measurements from saved text. Unsaved writing stays in the editor."));
-        PulseMethodDisclosure.Header(() => L10n.T("How this estimate works"));
-        PulseMethodCopy.Text(() => L10n.T("An estimate based on how dialogue paragraphs are punctuated. Mixed paragraphs and other dialogue styles can affect it."));
-        PulseStructureDisclosure.Header(() => L10n.T("Chapters and scenes"));
-        PulseInterpretationDisclosure.Header(() => L10n.T("Interpretation"));
-        PulseHistoryDisclosure.Header(() => L10n.T("History and details"));
-        PulseRefreshStructureButton.Content(() => L10n.T("Refresh saved text"));
-        PulseAgentRequired.Text(() => L10n.T("An agent is needed for a new interpretation."));
-        PulseAnalyseButton.Content(() => L10n.T("Run interpretation"));
+        LiveTranslation.SetText(PulseWordsLabel, () => L10n.T("Words"));
+        LiveTranslation.SetText(PulseChaptersLabel, () => L10n.T("Chapters"));
+        LiveTranslation.SetText(PulseScenesLabel, () => L10n.T("Scenes"));
+        LiveTranslation.SetText(PulseDialogueLabel, () => L10n.T("Estimated dialogue share"));
+        LiveTranslation.SetText(PulseMeasurementSource, () => L10n.T("Measurements from saved text. Unsaved writing stays in the editor."));
+        LiveTranslation.Header(PulseMethodDisclosure, () => L10n.T("How this estimate works"));
+        LiveTranslation.SetText(PulseMethodCopy, () => L10n.T("An estimate based on how dialogue paragraphs are punctuated. Mixed paragraphs and other dialogue styles can affect it."));
+        LiveTranslation.Header(PulseStructureDisclosure, () => L10n.T("Chapters and scenes"));
+        LiveTranslation.Header(PulseInterpretationDisclosure, () => L10n.T("Interpretation"));
+        LiveTranslation.Header(PulseHistoryDisclosure, () => L10n.T("History and details"));
+        LiveTranslation.SetContent(PulseRefreshStructureButton, () => L10n.T("Refresh saved text"));
+        LiveTranslation.SetText(PulseAgentRequired, () => L10n.T("An agent is needed for a new interpretation."));
+        LiveTranslation.SetContent(PulseAnalyseButton, () => L10n.T("Run interpretation"));
         PulseRefreshStructureButton.Click += async (_, _) => await LoadStructureAsync();
         PulseStructureDisclosure.Expanding += (_, _) => { if (PulseStructureBands.Children.Count == 0) RenderStructureBands(); };
         PulseAddPointButton.Click += async (_, _) =>
@@ -208,32 +208,32 @@ public partial class PulseView : UserControl
             var scenes = chapter.Scenes.Where(s => s.WordCount > 0).ToArray();
             var rows = new StackPanel { Spacing = 6 };
             Expander band = null!;
-            band = new Expander { Content = rows, HorizontalContentAlignment = HorizontalAlignment.Stretch, Header = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap }.Text(() => L10n.F("{0} - {1:N0} words - {2:N0} scenes - {3:P0}", chapter.Chapter.Title, chapter.WordCount, chapter.Scenes.Length, chapter.DialogueShare)) };
-            LiveTranslation.Name(band, () => L10n.F("{0} - {1:N0} words - {2:N0} scenes - {3:P0}", chapter.Chapter.Title, chapter.WordCount, chapter.Scenes.Length, chapter.DialogueShare));
+            band = new Expander { Content = rows, HorizontalContentAlignment = HorizontalAlignment.Stretch, Header = LiveTranslation.Text(new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap }, () => L10n.F("{0} - {1:N0} words - {2:N0} scenes - {3:P0}", chapter.Title, chapter.WordCount, chapter.Scenes.Count, chapter.DialogueShare)) };
+            LiveTranslation.Name(band, () => L10n.F("{0} - {1:N0} words - {2:N0} scenes - {3:P0}", chapter.Title, chapter.WordCount, chapter.Scenes.Count, chapter.DialogueShare));
             band.Expanding += async (_, _) =>
             {
                 if (rows.Children.Count > 0) return;
                 try
                 {
-                    foreach (var scene in scenes)
+                    foreach (var (scene, index) in scenes.Select((s, i) => (s, i)))
                     {
                         rows.Children.Add(new TextBlock
                         {
-                            Text = scene.Title + " · " + L10n.F("{0:N0} words · Chapter dialogue {1:P0}", scene.WordCount, chapter.DialogueShare),
-                            TextWrapping = Avalonia.Media.TextWrapping.Wrap
-                        }.Muted());
+                            Text = L10n.F("Scene {0} · {1:N0} words", index + 1, scene.WordCount) + " · " + DialogueLabel(saved.SceneDialogueShares[(chapter.Id, scene.StartChar)]),
+                            TextWrapping = Avalonia.Media.TextWrapping.Wrap, Classes = { "muted" }
+                        });
                     }
                 }
                 catch (Exception error)
                 {
-                    rows.Children.Add(new TextBlock { Text = L10n.Error(error).ToString(), TextWrapping = Avalonia.Media.TextWrapping.Wrap }.Muted());
+                    rows.Children.Add(new TextBlock { Text = L10n.Error(error).ToString(), TextWrapping = Avalonia.Media.TextWrapping.Wrap, Classes = { "muted" } });
                 }
             };
             PulseStructureBands.Children.Add(band);
         }
         if (offset + 20 < saved.Structure.Chapters.Count)
         {
-            var more = new Button { Classes = { "quiet" } }.Content(() => L10n.T("Load more chapters"));
+            var more = LiveTranslation.Content(new Button { Classes = { "quiet" } }, () => L10n.T("Load more chapters"));
             more.Click += (_, _) =>
             {
                 PulseStructureBands.Children.Remove(more);

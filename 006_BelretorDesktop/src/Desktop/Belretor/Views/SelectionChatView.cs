@@ -15,7 +15,7 @@ public partial class SelectionChatView
     async Task RefreshReportAvailabilityAsync(ILocalLibrary owner, long version)
     {
         var presence = new Dictionary<LocalAgentReportLink, bool>();
-        IReadOnlyList<LocalBook> books = history.Any(t => t.Status == LocalAgentTurnStatus.Complete) ? await owner.ListBooksAsync() : [];
+        IReadOnlyList<LocalBook> books = history.Any(t => t.State == "complete") ? await owner.ListBooksAsync() : [];
         var booksById = books.ToDictionary(b => b.Id);
         var booksInScope = new Dictionary<Guid, IReadOnlyList<LocalBookAnalysisRun>>();
         var pulsesInScope = new Dictionary<Guid, IReadOnlyList<LocalPulseRun>>();

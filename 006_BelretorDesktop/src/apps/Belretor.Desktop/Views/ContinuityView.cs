@@ -64,6 +64,7 @@ public partial class ContinuityView : UserControl
         else { reference = null; timelineEvent = null; EventPanel.IsVisible = false; ActionPanel.IsVisible = false; DeleteEventButton.IsVisible = false; SourcePanel.IsVisible = false; }
         EntryTitle.Text = reference?.Title ?? timelineEvent?.Title ?? ""; Aliases.Text = reference?.Aliases ?? ""; Notes.Text = reference?.BodyMarkdown ?? timelineEvent?.Notes ?? ""; When.Text = timelineEvent?.When ?? "";
         Kind.SelectedItem = Kind.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag as string == (reference?.EntryType ?? (area == "characters" ? "character" : "lore")));
+        await RenderTimelineBookLinksAsync();
         await RenderKnowledgeAsync();
         await RenderProposalsAsync();
     }
@@ -257,6 +258,26 @@ public partial class ContinuityView : UserControl
         return shared >= 2 && union > 0 && (double)shared / union >= .6;
     }
 
+    // Lists the books linked to the selected event (this body stood as a second RenderTimelineRunsAsync).
+    private async Task RenderTimelineBookLinksAsync()
+    {
+        Runs.Children.Clear();
+        if (continuity is null || library is null || timelineEvent is null) return;
+        foreach (var link in await continuity.ListTimelineBookLinksAsync(timelineEvent.Id))
+        {
+            var panel = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) }, Margin = new Thickness(0, 0, 0, 8) };
+            panel.Children.Add(new TextBlock { Text = Source(link.BookId) ?? L10n.T("A removed book"), Classes = { "muted" }, FontSize = 12, TextWrapping = TextWrapping.Wrap });
+            var jump = ActionButton(L10n.T("Jump to paragraph"), async () => { if (await CanLeaveAsync()) SourceRequested?.Invoke(link.BookId, null); }); Grid.SetColumn(jump, 1); panel.Children.Add(jump);
+            var remove = ActionButton(L10n.T("Remove"), async () =>
+            {
+                try { await continuity.DeleteTimelineBookLinkAsync(link.Id, link.Revision); }
+                catch (InvalidDataException) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); }
+                await RenderTimelineBookLinksAsync(); Saved?.Invoke();
+            }); Grid.SetColumn(remove, 2); panel.Children.Add(remove);
+            Runs.Children.Add(Card(panel));
+        }
+    }
+
     private async Task ChooseTimelineBooksAsync()
     {
         if (timelineEvent is null || library is null || Runs.Children.OfType<Panel>().Any(p => p.Margin.Top == 8)) return;
@@ -294,7 +315,7 @@ public partial class ContinuityView : UserControl
                     {
                         foreach (var id in boxes.Where(c => c.IsChecked == true).Select(c => books[boxes.IndexOf(c)].Id))
                             await continuity.SaveTimelineBookLinkAsync(new LocalTimelineBookLink(Guid.NewGuid(), seriesId, timelineEvent.Id, id));
-                        await RenderTimelineRunsAsync();
+                        await RenderTimelineBookLinksAsync();
                     }
                     catch (InvalidDataException) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().FirstOrDefault(p => p.Margin.Left == 18) is { } stale) Runs.Children.Remove(stale); }
                     Saved?.Invoke();
@@ -302,7 +323,7 @@ public partial class ContinuityView : UserControl
                 picker.Children.Add(save);
                 var closeIndex = Runs.Children.Count - 1; Runs.Children.Insert(closeIndex, picker);
             }); Grid.SetColumn(link, 2);
-            var close = ActionButton(L10n.T("Close"), async () => { await RenderTimelineRunsAsync(); }); Grid.SetColumn(close, 1);
+            var close = ActionButton(L10n.T("Close"), async () => { await RenderTimelineBookLinksAsync(); }); Grid.SetColumn(close, 1);
             prompt.Children.Add(close);
             Runs.Children.Add(prompt);
             prompt.Children.Add(link);
@@ -310,9 +331,9 @@ public partial class ContinuityView : UserControl
         }
         var picker = new StackPanel { Spacing = 4, Margin = new Thickness(0, 8, 0, 4) };
         var boxes = new List<CheckBox>();
-        foreach (var book in books.Where(book => linkedIds.All(link => link.BookId != book.Id)))
+        foreach (var book in books)
         {
-            var check = new CheckBox { Content = book.Title, IsChecked = false };
+            var check = new CheckBox { Content = book.Title, IsChecked = linkedIds.Any(link => link.BookId == book.Id) };
             AutomationProperties.SetName(check, book.Title); boxes.Add(check); picker.Children.Add(check);
         }
         var save = ActionButton(L10n.T("Save links"), async () =>
@@ -323,7 +344,7 @@ public partial class ContinuityView : UserControl
                 var selected = boxes.Where(c => c.IsChecked == true).Select(c => books[boxes.IndexOf(c)].Id).ToHashSet();
                 foreach (var removed in linked.Where(l => !selected.Contains(l.BookId)).ToArray()) { if (removed.Revision > 0) await continuity.DeleteTimelineBookLinkAsync(removed.Id, removed.Revision); linked.Remove(removed); }
                 foreach (var id in selected.Where(id => linked.All(l => l.BookId != id))) await continuity.SaveTimelineBookLinkAsync(new LocalTimelineBookLink(Guid.NewGuid(), seriesId, timelineEvent.Id, id));
-                await RenderTimelineRunsAsync();
+                await RenderTimelineBookLinksAsync();
             }
             catch (InvalidDataException) { Status.Text = L10n.T("That change was saved elsewhere. It was left untouched."); if (Runs.Children.OfType<Panel>().LastOrDefault() is { } stale) Runs.Children.Remove(stale); }
             Saved?.Invoke();

@@ -68,16 +68,21 @@ public partial class SelectionChatView : UserControl
         {
             if (owner is not ILocalAgentLibrary store || !approve.IsEnabled) return;
             approve.IsEnabled = false;
-            foreach (var card in shown) card.ApproveButton.IsEnabled = card.DeclineButton.IsEnabled = false;
+            foreach (var card in shown) card.ApproveButton.IsEnabled = card.DenyButton.IsEnabled = false;
             status.Text = L10n.T("Saving proposal decisions…");
             var failures = 0;
+            var approved = new HashSet<Guid>();
             try
             {
                 foreach (var card in shown)
-                    try { await ApplyNamedProposalAsync(owner, turn, card.Proposal, true); }
+                    try { if (await ApplyNamedProposalAsync(owner, turn, card.ProposalId, true)) approved.Add(card.ProposalId); }
                     catch { failures++; }
-                if (owner is ILocalContinuityLibrary continuityStore && turn.ContinuityProposals.Count > 0)
-                    await continuityStore.DecideContinuityProposalsAsync(turn.Id, [.. shown.Select(c => c.Proposal.Id)], true);
+                if (owner is ILocalContinuityLibrary continuityStore && TurnProposals(turn).Any())
+                    foreach (var card in shown.Where(c => TurnProposals(turn).Any(p => p.Id == c.ProposalId)))
+                    {
+                        await continuityStore.DecideContinuityProposalAsync(card.ProposalId, true);
+                        approved.Add(card.ProposalId);
+                    }
                 if (!ReferenceEquals(owner, library) || version != generation) return;
                 history = await ReadRecentAsync(owner, scope.BookId);
                 RenderConversation();
@@ -86,8 +91,8 @@ public partial class SelectionChatView : UserControl
             catch (Exception ex)
             {
                 foreach (var card in shown)
-                    if (!string.Equals(card.Proposal.State, "approved", StringComparison.OrdinalIgnoreCase))
-                        card.ApproveButton.IsEnabled = card.DeclineButton.IsEnabled = true;
+                    if (!approved.Contains(card.ProposalId))
+                        card.ApproveButton.IsEnabled = card.DenyButton.IsEnabled = true;
                 status!.Text = Localization.L10n.Error(ex).ToString();
             }
         };
@@ -118,11 +123,47 @@ public partial class SelectionChatView : UserControl
         if (turn.Context is { } context)
         {
             foreach (var proposal in turn.Proposals)
-                Add(() => new(sourceLibrary, turn, proposal, context), proposal.Title);
+                Add(() => new(sourceLibrary, new LocalAgentReferenceSummary(turn.Id, context.SeriesId, context.BookId,
+                    context.ChapterId, context.ChapterTitle, turn.CreatedAt, proposal), turn), proposal.Title);
         }
-        foreach (var proposal in durableProposals.Where(p => p.SourceTurnId == turn.Id && !p.CorrectsProposalId.HasValue))
-            Add(() => new(sourceLibrary, turn, proposal, FollowUp: proposal.ProposesPlanCompletion), proposal.Title);
+        foreach (var proposal in TurnProposals(turn))
+            Add(() => new(sourceLibrary, proposal), proposal.Title);
         AddProposalGroup(turn, cards, destination, total, names);
+
+        void Add(Func<ProposalReviewCard> create, string title)
+        {
+            total++;
+            if (names.Count < 5) names.Add(title);
+            if (cards.Count >= 12) return;
+            var card = create();
+            var version = generation;
+            card.CanAct = () => version == generation && ReferenceEquals(sourceLibrary, library);
+            card.StatusChanged = text => { if (version == generation) StatusText.Text = text; };
+            card.PrepareAccept = PrepareAccept;
+            card.PrepareSource = PrepareProposalSource;
+            card.OpenReference = (id, kind) =>
+            {
+                ReferenceRequested?.Invoke(turn.EffectiveScope.SeriesId, id, kind);
+                return Task.CompletedTask;
+            };
+            card.OpenSource = (book, chapter) => SourceRequested?.Invoke(book, chapter);
+            card.Changed = RefreshQueueDecisionAsync;
+            cards.Add(card);
+        }
+    }
+
+    // The durable continuity proposals the agent staged during this turn's request (its RequestId is the turn id).
+    private IEnumerable<LocalContinuityProposal> TurnProposals(LocalAgentTurn turn) =>
+        durableProposals.Where(p => p.RequestId.StartsWith(turn.Id.ToString("N") + ":", StringComparison.Ordinal));
+
+    // Approves or denies one reference proposal the agent returned in this turn's reply; false for any other proposal.
+    private static async Task<bool> ApplyNamedProposalAsync(ILocalLibrary owner, LocalAgentTurn turn, Guid proposalId, bool accept)
+    {
+        if (owner is not ILocalAgentLibrary store || turn.Proposals.FirstOrDefault(p => p.Id == proposalId) is not { State: "pending" } proposal)
+            return false;
+        if (accept) await store.AcceptAgentReferenceAsync(turn.Id, proposal.Id, new(proposal.Title, proposal.BodyMarkdown, proposal.Aliases));
+        else await store.DismissAgentReferenceAsync(turn.Id, proposal.Id);
+        return true;
     }
 
     private void RenderManuscriptProposal(LocalAgentTurn turn, StackPanel destination)
@@ -159,7 +200,7 @@ public partial class SelectionChatView : UserControl
                 applied = true;
                 if (proposal.Append && ReferenceEquals(context, turn.Context))
                 {
-                    var text = turn.Context.Body + AgentProposal.ContinuationText(turn.Context.Body, proposal.Replacement);
+                    var text = turn.Context.Body + proposal.Replacement; // ApplyContinuation appends the text as it stands
                     context = turn.Context with { Body = text, Length = text.Length };
                     scope = LocalAgentScope.From(context);
                     ShowPassage(context);

@@ -6,7 +6,7 @@ public static class SelectionRequests
  public static AgentWritingRequest BuildScope(LocalAgentScope scope,string question,
   IReadOnlyList<LocalBook> books,IReadOnlyList<LocalChapterSummary> chapters,IReadOnlyList<LocalAgentTurn> history)
  {
-  scope.Validate();if(scope.Kind is not("book" or "series"))throw new InvalidDataException("Choose a book or series scope.");
+  scope.Validate(null);if(scope.Kind is not("book" or "series"))throw new InvalidDataException("Choose a book or series scope.");
   if(scope.Kind=="book"&&(books.Count!=1||books[0].Id!=scope.BookId))throw new InvalidDataException("Choose the declared book.");
   if(books.Any(b=>b.SeriesId!=scope.SeriesId||(scope.BookId is {} id&&b.Id!=id))
    ||chapters.Any(c=>books.All(b=>b.Id!=c.BookId)))throw new InvalidDataException("Request sources must belong to the declared scope.");

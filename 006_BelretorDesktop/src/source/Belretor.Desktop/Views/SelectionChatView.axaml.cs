@@ -121,7 +121,7 @@ public partial class SelectionChatView : UserControl
         UpdateAvailability();
         try
         {
-            await StopRequestAsync(immediateVisual: true);
+            await StopRequestAsync();
             if (bound != generation || store != library) return;
             if (archive && conversation is { } current)
                 await conversations.ArchiveAgentConversationAsync(current.Id, current.Revision, CancellationToken.None);

@@ -102,12 +102,12 @@ public partial class ContinuityView {
       when.TextChanged+=(_,_)=>update();
       update();
       box.Children.Add(body);
-      var aliases=new TextBox{
+      var aliases=LiveTranslation.Placeholder(new TextBox{
         Text=proposal.Aliases,
         PlaceholderText=L10n.T("Other names, separate with commas"),
         IsVisible=proposal.Kind is "character" or "place" or "lore",
         MaxLength=4000
-      }.Placeholder(()=>L10n.T("Other names, separate with commas"));
+      },()=>L10n.T("Other names, separate with commas"));
       box.Children.Add(aliases);
       Guid? target=proposal.TargetId;LocalBibleEntry?before=null;LocalTimelineEvent? beforeEvent=null;
       if(target!=null){

@@ -26,20 +26,20 @@ public partial class PulseView
 				point = point with { SourceHash = existing.SourceHash ?? run.SourceHashes.GetValueOrDefault(existing.ChapterId), Evidence = existing.Evidence };
 			var revision = DecisionRevision(editingPoint ?? point);
 			run = await continuity.DecidePulsePointAsync(run.Id, point.Id, run.Revision, revision, point);
-			LoadPoint();
+			LoadPoint(null);
 			await RenderAsync();
 			LiveTranslation.SetText(PulseStatus, () => L10n.T("Point saved."));
 		}
 		catch (Exception ex) { LiveTranslation.SetText(PulseStatus, () => L10n.Error(ex).ToString()); }
 		finally { busy = false; SavePointButton.IsEnabled = NewPointButton.IsEnabled = PointChapter.IsEnabled = PointTrack.IsEnabled = PointValue.IsEnabled = PointOffset.IsEnabled = PointNote.IsEnabled = true; }
 	}
-	public async Task LoadPulseRunAsync(Guid runId, ILocalLibrary owner, Guid bookId, int expectedHistoryVersion)
+	public async Task SelectAnalysisAsync(ILocalLibrary owner, Guid bookId, Guid runId, int expectedHistoryVersion)
 	{
 		if (library != owner || book?.Id != bookId || historySelectionVersion != expectedHistoryVersion || Dirty || continuity is null) return;
 		var selected = (await continuity.ListPulseRunsAsync(bookId)).FirstOrDefault(row => row.Id == runId);
 		if (selected is null || library != owner || book?.Id != bookId || historySelectionVersion != expectedHistoryVersion || Dirty) return;
 		run = selected;
-		LoadPoint();
+		LoadPoint(null);
 		await ReloadAsync();
 	}
 }

@@ -72,7 +72,7 @@ APP SCOPE RULE: Full-book review/extraction requires explicit Book scope. If the
 
         if (request.Scope is { Kind: "series" or "book" } broad)
         {
-            broad.Validate();
+            broad.Validate(null);
             if (broad.LibraryId != _library.Info.Id)
                 throw new InvalidDataException("This scope belongs to another library.");
             var books = await _library.ListBooksAsync(cancellationToken).ConfigureAwait(false);
