@@ -1,8 +1,10 @@
 // STAND-IN, not a product part: replaces the agent command-line tools Belretor drives (codex, claude,
 // cursor-agent/agent, grok), which can't be had here. It is a plain program, not an AI: it answers each tool's
-// status probe (signed in, unless STANDIN_AGENT_SIGNED_OUT=1), model list and login; for a run it starts the MCP
+// status probe, model list and login (signed in, unless STANDIN_AGENT_SIGNED_OUT=1: then signed out until its login
+// command has run, which leaves a file in $CODEX_HOME, else ~/.codex, as codex keeps its sign-in); for a run it starts the MCP
 // server it was given, calls the tools the request needs and answers in the JSON the prompt asks for, built from
-// what it read and what it was asked. install.sh makes the named commands (`StandInAgent --as NAME ...`).
+// what it read and what it was asked (in prose instead when the author's request asks for plain text, as a model that
+// disobeys the JSON rule would). install.sh makes the named commands (`StandInAgent --as NAME ...`).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -13,7 +15,9 @@ using ModelContextProtocol.Protocol;
 var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 var name = args.Length > 1 && args[0] == "--as" ? args[1] : "codex";
 args = args.Length > 1 && args[0] == "--as" ? args[2..] : args;
-var signedIn = Environment.GetEnvironmentVariable("STANDIN_AGENT_SIGNED_OUT") != "1";
+var home = Environment.GetEnvironmentVariable("CODEX_HOME") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
+var login = Path.Combine(home, name + "-standin-login");
+var signedIn = Environment.GetEnvironmentVariable("STANDIN_AGENT_SIGNED_OUT") != "1" || File.Exists(login);
 string Arg(string flag) => Array.IndexOf(args, flag) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : "";
 
 switch (name, string.Join(' ', args.Take(2)))
@@ -30,6 +34,8 @@ switch (name, string.Join(' ', args.Take(2)))
         return 0;
     case ("codex" or "cursor-agent" or "agent" or "grok", "login") or ("claude", "auth login"):
         if (name == "codex") CodexModels();
+        Directory.CreateDirectory(home);
+        File.WriteAllText(login, "");
         Console.WriteLine("Logged in (stand-in).");
         return 0;
     case ("cursor-agent" or "agent", "--list-models"):
@@ -61,8 +67,9 @@ catch (McpException error)
 {
     Console.Error.WriteLine("Belretor tools unavailable: " + error.Message);
 }
+var prose = false;
 var reply = await AnswerAsync();
-Console.WriteLine(reply.ToJsonString(options));
+Console.WriteLine(prose ? reply["reply"]?.GetValue<string>() : reply.ToJsonString(options));
 return 0;
 
 // The MCP server the run registered: codex's -c mcp_servers.*, a --mcp-config file, or cursor's .cursor/mcp.json.
@@ -148,8 +155,20 @@ JsonNode? After(string marker)
 async Task<JsonObject> WriteAsync(string request, string text, string label, Guid? chapter, string hash)
 {
     var lower = request.ToLowerInvariant();
+    prose = lower.Contains("plain text");
     var sentences = Sentences(text);
     var person = Names(text).FirstOrDefault();
+    // An Extract/Update action: references of the type the prompt names, in exactly the fields it lists.
+    if (Regex.Match(prompt, @"The references are proposals of type (\w+)") is { Success: true } typed)
+    {
+        var entries = typed.Groups[1].Value == "character" ? Names(text) : Places(text);
+        return new JsonObject
+        {
+            ["reply"] = $"I found {entries.Count} {typed.Groups[1].Value} reference(s) in the {label}.", ["replacement"] = null,
+            ["references"] = new JsonArray(entries.Take(12).Select(e => sentences.First(s => s.Contains(e, StringComparison.Ordinal)))
+                .Zip(entries).Select(p => (JsonNode)new JsonObject { ["title"] = p.Second, ["body"] = p.First, ["aliases"] = "", ["quote"] = p.First }).ToArray()),
+        };
+    }
     string? replacement = null, continuation = null;
     if (Regex.IsMatch(lower, @"\b(shorten|shorter|tighten|cut|trim)\b"))
         replacement = sentences.Count > 1 ? text[..text.LastIndexOf(sentences[^1], StringComparison.Ordinal)].TrimEnd() : string.Join(' ', Words(text).SkipLast(Math.Max(1, Words(text).Count / 4)));
@@ -283,7 +302,8 @@ async Task<JsonObject> AnalysePassageAsync(JsonNode passage)
 {
     var chapter = passage["chapterId"]!.GetValue<string>();
     var (offset, length) = (passage["offset"]!.GetValue<int>(), passage["length"]!.GetValue<int>());
-    var read = (await Call("read_chapter_passage", new { chapterId = chapter, offset, limit = length }))!.Value;
+    if (await Call("read_chapter_passage", new { chapterId = chapter, offset, limit = length }) is not { } read)
+        return new JsonObject { ["summary"] = "Belretor's tools refused to give me the passage, so I analysed nothing.", ["points"] = new JsonArray(), ["events"] = new JsonArray() };
     var text = read.GetProperty("text").GetString()!;
     var hash = passage["sourceHash"]!.GetValue<string>();
     var sentences = Sentences(text);
@@ -343,7 +363,6 @@ static IEnumerable<(string When, string Sentence)> Times(string text) => Sentenc
 
 void CodexModels()
 {
-    var home = Environment.GetEnvironmentVariable("CODEX_HOME") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
     var file = Path.Combine(Directory.CreateDirectory(home).FullName, "models_cache.json");
     if (!File.Exists(file))
         File.WriteAllText(file, JsonSerializer.Serialize(new { models = new[] {

@@ -22,6 +22,8 @@ public sealed partial class ReportWindow : Window
     public Control Body { get; }
     public Func<bool>? MayRestoreFocus { get; set; }
 
+    public ReportWindow() : this(new Panel(), string.Empty) { }
+
     public ReportWindow(Control body, string title, Func<Task<bool>>? canClose = null)
     {
         InitializeComponent();
