@@ -352,7 +352,7 @@ public partial class MainWindow
             items.Add(new Separator());
         }
         var personal = SpellingTokeniser.Tokens(Editor.Document.GetText(Editor.Document.GetLineByOffset(Math.Clamp(offset, 0, Editor.Document.TextLength))), default)
-            .FirstOrDefault(i => offset >= i.Start && offset <= i.End);
+            .FirstOrDefault(i => IssueCoversLineOffset(i, offset));
         if (personal is not null && personalWords.Words.Any(w => string.Equals(w, personal.Word, StringComparison.OrdinalIgnoreCase)))
         {
             Item("Remove from dictionary", () =>

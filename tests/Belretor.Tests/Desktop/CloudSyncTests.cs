@@ -1,7 +1,17 @@
-using System.Net;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using AvaloniaEdit;
 using Belretor.Core.Cloud;
+using Belretor.Desktop;
 using Belretor.Desktop.Cloud;
+using Belretor.Desktop.ViewModels;
+using Belretor.Desktop.Views;
+using Belretor.Tests.Persistence;
 using Belretor.Persistence.Sqlite;
 using Belretor.Stubs.CloudServer;
 using Microsoft.AspNetCore.Builder;
@@ -9,7 +19,7 @@ using Xunit;
 
 namespace Belretor.Tests.Desktop;
 
-/// <summary>Cloud jobs through CloudApiClient and CloudSyncCoordinator against the stand-in Cloud server.</summary>
+/// <summary>Cloud jobs through MainWindow's Cloud code, CloudSyncCoordinator and LocalLibrary against the stand-in Cloud server.</summary>
 public sealed class CloudSyncTests : IAsyncLifetime
 {
 	static readonly Guid LibraryId = Guid.NewGuid();
@@ -30,50 +40,60 @@ public sealed class CloudSyncTests : IAsyncLifetime
 		Directory.Delete(folder, true);
 	}
 
-	[Fact]
-	public async Task Without_a_subscription_the_account_shows_it_and_sync_is_refused()
+	[AvaloniaFact]
+	public async Task Without_a_subscription_sync_is_refused_and_a_revoked_computer_is_signed_out()
 	{
-		var device = await SignInAsync();
-		device.Library.Put("book/1", "Draft");
+		await using var temp = await TempLibrary.CreateAsync();
+		var (window, _, _, view) = await OpenWindowAsync(temp);
+		var availability = view.FindControl<TextBlock>("Availability")!;
+		await ShellTests.Until(() => availability.Text!.Contains("needs an active subscription"));
+		Assert.False(view.FindControl<CheckBox>("EnableLibrary")!.IsEnabled);
 
-		Assert.False((await device.Api.AccountAsync(Ct)).Entitled);
-		var refused = await Assert.ThrowsAsync<CloudApiException>(device.SyncAsync);
-		Assert.Equal(HttpStatusCode.PaymentRequired, refused.StatusCode);
-		Assert.Contains("subscription", refused.Message);
+		var url = server.Urls.First();
+		await server.DisposeAsync();
+		server = CloudStandIn.Build(["--urls", url]);
+		await server.StartAsync(Ct);
+		Click(view, "RefreshAccountButton");
+		await ShellTests.Until(() => view.FindControl<TextBlock>("DeviceStatus")!.Text == "Sign in again to connect this computer to Cloud.");
+		Assert.True(view.FindControl<Button>("ConnectButton")!.IsVisible);
+		window.Close();
 	}
 
-	[Fact]
-	public async Task A_revoked_device_is_signed_out()
-	{
-		var device = await SignInAsync();
-		await device.Api.RevokeAsync(device.Credentials.DeviceId, Ct, device.Credentials.AccessToken);
-
-		var error = await Assert.ThrowsAsync<CloudApiException>(() => device.Api.AccountAsync(Ct));
-		Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
-	}
-
-	[Theory]
-	[InlineData(true, "This computer")]
-	[InlineData(false, "Other computer")]
-	public async Task A_stale_push_becomes_a_conflict_resolved_either_way(bool keepLocal, string kept)
+	[AvaloniaTheory]
+	[InlineData(true, "This computer.")]
+	[InlineData(false, "Other computer.")]
+	public async Task A_chapter_changed_on_two_computers_becomes_a_choice_resolved_either_way(bool keepLocal, string kept)
 	{
 		cloud.Entitled = true;
-		var (here, other) = (await SignInAsync(), await SignInAsync());
-		here.Library.Put("book/1", "Draft");
-		await here.SyncAsync();
-		await other.SyncAsync();
-		other.Library.Put("book/1", "Other computer");
-		await other.SyncAsync();
-		here.Library.Put("book/1", "This computer");
+		await using var temp = await TempLibrary.CreateAsync();
+		var (window, desk, editor, view) = await OpenWindowAsync(temp);
+		var (id, chapter) = (desk.Library!.Info.Id, desk.Session!.Current!.Id);
+		var enable = view.FindControl<CheckBox>("EnableLibrary")!;
+		var status = view.FindControl<TextBlock>("ProtectionStatus")!;
+		await ShellTests.Until(() => enable.IsEnabled);
+		enable.IsChecked = true;
+		await ShellTests.Until(() => status.Text!.StartsWith("Last Cloud backup"));
+		editor.Document.Insert(0, "This computer.");
+		window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+		await ShellTests.Until(() => desk.Revisions.Count > 0 && !desk.Busy);
 
-		var conflict = Assert.Single((await here.SyncAsync()).Conflicts);
-		Assert.Equal(("book/1", "This computer", false), (conflict.Key, conflict.Label, conflict.LocalUnchanged));
-		Assert.Contains("Other computer", conflict.RemotePreview);
+		var other = await SignInAsync();
+		var state = await other.Api.ReadAsync(id, Ct);
+		var copyFolder = Path.Combine(folder, "other");
+		await using (var copy = await LocalLibrary.RestoreCloudAsync(copyFolder, state, Ct))
+		{
+			await other.Sync.SeedReplicaAsync(other.Credentials.AuthorId, state, copyFolder, Ct);
+			var theirs = await copy.ReadChapterAsync(chapter, Ct);
+			await copy.SaveChapterAsync(new(theirs.Id, theirs.Revision, theirs.ContentHash, "One", "Other computer.", "save"), Ct);
+			await SyncAsync(other, copy, id);
+		}
 
-		await here.Sync.ResolveAsync(here.Credentials.AuthorId, LibraryId, "Library", here.Library, conflict, keepLocal, Ct);
-		Assert.Empty((await here.SyncAsync()).Conflicts);
-		Assert.Empty((await other.SyncAsync()).Conflicts);
-		Assert.All(new[] { here, other }, device => Assert.Contains(kept, device.Library.Records["book/1"].Payload));
+		Click(view, "SyncButton");
+		await ShellTests.Until(() => window.FindControl<Control>("CloudChoiceBanner")!.IsVisible);
+		window.FindControl<Button>(keepLocal ? "KeepLocalChoiceButton" : "UseCloudChoiceButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+		await ShellTests.Until(() => status.Text!.StartsWith("Last Cloud backup") && editor.Text == kept);
+		Assert.Contains(kept, (await other.Api.ReadAsync(id, Ct)).Records.Single(r => r.Key == "chapter/" + chapter).Payload);
+		window.Close();
 	}
 
 	[Fact]
@@ -129,6 +149,30 @@ public sealed class CloudSyncTests : IAsyncLifetime
 		Assert.Empty((await SyncAsync(device, replica, id)).Conflicts);
 		Assert.Equal("Aria Vance-Hale", Assert.Single(await replica.ListBibleEntriesAsync(series.Id, Ct)).Title);
 	}
+
+	// The window with Cloud pointed at the stand-in, its Cloud folder in the test's folder, signed in through Settings → Cloud.
+	async Task<(MainWindow, DeskViewModel, TextEditor, CloudSyncView)> OpenWindowAsync(TempLibrary temp)
+	{
+		var cloudLinks = typeof(App).GetProperty(nameof(App.Cloud))!;
+		var (links, data) = (cloudLinks.GetValue(Application.Current), Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
+		cloudLinks.SetValue(Application.Current, new CloudServiceLinks(new Uri(server.Urls.First())));
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.Root);
+		try
+		{
+			var (window, desk, editor) = await ShellTests.OpenChapterAsync(temp);
+			var view = window.FindControl<SettingsView>("Settings")!.CloudControls;
+			Click(view, "ConnectButton");
+			return (window, desk, editor, view);
+		}
+		finally
+		{
+			cloudLinks.SetValue(Application.Current, links);
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+		}
+	}
+
+	static void Click(CloudSyncView view, string button) =>
+		view.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
 	async Task<Device> SignInAsync()
 	{

@@ -53,7 +53,7 @@ public class PublicationExportTests
     }
 
     /// <summary>The repository's stubs/PrintRenderer, found above the test's output folder.</summary>
-    private static string StandIn()
+    internal static string StandIn()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {

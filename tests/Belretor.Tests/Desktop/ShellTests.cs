@@ -25,21 +25,22 @@ using Xunit;
 namespace Belretor.Tests.Desktop;
 
 /// <summary>The desktop's own jobs, through the real App (App.axaml) and MainWindow on the headless platform.</summary>
+[Collection("MainWindow")] // one at a time: headless windows share the keyboard focus
 public sealed class ShellTests
 {
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 1500 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
         Assert.True(done());
     }
 
     // A window with its preferences kept in the test's folder, as `Belretor.Desktop [args]` opens it.
-    static (MainWindow Window, DeskViewModel Desk) Start(string root, params string[] args) => Start(root, new(null), args);
+    internal static (MainWindow Window, DeskViewModel Desk) Start(string root, params string[] args) => Start(root, new(null), args);
 
-    static (MainWindow Window, DeskViewModel Desk) Start(string root, WorkspacePreferences workspace, params string[] args)
+    internal static (MainWindow Window, DeskViewModel Desk) Start(string root, WorkspacePreferences workspace, params string[] args)
     {
         var desk = new DeskViewModel();
         var window = new MainWindow(args, desk, new AppearancePreferences(null), new IntroductionPreferences(null),
@@ -50,7 +51,7 @@ public sealed class ShellTests
     }
 
     // --library <folder>, then the book's jacket on the bookshelf: the writing desk on its first chapter.
-    static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenChapterAsync(TempLibrary temp)
+    internal static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenChapterAsync(TempLibrary temp)
     {
         await temp.ChapterAsync("");
         await temp.Library.DisposeAsync();
@@ -63,10 +64,10 @@ public sealed class ShellTests
         return (window, desk, editor);
     }
 
-    static Button? FindJacket(Window window) =>
+    internal static Button? FindJacket(Window window) =>
         window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Tag is LocalBook { Title: "Book" });
 
-    static string ChapterFile(TempLibrary temp) =>
+    internal static string ChapterFile(TempLibrary temp) =>
         File.ReadAllText(Directory.GetFiles(temp.Folder, "*.md", SearchOption.AllDirectories).Single());
 
     [AvaloniaFact]

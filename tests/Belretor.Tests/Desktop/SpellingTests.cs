@@ -1,10 +1,35 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Belretor.Desktop.Spelling;
+using Belretor.Desktop.Views;
+using Belretor.Tests.Persistence;
 using Xunit;
 
 namespace Belretor.Tests.Desktop;
 
 public class SpellingTests
 {
+	[AvaloniaFact]
+	public async Task Check_spelling_selects_the_misspelt_word_and_a_suggestion_replaces_it()
+	{
+		await using var temp = await TempLibrary.CreateAsync();
+		var (window, _, editor) = await ShellTests.OpenChapterAsync(temp);
+		editor.Document.Insert(0, "A speling test.");
+		window.KeyPressQwerty(PhysicalKey.Semicolon, RawInputModifiers.Control | RawInputModifiers.Shift);
+		var panel = window.FindControl<SpellingView>("SpellingPanel")!;
+		var suggestions = panel.FindControl<ListBox>("SuggestionList")!;
+		await ShellTests.Until(() => suggestions.ItemCount > 0);
+
+		Assert.Equal((2, "speling"), (editor.SelectionStart, editor.SelectedText));
+		suggestions.SelectedItem = "spelling";
+		panel.FindControl<Button>("ReplaceWordButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+		Assert.Equal("A spelling test.", editor.Text);
+		window.Close();
+	}
+
 	[Fact]
 	public async Task Finds_a_misspelt_word_at_its_offset_and_suggests_the_spelling()
 	{

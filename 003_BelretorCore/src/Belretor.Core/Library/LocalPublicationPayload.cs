@@ -100,8 +100,8 @@ public sealed record LocalPublishingSettings
     public string Language { get; init; } = "en-GB";
     public string FrontMatterMarkdown { get; init; } = "";
     public string BackMatterMarkdown { get; init; } = "";
-    public string PrintFrontMatterMarkdown { get; init; } = "";
-    public string PrintBackMatterMarkdown { get; init; } = "";
+    public string? PrintFrontMatterMarkdown { get; init; }
+    public string? PrintBackMatterMarkdown { get; init; }
     public bool IncludeContents { get; init; } = true;
     public bool? PrintIncludeContents { get; init; }
     public string ChapterMetadataJson { get; init; } = "{}";
