@@ -20,6 +20,7 @@ using Xunit;
 namespace Belretor.Tests.Desktop;
 
 /// <summary>Cloud jobs through MainWindow's Cloud code, CloudSyncCoordinator and LocalLibrary against the stand-in Cloud server.</summary>
+[Collection("MainWindow")]
 public sealed class CloudSyncTests : IAsyncLifetime
 {
 	static readonly Guid LibraryId = Guid.NewGuid();

@@ -21,6 +21,7 @@ using static Belretor.Tests.Desktop.ShellTests;
 namespace Belretor.Tests.Desktop;
 
 /// <summary>Timeline, sources, the suggestions queue, Pulse and continuity search, opened from the desk as MainWindow opens them.</summary>
+[Collection("MainWindow")]
 public sealed class ContinuityViewTests
 {
     static IEnumerable<Window> Windows(Window window) => [window, .. window.OwnedWindows.SelectMany(Windows)];
@@ -99,7 +100,7 @@ public sealed class ContinuityViewTests
         window.Close();
     }
 
-    // A finished character extraction of the book, as Review's agent leaves it.
+    // A finished whole-book character extraction (the agent's part of J26), staged as the library keeps it.
     static async Task StageExtractionAsync(LocalLibrary library, LocalChapter chapter, string claim, string quote)
     {
         var book = (await library.ListBooksAsync()).Single(b => b.Id == chapter.BookId);
@@ -140,11 +141,13 @@ public sealed class ContinuityViewTests
         var knowledge = (ILocalKnowledgeLibrary)library;
         async Task<LocalKnowledgeDecisionEntry?> Decision() => (await knowledge.ListKnowledgeDecisionsAsync(chapter.SeriesId)).SingleOrDefault()?.Current;
         await Press(facts, "Confirm original fact");
-        await Holds(async () => (await Decision())?.Decision == "confirmed");
+        await Holds(async () => (await Decision())?.Decision == "confirmed" && !view.IsBusy);
         await Until(() => facts.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Name == "KnowledgeCorrection"));
         facts.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "KnowledgeCorrection").Text = "Mara waits at the north gate.";
         await Press(facts, "Correct fact");
-        await Holds(async () => await Decision() is { Decision: "corrected", Correction.Text: "Mara waits at the north gate." });
+        await Holds(async () => await Decision() is { Decision: "corrected", Correction.Text: "Mara waits at the north gate." } && !view.IsBusy);
+        Press(view.FindControl<Button>("ApproveContextButton")!);
+        await Holds(async () => (await Decision())?.Reconciliations?.SingleOrDefault() is { Kind: "reference", Allowed: true } && !view.IsBusy);
         await Press(facts, "Reject fact");
         await Holds(async () => (await Decision())?.Decision == "rejected");
         await Until(() => !view.IsBusy && view.FindControl<StackPanel>("ConfirmedSources")!.Children.OfType<TextBlock>().Any(t => t.Text == L10n.T("No confirmed references yet.")));

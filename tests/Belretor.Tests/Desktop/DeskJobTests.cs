@@ -58,9 +58,20 @@ public sealed class DeskJobTests
         return found!;
     }
 
-    // The bookshelf after it has listed the library (Ctrl+… waits for it: a busy desk ignores commands).
-    static Task ShelfShownAsync(Window window, DeskViewModel desk) => Until(() => !desk.Busy &&
-        window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Name == "LibraryCaption" && !string.IsNullOrEmpty(t.Text)));
+    // The bookshelf once it has listed the library and the desk has settled: a busy desk ignores commands.
+    static async Task ShelfShownAsync(Window window, DeskViewModel desk)
+    {
+        await Until(() => window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Name == "LibraryCaption" && !string.IsNullOrEmpty(t.Text)));
+        for (var idle = 0; idle < 30; idle = desk.Busy ? 0 : idle + 1) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+    }
+
+    // Every notice the desk shows from now on (a later action clears the one shown).
+    static List<string> Notices(DeskViewModel desk)
+    {
+        var shown = new List<string>();
+        desk.PropertyChanged += (_, _) => shown.Add(desk.Notice);
+        return shown;
+    }
 
     static void Keys(Window window, PhysicalKey key, RawInputModifiers modifiers = RawInputModifiers.None)
     {
@@ -111,8 +122,9 @@ public sealed class DeskJobTests
         var (window, desk) = Start(temp.Root, "--library", temp.Folder);
         Picker.Answer(window, temp.Root);
         await ShelfShownAsync(window, desk);
+        var notices = Notices(desk);
         Keys(window, PhysicalKey.O, RawInputModifiers.Control);
-        await Until(() => desk.Notice.StartsWith(L10n.T("This folder is not a Belretor library.")[..20]) && !desk.Busy);
+        await Until(() => notices.Any(n => n.StartsWith(L10n.T("This folder is not a Belretor library.")[..20])) && !desk.Busy);
         Assert.Equal(temp.Folder, desk.Library!.DirectoryPath);
         window.Close();
     }
@@ -158,8 +170,9 @@ public sealed class DeskJobTests
         var (window, desk) = Start(temp.Root, "--library", temp.Folder);
         Picker.Answer(window, Path.Combine(temp.Folder, "library.json"));
         await Until(() => FindJacket(window) is not null && !desk.Busy);
+        var notices = Notices(desk);
         Choose(window.GetVisualDescendants().OfType<Button>().First(b => b.Tag is BookJacket), "choose-shelf-cover");
-        await Until(() => desk.HasNotice && !desk.Busy);
+        await Until(() => notices.Any(n => n.Length > 0) && !desk.Busy);
         Assert.Null(await desk.Library!.ReadBookCoverAsync(desk.Books.Single().Id));
         window.Close();
     }
@@ -221,7 +234,7 @@ public sealed class DeskJobTests
         await Until(() => desk.Revisions.Any(r => r.BodyMarkdown == "Second draft.") && !desk.Busy);
         Keys(window, PhysicalKey.P, RawInputModifiers.Control | RawInputModifiers.Shift);
         await AnswerAsync(window, L10n.T("Run command"), L10n.T("Revisions"));
-        var revisions = await Named<ListBox>(window.OwnedWindows.Count > 0 ? window.OwnedWindows[^1] : window, "RevisionPicker");
+        var revisions = await Named<ListBox>(window, "RevisionPicker");
         revisions.SelectedItem = desk.Revisions.First(r => r.BodyMarkdown == "First draft.");
         Press(window.FindControl<Button>("RestoreRevisionButton")!);
         await AnswerAsync(window.OwnedWindows[^1], L10n.T("Restore revision"));
@@ -289,10 +302,9 @@ public sealed class DeskJobTests
     public async Task LooksUpTheNameAtTheCursor()
     {
         await using var temp = await TempLibrary.CreateAsync();
-        var chapter = await temp.ChapterAsync("");
-        var book = (await temp.Library.ListBooksAsync()).Single();
-        await temp.Library.SaveBibleEntryAsync(new LocalBibleDraft(null, book.SeriesId, "character", "Mara", "A smuggler.", ""));
         var (window, desk, editor) = await OpenChapterAsync(temp);
+        await desk.Library!.SaveBibleEntryAsync(new LocalBibleDraft(null, desk.Book!.SeriesId, "character", "Mara", "A smuggler.", ""));
+        await desk.RefreshReferencesAsync();
         editor.Document.Insert(0, "Mara waited.");
         editor.CaretOffset = 2;
         Keys(window, PhysicalKey.I, RawInputModifiers.Control | RawInputModifiers.Shift);

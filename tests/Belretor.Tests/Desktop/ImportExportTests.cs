@@ -20,6 +20,7 @@ namespace Belretor.Tests.Desktop;
 /// Import and export as MainWindow opens ImportBookWindow and ExportWindow. The file a picker would hand over goes in where
 /// the window's code takes it: the import's read function, the font inspector, the export's destination.
 /// </summary>
+[Collection("MainWindow")]
 public sealed class ImportExportTests
 {
     const string Road = "Mara left at dawn with the salt.", River = "The water was high that spring.";

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Belretor.Tests.Desktop;
 
+[Collection("MainWindow")]
 public class SpellingTests
 {
 	[AvaloniaFact]
