@@ -13,6 +13,7 @@ using AvaloniaEdit.Search;
 using Belretor.Core.Library;
 using Belretor.Desktop;
 using Belretor.Desktop.Appearance;
+using Belretor.Desktop.Diagnostics;
 using Belretor.Desktop.Localization;
 using Belretor.Desktop.ViewModels;
 using Belretor.Desktop.Views;
@@ -80,6 +81,20 @@ public sealed class DeskJobTests
         if (!window.IsKeyboardFocusWithin)
             window.GetVisualDescendants().OfType<InputElement>().First(e => e.Focusable && e.IsEffectivelyVisible && e.IsEffectivelyEnabled).Focus();
         window.KeyPressQwerty(key, modifiers);
+    }
+
+    [AvaloniaFact]
+    public async Task TheIntroductionKeepsTheCrashReportChoice()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _) = Start(temp.Root);
+        (await Named<CheckBox>(window, "ReportingChoice")).IsChecked = false;
+        Press(await Named<Button>(window, "ContinueButton"));
+        Assert.False(new ReportingPreferences(Path.Combine(temp.Root, "reports.json")).Enabled);
+        window.Close();
+        (window, _) = Start(temp.Root);
+        Assert.False((await Named<CheckBox>(window, "ReportingChoice")).IsChecked);
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -205,6 +220,21 @@ public sealed class DeskJobTests
     }
 
     [AvaloniaFact]
+    public async Task MovesToAnotherChapter()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenChapterAsync(temp);
+        editor.Document.Insert(0, "Chapter one.");
+        Keys(window, PhysicalKey.N, RawInputModifiers.Control);
+        await AnswerAsync(window, L10n.T("Create"), "Two");
+        await Until(() => desk.Session?.Current?.Title == "Two" && !desk.Busy);
+        Keys(window, PhysicalKey.Digit1, RawInputModifiers.Control);
+        (await Named<ListBox>(window, "ChapterPicker")).SelectedItem = desk.Chapters.First(c => c.Title == "One");
+        await Until(() => desk.Session?.Current?.Title == "One" && editor.Text == "Chapter one." && !desk.Busy);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SplitsTheChapterOnTheThirdReturn()
     {
         await using var temp = await TempLibrary.CreateAsync();
@@ -258,6 +288,21 @@ public sealed class DeskJobTests
     }
 
     [AvaloniaFact]
+    public async Task InsertsABenchPassageBack()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenChapterAsync(temp);
+        editor.Document.Insert(0, "Keep this. Move this.");
+        editor.Select(11, 10);
+        Keys(window, PhysicalKey.D, RawInputModifiers.Control | RawInputModifiers.Shift);
+        (await Named<ListBox>(window, "SavedPassagePicker")).SelectedIndex = 0;
+        editor.CaretOffset = 0;
+        Press(await Named<Button>(window, "InsertSavedPassageButton"));
+        await Until(() => editor.Text == "Move this.Keep this. " && desk.SavedPassages.Count == 1);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task FindSelectsTheNextMatch()
     {
         await using var temp = await TempLibrary.CreateAsync();
@@ -284,6 +329,22 @@ public sealed class DeskJobTests
             && !window.FindControl<Control>("GuidancePane")!.IsVisible);
         Keys(window, PhysicalKey.F11);
         await Until(() => chapters.IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData(PhysicalKey.Digit1, "LibraryPane")]
+    [InlineData(PhysicalKey.Digit2, "GuidancePane")]
+    public async Task ShowsAndHidesADeskPane(PhysicalKey key, string pane)
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenChapterAsync(temp);
+        var control = window.FindControl<Control>(pane)!;
+        var shown = control.IsVisible;
+        Keys(window, key, RawInputModifiers.Control);
+        await Until(() => control.IsVisible != shown);
+        Keys(window, key, RawInputModifiers.Control);
+        await Until(() => control.IsVisible == shown);
         window.Close();
     }
 
