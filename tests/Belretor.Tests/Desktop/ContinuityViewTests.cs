@@ -100,6 +100,24 @@ public sealed class ContinuityViewTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task OpensTheTimelineEventsSourceInTheEditor()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, _, _) = await DeskAsync(temp, "They met at the gate.", async (l, c) =>
+        {
+            var later = await l.CreateChapterAsync(c.BookId, "Two");
+            await l.SaveChapterAsync(new(later.Id, later.Revision, later.ContentHash, "Two", "They parted at dawn.", "save"));
+            await l.SaveTimelineEventAsync(new(Guid.NewGuid(), c.SeriesId, "Parting", "", "", 0, c.BookId, later.Id, [], []));
+        });
+        await RunCommandAsync(window, "Timeline");
+        var view = await Shown<ContinuityView>(window);
+        await Until(() => !view.IsBusy && view.FindControl<TextBox>("EntryTitle")!.Text == "Parting");
+        Press(view.FindControl<Button>("EventOpenSourceButton")!);
+        await Until(() => desk.Session?.Current?.Title == "Two" && window.FindControl<AvaloniaEdit.TextEditor>("Editor")!.Text == "They parted at dawn.");
+        window.Close();
+    }
+
     // A finished whole-book character extraction (the agent's part of J26), staged as the library keeps it.
     static async Task StageExtractionAsync(LocalLibrary library, LocalChapter chapter, string claim, string quote)
     {
@@ -238,6 +256,30 @@ public sealed class ContinuityViewTests
         Press(Hits()[0]);
         await Until(() => window.FindControl<AvaloniaEdit.TextEditor>("Editor")!.SelectedText.Contains("silver key") && desk.Session?.Current?.Title == "One");
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ReportsADamagedModelAndRefusesAMismatchedDownload()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _, _) = await DeskAsync(temp, "Mara hid the key.");
+        var models = new LocalEmbeddingModelManager(Path.Combine(temp.Root, "models"), null, new HttpClient(new Serves([1, 2, 3])));
+        Directory.CreateDirectory(models.ModelDirectory);
+        File.WriteAllBytes(Path.Combine(models.ModelDirectory, models.Manifest.Files[0].Name), [0]);
+        window.ConfigureContinuitySearch(models, new LocalSemanticSearchPreferences(null));
+        await RunCommandAsync(window, "Search continuity");
+        var search = await Shown<ContinuitySearchView>(window);
+        await Until(() => search.FindControl<TextBlock>("ContinuityModelStatus")!.Text?.Contains(L10n.T("Missing or damaged; download or retry")) == true);
+        await Until(() => search.FindControl<Button>("ContinuityModelDownload")!.IsEnabled);
+        Press(search.FindControl<Button>("ContinuityModelDownload")!);
+        await Until(() => search.FindControl<TextBlock>("ContinuitySearchStatus")!.Text?.Contains("does not match the pinned model manifest") == true);
+        window.Close();
+    }
+
+    sealed class Serves(byte[] bytes) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage { Content = new ByteArrayContent(bytes) });
     }
 
     // The writing desk on a book whose one chapter holds this text, after `stage` has put into the library what an agent would.
