@@ -56,6 +56,7 @@ public sealed class ImportExportTests
     [InlineData("salt.docx")]
     [InlineData("salt.epub")]
     [InlineData("salt.pdf")]
+    [InlineData("salt.zip")]
     public async Task ImportsABookWithItsChaptersReordered(string name)
     {
         await using var temp = await TempLibrary.CreateAsync();
@@ -63,6 +64,7 @@ public sealed class ImportExportTests
         {
             ".docx" => BookFiles.Docx(("Chapter 1: The Road", Road), ("Chapter 2: The River", River)),
             ".epub" => BookFiles.Epub("Salt", "p{margin:0}", ("The Road", Road), ("The River", River)),
+            ".zip" => BookFiles.Zip(("01-the-road.md", "# The Road\n\n" + Road), ("02-the-river.md", "# The River\n\n" + River)),
             _ => BookFiles.Pdf(["Chapter 1", Road], ["Chapter 2", River]),
         };
         var (window, book) = await OpenImportAsync(temp, bytes, name);
@@ -121,7 +123,7 @@ public sealed class ImportExportTests
 
     [AvaloniaTheory]
     [InlineData("damaged.pdf", "This PDF could not be read.")]
-    [InlineData("drafts.zip", "Choose an EPUB, PDF or DOCX file.")]
+    [InlineData("drafts.txt", "Choose an EPUB, PDF or DOCX file.")]
     public async Task AFileThatCannotBeReadSaysSo(string name, string message)
     {
         await using var temp = await TempLibrary.CreateAsync();
@@ -180,4 +182,46 @@ public sealed class ImportExportTests
     [AvaloniaFact]
     public void AFontWithoutItsLicenceIsRefused() =>
         Assert.Throws<ArgumentException>(() => Upload(Inter(), "Copyright 2020 The Inter Project Authors"));
+
+    // ExportWindow's "Download" with LocalGoogleFonts on a client whose handler answers for Google's hosts.
+    sealed class GoogleHosts(byte[] face, bool redirect) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            var uri = request.RequestUri!;
+            var response = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound) { RequestMessage = request };
+            if (uri.Host == "fonts.googleapis.com" && uri.Query.StartsWith("?family=Inter:", StringComparison.Ordinal))
+                response = new HttpResponseMessage(redirect ? System.Net.HttpStatusCode.Found : System.Net.HttpStatusCode.OK)
+                {
+                    RequestMessage = request,
+                    Content = new StringContent("@font-face { font-family: 'Inter'; font-style: normal; font-weight: 400; src: url(https://fonts.gstatic.com/s/inter/v1/Inter-400.ttf) format('truetype'); }")
+                };
+            else if (uri.AbsoluteUri == "https://raw.githubusercontent.com/google/fonts/main/ofl/inter/OFL.txt")
+                response = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+                { RequestMessage = request, Content = new StreamContent(typeof(LocalGoogleFonts).Assembly.GetManifestResourceStream("Publishing/FontLicences/OFL-1.1.txt")!) };
+            else if (uri.AbsoluteUri == "https://fonts.gstatic.com/s/inter/v1/Inter-400.ttf")
+                response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { RequestMessage = request, Content = new ByteArrayContent(face) };
+            return Task.FromResult(response);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadsAGoogleFontWithItsOriginalLicence()
+    {
+        using var http = new HttpClient(new GoogleHosts(Inter(), redirect: false));
+
+        var font = Assert.Single(await new LocalGoogleFonts(http).DownloadAsync("inter"));
+
+        Assert.Equal(("Inter", 400, false), (font.Family, font.Weight, font.Italic));
+        Assert.Contains("SIL OPEN FONT LICENSE", font.LicenceText);
+        Assert.Contains("fonts.gstatic.com", font.Source);
+    }
+
+    [AvaloniaFact]
+    public async Task AGoogleFontThatRedirectsIsRefused()
+    {
+        using var http = new HttpClient(new GoogleHosts(Inter(), redirect: true));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => new LocalGoogleFonts(http).DownloadAsync("Inter"));
+    }
 }

@@ -42,6 +42,23 @@ public class StyledDocxPackTests
         Assert.Equal("360", normal.StyleParagraphProperties!.Indentation!.FirstLine!.Value);
     }
 
+    [Theory]
+    [InlineData("", "For Ann.")]
+    [InlineData("For the printers.", "For the printers.")]
+    public void Matter_for_PDF_and_DOCX_stands_in_place_of_the_shared_matter(string printFront, string expected)
+    {
+        var docx = StyledDocxPack.Build(new PublicationContent
+        {
+            Style = Style(), Title = "Salt", Chapters = [new(1, "The Road", "Mara left.", 1)],
+            FrontMatterMarkdown = "For Ann.", PrintFrontMatterMarkdown = printFront,
+        });
+
+        using var document = WordprocessingDocument.Open(new MemoryStream(docx), false);
+        var text = document.MainDocumentPart!.Document!.Body!.InnerText;
+        Assert.Contains(expected, text);
+        Assert.Equal(1, text.Split("For ").Length - 1);
+    }
+
     private static WordprocessingDocument Build(BookStyle style, string body) =>
         WordprocessingDocument.Open(new MemoryStream(StyledDocxPack.Build(new PublicationContent
         {

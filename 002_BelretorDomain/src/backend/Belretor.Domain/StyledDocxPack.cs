@@ -30,21 +30,21 @@ public static class StyledDocxPack
             var body = new Body(Paragraph("Title", title));
             if (!string.IsNullOrWhiteSpace(content.Subtitle)) body.Append(Paragraph("Subtitle", content.Subtitle.Trim()));
             body.Append(Paragraph("Byline", author));
-            Matter(body, style, content.PrintFrontMatterMarkdown);
+            // ExportWindow's "Use different matter for PDF and DOCX": the print matter stands in place of the shared one.
+            var print = !string.IsNullOrWhiteSpace(content.PrintFrontMatterMarkdown + content.PrintBackMatterMarkdown);
             if ((content.PrintIncludeContents ?? content.IncludeContents) && content.Chapters.Count > 0)
             {
                 body.Append(Paragraph("Heading1", "Contents"));
                 foreach (var chapter in content.Chapters)
                     body.Append(Paragraph("TOC1", ChapterHeading.PackLabel(chapter.Kind, chapter.Number, chapter.Title)));
             }
-            Matter(body, style, content.FrontMatterMarkdown);
+            Matter(body, style, print ? content.PrintFrontMatterMarkdown : content.FrontMatterMarkdown);
             foreach (var chapter in content.Chapters)
             {
                 body.Append(Paragraph("Heading1", Heading(style, chapter)));
                 Blocks(body, style, MarkdownToHtml.StripLeadingTitle(chapter.BodyMarkdown ?? "", chapter.Title));
             }
-            Matter(body, style, content.BackMatterMarkdown);
-            Matter(body, style, content.PrintBackMatterMarkdown);
+            Matter(body, style, print ? content.PrintBackMatterMarkdown : content.BackMatterMarkdown);
 
             var (width, height) = BookStylePageSizes.Inches(style.PageSize);
             body.Append(new SectionProperties(
