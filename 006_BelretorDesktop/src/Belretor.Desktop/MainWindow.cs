@@ -131,7 +131,7 @@ public partial class MainWindow : Window
     string CloudSettingsDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Belretor", "cloud");
     string? settingsContinuitySurface;
-    IContinuityAnalysisAdapter continuityAdapter = new UnavailableContinuityAnalysisAdapter();
+    IContinuityAnalysisAdapter? continuityAdapter; // null: the agent chosen in Settings, detected when a view opens
     CancellationTokenSource? continuityOperation;
     readonly CancellationTokenSource continuityLifetime = new();
     ILocalLibrary? continuityRequestLibrary;

@@ -29,7 +29,7 @@ namespace Belretor.Tests.Desktop;
 public sealed class DeskJobTests
 {
     // The dialog the job opened over the window: type into its text box, then press its button.
-    static async Task AnswerAsync(Window window, string button, string? text = null)
+    internal static async Task AnswerAsync(Window window, string button, string? text = null)
     {
         await Until(() => window.OwnedWindows.Count > 0);
         var dialog = window.OwnedWindows[^1];
@@ -38,11 +38,11 @@ public sealed class DeskJobTests
         Press(dialog, button);
     }
 
-    static void Press(Visual root, string label) =>
+    internal static void Press(Visual root, string label) =>
         root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == label)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    static void Press(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Press(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     // A ⋯ menu: open its flyout, then choose the item with this translation key.
     static void Choose(Button menu, string key)
@@ -52,7 +52,7 @@ public sealed class DeskJobTests
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     }
 
-    static async Task<T> Named<T>(Window window, string name, Control? scope = null) where T : Control
+    internal static async Task<T> Named<T>(Window window, string name, Control? scope = null) where T : Control
     {
         T? found = null;
         await Until(() => (found = (scope is null ? [window, .. window.OwnedWindows] : new Visual[] { scope }).SelectMany(r => r.GetVisualDescendants()).OfType<T>().FirstOrDefault(c => c.Name == name && c.IsEffectivelyVisible)) is not null);
@@ -74,7 +74,7 @@ public sealed class DeskJobTests
         return shown;
     }
 
-    static void Keys(Window window, PhysicalKey key, RawInputModifiers modifiers = RawInputModifiers.None)
+    internal static void Keys(Window window, PhysicalKey key, RawInputModifiers modifiers = RawInputModifiers.None)
     {
         // Other test classes show windows too: keys go where the keyboard focus is.
         window.Activate();

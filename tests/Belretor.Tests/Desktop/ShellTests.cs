@@ -41,21 +41,25 @@ public sealed class ShellTests
     internal static (MainWindow Window, DeskViewModel Desk) Start(string root, params string[] args) => Start(root, new(null), args);
 
     internal static (MainWindow Window, DeskViewModel Desk) Start(string root, WorkspacePreferences workspace, params string[] args)
+        => Start(root, workspace, new AgentPreferences(null), args);
+
+    internal static (MainWindow Window, DeskViewModel Desk) Start(string root, WorkspacePreferences workspace, AgentPreferences agents, params string[] args)
     {
         var desk = new DeskViewModel();
         var window = new MainWindow(args, desk, new AppearancePreferences(null), new IntroductionPreferences(null),
-            new EditorPreferences(null), workspace, new AgentPreferences(null), new SpellingWords(null),
+            new EditorPreferences(null), workspace, agents, new SpellingWords(null),
             new ReportingPreferences(Path.Combine(root, "reports.json")), Path.Combine(root, "installs"));
         window.Show();
         return (window, desk);
     }
 
     // --library <folder>, then the book's jacket on the bookshelf: the writing desk on its first chapter.
-    internal static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenChapterAsync(TempLibrary temp)
+    internal static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenChapterAsync(TempLibrary temp,
+        string body = "", AgentPreferences? agents = null)
     {
-        await temp.ChapterAsync("");
+        await temp.ChapterAsync(body);
         await temp.Library.DisposeAsync();
-        var (window, desk) = Start(temp.Root, "--library", temp.Folder);
+        var (window, desk) = Start(temp.Root, new(null), agents ?? new(null), "--library", temp.Folder);
         await Until(() => desk.HasLibrary && !desk.Busy && FindJacket(window) is not null);
         FindJacket(window)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Until(() => desk.HasChapter && !desk.Busy && window.FindControl<Control>("DeskGrid")!.IsVisible);

@@ -25,7 +25,7 @@ public partial class ContinuityView : UserControl
 {
     private async Task ReloadAsync(Guid? selectId)
     {
-        if (library is null) return;
+        if (library is null || seriesId == Guid.Empty) return; // closed: SelectSeries(Guid.Empty)
         var capture = CaptureViewOwner();
         var series = seriesId;
         var continuity = this.continuity;

@@ -1,0 +1,160 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using AvaloniaEdit;
+using Belretor.Core.Library;
+using Belretor.Desktop;
+using Belretor.Desktop.Agents;
+using Belretor.Desktop.Continuity;
+using Belretor.Desktop.Localization;
+using Belretor.Desktop.ViewModels;
+using Belretor.Desktop.Views;
+using Belretor.Tests.Persistence;
+using Xunit;
+using static Belretor.Tests.Desktop.DeskJobTests;
+using static Belretor.Tests.Desktop.ShellTests;
+
+namespace Belretor.Tests.Desktop;
+
+/// <summary>
+/// The AI jobs as the author starts them in MainWindow, with the stand-in agent chosen in Settings as the Codex tool.
+/// </summary>
+[Collection("MainWindow")]
+public sealed class AgentDeskTests
+{
+    const string Text = "Mara walked to the gate at dawn. She said nothing about Tomas. Later that night, Mara rode from Velmoor with Tomas.";
+
+    // The writing desk on a chapter holding Text, with Settings → AI agents pointing Codex at the stand-in.
+    static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenAsync(TempLibrary temp)
+    {
+        var codex = Path.Combine(temp.Root, "codex");
+        File.WriteAllText(codex, $"#!/bin/sh\nexport CODEX_HOME='{temp.Root}/codex-home'\nexec '{AppContext.BaseDirectory}StandInAgent' --as codex \"$@\"\n");
+        File.SetUnixFileMode(codex, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var agents = new AgentPreferences(Path.Combine(temp.Root, "desktop-agents.json"));
+        agents.SetPath("codex", codex);
+        agents.SetPreferred("codex");
+        var opened = await OpenChapterAsync(temp, Text, agents);
+        opened.Window.ConfigureContinuitySearch(new LocalEmbeddingModelManager(Path.Combine(temp.Root, "models")), new LocalSemanticSearchPreferences(null));
+        return opened;
+    }
+
+    static async Task CommandAsync(MainWindow window, string command)
+    {
+        Keys(window, PhysicalKey.P, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await AnswerAsync(window, L10n.T("Run command"), L10n.T(command));
+    }
+
+    static IEnumerable<Control> Shown(MainWindow window) =>
+        new[] { window }.Concat(window.OwnedWindows).SelectMany(w => w.GetVisualDescendants()).OfType<Control>().Where(c => c.IsEffectivelyVisible);
+
+    static Button? Labelled(MainWindow window, string label) =>
+        Shown(window).OfType<Button>().FirstOrDefault(b => b.Content as string == L10n.T(label) && b.IsEffectivelyEnabled);
+
+    static bool Says(MainWindow window, string text) => Shown(window).OfType<TextBlock>().Any(t => t.Text?.Contains(text) == true);
+
+    // The chat's composer: type the request, then Send.
+    static async Task AskAsync(MainWindow window, string question)
+    {
+        var chat = await Named<SelectionChatView>(window, "SelectionChat");
+        TextBox? composer = null;
+        await Until(() => (composer = chat.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.PlaceholderText == L10n.T("Message Belretor…"))) is not null);
+        composer!.Text = question;
+        Button? send = null;
+        await Until(() => (send = chat.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == L10n.T("Send") && b.IsEnabled)) is not null);
+        Press(send!);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnAiEditOfTheSelectionChangesTheChapterOnlyWhenApplied(bool apply)
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenAsync(temp);
+        editor.Select(0, 32);
+        await CommandAsync(window, "Ask Belretor");
+        await AskAsync(window, "Rewrite this passage to improve it.");
+        await Until(() => Labelled(window, "Apply to selected passage") is not null);
+
+        Press(Labelled(window, apply ? "Apply to selected passage" : "Deny")!);
+        await Until(() => Says(window, L10n.T(apply ? "Approved" : "Denied")) && !desk.Busy);
+
+        Assert.Equal(apply ? Text.Replace("walked", "strode") : Text, editor.Text);
+        await Until(() => ChapterFile(temp) == editor.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ReviewingTheBookFromItsViewListsTheFindingsWithTheirEvidence()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenAsync(temp);
+        Keys(window, PhysicalKey.R, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Until(() => Labelled(window, "Review this book") is not null);
+
+        Press(Labelled(window, "Review this book")!);
+
+        await Until(() => Says(window, "Longest sentence"));
+        Assert.True(Says(window, "“Later that night, Mara rode from Velmoor with Tomas.”"));
+        window.Close();
+    }
+
+    // "Ask agent…" opens the chat on the chapter; a whole-book request is confirmed, then runs as a book analysis.
+    [AvaloniaFact]
+    public async Task AskAgentExtractsTheWholeBooksCharactersAsSuggestions()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, _) = await OpenAsync(temp);
+        await CommandAsync(window, "Ask agent…");
+        await AskAsync(window, "Extract all the characters from the whole book.");
+        await Until(() => Says(window, L10n.T("Extract characters from the whole book?")));
+
+        Press(Labelled(window, "Use this book")!);
+
+        await Until(() => Says(window, "Book analysis: complete"));
+        var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
+        Assert.Equal(["Mara", "Tomas"], pending.Where(p => p.Kind == "character" && p.State == "pending").Select(p => p.Title).Order());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AQuestionAboutTheTimelineStagesItsEventsForApproval()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, _) = await OpenAsync(temp);
+        await CommandAsync(window, "Timeline");
+        (await Named<TextBox>(window, "ContinuityQuestion")).Text = "When does Mara leave? Extract the timeline events.";
+        var send = await Named<Button>(window, "ContinuitySendButton");
+        await Until(() => send.IsEnabled);
+
+        Press(send);
+
+        await Until(() => !string.IsNullOrEmpty(window.OwnedWindows.Concat([window]).SelectMany(w => w.GetVisualDescendants()).OfType<TextBlock>().First(t => t.Name == "ContinuityAgentReply").Text));
+        var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
+        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."],
+            pending.Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order());
+        window.Close();
+    }
+
+    // Once the timeline has been shown and closed, a Pulse run still ends with its own result.
+    [AvaloniaFact]
+    public async Task PulseRunsTheAgentsInterpretationAfterTheTimelineWasClosed()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenAsync(temp);
+        await CommandAsync(window, "Timeline");
+        await Named<TextBox>(window, "ContinuityQuestion");
+        Press(await Named<Button>(window, "ReportCloseButton"));
+        await Until(() => !Shown(window).Any(c => c.Name == "ContinuityQuestion"));
+        Keys(window, PhysicalKey.U, RawInputModifiers.Control | RawInputModifiers.Shift);
+        (await Named<Expander>(window, "PulseInterpretationDisclosure")).IsExpanded = true;
+
+        Press(await Named<Button>(window, "PulseAnalyseButton"));
+
+        var status = await Named<TextBlock>(window, "PulseStatus");
+        await Until(() => status.Text?.EndsWith(L10n.T("complete")) == true);
+        Assert.True(Says(window, "3 reading point(s) over 3 sentences."));
+        window.Close();
+    }
+}
