@@ -25,6 +25,26 @@ public class PublicationExportTests
         Assert.Contains(pages, page => page.Contains("The salt is gone."));
     }
 
+    // ExportWindow's Matter tab, with "Use different matter for PDF and DOCX" ticked (the drop cap splits a first word).
+    [Fact]
+    public async Task The_epub_carries_the_front_matter_and_the_print_its_own()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var chapter = await temp.ChapterAsync(Body);
+        var settings = await temp.Library.ReadPublishingSettingsAsync(chapter.BookId);
+        await temp.Library.SavePublishingSettingsAsync(chapter.BookId,
+            settings with { FrontMatterMarkdown = "# Dedication\n\nFor Ann.", PrintFrontMatterMarkdown = "For the printers." });
+
+        var content = await new LocalPublicationService(temp.Library).CaptureAsync(chapter.BookId);
+
+        using var zip = new ZipArchive(new MemoryStream(PublicationDocuments.BuildEpub(content)));
+        var epub = string.Concat(zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        var print = PublicationDocuments.BuildPrintHtml(content);
+        Assert.True(epub.Contains("Dedication") && epub.Contains("Ann.") && !epub.Contains("printers."));
+        Assert.True(print.Contains("printers.") && !print.Contains("Ann."));
+        Assert.True(epub.IndexOf("Ann.", StringComparison.Ordinal) < epub.LastIndexOf("The salt is gone.", StringComparison.Ordinal));
+    }
+
     [Fact]
     public async Task A_book_exports_as_a_docx_holding_its_chapter_text()
     {
