@@ -338,6 +338,7 @@ async Task<JsonObject> AnalysePassageAsync(JsonNode passage)
 static string Kind(string request, bool pulseOrEdit)
 {
     var lower = request.ToLowerInvariant();
+    if (Regex.IsMatch(lower, @"^\W*(discuss|explain|why)\b")) return "discussion";
     if (Regex.IsMatch(lower, @"\b(review|analy[sz]e)\b")) return "review";
     if (lower.Contains("character") && Regex.IsMatch(lower, @"\b(extract|list|find|collect)\b")) return "characters";
     if (Regex.IsMatch(lower, @"\b(lore|places)\b") && Regex.IsMatch(lower, @"\b(extract|build|list|find|collect)\b")) return "lore";

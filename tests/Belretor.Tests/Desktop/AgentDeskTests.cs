@@ -39,6 +39,9 @@ public sealed class AgentDeskTests
         return opened;
     }
 
+    // The stand-in is a separate program started for each check and run: give it a minute on a busy machine.
+    static Task AgentUntil(Func<bool> done) => Until(done, 6000);
+
     static async Task CommandAsync(MainWindow window, string command)
     {
         Keys(window, PhysicalKey.P, RawInputModifiers.Control | RawInputModifiers.Shift);
@@ -58,10 +61,15 @@ public sealed class AgentDeskTests
     {
         var chat = await Named<SelectionChatView>(window, "SelectionChat");
         TextBox? composer = null;
-        await Until(() => (composer = chat.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.PlaceholderText == L10n.T("Message Belretor…"))) is not null);
+        await AgentUntil(() => (composer = chat.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.PlaceholderText == L10n.T("Message Belretor…"))) is not null);
         composer!.Text = question;
+        await SendAsync(chat);
+    }
+
+    static async Task SendAsync(SelectionChatView chat)
+    {
         Button? send = null;
-        await Until(() => (send = chat.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == L10n.T("Send") && b.IsEnabled)) is not null);
+        await AgentUntil(() => (send = chat.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == L10n.T("Send") && b.IsEnabled)) is not null);
         Press(send!);
     }
 
@@ -75,14 +83,23 @@ public sealed class AgentDeskTests
         editor.Select(0, 32);
         await CommandAsync(window, "Ask Belretor");
         await AskAsync(window, "Rewrite this passage to improve it.");
-        await Until(() => Labelled(window, "Apply to selected passage") is not null);
+        await AgentUntil(() => Labelled(window, "Apply to selected passage") is not null);
 
         Press(Labelled(window, apply ? "Apply to selected passage" : "Deny")!);
-        await Until(() => Says(window, L10n.T(apply ? "Approved" : "Denied")) && !desk.Busy);
+        await AgentUntil(() => Says(window, L10n.T(apply ? "Approved" : "Denied")) && !desk.Busy);
 
         Assert.Equal(apply ? Text.Replace("walked", "strode") : Text, editor.Text);
-        await Until(() => ChapterFile(temp) == editor.Text);
+        await AgentUntil(() => ChapterFile(temp) == editor.Text);
         window.Close();
+    }
+
+    // Review (Ctrl+Shift+R), then "Review this book" in its view.
+    static async Task ReviewAsync(MainWindow window)
+    {
+        Keys(window, PhysicalKey.R, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await AgentUntil(() => Labelled(window, "Review this book") is not null);
+        Press(Labelled(window, "Review this book")!);
+        await AgentUntil(() => Says(window, "Longest sentence"));
     }
 
     [AvaloniaFact]
@@ -90,13 +107,24 @@ public sealed class AgentDeskTests
     {
         await using var temp = await TempLibrary.CreateAsync();
         var (window, _, _) = await OpenAsync(temp);
-        Keys(window, PhysicalKey.R, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await Until(() => Labelled(window, "Review this book") is not null);
 
-        Press(Labelled(window, "Review this book")!);
+        await ReviewAsync(window);
 
-        await Until(() => Says(window, "Longest sentence"));
         Assert.True(Says(window, "“Later that night, Mara rode from Velmoor with Tomas.”"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DiscussingAReviewFindingTakesItToTheChat()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenAsync(temp);
+        await ReviewAsync(window);
+
+        Press(Labelled(window, "Discuss")!);
+        await SendAsync(await Named<SelectionChatView>(window, "SelectionChat"));
+
+        await AgentUntil(() => Says(window, "You asked: “Discuss this review concern.”"));
         window.Close();
     }
 
@@ -108,11 +136,11 @@ public sealed class AgentDeskTests
         var (window, desk, _) = await OpenAsync(temp);
         await CommandAsync(window, "Ask agent…");
         await AskAsync(window, "Extract all the characters from the whole book.");
-        await Until(() => Says(window, L10n.T("Extract characters from the whole book?")));
+        await AgentUntil(() => Says(window, L10n.T("Extract characters from the whole book?")));
 
         Press(Labelled(window, "Use this book")!);
 
-        await Until(() => Says(window, "Book analysis: complete"));
+        await AgentUntil(() => Says(window, "Book analysis: complete"));
         var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
         Assert.Equal(["Mara", "Tomas"], pending.Where(p => p.Kind == "character" && p.State == "pending").Select(p => p.Title).Order());
         window.Close();
@@ -126,11 +154,11 @@ public sealed class AgentDeskTests
         await CommandAsync(window, "Timeline");
         (await Named<TextBox>(window, "ContinuityQuestion")).Text = "When does Mara leave? Extract the timeline events.";
         var send = await Named<Button>(window, "ContinuitySendButton");
-        await Until(() => send.IsEnabled);
+        await AgentUntil(() => send.IsEnabled);
 
         Press(send);
 
-        await Until(() => !string.IsNullOrEmpty(window.OwnedWindows.Concat([window]).SelectMany(w => w.GetVisualDescendants()).OfType<TextBlock>().First(t => t.Name == "ContinuityAgentReply").Text));
+        await AgentUntil(() => !string.IsNullOrEmpty(window.OwnedWindows.Concat([window]).SelectMany(w => w.GetVisualDescendants()).OfType<TextBlock>().First(t => t.Name == "ContinuityAgentReply").Text));
         var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
         Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."],
             pending.Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order());
@@ -146,14 +174,16 @@ public sealed class AgentDeskTests
         await CommandAsync(window, "Timeline");
         await Named<TextBox>(window, "ContinuityQuestion");
         Press(await Named<Button>(window, "ReportCloseButton"));
-        await Until(() => !Shown(window).Any(c => c.Name == "ContinuityQuestion"));
+        await AgentUntil(() => !Shown(window).Any(c => c.Name == "ContinuityQuestion"));
         Keys(window, PhysicalKey.U, RawInputModifiers.Control | RawInputModifiers.Shift);
         (await Named<Expander>(window, "PulseInterpretationDisclosure")).IsExpanded = true;
+        Button? analyse = null;
+        await AgentUntil(() => (analyse = Shown(window).OfType<Button>().FirstOrDefault(b => b.Name == "PulseAnalyseButton")) is not null);
 
-        Press(await Named<Button>(window, "PulseAnalyseButton"));
+        Press(analyse!);
 
         var status = await Named<TextBlock>(window, "PulseStatus");
-        await Until(() => status.Text?.EndsWith(L10n.T("complete")) == true);
+        await AgentUntil(() => status.Text?.EndsWith(L10n.T("complete")) == true);
         Assert.True(Says(window, "3 reading point(s) over 3 sentences."));
         window.Close();
     }

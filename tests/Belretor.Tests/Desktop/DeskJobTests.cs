@@ -201,6 +201,7 @@ public sealed class DeskJobTests
         await Until(() => desk.HasLibrary && !desk.Busy && window.FindControl<Control>("Bookshelf")!.IsVisible);
         Choose(await Named<Button>(window, "LibraryMenuButton"), "new-series");
         await AnswerAsync(window, L10n.T("Create"), "Saga");
+        await Until(() => window.OwnedWindows.Count == 0 && desk.Series.Any(s => s.Title == "Saga") && !desk.Busy);
         Choose(await Named<Button>(window, "ShelfMenuButton"), "add-book");
         await AnswerAsync(window, L10n.T("Create"), "Volume One");
         await Until(() => desk.Book?.Title == "Volume One" && !desk.Busy);

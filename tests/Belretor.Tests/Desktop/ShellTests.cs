@@ -31,9 +31,9 @@ public sealed class ShellTests
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    internal static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done, int tries = 1500)
     {
-        for (var i = 0; i < 1500 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        for (var i = 0; i < tries && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
         Assert.True(done());
     }
 
