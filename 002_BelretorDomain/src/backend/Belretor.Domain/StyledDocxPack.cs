@@ -30,21 +30,20 @@ public static class StyledDocxPack
             var body = new Body(Paragraph("Title", title));
             if (!string.IsNullOrWhiteSpace(content.Subtitle)) body.Append(Paragraph("Subtitle", content.Subtitle.Trim()));
             body.Append(Paragraph("Byline", author));
-            // ExportWindow's "Use different matter for PDF and DOCX": the print matter stands in place of the shared one.
-            var print = !string.IsNullOrWhiteSpace(content.PrintFrontMatterMarkdown + content.PrintBackMatterMarkdown);
+            var (front, back) = PrintMatter(content);
             if ((content.PrintIncludeContents ?? content.IncludeContents) && content.Chapters.Count > 0)
             {
                 body.Append(Paragraph("Heading1", "Contents"));
                 foreach (var chapter in content.Chapters)
                     body.Append(Paragraph("TOC1", ChapterHeading.PackLabel(chapter.Kind, chapter.Number, chapter.Title)));
             }
-            Matter(body, style, print ? content.PrintFrontMatterMarkdown : content.FrontMatterMarkdown);
+            Matter(body, style, front);
             foreach (var chapter in content.Chapters)
             {
                 body.Append(Paragraph("Heading1", Heading(style, chapter)));
                 Blocks(body, style, MarkdownToHtml.StripLeadingTitle(chapter.BodyMarkdown ?? "", chapter.Title));
             }
-            Matter(body, style, print ? content.PrintBackMatterMarkdown : content.BackMatterMarkdown);
+            Matter(body, style, back);
 
             var (width, height) = BookStylePageSizes.Inches(style.PageSize);
             body.Append(new SectionProperties(
@@ -59,6 +58,15 @@ public static class StyledDocxPack
         }
         return buffer.ToArray();
     }
+
+    /// <summary>
+    /// The front and back matter of the PDF and the DOCX: with ExportWindow's "Use different matter for PDF and DOCX",
+    /// the print matter stands in place of the shared one.
+    /// </summary>
+    public static (string Front, string Back) PrintMatter(PublicationContent content) =>
+        string.IsNullOrWhiteSpace(content.PrintFrontMatterMarkdown + content.PrintBackMatterMarkdown)
+            ? (content.FrontMatterMarkdown, content.BackMatterMarkdown)
+            : (content.PrintFrontMatterMarkdown, content.PrintBackMatterMarkdown);
 
     /// <summary>The chapter opener as the print pack sets it: its label ("Chapter 3", "Prologue") and its title.</summary>
     private static string Heading(BookStyle style, StyledChapter chapter)

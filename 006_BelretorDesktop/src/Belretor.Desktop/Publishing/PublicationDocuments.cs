@@ -21,18 +21,15 @@ public static class PublicationDocuments
         StyledHtmlPack.Build(content.Style, content.Title, content.Subtitle, content.AuthorName, WithMatter(content, false),
             fonts: content.Fonts);
 
-    /// <summary>
-    /// The Matter tab's front and back matter as unnumbered sections around the chapters; the print matter stands in
-    /// place of it in the PDF when the author gave some ("Use different matter for PDF and DOCX").
-    /// </summary>
+    /// <summary>The Matter tab's front and back matter (the print's own in the PDF) as unnumbered sections around the chapters.</summary>
     private static IReadOnlyList<StyledChapter> WithMatter(PublicationContent content, bool print)
     {
-        var own = print && !string.IsNullOrWhiteSpace(content.PrintFrontMatterMarkdown + content.PrintBackMatterMarkdown);
+        var (front, back) = print ? StyledDocxPack.PrintMatter(content) : (content.FrontMatterMarkdown, content.BackMatterMarkdown);
         return
         [
-            .. Matter(own ? content.PrintFrontMatterMarkdown : content.FrontMatterMarkdown, ImportChapterRoles.FrontMatter, 0),
+            .. Matter(front, ImportChapterRoles.FrontMatter, 0),
             .. content.Chapters,
-            .. Matter(own ? content.PrintBackMatterMarkdown : content.BackMatterMarkdown, ImportChapterRoles.BackMatter, content.Chapters.Count + 1),
+            .. Matter(back, ImportChapterRoles.BackMatter, content.Chapters.Count + 1),
         ];
     }
 
