@@ -113,7 +113,7 @@ FROM chapters c JOIN books b ON b.id=c.book_id WHERE c.id=@id",new{id})??throw n
    if (import.Source.FileName.Length>500 || import.Source.FileName.Any(char.IsControl)) throw new ArgumentException("Choose an original manuscript with a valid filename.",nameof(import));
    ImportUtf8.GetByteCount(import.Source.FileName);
    var extension=Path.GetExtension(import.Source.FileName).ToLowerInvariant();
-   if (extension is not(".epub" or ".pdf" or ".docx" or ".zip")) throw new ArgumentException("Choose an EPUB, PDF or Word document.",nameof(import));
+   if (extension is not(".epub" or ".pdf" or ".docx")) throw new ArgumentException("Choose an EPUB, PDF or Word document.",nameof(import));
    ArgumentNullException.ThrowIfNull(import.Source.Bytes);
    if (import.Source.Bytes.Length==0 || import.Source.Bytes.Length > MaximumPublishingFontBytes) throw new ArgumentException("The original manuscript must be no larger than 20 MB.",nameof(import));
    source=import.Source with { Bytes = [.. import.Source.Bytes] };

@@ -56,7 +56,6 @@ public sealed class ImportExportTests
     [InlineData("salt.docx")]
     [InlineData("salt.epub")]
     [InlineData("salt.pdf")]
-    [InlineData("salt.zip")]
     public async Task ImportsABookWithItsChaptersReordered(string name)
     {
         await using var temp = await TempLibrary.CreateAsync();
@@ -64,7 +63,6 @@ public sealed class ImportExportTests
         {
             ".docx" => BookFiles.Docx(("Chapter 1: The Road", Road), ("Chapter 2: The River", River)),
             ".epub" => BookFiles.Epub("Salt", "p{margin:0}", ("The Road", Road), ("The River", River)),
-            ".zip" => BookFiles.Zip(("01-the-road.md", "# The Road\n\n" + Road), ("02-the-river.md", "# The River\n\n" + River)),
             _ => BookFiles.Pdf(["Chapter 1", Road], ["Chapter 2", River]),
         };
         var (window, book) = await OpenImportAsync(temp, bytes, name);
@@ -123,7 +121,7 @@ public sealed class ImportExportTests
 
     [AvaloniaTheory]
     [InlineData("damaged.pdf", "This PDF could not be read.")]
-    [InlineData("drafts.txt", "Choose an EPUB, PDF or DOCX file.")]
+    [InlineData("drafts.zip", "Choose an EPUB, PDF or DOCX file.")]
     public async Task AFileThatCannotBeReadSaysSo(string name, string message)
     {
         await using var temp = await TempLibrary.CreateAsync();

@@ -56,7 +56,7 @@ public sealed class BookImportPreview
         CancellationToken token = default)
     {
         var extension = Path.GetExtension(fileName).ToLowerInvariant();
-        if (extension is not (".epub" or ".pdf" or ".docx" or ".zip"))
+        if (extension is not (".epub" or ".pdf" or ".docx"))
             throw new InvalidDataException(L10n.T("Choose an EPUB, PDF or DOCX file."));
         using var buffer = new MemoryStream();
         var block = new byte[81920];

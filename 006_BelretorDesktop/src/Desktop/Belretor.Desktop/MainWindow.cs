@@ -330,7 +330,7 @@ public partial class MainWindow : Window
         {
             Title = L10n.T("Import book"),
             AllowMultiple = false,
-            FileTypeFilter = [new FilePickerFileType(L10n.T("Books (EPUB, PDF, DOCX, ZIP)")) { Patterns = ["*.epub", "*.pdf", "*.docx", "*.zip"], MimeTypes = ["application/epub+zip", "application/pdf", "application/vnd.openxmlformats-officedocument.wordprocessingml.document", "application/zip"] }]
+            FileTypeFilter = [new FilePickerFileType(L10n.T("Books (EPUB, PDF, DOCX)")) { Patterns = ["*.epub", "*.pdf", "*.docx"], MimeTypes = ["application/epub+zip", "application/pdf", "application/vnd.openxmlformats-officedocument.wordprocessingml.document"] }]
         });
         if (files.Count == 0) return;
         using var file = files[0];
