@@ -186,6 +186,7 @@ public partial class MainWindow
         bool toolPrepared = false, Func<bool>? owns = null)
     {
         if (desk.Library is not { } library || desk.Busy) return;
+        if (owns is null && !await CloseReportAsync()) return; // an owned source closes its report once it arrived
         if (!toolPrepared && !await PrepareProposalSourceAsync()) return;
         if (desk.Books.FirstOrDefault(b => b.Id == bookId) is not { } book)
         {

@@ -165,6 +165,24 @@ public sealed class AgentDeskTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task SuggestingATimelineFromChosenNovelsStagesItsEventsForApproval()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, _) = await OpenAsync(temp);
+        await CommandAsync(window, "Timeline");
+        var view = await Named<ContinuityView>(window, "Continuity");
+
+        Press(await Named<Button>(window, "SuggestTimelineButton"));
+        await AnswerAsync(window.OwnedWindows[^1], L10n.T("Suggest from novels…"));
+
+        await AgentUntil(() => view.AnalysisStatus.EndsWith(L10n.T("complete")));
+        var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
+        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."],
+            pending.Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order());
+        window.Close();
+    }
+
     // Once the timeline has been shown and closed, a Pulse run still ends with its own result.
     [AvaloniaFact]
     public async Task PulseRunsTheAgentsInterpretationAfterTheTimelineWasClosed()

@@ -82,8 +82,7 @@ public sealed class ContinuityViewTests
         Press(view.FindControl<Button>("LaterButton")!);
         await Holds(async () => (await Events()).SequenceEqual(["Arrival", "Departure"]) && !view.IsBusy);
 
-        // "Link a book" shows only beside an agent; linking itself needs none.
-        Press(view.FindControl<Button>("SuggestTimelineButton")!);
+        Press(view.FindControl<Button>("LinkBooksButton")!);
         var runs = view.FindControl<StackPanel>("Runs")!;
         await Press(runs, "Link a book");
         await Until(() => runs.GetLogicalDescendants().OfType<CheckBox>().Any());
@@ -114,7 +113,8 @@ public sealed class ContinuityViewTests
         var view = await Shown<ContinuityView>(window);
         await Until(() => !view.IsBusy && view.FindControl<TextBox>("EntryTitle")!.Text == "Parting");
         Press(view.FindControl<Button>("EventOpenSourceButton")!);
-        await Until(() => desk.Session?.Current?.Title == "Two" && window.FindControl<AvaloniaEdit.TextEditor>("Editor")!.Text == "They parted at dawn.");
+        await Until(() => desk.Session?.Current?.Title == "Two" && window.FindControl<AvaloniaEdit.TextEditor>("Editor")!.Text == "They parted at dawn."
+            && window.OwnedWindows.Count == 0);
         window.Close();
     }
 

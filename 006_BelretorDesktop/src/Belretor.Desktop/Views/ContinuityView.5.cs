@@ -135,6 +135,7 @@ public partial class ContinuityView : UserControl
             var selectedBooks = choices.Where(choice => choice.box.IsChecked == true).Select(choice => choice.b).ToArray();
             dialog.Close(selectedBooks);
         };
-        await dialog.ShowDialog(main);
+        if (await dialog.ShowDialog<LocalBook[]?>(main) is { Length: > 0 } chosen)
+            TimelineAnalysisRequested?.Invoke(seriesId, chosen.Select(b => b.Id).ToArray());
     }
 }

@@ -108,7 +108,7 @@ public partial class ContinuityView : UserControl
             if (!changing) await LoadChaptersAsync(EventBook, EventChapter);
         };
         ConfirmSourceButton.Click += async (_, _) => await GuardAsync(ConfirmSourceAsync);
-        SuggestTimelineButton.Click += async (_, _) => await ChooseTimelineBooksAsync();
+        SuggestTimelineButton.Click += async (_, _) => await GenerateProposalsAsync();
         ContinuityAgentSetupButton.Click += (_, _) => AgentSetupRequested?.Invoke();
         ContinuityStopButton.Click += (_, _) => StopRequested?.Invoke();
         ContinuityQuestion.TextChanged += (_, _) => UpdateSend();
