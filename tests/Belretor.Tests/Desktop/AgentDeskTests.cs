@@ -25,14 +25,18 @@ public sealed class AgentDeskTests
 {
     const string Text = "Mara walked to the gate at dawn. She said nothing about Tomas. Later that night, Mara rode from Velmoor with Tomas.";
 
-    // The writing desk on a chapter holding Text, with Settings → AI agents pointing Codex at the stand-in.
+    // The writing desk on a chapter holding Text, with Settings → AI agents pointing Codex (preferred) and Cursor at the
+    // stand-in; each tool's calls are logged in <tool>.log.
     static async Task<(MainWindow Window, DeskViewModel Desk, TextEditor Editor)> OpenAsync(TempLibrary temp)
     {
-        var codex = Path.Combine(temp.Root, "codex");
-        File.WriteAllText(codex, $"#!/bin/sh\nexport CODEX_HOME='{temp.Root}/codex-home'\nexec '{AppContext.BaseDirectory}StandInAgent' --as codex \"$@\"\n");
-        File.SetUnixFileMode(codex, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var agents = new AgentPreferences(Path.Combine(temp.Root, "desktop-agents.json"));
-        agents.SetPath("codex", codex);
+        foreach (var (id, tool) in new[] { ("codex", "codex"), ("cursor", "cursor-agent") })
+        {
+            var path = Path.Combine(temp.Root, tool);
+            File.WriteAllText(path, $"#!/bin/sh\nexport CODEX_HOME='{temp.Root}/codex-home'\necho \"$*\" >> '{path}.log'\nexec '{AppContext.BaseDirectory}StandInAgent' --as {tool} \"$@\"\n");
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            agents.SetPath(id, path);
+        }
         agents.SetPreferred("codex");
         var opened = await OpenChapterAsync(temp, Text, agents);
         opened.Window.ConfigureContinuitySearch(new LocalEmbeddingModelManager(Path.Combine(temp.Root, "models")), new LocalSemanticSearchPreferences(null));
@@ -124,7 +128,45 @@ public sealed class AgentDeskTests
         Press(Labelled(window, "Discuss")!);
         await SendAsync(await Named<SelectionChatView>(window, "SelectionChat"));
 
-        await AgentUntil(() => Says(window, "You asked: “Discuss this review concern.”"));
+        await AgentUntil(() => Says(window, "“One” opens: “Mara walked to the gate at dawn.”"));
+        window.Close();
+    }
+
+    // With the Chat pane closed, "Extract Character…" opens it on the selection and the request stays an extraction.
+    [AvaloniaFact]
+    public async Task ExtractCharacterWithTheChatClosedStagesTheCharactersAsSuggestions()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenAsync(temp);
+        Assert.DoesNotContain(Shown(window), c => c is SelectionChatView);
+        editor.SelectAll();
+        await CommandAsync(window, "Extract Character…");
+        await SendAsync(await Named<SelectionChatView>(window, "SelectionChat"));
+
+        await AgentUntil(() => Says(window, "I found 2 character reference(s)"));
+        var turn = (await ((ILocalAgentLibrary)desk.Library!).ListAgentTurnsAsync(desk.Book!.Id)).Single();
+        Assert.Equal("extract-character", turn.Action);
+        Assert.Equal(["Mara", "Tomas"], turn.Proposals.Where(p => p.EntryType == "character").Select(p => p.Title).Order());
+        window.Close();
+    }
+
+    // Settings → AI agents → "Use" on Cursor's card: the chat it opens runs Cursor, no longer the preferred Codex.
+    [AvaloniaFact]
+    public async Task AfterUseOnAnotherAgentsCardTheChatRunsThatAgent()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenAsync(temp);
+        Keys(window, PhysicalKey.Comma, RawInputModifiers.Control);
+        (await Named<ListBox>(window, "SectionPicker")).SelectedIndex = 4;
+        Button? use = null;
+        await AgentUntil(() => (use = Shown(window).OfType<Button>().FirstOrDefault(b => b.Name == "UseButton" && b.IsEnabled
+            && b.FindAncestorOfType<AgentCard>()?.Harness.Id == "cursor")) is not null);
+
+        Press(use!);
+        await AskAsync(window, "What happens at the gate?");
+
+        await AgentUntil(() => Says(window, "it opens “Mara walked to the gate at dawn.”"));
+        Assert.Contains(File.ReadAllLines(Path.Combine(temp.Root, "cursor-agent.log")), l => l.StartsWith("-p "));
         window.Close();
     }
 

@@ -42,7 +42,7 @@ public sealed class TranslationCatalog : INotifyPropertyChanged
  public event Action?Changed;
  public TranslationCatalog()
  {
-  sourceKeys=english.ToDictionary(pair=>pair.Value,pair=>pair.Key,StringComparer.Ordinal);
+  sourceKeys=english.DistinctBy(pair=>pair.Value).ToDictionary(pair=>pair.Value,pair=>pair.Key,StringComparer.Ordinal);
   translated=english;
  }
  public string this[string key]=>translated.GetValueOrDefault(key)??english.GetValueOrDefault(key)??key;

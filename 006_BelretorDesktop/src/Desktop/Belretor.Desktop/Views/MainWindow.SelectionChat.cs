@@ -17,6 +17,7 @@ public partial class MainWindow
         selectionLibrary = desk.Library;
         selectionBook = desk.Book?.Id;
         SelectionChat.Configure(agentPreferences);
+        agentPreferences.Changed += ConfigureSelectionChat;
         SelectionChat.ContextAttachmentRequested += () => _ = OpenSelectionChatAsync(DeskAction.AskBelretor);
         SelectionChat.CaptureSelectedPassage = CapturePassage;
         SelectionChat.RouteRequest = ResolveChatRouteAsync;
@@ -27,7 +28,7 @@ public partial class MainWindow
         SelectionChat.ApplyChapterBody = ApplyAgentChapterBodyAsync;
         SelectionChat.ApplyManuscript = ApplyManuscript;
         ToolsTabs.SelectionChanged += SelectionTabChanged;
-        SelectionChat.SettingsRequested += OpenSettings;
+        SelectionChat.SettingsRequested += OpenContinuityAgentSettings;
         SelectionChat.ReferenceAccepted += () =>
         {
             if (!SelectionChat.HasAcceptedReferences) return;
@@ -44,9 +45,12 @@ public partial class MainWindow
         Editor.AddHandler(KeyDownEvent, SelectionKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         desk.PropertyChanged += DeskPropertyChanged;
         Closed += (_, _) => desk.PropertyChanged -= DeskPropertyChanged;
+        Closed += (_, _) => agentPreferences.Changed -= ConfigureSelectionChat;
         RefreshSelectionLabels();
         RefreshSelectionMenu();
     }
+
+    private void ConfigureSelectionChat() => SelectionChat.Configure(agentPreferences);
 
     private void RefreshSelectionLabels() => ChatTab.Header = L10n.T("Chat");
 
@@ -93,7 +97,9 @@ public partial class MainWindow
         toolsVisible = true;
         if (Bounds.Width < 1_180) chaptersVisible = false;
         ApplyPanes();
+        ToolsTabs.SelectionChanged -= SelectionTabChanged;
         ToolsTabs.SelectedItem = ChatTab;
+        ToolsTabs.SelectionChanged += SelectionTabChanged;
         selectionLibrary = library;
         selectionBook = passage.BookId;
         await SelectionChat.AttachAsync(library, passage, action switch
