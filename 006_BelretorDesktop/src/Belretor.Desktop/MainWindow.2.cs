@@ -11,6 +11,8 @@ using Avalonia.VisualTree;
 using Belretor.Core.Library;
 using Belretor.Desktop.Editing;
 using Belretor.Desktop.ViewModels;
+using Belretor.Desktop.Views;
+using FocusNavigationDirection = Avalonia.Input.NavigationDirection;
 using Belretor.Desktop.Localization;
 
 namespace Belretor.Desktop;
@@ -429,19 +431,35 @@ public partial class MainWindow : Window
 			Close();
 	}
 
-	// Desk commands route through OnKeyDown; this tunnel handler keeps the
-	// gestures no command owns: Esc on the index pane, the Series
-	// workspace's tab cycling and the dock focus ring.
 	private async void Shortcut(object? sender, KeyEventArgs e)
 	{
-		if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && chaptersVisible && BookIndex.IsKeyboardFocusWithin)
+		if (e.Key == Key.Tab && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == 0)
 		{
-			e.Handled = true;
-			if (!await bookIndex.CanLeaveAsync()) return;
-			chaptersVisible = false;
-			ApplyPanes();
-			FocusManuscript();
-			return;
+			if (ReferenceEquals(e.Source, Editor) || ReferenceEquals(e.Source, Editor.TextArea))
+				return;
+			var control = e.Source as Control;
+			FocusNavigationDirection? direction = e.Key == Key.Tab
+				? e.KeyModifiers.HasFlag(KeyModifiers.Shift)
+					? FocusNavigationDirection.Previous
+					: FocusNavigationDirection.Next
+				: null;
+			while (control is not null && direction is not null)
+			{
+				if (KeyboardNavigation.GetTabNavigation(control) == KeyboardNavigationMode.Contained &&
+					control.MoveFocus(new TraversalRequest(direction.Value)))
+				{
+					e.Handled = true;
+					return;
+				}
+				control = control.Parent as Control;
+			}
+		}
+		if (e.Key == Key.Escape)
+		{
+			if (modal is not null) { await CloseReportAsync(); e.Handled = true; return; }
+			if (Continuity.IsVisible) { ReturnFromContinuity(); e.Handled = true; return; }
+			if (Pulse.IsVisible) { ReturnFromPulse(); e.Handled = true; return; }
+			if (bookIndex.Area is { } area && bookIndex.IsOpen) { ReturnFromBookIndex(area); e.Handled = true; return; }
 		}
 		if (SeriesWorkspace.IsVisible &&
 			((e.KeyModifiers == KeyModifiers.Control && e.Key == Key.Tab) ||
@@ -460,7 +478,37 @@ public partial class MainWindow : Window
 			int direction = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1;
 			if (DockFocusRing(direction))
 				e.Handled = true;
+			return;
 		}
+		if (TryResolveShortcut(e, out var action))
+			await ExecuteAsync(action);
+	}
+
+	// The desk command a key names, on OnKeyDown's terms: a manuscript mark only in the editor,
+	// nothing while the introduction shows; the key is handled so the command runs once.
+	private bool TryResolveShortcut(KeyEventArgs e, out DeskAction action)
+	{
+		action = default;
+		if (DeskCommands.Match(e.Key, e.KeyModifiers, mac) is not { } command ||
+			DeskCommands.IsManuscriptMark(command.Action) && !Editor.TextArea.IsFocused)
+			return false;
+		e.Handled = true;
+		action = command.Action;
+		return !Introduction.IsVisible;
+	}
+
+	private ReportWindow? modal => reportWindow;
+
+	private async void ReturnFromContinuity() { if (await Continuity.CanLeaveAsync()) ShowDesk(); }
+
+	private async void ReturnFromPulse() { if (await Pulse.CanLeaveAsync()) ShowDesk(); }
+
+	private async void ReturnFromBookIndex(BookIndexArea area)
+	{
+		if (!await bookIndex.CanLeaveAsync()) return;
+		chaptersVisible = false;
+		ApplyPanes();
+		FocusManuscript();
 	}
 
 	// Ctrl+Alt+Tab: moves focus to the next visible pane (index, manuscript, writing tools).

@@ -94,8 +94,12 @@ public partial class MainWindow : Window
             return;
         var card = new ReferenceCard(hits.Select(h => h.Entry).ToArray());
         card.CloseRequested += () => referencePopup.IsOpen = false;
-        card.OpenRequested += (entry, editable) =>
-        { referencePopup.IsOpen = false; _ = RouteBookIndexAsync(entry.SeriesId, entry.EntryType == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, entry.Id); };
+        card.OpenRequested += async (entry, editable) =>
+        {
+            referencePopup.IsOpen = false;
+            await RouteBookIndexAsync(entry.SeriesId, entry.EntryType == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, entry.Id);
+            if (editable && bookIndex.SelectedEntry?.Id == entry.Id) bookIndex.EditSelected();
+        };
         card.DiscussRequested += entry =>
         { referencePopup.IsOpen = false; _ = DiscussReferenceAsync(entry); };
         referencePopup.Child = card;

@@ -375,6 +375,48 @@ public sealed class DeskJobTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task TheReferenceCardsEditOpensTheEntrysEditForm()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenChapterAsync(temp);
+        await desk.Library!.SaveBibleEntryAsync(new LocalBibleDraft(null, desk.Book!.SeriesId, "character", "Mara", "A smuggler.", ""));
+        await desk.RefreshReferencesAsync();
+        editor.Document.Insert(0, "Mara waited.");
+        editor.CaretOffset = 2;
+        Keys(window, PhysicalKey.I, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var popup = window.FindControl<Avalonia.Controls.Primitives.Popup>("ReferencePopup")!;
+        await Until(() => popup.IsOpen && popup.Child is ReferenceCard);
+        Press(popup.Child!, L10n.T("Edit notes"));
+        Assert.Equal("Mara", (await Named<TextBox>(window, "IndexName")).Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlIMakesTheSelectionItalic()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, editor) = await OpenChapterAsync(temp);
+        editor.Document.Insert(0, "a word here");
+        editor.Select(2, 4);
+        Keys(window, PhysicalKey.I, RawInputModifiers.Control);
+        await Until(() => editor.Text == "a *word* here");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task EscapeLeavesPulseForTheDesk()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, _, _) = await OpenChapterAsync(temp);
+        Keys(window, PhysicalKey.U, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var pulse = window.FindControl<PulseView>("Pulse")!;
+        await Until(() => pulse.IsEffectivelyVisible);
+        Keys(window, PhysicalKey.Escape);
+        await Until(() => !pulse.IsVisible && window.OwnedWindows.Count == 0 && window.FindControl<Control>("DeskGrid")!.IsVisible);
+        window.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("IndexCharactersButton", "character")]
     [InlineData("IndexLoreButton", "lore")]

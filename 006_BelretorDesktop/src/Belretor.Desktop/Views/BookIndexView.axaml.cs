@@ -43,6 +43,8 @@ public partial class BookIndexView : UserControl
     public Guid? BookId => book?.Id;
     /// <summary>Gets the selected entry.</summary>
     public LocalBibleEntry? SelectedEntry => selected;
+    /// <summary>Gets whether the index is shown with the keyboard in it.</summary>
+    public bool IsOpen => IsEffectivelyVisible && IsKeyboardFocusWithin;
     /// <summary>Something is being saved.</summary>
     public bool IsBusy => saving;
     /// <summary>A chapter should be opened.</summary>
