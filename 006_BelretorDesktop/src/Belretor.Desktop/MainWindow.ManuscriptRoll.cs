@@ -31,7 +31,7 @@ public partial class MainWindow
             RefitRoll();
         };
 
-        ManuscriptScroll.ScrollChanged += (_, _) => ChapterScrolled();
+        ManuscriptScroll.ScrollChanged += (_, e) => { if (e.OffsetDelta.Y != 0) ChapterScrolled(); };
 
         ManuscriptScroll.AddHandler(PointerWheelChangedEvent, RollWheel, RoutingStrategies.Tunnel);
         ManuscriptScroll.LayoutUpdated += (_, _) => ScheduleRollFit();
@@ -549,6 +549,8 @@ public partial class MainWindow
     {
         applyingScroll = true;
         ManuscriptScroll.Offset = offset;
+        // ScrollChanged comes from the next layout pass: run it while the scroll is still ours.
+        ManuscriptScroll.UpdateLayout();
         applyingScroll = false;
     }
 

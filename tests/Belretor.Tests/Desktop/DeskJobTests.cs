@@ -236,6 +236,38 @@ public sealed class DeskJobTests
     }
 
     [AvaloniaFact]
+    public async Task ShortChaptersAtTheEndStayOpenWhenChosenFromTheIndex()
+    {
+        await using var temp = await TempLibrary.CreateAsync();
+        var (window, desk, editor) = await OpenChapterAsync(temp, string.Join("\n\n", Enumerable.Repeat("Maren Voss walked the long road home.", 6)));
+        foreach (var title in new[] { "Two", "Three", "Four" })
+        {
+            Keys(window, PhysicalKey.N, RawInputModifiers.Control);
+            await AnswerAsync(window, L10n.T("Create"), title);
+            await Until(() => desk.Session?.Current?.Title == title && !desk.Busy);
+            editor.Focus();
+            window.KeyTextInput($"{title} begins.");
+            await Until(() => !desk.Busy && desk.Session?.IsDirty == false);
+        }
+        Keys(window, PhysicalKey.Digit1, RawInputModifiers.Control);
+        var index = await Named<ListBox>(window, "ChapterPicker");
+        foreach (var title in new[] { "Three", "One", "Four" })
+        {
+            index.SelectedItem = desk.Chapters.First(c => c.Title == title);
+            await Until(() => desk.Session?.Current?.Title == title && !desk.Busy);
+            editor.Focus();
+            editor.CaretOffset = editor.Document.TextLength;
+            window.KeyTextInput(" The rain came late.");
+            await Task.Delay(2500); // the roll's follow timer waits 1.6 s
+            await Until(() => !desk.Busy && desk.Session?.IsDirty == false);
+            Assert.Equal(title, desk.Session?.Current?.Title);
+            Assert.EndsWith(". The rain came late.",
+                File.ReadAllText(Directory.GetFiles(temp.Folder, $"{desk.Session!.Current!.Id}.md", SearchOption.AllDirectories).Single()));
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SplitsTheChapterOnTheThirdReturn()
     {
         await using var temp = await TempLibrary.CreateAsync();
