@@ -393,22 +393,7 @@ public sealed class DeskJobTests
     }
 
     [AvaloniaFact]
-    public async Task LooksUpTheNameAtTheCursor()
-    {
-        await using var temp = await TempLibrary.CreateAsync();
-        var (window, desk, editor) = await OpenChapterAsync(temp);
-        await desk.Library!.SaveBibleEntryAsync(new LocalBibleDraft(null, desk.Book!.SeriesId, "character", "Mara", "A smuggler.", ""));
-        await desk.RefreshReferencesAsync();
-        editor.Document.Insert(0, "Mara waited.");
-        editor.CaretOffset = 2;
-        Keys(window, PhysicalKey.I, RawInputModifiers.Control | RawInputModifiers.Shift);
-        var popup = window.FindControl<Avalonia.Controls.Primitives.Popup>("ReferencePopup")!;
-        await Until(() => popup.IsOpen && popup.Child is ReferenceCard);
-        window.Close();
-    }
-
-    [AvaloniaFact]
-    public async Task TheReferenceCardsEditOpensTheEntrysEditForm()
+    public async Task LooksUpTheNameAtTheCursorAndItsEditOpensTheEditForm()
     {
         await using var temp = await TempLibrary.CreateAsync();
         var (window, desk, editor) = await OpenChapterAsync(temp);
