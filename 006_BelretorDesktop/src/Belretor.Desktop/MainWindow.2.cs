@@ -484,7 +484,7 @@ public partial class MainWindow : Window
 			await ExecuteAsync(action);
 	}
 
-	// The desk command a key names, on OnKeyDown's terms: a manuscript mark only in the editor,
+	// The desk command a key names (for this tunnel handler and OnKeyDown): a manuscript mark only in the editor,
 	// nothing while the introduction shows; the key is handled so the command runs once.
 	private bool TryResolveShortcut(KeyEventArgs e, out DeskAction action)
 	{

@@ -46,6 +46,11 @@ public sealed class AgentDeskTests
     // The stand-in is a separate program started for each check and run: give it a minute on a busy machine.
     static Task AgentUntil(Func<bool> done) => Until(done, 6000);
 
+    // The quotes of the timeline events staged for the author's approval, in order.
+    static async Task<IEnumerable<string>> PendingEventQuotesAsync(DeskViewModel desk) =>
+        (await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId))
+            .Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order();
+
     static async Task CommandAsync(MainWindow window, string command)
     {
         Keys(window, PhysicalKey.P, RawInputModifiers.Control | RawInputModifiers.Shift);
@@ -201,9 +206,7 @@ public sealed class AgentDeskTests
         Press(send);
 
         await AgentUntil(() => !string.IsNullOrEmpty(window.OwnedWindows.Concat([window]).SelectMany(w => w.GetVisualDescendants()).OfType<TextBlock>().First(t => t.Name == "ContinuityAgentReply").Text));
-        var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
-        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."],
-            pending.Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order());
+        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."], await PendingEventQuotesAsync(desk));
         window.Close();
     }
 
@@ -219,9 +222,7 @@ public sealed class AgentDeskTests
         await AnswerAsync(window.OwnedWindows[^1], L10n.T("Suggest from novels…"));
 
         await AgentUntil(() => view.AnalysisStatus.EndsWith(L10n.T("complete")));
-        var pending = await ((ILocalContinuityLibrary)desk.Library!).ListContinuityProposalsAsync(desk.Book!.SeriesId);
-        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."],
-            pending.Where(p => p.Kind == "timeline-event" && p.State == "pending").Select(p => p.Quote).Order());
+        Assert.Equal(["Later that night, Mara rode from Velmoor with Tomas.", "Mara walked to the gate at dawn."], await PendingEventQuotesAsync(desk));
         window.Close();
     }
 

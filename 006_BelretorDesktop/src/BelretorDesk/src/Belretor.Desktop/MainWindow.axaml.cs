@@ -112,12 +112,8 @@ public partial class MainWindow : Window
             ReturnFromSettings();
             return;
         }
-        DeskCommand? command = DeskCommands.Match(e.Key, e.KeyModifiers, mac);
-        if (command is null) return;
-        if (DeskCommands.IsManuscriptMark(command.Action) && !Editor.TextArea.IsFocused) return;
-        e.Handled = true;
-        if (Introduction.IsVisible) return;
-        await ExecuteAsync(command.Action);
+        if (TryResolveShortcut(e, out var action))
+            await ExecuteAsync(action);
     }
 
     /// <summary>A title over its localised word count.</summary>
