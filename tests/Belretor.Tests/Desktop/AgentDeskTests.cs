@@ -137,7 +137,8 @@ public sealed class AgentDeskTests
         window.Close();
     }
 
-    // With the Chat pane closed, "Extract Character…" opens it on the selection and the request stays an extraction.
+    // With the Chat pane closed, "Extract Character…" opens it on the selection and the request stays an extraction;
+    // a suggestion approved in the chat joins the desk's references at once.
     [AvaloniaFact]
     public async Task ExtractCharacterWithTheChatClosedStagesTheCharactersAsSuggestions()
     {
@@ -152,6 +153,13 @@ public sealed class AgentDeskTests
         var turn = (await ((ILocalAgentLibrary)desk.Library!).ListAgentTurnsAsync(desk.Book!.Id)).Single();
         Assert.Equal("extract-character", turn.Action);
         Assert.Equal(["Mara", "Tomas"], turn.Proposals.Where(p => p.EntryType == "character").Select(p => p.Title).Order());
+
+        // Approving a suggestion in the chat reaches the desk's references, which the Index and the highlights read.
+        Shown(window).OfType<TextBlock>().First(t => t.Text == L10n.T("Review")).FindAncestorOfType<Expander>()!.IsExpanded = true;
+        await AgentUntil(() => Labelled(window, "Approve") is not null);
+        Press(Labelled(window, "Approve")!);
+        await AgentUntil(() => desk.BibleEntries.Count == 1);
+        Assert.Contains(desk.BibleEntries.Single().Title, new[] { "Mara", "Tomas" });
         window.Close();
     }
 

@@ -31,6 +31,7 @@ public partial class MainWindow
         SelectionChat.SettingsRequested += OpenContinuityAgentSettings;
         SelectionChat.ReferenceAccepted += () =>
         {
+            RefreshAfterReferenceSave();
             if (!SelectionChat.HasAcceptedReferences) return;
             toolsVisible = true;
             ToolsTabs.SelectedItem = ChatTab;
