@@ -104,7 +104,9 @@ public sealed partial class MainWindow : Window
         toolsVisible = true;
         if (Bounds.Width < 1180) chaptersVisible = false;
         ApplyPanes();
+        ToolsTabs.SelectionChanged -= SelectionTabChanged;
         ToolsTabs.SelectedItem = ChatTab;
+        ToolsTabs.SelectionChanged += SelectionTabChanged;
         supporting = CaptureSupportingNavigation();
         await SelectionChat.AttachScopeAsync(library, new LocalAgentScope(library.Info.Id, entry.SeriesId, "series"), null, true, true);
         if (!supporting()) return;

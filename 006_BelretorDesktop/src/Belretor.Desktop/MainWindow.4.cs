@@ -331,7 +331,9 @@ public partial class MainWindow : Window
             !ReferenceEquals(library, desk.Library)) return;
         ShowDesk(); focusMode = false; toolsVisible = true;
         if (Bounds.Width < 1180) chaptersVisible = false;
+        ToolsTabs.SelectionChanged -= SelectionTabChanged;
         ApplyPanes(); ToolsTabs.SelectedItem = ChatTab;
+        ToolsTabs.SelectionChanged += SelectionTabChanged;
         await SelectionChat.AttachScopeAsync(library, new(library.Info.Id, book.SeriesId, "book", book.Id), null, true);
         if (!ReferenceEquals(library, desk.Library) || SelectionChat.Scope?.BookId != book.Id) return;
         SelectionChat.PrepareFindingContext(finding);

@@ -65,12 +65,12 @@ public sealed class AgentDeskTests
 
     static bool Says(MainWindow window, string text) => Shown(window).OfType<TextBlock>().Any(t => t.Text?.Contains(text) == true);
 
-    // The chat's composer: type the request, then Send.
+    // The chat's composer, once the chat holds its scope: type the request, then Send.
     static async Task AskAsync(MainWindow window, string question)
     {
         var chat = await Named<SelectionChatView>(window, "SelectionChat");
         TextBox? composer = null;
-        await AgentUntil(() => (composer = chat.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.PlaceholderText == L10n.T("Message Belretor…"))) is not null);
+        await AgentUntil(() => chat.HasScope && (composer = chat.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.PlaceholderText == L10n.T("Message Belretor…"))) is not null);
         composer!.Text = question;
         await SendAsync(chat);
     }
