@@ -18,7 +18,8 @@ public static class DraftRules
         if (spanStart is null || spanEnd is null)
         {
             // No reliable location: append as a new paragraph rather than guessing at a replacement.
-            var joiner = currentMarkdown.EndsWith('\n') ? "" : "\n";
+            var joiner = currentMarkdown.EndsWith("\n\n", System.StringComparison.Ordinal) ? ""
+                : currentMarkdown.EndsWith('\n') ? "\n" : "\n\n";
             return currentMarkdown + joiner + replacement;
         }
 
