@@ -66,7 +66,8 @@ public static class ManuscriptMarkup
         !string.IsNullOrEmpty(markdown)
         && (markdown.Contains("text-align", StringComparison.OrdinalIgnoreCase)
             || markdown.Contains("<center", StringComparison.OrdinalIgnoreCase)
-            || markdown.Contains("style=", StringComparison.OrdinalIgnoreCase));
+            || markdown.Contains("style=", StringComparison.OrdinalIgnoreCase)
+            || markdown.Contains("<p align=", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// One plain quote character → its smart form, resolved from the character before it.
