@@ -13,8 +13,7 @@ public readonly record struct ResolvedSelection(int? Start, int? End, string? Ex
 {
     public static ResolvedSelection None => new(null, null, null);
 
-    public bool HasSpan => Start is not null && End is not null && Start != End
-        || !string.IsNullOrWhiteSpace(Excerpt);
+    public bool HasSpan => Start is not null && End is not null && Start != End;
 }
 
 /// <summary>Pure rules for turning a surface selection into an assistant excerpt.</summary>
