@@ -110,7 +110,8 @@ public static class CharacterCastActionRules
 
         var keeperTitle = TextLimit.Truncate(
             ReadString(item, "keeperTitle") ?? ReadString(item, "keep") ?? ReadString(item, "into"), 200)?.Trim();
-        var title = TextLimit.Truncate(ReadString(item, "title") ?? ReadString(item, "name"), 200)?.Trim();
+        var title = TextLimit.Truncate(
+            ReadString(item, "title") ?? (ReadString(item, "tool") is null ? null : ReadString(item, "name")), 200)?.Trim();
         var role = TextLimit.Truncate(ReadString(item, "role"), 200)?.Trim();
         var aliases = TextLimit.Truncate(ReadString(item, "aliases") ?? ReadString(item, "alias"), 400)?.Trim();
         var voice = TextLimit.Truncate(
@@ -178,7 +179,7 @@ public static class CharacterCastActionRules
                 instruction = "Update the sheets that need it.";
         }
 
-        var status = item.TryGetProperty("status", out var statusEl) ? statusEl.GetString() : "pending";
+        var status = ReadString(item, "status") ?? "pending";
         if (status is not ("pending" or "applied" or "failed"))
             status = "pending";
 
