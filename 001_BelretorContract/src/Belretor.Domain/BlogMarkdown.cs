@@ -209,7 +209,7 @@ public static partial class BlogMarkdown
     /// </summary>
     private static string Inline(string text)
     {
-        var encoded = System.Net.WebUtility.HtmlEncode(text);
+        var encoded = System.Net.WebUtility.HtmlEncode(text.Replace("\uE000", "").Replace("\uE001", ""));
         var held = new List<string>();
 
         encoded = Hold(encoded, '`', '`', held, renderCode: true);
@@ -385,8 +385,8 @@ public static partial class BlogMarkdown
         return sb.ToString();
     }
 
-    // Private-use characters: they survive HTML encoding untouched and cannot occur in body
-    // text, so the tokens can never collide with real content.
+    // Private-use characters: they survive HTML encoding untouched and are removed from body
+    // text before it is encoded, so the tokens can never collide with real content.
     private static string Restore(string text, List<string> held)
     {
         var result = text;
