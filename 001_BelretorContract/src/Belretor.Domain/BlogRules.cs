@@ -99,7 +99,11 @@ public static partial class BlogRules
         {
             if (ch is >= 'a' and <= 'z' or >= '0' and <= '9')
             {
-                if (gap && sb.Length > 0) sb.Append('-');
+                if (gap && sb.Length > 0)
+                {
+                    if (sb.Length + 1 >= SlugMaxLength) break;
+                    sb.Append('-');
+                }
                 gap = false;
                 sb.Append(ch);
                 if (sb.Length >= SlugMaxLength) break;
