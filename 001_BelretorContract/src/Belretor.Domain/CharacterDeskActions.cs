@@ -162,7 +162,7 @@ public static class CharacterDeskActionRules
             return null;
 
         var status = item.TryGetProperty("status", out var statusEl)
-            ? statusEl.GetString()
+            ? (statusEl.ValueKind == JsonValueKind.String ? statusEl.GetString() : null)
             : "pending";
         if (status is not ("applied" or "failed")) status = "pending";
 
