@@ -40,6 +40,10 @@ public static class MarkdownHref
         // &amp; first (escaper literal output), then &#; and named entities.
         var decoded = Decode(destination);
         var trimmed = StripControlChars(decoded).Trim();
+        if (trimmed.StartsWith('\\'))
+        {
+            trimmed = trimmed.Substring(1);
+        }
         if (trimmed.Length == 0)
         {
             return false;
