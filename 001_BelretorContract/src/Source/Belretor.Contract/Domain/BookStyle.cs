@@ -144,11 +144,17 @@ public static class BookStyleExtraCss
         {
             text = text[..MaxLength];
         }
-        text = text.Replace("javascript:", string.Empty, StringComparison.OrdinalIgnoreCase)
-            .Replace("expression(", string.Empty, StringComparison.OrdinalIgnoreCase)
-            .Replace("@import", string.Empty, StringComparison.OrdinalIgnoreCase)
-            .Replace("-moz-binding", string.Empty, StringComparison.OrdinalIgnoreCase)
-            .Replace("behavior:", string.Empty, StringComparison.OrdinalIgnoreCase);
+        string previous;
+        do
+        {
+            previous = text;
+            text = text.Replace("javascript:", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace("expression(", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace("@import", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace("-moz-binding", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace("behavior:", string.Empty, StringComparison.OrdinalIgnoreCase);
+        }
+        while (!string.Equals(text, previous, StringComparison.Ordinal));
         return BookStyleCss.EscapeStyleText(text);
     }
 
