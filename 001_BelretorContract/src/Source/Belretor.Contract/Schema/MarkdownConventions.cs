@@ -87,6 +87,6 @@ public static partial class MarkdownConventions
     }
 
     // A numbered list item: "1. Title" or "12) Title".
-    [GeneratedRegex(@"^(\d+)\b")]
+    [GeneratedRegex(@"^(\d+)(?=[.)]\s)")]
     private static partial Regex NumberedItemRegex();
 }
