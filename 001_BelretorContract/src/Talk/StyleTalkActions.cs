@@ -106,7 +106,7 @@ public static class StyleTalkActionRules
             ? string.Equals(action.ExtraCssMode, "append", StringComparison.OrdinalIgnoreCase)
                 ? $"{currentEbook}\n{action.EbookCss}"
                 : action.EbookCss
-            : preset.EbookCss ?? "";
+            : action.Tool == DeskMcpCatalog.ApplyStylePreset ? currentEbook : preset.EbookCss ?? "";
         var elements = BookStyleElements.Parse(preset.Elements);
         if (action.Elements is { Count: > 0 })
         {
@@ -140,7 +140,7 @@ public static class StyleTalkActionRules
             ChapterOpener = First(action.ChapterOpener, preset.ChapterOpener),
             SpecialBlocks = action.SpecialBlocks ?? preset.SpecialBlocks,
             ExtraCss = extraCss ?? "",
-            StyleMode = SwitchingModeOnly(action) ? BookStyleModes.Canonical(action.StyleMode) : preset.StyleMode,
+            StyleMode = action.StyleMode is not null ? BookStyleModes.Canonical(action.StyleMode) : preset.StyleMode,
             EbookCss = ebookCss,
             Elements = BookStyleElements.Serialise(elements),
             PreviewHtml = current.PreviewHtml,
@@ -201,8 +201,8 @@ public static class StyleTalkActionRules
             SpecialBlocks: ReadBool(item, "specialBlocks"),
             ExtraCss: string.IsNullOrWhiteSpace(extraCss) ? null : extraCss,
             ExtraCssMode: mode,
-            StyleMode: BookStyleModes.IsValid(ReadString(item, "styleMode"))
-                ? BookStyleModes.Canonical(ReadString(item, "styleMode")) : null,
+            StyleMode: ReadString(item, "styleMode") is { } styleMode && !string.IsNullOrWhiteSpace(styleMode)
+                && BookStyleModes.IsValid(styleMode) ? BookStyleModes.Canonical(styleMode) : null,
             EbookCss: TextLimit.Truncate(ReadString(item, "ebookCss"), 64_000),
             Family: TextLimit.Truncate(ReadString(item, "family")
                 ?? ReadString(item, "font") ?? ReadString(item, "fontFamily"), 64),
@@ -246,11 +246,6 @@ public static class StyleTalkActionRules
             _ => BookStylePresets.IsValid(value.Trim()) ? value.Trim() : null
         };
     }
-
-    /// <summary>A bare mode switch sets `styleMode` and nothing else; it must keep
-    /// every visual field. `summary` is copy, not a field.</summary>
-    private static bool SwitchingModeOnly(StyleTalkAction action) =>
-        action.StyleMode is not null && !HasStyleFields(action with { StyleMode = null });
 
     private static string CssLabel(StyleTalkAction action)
     {
