@@ -40,7 +40,7 @@ public static class CanonContinuity
                 {
                     continue;
                 }
-                if (IsIntentionalReveal(earlier, later) || IsBeliefVersusWorld(earlier, later))
+                if (!KnowledgeLeak(earlier, later) && (IsIntentionalReveal(earlier, later) || IsBeliefVersusWorld(earlier, later)))
                 {
                     continue;
                 }
@@ -96,7 +96,7 @@ public static class CanonContinuity
         }
         return earlier.TruthType == "belief"
             && CanonKnowledge.IsWorldTruth(later)
-            && !CanonKnowledge.StatusConflict(later.Value, WorldValue(earlier, later));
+            && !CanonKnowledge.StatusConflict(earlier.Value, WorldValue(earlier, later));
     }
 
     /// <summary>One character believes someone is in a coma; the hospital record says otherwise.</summary>
