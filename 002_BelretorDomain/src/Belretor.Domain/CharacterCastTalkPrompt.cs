@@ -129,7 +129,12 @@ public static class CharacterCastTalkPrompt
         {
             using var document = JsonDocument.Parse(trimmed);
             var root = document.RootElement;
-            var reply = root.TryGetProperty("reply", out var replyProp) ? replyProp.GetString() : null;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new CharacterCastTalkPayload(TalkDisplay.Prose(trimmed));
+            }
+
+            var reply = root.TryGetProperty("reply", out var replyProp) && replyProp.ValueKind == JsonValueKind.String ? replyProp.GetString() : null;
             if (string.IsNullOrWhiteSpace(reply))
             {
                 reply = TalkDisplay.Prose(trimmed);
