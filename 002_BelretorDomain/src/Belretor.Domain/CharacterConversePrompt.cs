@@ -136,7 +136,7 @@ public static class CharacterConversePrompt
 
             return new CharacterConversePayload(inCharacter.Trim(), aside);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return new CharacterConversePayload(TalkDisplay.Prose(trimmed));
         }
