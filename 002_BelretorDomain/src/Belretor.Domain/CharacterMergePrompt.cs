@@ -111,7 +111,13 @@ public static class CharacterMergePrompt
         {
             using var document = JsonDocument.Parse(trimmed);
             var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new CharacterMergePayload(trimmed, Array.Empty<CharacterMergeDraft>());
+            }
+
             var summary = root.TryGetProperty("summary", out var summaryElement)
+                && summaryElement.ValueKind == JsonValueKind.String
                 ? summaryElement.GetString()
                 : null;
             if (string.IsNullOrWhiteSpace(summary))
