@@ -145,7 +145,12 @@ public static class CharacterSweepPrompt
         {
             using var doc = JsonDocument.Parse(trimmed);
             var root = doc.RootElement;
-            var summary = root.TryGetProperty("summary", out var rawSummary)
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new CharacterSweepPayload("Belretor could not finish this sweep. The sheets were not changed.", Array.Empty<CharacterSweepDraft>());
+            }
+
+            var summary = root.TryGetProperty("summary", out var rawSummary) && rawSummary.ValueKind == JsonValueKind.String
                 ? TalkPrompt.Truncate(rawSummary.GetString(), SheetMaxChars).Trim()
                 : "";
 
@@ -277,7 +282,7 @@ public static class CharacterSweepPrompt
             {
                 entryId = parsed;
             }
-            else if (rawId.TryGetGuid(out var raw))
+            else if (rawId.ValueKind == JsonValueKind.String && rawId.TryGetGuid(out var raw))
             {
                 entryId = raw;
             }
