@@ -273,6 +273,7 @@ var pendingNumber = (int?)null;
                 Props = e.Attribute("properties")?.Value
             })
             .Where(e => !string.IsNullOrWhiteSpace(e.Id) && !string.IsNullOrWhiteSpace(e.Href))
+            .DistinctBy(e => e.Id!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(e => e.Id!, e => (Href: e.Href!, Props: e.Props), StringComparer.OrdinalIgnoreCase);
         var spine = new List<SpineItem>();
         foreach (var itemref in opf.Descendants().Where(e => e.Name.LocalName == "itemref"))
