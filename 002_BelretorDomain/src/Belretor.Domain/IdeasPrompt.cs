@@ -184,7 +184,7 @@ public static class IdeasPrompt
             var actions = IdeaBoardActionRules.Parse(root);
             return new IdeasAssistantPayload(reply, actions);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return new IdeasAssistantPayload(TalkDisplay.Prose(trimmed));
         }
@@ -301,7 +301,7 @@ public static class IdeasPrompt
 
             return results;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return [];
         }
