@@ -104,7 +104,12 @@ public static class ImportExtractPrompt
         {
             using var doc = JsonDocument.Parse(trimmed);
             var root = doc.RootElement;
-            var summary = root.TryGetProperty("summary", out var summaryEl)
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new ImportExtractPayload(trimmed, Array.Empty<ImportExtractDraft>());
+            }
+            var summary = root.TryGetProperty("summary", out var summaryEl) &&
+                summaryEl.ValueKind == JsonValueKind.String
                 ? summaryEl.GetString()
                 : null;
             if (string.IsNullOrWhiteSpace(summary))
@@ -116,9 +121,10 @@ public static class ImportExtractPrompt
             {
                 foreach (var item in list.EnumerateArray())
                 {
-                    var entryType = item.TryGetProperty("entryType", out var et) ? et.GetString() : null;
-                    var title = item.TryGetProperty("title", out var title0) ? title0.GetString() : null;
-                    var body = item.TryGetProperty("body", out var body0) ? body0.GetString() : null;
+                    if (item.ValueKind != JsonValueKind.Object) continue;
+                    var entryType = item.TryGetProperty("entryType", out var et) && et.ValueKind == JsonValueKind.String ? et.GetString() : null;
+                    var title = item.TryGetProperty("title", out var title0) && title0.ValueKind == JsonValueKind.String ? title0.GetString() : null;
+                    var body = item.TryGetProperty("body", out var body0) && body0.ValueKind == JsonValueKind.String ? body0.GetString() : null;
                     string? quote = item.TryGetProperty("quote", out var quoteEl) &&
                         quoteEl.ValueKind == JsonValueKind.String
                         ? quoteEl.GetString()
