@@ -161,7 +161,7 @@ public static class PlotTalkPrompt
 
             return new PlotTalkAssistantPayload(reply, PlotTalkActionRules.Parse(root));
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return new PlotTalkAssistantPayload(TalkDisplay.Prose(trimmed));
         }
