@@ -172,18 +172,23 @@ public static class PrintCoverPack
         return letters[^1].BoundingBox.Right;
     }
 
-    /// <summary>Standard 14 fonts expect WinAnsi-ish text; swap curly quotes for straight ones.</summary>
+    /// <summary>Standard 14 fonts expect WinAnsi-ish text; swap curly quotes for straight ones, drop accents, and
+    /// replace other characters the font cannot draw with '?'.</summary>
     private static string Printable(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
             return "";
 
         var trimmed = value.Trim();
-        return trimmed
+        return new string(trimmed
             .Replace('\u2018', '\'')
             .Replace('\u2019', '\'')
             .Replace('\u201c', '"')
-            .Replace('\u201d', '"');
+            .Replace('\u201d', '"')
+            .Normalize(System.Text.NormalizationForm.FormD)
+            .Where(c => char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+            .Select(c => c is >= ' ' and <= '~' || "–—…•«»¡¿£ßÆæØøŒœŁł".Contains(c) ? c : '?')
+            .ToArray());
     }
 }
 
