@@ -203,6 +203,7 @@ public static class PulsePrompt
         }
         var offset = 0;
         if (item.TryGetProperty("offsetWords", out var offsetProp)
+            && offsetProp.ValueKind == JsonValueKind.Number
             && offsetProp.TryGetInt32(out var parsedOffset))
         {
             offset = Math.Max(0, parsedOffset);
