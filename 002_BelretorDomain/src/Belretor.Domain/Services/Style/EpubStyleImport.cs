@@ -766,7 +766,7 @@ internal static partial class EpubStyleImport
 
         // A fixed length is leading relative to the body size: 17pt on an
         // 11pt face is 1.55.
-        var lengthPt = ParsePt(raw, bodyPt);
+        var lengthPt = LengthPt(raw, bodyPt);
         if (lengthPt is not null && bodyPt > 0)
             return Clamp(lengthPt.Value / bodyPt, 1.0m, 2.5m);
 
@@ -790,8 +790,34 @@ internal static partial class EpubStyleImport
         var em = ParseEm(value);
         if (em is not null) return em;
 
-        var pt = ParsePt(value, 11m);
+        var pt = LengthPt(value, 11m);
         return pt is null ? null : pt.Value / 11m;
+    }
+
+    private static decimal? LengthPt(string value, decimal emBase)
+    {
+        var raw = value.Trim();
+        if (raw.EndsWith("pt", StringComparison.OrdinalIgnoreCase)
+            && TryNumber(raw[..^2], out var pt))
+        {
+            return pt;
+        }
+        if (raw.EndsWith("px", StringComparison.OrdinalIgnoreCase)
+            && TryNumber(raw[..^2], out var px))
+        {
+            return px * 0.75m;
+        }
+        if (raw.EndsWith("em", StringComparison.OrdinalIgnoreCase)
+            && TryNumber(raw[..^2], out var em))
+        {
+            return em * emBase;
+        }
+        if (raw.EndsWith("rem", StringComparison.OrdinalIgnoreCase)
+            && TryNumber(raw[..^3], out var rem))
+        {
+            return rem * emBase;
+        }
+        return null;
     }
 
     private static decimal? TrackingEm(IReadOnlyDictionary<string, string> decl)
