@@ -153,9 +153,11 @@ public static class TalkPrompt
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+                return new TalkAssistantPayload(TalkDisplay.Prose(json), null, null, null);
 
             string? reply =
-                root.TryGetProperty("reply", out var r) ? r.GetString() : null;
+                root.TryGetProperty("reply", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null;
 
             string? suggestion = null;
             if (root.TryGetProperty("suggestion", out var sug) &&
