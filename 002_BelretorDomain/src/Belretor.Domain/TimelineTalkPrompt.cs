@@ -182,7 +182,15 @@ public static class TimelineTalkPrompt
         {
             using var document = System.Text.Json.JsonDocument.Parse(trimmed);
             var root = document.RootElement;
-            var reply = root.TryGetProperty("reply", out var replyEl) ? replyEl.GetString() : null;
+            if (root.ValueKind != System.Text.Json.JsonValueKind.Object)
+            {
+                return new TimelineTalkAssistantPayload(TalkDisplay.Prose(trimmed));
+            }
+
+            var reply = root.TryGetProperty("reply", out var replyEl)
+                && replyEl.ValueKind == System.Text.Json.JsonValueKind.String
+                    ? replyEl.GetString()
+                    : null;
             if (string.IsNullOrWhiteSpace(reply))
             {
                 reply = TalkDisplay.Prose(trimmed);
