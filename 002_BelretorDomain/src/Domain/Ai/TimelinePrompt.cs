@@ -115,8 +115,13 @@ public static class TimelinePrompt
         {
             using JsonDocument doc = JsonDocument.Parse(trimmed);
             JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new TimelinePromptPayload(trimmed, Array.Empty<TimelineEventDraft>());
+            }
 
             string? summary = root.TryGetProperty("summary", out JsonElement summaryEl)
+                && summaryEl.ValueKind == JsonValueKind.String
                 ? summaryEl.GetString() : null;
             if (string.IsNullOrWhiteSpace(summary))
             {
@@ -180,7 +185,8 @@ public static class TimelinePrompt
             return null;
         }
 
-        string? title = item.TryGetProperty("title", out var titleEl) ? titleEl.GetString() : null;
+        string? title = item.TryGetProperty("title", out var titleEl) && titleEl.ValueKind == JsonValueKind.String
+            ? titleEl.GetString() : null;
         if (string.IsNullOrWhiteSpace(title) || TitleRules.Validate(title) is not null)
         {
             return null;
