@@ -174,7 +174,7 @@ public static class ReviewPrompt
 
             return new ReviewAgentPayload(summary.Trim(), notes);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return new ReviewAgentPayload(trimmed, Array.Empty<ReviewNoteDraft>());
         }
