@@ -428,7 +428,7 @@ public sealed class ContinuityKnowledgeService
                 overridden(claim) ||
                 claim.Evidence.Any(e => !permitted.TryGetValue(e.ChapterId, out var source) ||
                     source.Hash != e.SourceHash)) return null;
-            if (!chapters.TryGetValue(id, out _) || !blockedChapters.Contains(id) && claim.Evidence.Any(e =>
+            if (claim.Evidence.Any(e =>
                     !chapters.TryGetValue(e.ChapterId, out var chapter) || chapter.SeriesId != grant.SeriesId ||
                     chapter.ContentHash != e.SourceHash ||
                     !LocalBookAnalysisRules.Exact(chapter.BodyMarkdown, e))) return null;
