@@ -235,8 +235,7 @@ public sealed class ContinuityToolBroker : IAsyncDisposable
                             var value = await CallAsync(request.Capability, request.Operation, request.Arguments, timeout.Token);
                             response = new(true, value, null);
                         }
-                        catch (Exception ex) when (ex is InvalidDataException or ArgumentException or KeyNotFoundException
-                            or InvalidOperationException or FormatException or JsonException or OverflowException)
+                        catch (Exception ex) when (ex is not OperationCanceledException)
                         {
                             RequestRefused?.Invoke(ex.Message);
                             response = new(false, ContinuityWire.Element(null),
