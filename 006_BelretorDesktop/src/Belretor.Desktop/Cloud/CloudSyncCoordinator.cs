@@ -43,8 +43,6 @@ public sealed class CloudSyncCoordinator(ICloudApi api, string checkpoints)
             else if (choice == CloudAuthorChoice.Hold && Kind(key) == "chapter") conflicts.Add(key);
             else incoming.Add(Live(cloud!, key));
         }
-        // Records that name a held chapter wait with it.
-        incoming.RemoveAll(record => conflicts.Any(key => record.Payload.Contains(Id(key), StringComparison.Ordinal)));
 
         for (var attempt = 0; attempt < 2 && pushes.Count > 0; attempt++)
         {
@@ -59,6 +57,8 @@ public sealed class CloudSyncCoordinator(ICloudApi api, string checkpoints)
             conflicts.AddRange(result.Conflicts);
             pushes.RemoveAll(mutation => result.Conflicts.Contains(mutation.Record.Key));
         }
+        // Records that name a held chapter wait with it.
+        incoming.RemoveAll(record => conflicts.Any(key => Kind(key) == "chapter" && record.Payload.Contains(Id(key), StringComparison.Ordinal)));
 
         var deferred = false;
         if (incoming.Count > 0)
