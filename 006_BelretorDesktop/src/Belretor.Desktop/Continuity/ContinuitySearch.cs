@@ -125,8 +125,8 @@ public sealed class ContinuitySearchController : IAsyncDisposable
         try
         {
             var scope = await search.CaptureScopeAsync(seriesId,
-                bookId is null ? null : [bookId.Value], null, Lens, true, request.Token).ConfigureAwait(false);
-            var result = await search.SearchAsync(scope, text, 10, mode, request.Token).ConfigureAwait(false);
+                bookId is null ? null : [bookId.Value], null, Lens, true, request.Token);
+            var result = await search.SearchAsync(scope, text, 10, mode, request.Token);
             request.Token.ThrowIfCancellationRequested();
             if (owner != version) throw new OperationCanceledException(request.Token);
             Scope = scope; Result = result; Status = result.Status; return result;
@@ -167,8 +167,9 @@ public sealed class ContinuitySearchController : IAsyncDisposable
     {
         // The returned authorship comes from the same captured source grant
         // as the displayed result, not from mutable view-model evidence.
-        if (!await IsCurrentAsync(ct)) return null;
-        return Scope!.Grant.Sources.FirstOrDefault(s => s.ChapterId == source.ChapterId && s.Hash == source.SourceHash)?.BookId;
+        var scope = Scope;
+        if (scope is null || !await search.IsCurrentAsync(scope, ct)) return null;
+        return scope.Grant.Sources.FirstOrDefault(s => s.ChapterId == source.ChapterId && s.Hash == source.SourceHash)?.BookId;
     }
 
     public ValueTask DisposeAsync() { Cancel(); return ValueTask.CompletedTask; }
