@@ -277,8 +277,8 @@ public static partial class ManuscriptFormat
         string before=text[..start].TrimEnd('\r','\n');
         string after=text[end..].TrimStart('\r','\n');
         string nl=Newline(text);
-        string replacement=before.Length==0?after:after.Length==0?before:before+nl+after;
-        int caret=before.Length==0?0:before.Length+(after.Length==0?0:nl.Length);
+        string replacement=before.Length==0?after:after.Length==0?before:before+nl+nl+after;
+        int caret=before.Length==0?0:before.Length+(after.Length==0?0:nl.Length*2);
         return new ManuscriptEdit(0,text.Length,replacement,Math.Clamp(caret,0,replacement.Length),0);
     }
 
