@@ -415,6 +415,7 @@ public partial class BookIndexView : UserControl
             if (!Current(owner, scope.Id, saveGeneration))
                 return;
             Area = saved.EntryType == "character" ? BookIndexArea.Characters : BookIndexArea.Lore;
+            Filter();
             await ShowProfileAsync(saved);
             Translate(); Saved?.Invoke();
         }
