@@ -38,11 +38,13 @@ public partial class ContinuityView : UserControl
             if(disclosure.Content is not null||owner is null)return;
             var history=await owner.ListContinuitySourceChunksAsync(run.SeriesId,run.Id,CancellationToken.None);
             var list=new StackPanel{Spacing=8};
+            var rows=new StackPanel{Spacing=8};
             void RenderRows(){
-                list.Children.Clear();
-                foreach(var source in history)list.Children.Add(new Border{Classes={"advisory"},Child=new TextBlock{Text=Source(source.BookId)+" · "+source.ChapterTitle,TextWrapping=TextWrapping.Wrap}});
+                rows.Children.Clear();
+                foreach(var source in history)rows.Children.Add(new Border{Classes={"advisory"},Child=new TextBlock{Text=Source(source.BookId)+" · "+source.ChapterTitle,TextWrapping=TextWrapping.Wrap}});
             }
             RenderRows();
+            list.Children.Add(rows);
             var refresh=new Button{Content=L10n.T("Load latest passages"),MinWidth=44,MinHeight=44,Padding=new Thickness(12,9),VerticalAlignment=VerticalAlignment.Center};
             AutomationProperties.SetName(refresh,L10n.T("Load latest passages"));
             async Task Refresh(){
