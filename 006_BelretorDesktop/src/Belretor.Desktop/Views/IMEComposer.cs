@@ -45,7 +45,7 @@ public sealed class ChatComposer : TextBox
     {
         if (presenter is not null) presenter.PropertyChanged -= PreeditChanged;
         base.OnApplyTemplate(e);
-        presenter = this.GetVisualDescendants().OfType<TextPresenter>().FirstOrDefault();
+        presenter = e.NameScope.Find<TextPresenter>("PART_TextPresenter");
         if (presenter is not null) presenter.PropertyChanged += PreeditChanged;
     }
 
