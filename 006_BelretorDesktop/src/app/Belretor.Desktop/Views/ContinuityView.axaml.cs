@@ -19,17 +19,20 @@ public partial class ContinuityView : UserControl
         DetectedMentions.Children.Clear();
         if (reference is null || continuity is null || library is null || area == "timeline") return;
         var captured = reference;
+        Func<bool> view = CaptureViewOwner();
         IReadOnlyList<LocalReferenceSource> all = await continuity.ListReferenceSourcesAsync(seriesId);
         LocalReferenceSource[] confirmed = all.Where(source =>
             source.EntryId == captured.Id
             && !books.All(book => book.Id != source.BookId)).ToArray();
-        if (reference != captured) return;
+        if (reference != captured || !view()) return;
         foreach (LocalBook book in books)
         {
             IReadOnlyList<LocalChapterSummary> chapterSummaries = await library.ListChaptersAsync(book.Id);
+            if (reference != captured || !view()) return;
             foreach (LocalReferenceSource source in confirmed.Where(source => source.BookId == book.Id))
             {
                 LocalChapter? chapter = source.ChapterId is Guid chapterId && chapterSummaries.Any(c => c.Id == chapterId) ? await library.ReadChapterAsync(chapterId) : null;
+                if (reference != captured || !view()) return;
                 var stack = new StackPanel { Spacing = 5 };
                 stack.Children.Add(LiveTranslation.Text(new TextBlock
                 {
@@ -56,6 +59,7 @@ public partial class ContinuityView : UserControl
             {
                 if (confirmed.Any(source => source.ChapterId == summary.Id)) continue;
                 LocalChapter? chapter = await library.ReadChapterAsync(summary.Id);
+                if (reference != captured || !view()) return;
                 ReferenceMention? mention = mentions.Find(chapter.BodyMarkdown).FirstOrDefault(item => item.Entry.Id == captured.Id);
                 if (mention is null) continue;
                 var stack = new StackPanel { Spacing = 6 };
