@@ -57,7 +57,7 @@ public partial class SelectionChatView : UserControl
     private void AddProposalGroup(LocalAgentTurn turn, IReadOnlyList<ProposalReviewCard> cards, StackPanel destination, int total, IReadOnlyList<string> names)
     {
         if (cards.Count == 0) return;
-        var shown = cards.Take(12).ToArray();
+        var shown = cards.Take(fullProposalGroups.Contains(turn.Id) ? cards.Count : 12).ToArray();
         var content = new StackPanel { Spacing = 10 };
         var owner = library;
         var version = generation;
@@ -104,7 +104,7 @@ public partial class SelectionChatView : UserControl
         if (total > shown.Length)
         {
             var allButton = Localization.LiveTranslation.Content(new Button { Classes = { "quiet" } }, () => Localization.L10n.T("Review all suggestions"));
-            allButton.Click += (_, _) => RenderConversation();
+            allButton.Click += (_, _) => { fullProposalGroups.Add(turn.Id); RenderConversation(); };
             content.Children.Add(allButton);
         }
         var heading = new StackPanel { Spacing = 4 };
@@ -115,6 +115,9 @@ public partial class SelectionChatView : UserControl
         group.PropertyChanged += (_, e) => { if (e.Property == Expander.IsExpandedProperty && group.IsExpanded is bool expanded) expandedProposalGroups[turn.Id] = expanded; };
         destination.Children.Add(group);
     }
+
+    // Turns whose proposal group shows every suggestion instead of the first twelve.
+    private readonly HashSet<Guid> fullProposalGroups = new();
 
     private void RenderReferenceProposals(LocalAgentTurn turn, StackPanel destination)
     {
@@ -134,7 +137,7 @@ public partial class SelectionChatView : UserControl
         {
             total++;
             if (names.Count < 5) names.Add(title);
-            if (cards.Count >= 12) return;
+            if (cards.Count >= 12 && !fullProposalGroups.Contains(turn.Id)) return;
             var card = create();
             var version = generation;
             card.CanAct = () => version == generation && ReferenceEquals(sourceLibrary, library);
