@@ -125,7 +125,7 @@ public static class ChatFollowUpRules
         Guid? id = null;
         if (item.TryGetProperty("entryId", out var idEl) && idEl.ValueKind == JsonValueKind.String && Guid.TryParse(idEl.GetString(), out var g) && g != Guid.Empty)
             id = g;
-        var status = item.TryGetProperty("status", out var statusEl) ? statusEl.GetString() : "pending";
+        var status = item.GetStr("status") ?? "pending";
         if (status != "applied" && status != "dismissed") status = "pending";
         var whenLabel = TextLimit.Truncate(item.GetStr("whenLabel") ?? item.GetStr("when"), TitleMaxChars).Trim();
         var characters = item.GetStrList("characters") ?? item.GetStrList("people");

@@ -117,7 +117,7 @@ public static class CharacterDeskActionRules
         if (!IsSheetTool(tool)) return null;
 
         var title = TextLimit.Truncate(
-            ReadString(item, "title") ?? ReadString(item, "name"),
+            ReadString(item, "title") ?? (ReadString(item, "tool") is null ? null : ReadString(item, "name")),
             200).Trim();
         var role = TextLimit.Truncate(ReadString(item, "role"), 200).Trim();
         var aliases = TextLimit.Truncate(

@@ -110,7 +110,7 @@ public static class PlotTalkActionRules
         if ((tool == "create_plot_thread" || tool == "create_plot_card") && string.IsNullOrWhiteSpace(title))
             return null;
 
-        var status = item.TryGetProperty("status", out var statusEl) ? statusEl.GetString() : "pending";
+        var status = ReadString(item, "status") ?? "pending";
         if (status != "applied" && status != "failed") status = "pending";
 
         return new PlotTalkAction(
