@@ -116,7 +116,7 @@ public static class PulsePrompt
             }
             return new PulseAgentPayload(summary.Trim(), samples);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return new PulseAgentPayload(trimmed, Array.Empty<PulseSampleDraft>());
         }

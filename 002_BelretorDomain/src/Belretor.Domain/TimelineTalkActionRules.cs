@@ -60,7 +60,7 @@ public static class TimelineTalkActionRules
     private static StoryDate? ReadDate(JsonElement item, string name)
     {
         if (!item.TryGetProperty(name, out var el) || el.ValueKind != JsonValueKind.Object
-            || !el.TryGetProperty("year", out var year) || !year.TryGetInt32(out var y))
+            || !el.TryGetProperty("year", out var year) || year.ValueKind != JsonValueKind.Number || !year.TryGetInt32(out var y))
             return null;
         return new StoryDate(y, ReadInt(el, "month"), ReadInt(el, "day"));
     }
