@@ -148,7 +148,7 @@ public sealed class ContinuitySearchController : IAsyncDisposable
         Status = "Rebuilding the local search index…"; Result = null; Changed?.Invoke();
         try
         {
-            await search.RebuildAsync(seriesId, request.Token).ConfigureAwait(false);
+            await search.RebuildAsync(seriesId, request.Token);
             if (owner == version) Status = "Local search index rebuilt.";
         }
         finally

@@ -263,7 +263,10 @@ public partial class ContinuityView : UserControl
     {
         Runs.Children.Clear();
         if (continuity is null || library is null || timelineEvent is null) return;
-        foreach (var link in await continuity.ListTimelineBookLinksAsync(timelineEvent.Id))
+        var captured = timelineEvent; var view = CaptureViewOwner();
+        var links = await continuity.ListTimelineBookLinksAsync(captured.Id);
+        if (timelineEvent != captured || !view()) return;
+        foreach (var link in links)
         {
             var panel = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) }, Margin = new Thickness(0, 0, 0, 8) };
             panel.Children.Add(new TextBlock { Text = Source(link.BookId) ?? L10n.T("A removed book"), Classes = { "muted" }, FontSize = 12, TextWrapping = TextWrapping.Wrap });
