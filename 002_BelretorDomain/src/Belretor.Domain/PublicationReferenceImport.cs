@@ -257,6 +257,7 @@ public static class PublicationReferenceImport
         using var opfCopy = new MemoryStream(); input.CopyTo(opfCopy);
         var opf = ReadXml(opfCopy.ToArray());
         var manifest = opf.Descendants().Where(e => e.Name.LocalName == "item" && e.Attribute("id") is not null && e.Attribute("href") is not null)
+            .DistinctBy(e => e.Attribute("id")!.Value, StringComparer.Ordinal)
             .ToDictionary(e => e.Attribute("id")!.Value, e => e.Attribute("href")!.Value, StringComparer.Ordinal);
         return opf.Descendants().Where(e => e.Name.LocalName == "itemref").Select(e => e.Attribute("idref")?.Value).Where(id => id is not null && manifest.ContainsKey(id))
             .Select(id => Resolve(opfPath, manifest[id!])).ToArray();
