@@ -114,6 +114,14 @@ public sealed class CloudSyncTests : IAsyncLifetime
 		await here.Sync.ResolveAsync(here.Credentials.AuthorId, LibraryId, "Library", here.Library, held, false, Ct);
 		Assert.Empty((await here.SyncAsync()).Conflicts);
 		Assert.Equal(other.Library.Records.Keys.Order(), here.Library.Records.Keys.Order());
+
+		// Both computers change the chapter: this one's push is refused, and the other's new revision of it waits too.
+		other.Library.Put("chapter/" + chapter, "Their chapter");
+		other.Library.Put("revision/2", "Revision of " + chapter);
+		await other.SyncAsync();
+		here.Library.Put("chapter/" + chapter, "Our chapter");
+		Assert.Equal("chapter/" + chapter, Assert.Single((await here.SyncAsync()).Conflicts).Key);
+		Assert.DoesNotContain("revision/2", here.Library.Records.Keys);
 	}
 
 	[Fact]

@@ -160,6 +160,9 @@ public sealed class ContinuityViewTests
         async Task<LocalKnowledgeDecisionEntry?> Decision() => (await knowledge.ListKnowledgeDecisionsAsync(chapter.SeriesId)).SingleOrDefault()?.Current;
         await Press(facts, "Confirm original fact");
         await Holds(async () => (await Decision())?.Decision == "confirmed" && !view.IsBusy);
+        var projector = new Belretor.Desktop.Agents.ContinuityKnowledgeService((LocalLibrary)library, knowledge, (LocalLibrary)library);
+        var claim = (await knowledge.ListKnowledgeClaimsAsync(chapter.SeriesId)).Single();
+        Assert.Equal("Mara waits at the gate.", (await projector.ProjectClaimAsync(await projector.CaptureAsync(chapter.SeriesId), claim.Id))?.Text);
         await Until(() => facts.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Name == "KnowledgeCorrection"));
         facts.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "KnowledgeCorrection").Text = "Mara waits at the north gate.";
         await Press(facts, "Correct fact");

@@ -187,6 +187,13 @@ public sealed class ShellTests
         Assert.True(gesture.Press(body, 1 + scene.Divider.Length, false)?.IsChapter);
     }
 
+    [Fact]
+    public void RemovingASceneBreakKeepsTheParagraphsOnEitherSide()
+    {
+        var text = "One.\n\n* * *\n\nTwo.";
+        Assert.Equal("One.\n\nTwo.", ManuscriptFormat.Apply(text, 7, 0, ManuscriptMark.SceneBreak).ApplyTo(text));
+    }
+
     [Theory]
     [InlineData("a word here", 2, 4, "a **word** here")]
     [InlineData("a **word** here", 4, 4, "a word here")]

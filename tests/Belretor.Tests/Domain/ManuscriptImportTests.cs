@@ -41,6 +41,18 @@ public class ManuscriptImportTests
     }
 
     [Fact]
+    public void An_epub_with_a_repeated_manifest_item_imports_with_its_fixed_leading()
+    {
+        var built = BookFiles.Epub("Salt and Iron", "body{font-size:11pt;line-height:22pt}", ("The Road", "Mara left at dawn."));
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(built));
+        var item = """<item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/>""";
+        var epub = BookFiles.Zip([.. zip.Entries.Select(e => (e.FullName, new StreamReader(e.Open()).ReadToEnd().Replace(item, item + item)))]);
+
+        Assert.Equal(2m, Imported(epub, "salt.epub", "epub").Style!.LineHeight);
+        Assert.Equal(["The Road"], PublicationReferenceImport.ReadEpub(epub, "salt.epub").Headings.Select(h => h.Title));
+    }
+
+    [Fact]
     public void A_pdf_imports_with_a_chapter_per_chapter_line()
     {
         var plan = Imported(BookFiles.Pdf(["Chapter 1", "Mara left at dawn with the salt."], ["Chapter 2", "The water was high that spring."]),
