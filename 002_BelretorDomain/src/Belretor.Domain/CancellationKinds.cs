@@ -1,7 +1,7 @@
 namespace Belretor.Domain;
 
 /// <summary>Why a subscription stopped, or that it carried on, as recorded on
-/// the cancellation ledger (#240).</summary>
+/// the cancellation ledger.</summary>
 public static class CancellationKinds
 {
     /// <summary>The subscription is set to cancel at period end — paid time

@@ -1,7 +1,7 @@
 namespace Belretor.Domain;
 
 /// <summary>
-/// Classifies Stripe billing signals for the cancellation ledger (#240).
+/// Classifies Stripe billing signals for the cancellation ledger.
 ///
 /// A scheduled cancellation is <c>cancel_at_period_end</c> on a subscription
 /// that has not ended. Deletion, or a canceled, unpaid or incomplete_expired

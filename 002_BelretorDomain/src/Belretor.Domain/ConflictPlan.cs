@@ -2,7 +2,7 @@ using Belretor.Domain.Entities;
 
 namespace Belretor.Domain;
 
-/// <summary>Both sides of a save conflict (#571): the local draft as the editor
+/// <summary>Both sides of a save conflict: the local draft as the editor
 /// would save it, and the chapter as the server holds it.</summary>
 public sealed record ConflictPlan(
     string LocalTitle,

@@ -1,7 +1,7 @@
 namespace Belretor.Domain;
 
 /// <summary>
-/// Pure slice of the token ledger (#102): how many credits a stream of a given
+/// Pure slice of the token ledger: how many credits a stream of a given
 /// kind should hold before it starts, and what is actually spendable once live
 /// holds are subtracted.
 ///

@@ -10,7 +10,7 @@ public sealed record ManuscriptScanChapter(string Title, string Body);
 public sealed record ManuscriptScanChunk(string Text, IReadOnlyList<string> ChapterTitles);
 
 /// <summary>
-/// Pure manuscript packing for whole-book extraction (#111).
+/// Pure manuscript packing for whole-book extraction.
 ///
 /// Chapters sit in manuscript order and never split mid-chapter, packed into
 /// chunks under a character budget so each chunk can be extracted on its own;
