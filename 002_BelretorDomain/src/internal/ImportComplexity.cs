@@ -162,7 +162,7 @@ internal static class ImportComplexity
             if (string.IsNullOrEmpty(entry.Name)) continue;
             if (name.Contains("..", StringComparison.Ordinal) || Path.IsPathRooted(name))
                 throw new InvalidDataException("zip slip");
-            var declared = entry.Length > 0 ? (long)entry.Length : 0L;
+            var declared = entry.Length > 0 ? entry.Length : 0L;
             AddUncompressed(ref total, declared);
             DrainBounded(entry, ref total);
         }
@@ -196,7 +196,7 @@ internal static class ImportComplexity
 
     private static void CopyBounded(ZipArchiveEntry entry, ref long uncompressed, Stream? destination)
     {
-        var declared = entry.Length > 0 ? (long)entry.Length : 0L;
+        var declared = entry.Length > 0 ? entry.Length : 0L;
         using var stream = entry.Open();
         var buffer = new byte[8192];
         int read;

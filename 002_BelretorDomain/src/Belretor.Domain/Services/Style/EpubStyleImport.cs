@@ -752,8 +752,7 @@ internal static partial class EpubStyleImport
         if (raw.EndsWith("%", StringComparison.Ordinal)
             && TryNumber(raw[..^1], out var percent))
         {
-            var even = Clamp(percent / 100m, 1.0m, 2.5m);
-            return even;
+            return Clamp(percent / 100m, 1.0m, 2.5m);
         }
 
         // A unitless number is the leading itself.
@@ -770,8 +769,7 @@ internal static partial class EpubStyleImport
         if (lengthPt is not null && bodyPt > 0)
             return Clamp(lengthPt.Value / bodyPt, 1.0m, 2.5m);
 
-        var leadingEm = ParseEm(raw);
-        return leadingEm;
+        return ParseEm(raw);
     }
 
     private static string AlignmentOf(IReadOnlyDictionary<string, string> decl)
