@@ -307,9 +307,9 @@ public static class CharacterMergePrompt
             }
         }
 
-        if (sourceCandidates.Count > 8)
+        if (sourceCandidates.Count > CharacterMergeRules.MaxSources)
         {
-            sourceCandidates = sourceCandidates.Take(8).ToList();
+            sourceCandidates = sourceCandidates.Take(CharacterMergeRules.MaxSources).ToList();
         }
 
         var reasonLine = string.IsNullOrWhiteSpace(draft.Reason) ? HeuristicReason : draft.Reason.Trim();

@@ -151,7 +151,7 @@ public static class ImportImageExtract
         foreach (var page in document.GetPages())
         {
             pageScanned++;
-            if (pageScanned > 400) break;
+            if (pageScanned > ImportComplexity.MaxPdfPages) break;
 
             IEnumerable<IPdfImage> pageImages;
             try { pageImages = page.GetImages(); }
@@ -159,7 +159,7 @@ public static class ImportImageExtract
 
             foreach (var img in pageImages)
             {
-                if (images.Count >= MaxImages || attempted >= 80)
+                if (images.Count >= MaxImages || attempted >= ImportComplexity.MaxPdfImageAttempts)
                     return MarkFirstCover(images);
 
                 byte[]? imgBytes;

@@ -19,8 +19,8 @@ public static class ReviewContextBuilder
                 return i < 0 ? 99 : i;
             })
             .ThenBy(e => e.Title, StringComparer.OrdinalIgnoreCase)
-            .Take(40)
-            .Select(e => e with { Body = TalkPrompt.Truncate(e.Body, 1200) })
+            .Take(ReviewPrompt.BibleEntryLimit)
+            .Select(e => e with { Body = TalkPrompt.Truncate(e.Body, ReviewPrompt.BibleBodyMaxChars) })
             .ToList();
     }
 
@@ -101,13 +101,13 @@ public static class ReviewContextBuilder
     {
         if (chapters.Count == 0) return "(no manuscript yet)";
         if (scope == "chapter" && chapters.Count == 1)
-            return TalkPrompt.Truncate(chapters[0].Body, 20_000);
+            return TalkPrompt.Truncate(chapters[0].Body, ReviewPrompt.ChapterFullMaxChars);
 
         var sb = new StringBuilder();
         foreach (var c in chapters)
         {
             sb.Append(ChapterHeader(c));
-            sb.AppendLine(TalkPrompt.Truncate(c.Body, 20_000));
+            sb.AppendLine(TalkPrompt.Truncate(c.Body, ReviewPrompt.ChapterFullMaxChars));
             sb.AppendLine();
         }
         return sb.ToString().TrimEnd();
@@ -123,7 +123,7 @@ public static class ReviewContextBuilder
         foreach (var c in chapters)
         {
             var header = ChapterHeader(c).Length;
-            var body = Math.Min(c.Body.Length, 20_000);
+            var body = Math.Min(c.Body.Length, ReviewPrompt.ChapterFullMaxChars);
             var weight = header + body + 2;
             if (current.Count > 0 && size + weight > maxChars)
             {
