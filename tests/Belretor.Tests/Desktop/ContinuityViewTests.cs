@@ -118,7 +118,7 @@ public sealed class ContinuityViewTests
         window.Close();
     }
 
-    // A finished whole-book character extraction (the agent's part of J26), staged as the library keeps it.
+    // A finished whole-book character extraction (the part the agent does), staged as the library keeps it.
     static async Task StageExtractionAsync(LocalLibrary library, LocalChapter chapter, string claim, string quote)
     {
         var book = (await library.ListBooksAsync()).Single(b => b.Id == chapter.BookId);
