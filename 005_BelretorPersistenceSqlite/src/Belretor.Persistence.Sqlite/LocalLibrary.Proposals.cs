@@ -145,8 +145,8 @@ public sealed partial class LocalLibrary
     JsonSerializer.Serialize(target)};}
     LocalContinuityProposal?FindDismissedAgentReference(LocalContinuityProposal candidate)
     {if(candidate.Kind is not ("character"or"place"or"lore")||candidate.ChapterId is not {}
-        chapter||candidate.BookId is not {} sourceBook)return null;var x=ReadCurrent(chapter.ToString());var current=x.ContentHash
-        ==candidate.SourceHash?x.BodyMarkdown:db.Query<string>("SELECT body_markdown FROM chapter_revisions WHERE chapter_id=@chapter",
+        chapter||candidate.BookId is not {} sourceBook)return null;var saved=ReadCurrent(chapter.ToString());var current=saved.ContentHash
+        ==candidate.SourceHash?saved.BodyMarkdown:db.Query<string>("SELECT body_markdown FROM chapter_revisions WHERE chapter_id=@chapter",
         new{chapter=chapter.ToString()}).FirstOrDefault(text=>LibraryFiles.Hash(text)==candidate.SourceHash);if(current is null)return null;
         var targetFingerprint=LocalContinuityRules.ProposalFingerprint(candidate);var denials=
         db.Query<AgentDenialRow>("SELECT t.id TurnId,t.created_at CreatedAt,json_extract(t.payload,'$.Question') Question,p.value Proposal\n"+
