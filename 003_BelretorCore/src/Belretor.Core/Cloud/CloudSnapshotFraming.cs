@@ -14,7 +14,7 @@ public static class CloudSnapshotFraming
 
     public static byte[] Seal(byte[] key, ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> associatedData, int version)
     {
-        if (key.Length != 32 || version is not (1 or 2))
+        if (key.Length != 32 || version is not (CloudEnvelope.MasterKey or CloudEnvelope.DataKey))
             throw new CryptographicException();
         var bytes = new byte[1 + 12 + 16 + plaintext.Length];
         bytes[0] = (byte)version;
@@ -39,13 +39,13 @@ public static class CloudSnapshotFraming
         next = Array.Empty<byte>(); wrappedDek = Array.Empty<byte>();
         byte[]? plaintext = null, dek = null;
         try {
-            if (ciphertext.Length < 29 || ciphertext[0] != 1) return false;
-            plaintext = Open(masterKey, ciphertext, snapshotScope, 1);
+            if (ciphertext.Length < 29 || ciphertext[0] != CloudEnvelope.MasterKey) return false;
+            plaintext = Open(masterKey, ciphertext, snapshotScope, CloudEnvelope.MasterKey);
             dek = RandomNumberGenerator.GetBytes(32);
-            next = Seal(dek, plaintext, snapshotScope, 2);
-            wrappedDek = Seal(masterKey, dek, dekScope, 1);
-            var roundtrip = Open(dek, next, snapshotScope, 2);
-            var key = Open(masterKey, wrappedDek, dekScope, 1);
+            next = Seal(dek, plaintext, snapshotScope, CloudEnvelope.DataKey);
+            wrappedDek = Seal(masterKey, dek, dekScope, CloudEnvelope.MasterKey);
+            var roundtrip = Open(dek, next, snapshotScope, CloudEnvelope.DataKey);
+            var key = Open(masterKey, wrappedDek, dekScope, CloudEnvelope.MasterKey);
             if (!roundtrip.AsSpan().SequenceEqual(plaintext) || !key.AsSpan().SequenceEqual(dek)) return false;
             return true;
         } catch (CryptographicException) { next = Array.Empty<byte>(); wrappedDek = Array.Empty<byte>(); return false; }
