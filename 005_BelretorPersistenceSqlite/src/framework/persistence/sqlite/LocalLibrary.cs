@@ -118,7 +118,7 @@ FROM chapters c JOIN books b ON b.id=c.book_id WHERE c.book_id=@id ORDER BY c.so
 			{
 				if (!Regex.IsMatch(book.CoverAsset, @"\A[a-f0-9]{64}\.(png|jpg)\z")) throw new InvalidDataException("This book has an invalid publication cover reference.");
 				var coverPath = files.PathFor("assets", book.CoverAsset);
-				if (!File.Exists(coverPath) || new FileInfo(coverPath).Length > 15 * 1024 * 1024) throw new InvalidDataException("The publication cover is missing or too large. Choose the cover again before exporting.");
+				if (!File.Exists(coverPath) || new FileInfo(coverPath).Length > MaximumCoverBytes) throw new InvalidDataException("The publication cover is missing or too large. Choose the cover again before exporting.");
 				cover = File.ReadAllBytes(coverPath);
 				if (Convert.ToHexString(SHA256.HashData(cover)).ToLowerInvariant() != Path.GetFileNameWithoutExtension(book.CoverAsset)) throw new InvalidDataException("The publication cover changed outside Belretor. Choose the cover again before exporting.");
 			}
@@ -175,7 +175,7 @@ FROM chapters c JOIN books b ON b.id=c.book_id WHERE c.book_id=@id ORDER BY c.so
 		}).ToArray());
 
 	private static void RequirePublishingVersion(int version)
-	{ if (version != 1) throw new InvalidDataException("This publication data version is unsupported. Update Belretor before exporting or editing it."); }
+	{ if (version != PublishingVersion) throw new InvalidDataException("This publication data version is unsupported. Update Belretor before exporting or editing it."); }
 
 	private void StorePublishingSettings(Guid bookId, LocalPublishingSettings settings, SqliteTransaction transaction)
 	{
@@ -192,7 +192,7 @@ FROM chapters c JOIN books b ON b.id=c.book_id WHERE c.book_id=@id ORDER BY c.so
 INSERT INTO publishing_settings(book_id,format_version,revision,payload) VALUES(@id,@version,@revision,@payload)
 ON CONFLICT(book_id) DO UPDATE SET revision=excluded.revision,payload=excluded.payload;
 INSERT INTO publishing_settings_revisions(id,book_id,revision,payload,created_at) VALUES(@operation,@id,@revision,@payload,@now);
-""", new { id, version = 1, revision, payload, operation = Guid.NewGuid().ToString(), now = Now() }, transaction);
+""", new { id, version = PublishingVersion, revision, payload, operation = Guid.NewGuid().ToString(), now = Now() }, transaction);
 		PublishingOutbox(bookId, "publishing_settings_saved", transaction, revision);
 	}
 
@@ -202,12 +202,12 @@ INSERT INTO publishing_fonts(book_id,file_name,format_version,family,weight,ital
 VALUES(@id,@FileName,@version,@Family,@Weight,@Italic,@Format,@Bytes,@LicenceText,@Source)
 ON CONFLICT(book_id,file_name) DO UPDATE SET family=excluded.family,weight=excluded.weight,italic=excluded.italic,
     format=excluded.format,bytes=excluded.bytes,licence_text=excluded.licence_text,source=excluded.source;
-""", new { id = bookId.ToString(), version = 1, font.FileName, font.Family, font.Weight, font.Italic, font.Format, font.Bytes, font.LicenceText, font.Source }, transaction);
+""", new { id = bookId.ToString(), version = PublishingVersion, font.FileName, font.Family, font.Weight, font.Italic, font.Format, font.Bytes, font.LicenceText, font.Source }, transaction);
 
 	private void StorePublishingImage(Guid bookId, LocalPublishingImage image, SqliteTransaction transaction) =>
 		db.Execute(
 			"INSERT INTO publishing_images(book_id,path,format_version,content_type,bytes) VALUES(@id,@Path,@version,@ContentType,@Bytes)\nON CONFLICT(book_id,path) DO UPDATE SET content_type=excluded.content_type,bytes=excluded.bytes;",
-			new { id = bookId.ToString(), version = 1, image.Path, image.ContentType, image.Bytes }, transaction);
+			new { id = bookId.ToString(), version = PublishingVersion, image.Path, image.ContentType, image.Bytes }, transaction);
 
 	private void PublishingOutbox(Guid bookId, string kind, SqliteTransaction transaction, long revision = 1) =>
 		db.Execute("INSERT INTO change_outbox(operation_id,chapter_id,revision,kind,created_at,object_id) VALUES(@operation,NULL,@revision,@kind,@now,@id)",
