@@ -16,7 +16,7 @@ namespace Belretor.Domain;
 /// </para>
 /// <para>
 /// This holds the *modes*, not a theme catalogue: the app still has one
-/// light and one dark palette, and this ticket deliberately introduces no
+/// light and one dark palette, and this deliberately introduces no
 /// themes to choose between. A mode that later wants real themes would
 /// grow this object, which is why it is not inlined as two bare strings.
 /// </para>

@@ -23,7 +23,7 @@ public static class TaskCopy
         "Stop this task? Nothing already accepted is undone. The draft is unchanged.";
     public const string CancelledSummary = "Cancelled. The sheets were not changed.";
 
-    // Character sweep (Phase 34 — C). These are the words the author reads on
+    // Character sweep. These are the words the author reads on
     // the Cast Playbill, so none of them names a column, a feature behind the
     // flag, or what the last build did not do.
     public const string SweepRunning = "Reading this cast. Suggested sheet updates will wait here until you accept them.";

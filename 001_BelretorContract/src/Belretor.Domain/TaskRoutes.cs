@@ -2,7 +2,7 @@ namespace Belretor.Domain;
 
 /// <summary>
 /// Routes for the Tasks surface and for the place a finished task takes the
-/// author. Kept beside <c>SeriesWorkspace</c> per the phase 34 plan (R).
+/// author. Kept beside <c>SeriesWorkspace</c>.
 /// </summary>
 public static class TaskRoutes
 {
@@ -46,7 +46,7 @@ public static class TaskRoutes
             "pulse" when book is not null => SeriesWorkspace.BookPulsePath(book.Value),
             "character_merge" when series is not null => SeriesWorkspace.CharactersPath(series.Value),
             // A sweep's proposals are person rows; the next editor over them is the
-            // task's own page (Phase 34 C design step 8).
+            // task's own page.
             "character_sweep" => Detail(runId),
             "facts" when book is not null => SeriesWorkspace.BookFactsPath(book.Value),
             _ => List

@@ -2,7 +2,7 @@ using System;
 
 namespace Belretor.Domain.Contracts;
 
-/* Phase 230. Cover panel wire shapes.
+/* Cover panel wire shapes.
    CoverPanelDto — one panel (back wrap / spine / front wrap) with
       manifest + DPI validation.
    UpdateCoverWrapRequest — the operator's choices that drive the
