@@ -59,9 +59,9 @@ public static class BookAiActions
     /// <summary>Estimated AI credits (spec §35).</summary>
     public static int EstimateCredits(string kind, int wordCount)
     {
-        var re = wordCount * CharsPerWord;
+        var chars = wordCount * CharsPerWord;
         var chunks = ChunkCount(kind, wordCount);
-        return CreditMeter.CreditsFromTokens(Math.Max(re / 4, 1), TypicalOutputTokens * chunks);
+        return CreditMeter.CreditsFromTokens(Math.Max(chars / 4, 1), TypicalOutputTokens * chunks);
     }
 
     /// <summary>The plain trustworthy language the cost preview shows (spec §35).</summary>

@@ -41,9 +41,9 @@ public static class ManuscriptMarkup
     /// </summary>
     public static string Aligned(string align, string inner)
     {
-        string? re = NormaliseAlign(align);
-        if (re is null or "left") return inner ?? "";
-        return $"<p align=\"{re}\">{inner}</p>";
+        string? canonical = NormaliseAlign(align);
+        if (canonical is null or "left") return inner ?? "";
+        return $"<p align=\"{canonical}\">{inner}</p>";
     }
 
     /// <summary>Canonical value or null when blank or unknown to the editor.</summary>
@@ -51,14 +51,14 @@ public static class ManuscriptMarkup
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         string v = value.Trim().ToLowerInvariant();
-        string? re = v switch
+        string? canonical = v switch
         {
             "centre" => "center",
             "start" => "left",
             "end" => "right",
             _ => v,
         };
-        return re is "left" or "center" or "right" or "justify" ? re : null;
+        return canonical is "left" or "center" or "right" or "justify" ? canonical : null;
     }
 
     /// <summary>True when the stored markdown carries its own alignment (wrapper or style attr).</summary>

@@ -39,9 +39,9 @@ public static partial class ManuscriptSelection
     public static (int Start, int End) ClampSpan(string markdown, int start, int end)
     {
         System.ArgumentNullException.ThrowIfNull(markdown);
-        int re = Math.Clamp(Math.Min(start, end), 0, markdown.Length);
+        int low = Math.Clamp(Math.Min(start, end), 0, markdown.Length);
         int high = Math.Clamp(Math.Max(start, end), 0, markdown.Length);
-        return (re, high);
+        return (low, high);
     }
 
     /// <summary>True when the two ends differ, i.e. something is selected.</summary>
@@ -164,10 +164,10 @@ public static partial class ManuscriptSelection
     private static string Plain(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return "";
-        string re = UnderlineTags().Replace(
+        string stripped = UnderlineTags().Replace(
             text.Replace("**", "").Replace("~~", "").Replace("`", ""), "");
-        re = re.Replace("*", "");
-        return RunsOfWhitespace().Replace(re, " ").Trim();
+        stripped = stripped.Replace("*", "");
+        return RunsOfWhitespace().Replace(stripped, " ").Trim();
     }
 
     public static (int Start, int End) ParagraphBounds(string markdown, int selectionStart, int selectionEnd)
