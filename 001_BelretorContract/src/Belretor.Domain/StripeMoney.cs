@@ -12,7 +12,7 @@ public static class StripeMoney
     public static string Format(long amountMinor, string currency)
     {
         string c = (currency ?? "gbp").Trim().ToLowerInvariant();
-        decimal major = (decimal)amountMinor / 100m;
+        decimal major = amountMinor / 100m;
         string n = major.ToString("N2", CultureInfo.InvariantCulture);
         return c is "gbp" or "" ? "£" + n : n + " " + c.ToUpperInvariant();
     }

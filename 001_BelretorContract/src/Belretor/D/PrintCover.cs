@@ -41,7 +41,7 @@ public static class PrintPageEstimate
         var openerPages = BookStyleOpeners.OwnsPage(style.ChapterOpener) ? 1m : 0.25m;
 
         var estimate = (int)decimal.Ceiling(
-            (decimal)(TitlePages + (hasAbout ? 1 : 0)) + (decimal)chapterCountSafe * openerPages +
+            TitlePages + (hasAbout ? 1 : 0) + chapterCountSafe * openerPages +
             (wordCountSafe <= 0 ? chapterCountSafe : wordCountSafe / wordsPerPage));
 
         if (estimate < Math.Max(1, chapterCountSafe + TitlePages))
@@ -117,7 +117,7 @@ public static class CoverImageSize
         var required = Math.Max(1, requiredWidthPx);
         var requiredHeight = Math.Max(1, requiredHeightPx);
         var scale = Math.Min((decimal)pixelWidth / required, (decimal)pixelHeight / requiredHeight);
-        var dpi = 300m * scale;
+        var dpi = PrintCoverSpec.PrintDpi * scale;
         var ready = dpi >= MinPrintDpi;
 
         string? warning = null;
@@ -125,7 +125,7 @@ public static class CoverImageSize
         {
             warning =
                 $"{pixelWidth:N0} × {pixelHeight:N0} px is about {decimal.Round(dpi, 0)} DPI on this panel. " +
-                $"Print wants about {required:N0} × {requiredHeight:N0} px at {300} DPI.";
+                $"Print wants about {required:N0} × {requiredHeight:N0} px at {PrintCoverSpec.PrintDpi} DPI.";
         }
 
         return new CoverImageScale(
@@ -171,7 +171,7 @@ public static class CoverImageSize
 
     public static string RequiredSizeHint(int requiredWidthPx, int requiredHeightPx)
     {
-        return $"Aim for about {requiredWidthPx:N0} × {requiredHeightPx:N0} px at {300} DPI.";
+        return $"Aim for about {requiredWidthPx:N0} × {requiredHeightPx:N0} px at {PrintCoverSpec.PrintDpi} DPI.";
     }
 
     private static bool TryReadJpeg(byte[] bytes, out int width, out int height)
