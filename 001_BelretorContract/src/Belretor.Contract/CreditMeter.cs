@@ -96,7 +96,7 @@ public static class CreditMeter
         {
             return 0;
         }
-        var units = (tokens + 400L - 1L) / 400L;
+        var units = (tokens + CreditEconomics.TokensPerCredit - 1L) / CreditEconomics.TokensPerCredit;
         return (int)units;
     }
 

@@ -46,11 +46,11 @@ public static class BlogAssistParser
 
     private static BlogAssistReply From(JsonElement root)
     {
-        string? title = Clip(Text(root, "title"), 120);
+        string? title = Clip(Text(root, "title"), BlogRules.TitleMaxLength);
         string? slug = BlogRules.NormaliseSlug(Text(root, "slug"));
-        string? description = Clip(Text(root, "description"), 300);
-        string? body = Clip(Text(root, "body"), 100000);
-        string? insert = Clip(Text(root, "insert"), 100000);
+        string? description = Clip(Text(root, "description"), BlogRules.DescriptionMaxLength);
+        string? body = Clip(Text(root, "body"), BlogRules.BodyMaxLength);
+        string? insert = Clip(Text(root, "insert"), BlogRules.BodyMaxLength);
         IReadOnlyList<string>? tags = Tags(root);
         BlogHeroProposal? hero = Hero(root);
 
@@ -129,13 +129,13 @@ public static class BlogAssistParser
             return null;
         }
 
-        prompt = Clip(prompt, 1200);
+        prompt = Clip(prompt, PromptLimits.ImaginePromptMaxChars);
         if (prompt is null)
         {
             return null;
         }
 
-        alt = Clip(alt, 200) ?? Clip(prompt, 200);
+        alt = Clip(alt, BlogRules.AltMaxLength) ?? Clip(prompt, BlogRules.AltMaxLength);
         return alt is null ? null : new BlogHeroProposal(prompt, alt);
     }
 

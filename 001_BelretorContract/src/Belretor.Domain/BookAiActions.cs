@@ -50,7 +50,7 @@ public static class BookAiActions
     public static bool IsExtract(string kind) => kind is "characters" or "world";
 
     /// <summary>Per-chunk character cap.</summary>
-    public static int CapChars(string kind) => kind == "timeline" ? 20_000 : 28_000;
+    public static int CapChars(string kind) => kind == "timeline" ? PromptLimits.TimelineManuscriptMaxChars : PromptLimits.ImportExtractManuscriptMaxChars;
 
     /// <summary>How many passes a whole-book action needs to entertain every word.</summary>
     public static int ChunkCount(string kind, int wordCount) =>

@@ -122,7 +122,7 @@ public static class CharacterDeskActionRules
         var role = TextLimit.Truncate(ReadString(item, "role"), 200).Trim();
         var aliases = TextLimit.Truncate(
             ReadString(item, "aliases") ?? ReadString(item, "alias"),
-            400).Trim();
+            BibleProfileRules.AliasesMaxChars).Trim();
         var voice = TextLimit.Truncate(
             ReadString(item, "voiceNotes") ?? ReadString(item, "voice_notes") ??
             ReadString(item, "voice"), VoiceMaxChars).Trim();
@@ -134,14 +134,14 @@ public static class CharacterDeskActionRules
             ReadString(item, "addToSheet"), BodyAppendMaxChars).Trim();
         var prompt = TextLimit.Truncate(
             ReadString(item, "prompt") ?? ReadString(item, "imaginePrompt"),
-            1200).Trim();
+            PromptLimits.ImaginePromptMaxChars).Trim();
 
-        var gender = TextLimit.Truncate(ReadString(item, "gender"), 200).Trim();
-        var age = TextLimit.Truncate(ReadString(item, "age"), 200).Trim();
-        var origin = TextLimit.Truncate(ReadString(item, "origin"), 200).Trim();
+        var gender = TextLimit.Truncate(ReadString(item, "gender"), BibleProfileRules.FieldMaxChars).Trim();
+        var age = TextLimit.Truncate(ReadString(item, "age"), BibleProfileRules.FieldMaxChars).Trim();
+        var origin = TextLimit.Truncate(ReadString(item, "origin"), BibleProfileRules.FieldMaxChars).Trim();
         var lives = TextLimit.Truncate(
             ReadString(item, "lives") ?? ReadString(item, "currentBase"),
-            200).Trim();
+            BibleProfileRules.FieldMaxChars).Trim();
         var appearance = TextLimit.Truncate(ReadString(item, "appearance"), CharacterProfileRules.SectionMaxChars).Trim();
         var background = TextLimit.Truncate(ReadString(item, "background"), CharacterProfileRules.SectionMaxChars).Trim();
         var personality = TextLimit.Truncate(ReadString(item, "personality"), CharacterProfileRules.SectionMaxChars).Trim();

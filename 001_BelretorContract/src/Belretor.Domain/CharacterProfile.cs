@@ -46,10 +46,10 @@ public static class CharacterProfileRules
     public static string? Validate(CharacterProfile? profile)
     {
         if (profile is null) return null;
-        return BibleProfileRules.ValidateField(profile.Gender, "Gender", 200)
-               ?? BibleProfileRules.ValidateField(profile.Age, "Age", 200)
-               ?? BibleProfileRules.ValidateField(profile.Origin, "Origin", 200)
-               ?? BibleProfileRules.ValidateField(profile.Lives, "Lives", 200)
+        return BibleProfileRules.ValidateField(profile.Gender, "Gender", BibleProfileRules.FieldMaxChars)
+               ?? BibleProfileRules.ValidateField(profile.Age, "Age", BibleProfileRules.FieldMaxChars)
+               ?? BibleProfileRules.ValidateField(profile.Origin, "Origin", BibleProfileRules.FieldMaxChars)
+               ?? BibleProfileRules.ValidateField(profile.Lives, "Lives", BibleProfileRules.FieldMaxChars)
                ?? BibleProfileRules.ValidateField(profile.Appearance, "Appearance", SectionMaxChars)
                ?? BibleProfileRules.ValidateField(profile.Background, "Background", SectionMaxChars)
                ?? BibleProfileRules.ValidateField(profile.Personality, "Personality", SectionMaxChars)

@@ -25,7 +25,7 @@ public static class PlaceProfileRules
     public static string? Validate(PlaceProfile? profile)
     {
         if (profile is null) return null;
-        return BibleProfileRules.ValidateField(profile.Type, "Type", 200)
+        return BibleProfileRules.ValidateField(profile.Type, "Type", BibleProfileRules.FieldMaxChars)
                ?? BibleProfileRules.ValidateField(profile.Look, "Look", 8_000)
                ?? BibleProfileRules.ValidateField(profile.Atmosphere, "Atmosphere", 8_000);
     }

@@ -161,7 +161,7 @@ public static class StyleTalkActionRules
         if (item.ValueKind != JsonValueKind.Object) return null;
         var tool = NormaliseTool(ReadString(item, "tool") ?? ReadString(item, "name"));
         if (!IsStyleTool(tool)) return null;
-        var extraCss = TextLimit.Truncate(ReadString(item, "extraCss") ?? ReadString(item, "css"), 64_000);
+        var extraCss = TextLimit.Truncate(ReadString(item, "extraCss") ?? ReadString(item, "css"), BookStyleExtraCss.MaxLength);
         // Anything other than append replaces the stored CSS.
         var mode = ReadString(item, "extraCssMode") ?? ReadString(item, "cssMode");
         mode = string.Equals(mode, "append", StringComparison.OrdinalIgnoreCase) ? "append" : "replace";
@@ -193,7 +193,7 @@ public static class StyleTalkActionRules
             ShowChapterNumber: ReadBool(item, "showChapterNumber"),
             ShowChapterTitle: ReadBool(item, "showChapterTitle"),
             DropCap: ReadBool(item, "dropCap"),
-            SceneBreakGlyph: TextLimit.Truncate(ReadString(item, "sceneBreakGlyph"), 24),
+            SceneBreakGlyph: TextLimit.Truncate(ReadString(item, "sceneBreakGlyph"), BookStyleRules.MaxSceneBreakLength),
             RunningHeader: ReadString(item, "runningHeader"),
             RunningFooter: ReadString(item, "runningFooter"),
             PaperStock: ReadString(item, "paperStock"),
@@ -203,9 +203,9 @@ public static class StyleTalkActionRules
             ExtraCssMode: mode,
             StyleMode: ReadString(item, "styleMode") is { } styleMode && !string.IsNullOrWhiteSpace(styleMode)
                 && BookStyleModes.IsValid(styleMode) ? BookStyleModes.Canonical(styleMode) : null,
-            EbookCss: TextLimit.Truncate(ReadString(item, "ebookCss"), 64_000),
+            EbookCss: TextLimit.Truncate(ReadString(item, "ebookCss"), BookStyleExtraCss.MaxLength),
             Family: TextLimit.Truncate(ReadString(item, "family")
-                ?? ReadString(item, "font") ?? ReadString(item, "fontFamily"), 64),
+                ?? ReadString(item, "font") ?? ReadString(item, "fontFamily"), BookFontRules.MaxFamilyLength),
             Summary: ReadString(item, "summary"),
             Elements: elements);
 

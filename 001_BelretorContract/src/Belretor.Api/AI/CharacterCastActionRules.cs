@@ -113,7 +113,7 @@ public static class CharacterCastActionRules
         var title = TextLimit.Truncate(
             ReadString(item, "title") ?? (ReadString(item, "tool") is null ? null : ReadString(item, "name")), 200)?.Trim();
         var role = TextLimit.Truncate(ReadString(item, "role"), 200)?.Trim();
-        var aliases = TextLimit.Truncate(ReadString(item, "aliases") ?? ReadString(item, "alias"), 400)?.Trim();
+        var aliases = TextLimit.Truncate(ReadString(item, "aliases") ?? ReadString(item, "alias"), BibleProfileRules.AliasesMaxChars)?.Trim();
         var voice = TextLimit.Truncate(
             ReadString(item, "voiceNotes") ?? ReadString(item, "voice_notes") ?? ReadString(item, "voice"),
             VoiceMaxChars)?.Trim();
@@ -122,17 +122,17 @@ public static class CharacterCastActionRules
         var bodyAppend = TextLimit.Truncate(
             ReadString(item, "bodyAppend") ?? ReadString(item, "append") ?? ReadString(item, "addToSheet"),
             BodyAppendMaxChars)?.Trim();
-        var gender = TextLimit.Truncate(ReadString(item, "gender"), 200)?.Trim();
-        var age = TextLimit.Truncate(ReadString(item, "age"), 200)?.Trim();
-        var origin = TextLimit.Truncate(ReadString(item, "origin"), 200)?.Trim();
+        var gender = TextLimit.Truncate(ReadString(item, "gender"), BibleProfileRules.FieldMaxChars)?.Trim();
+        var age = TextLimit.Truncate(ReadString(item, "age"), BibleProfileRules.FieldMaxChars)?.Trim();
+        var origin = TextLimit.Truncate(ReadString(item, "origin"), BibleProfileRules.FieldMaxChars)?.Trim();
         var lives = TextLimit.Truncate(
-            ReadString(item, "lives") ?? ReadString(item, "currentBase"), 200)?.Trim();
-        var appearance = TextLimit.Truncate(ReadString(item, "appearance"), 8000)?.Trim();
-        var background = TextLimit.Truncate(ReadString(item, "background"), 8000)?.Trim();
-        var personality = TextLimit.Truncate(ReadString(item, "personality"), 8000)?.Trim();
-        var skills = TextLimit.Truncate(ReadString(item, "skills"), 8000)?.Trim();
+            ReadString(item, "lives") ?? ReadString(item, "currentBase"), BibleProfileRules.FieldMaxChars)?.Trim();
+        var appearance = TextLimit.Truncate(ReadString(item, "appearance"), CharacterProfileRules.SectionMaxChars)?.Trim();
+        var background = TextLimit.Truncate(ReadString(item, "background"), CharacterProfileRules.SectionMaxChars)?.Trim();
+        var personality = TextLimit.Truncate(ReadString(item, "personality"), CharacterProfileRules.SectionMaxChars)?.Trim();
+        var skills = TextLimit.Truncate(ReadString(item, "skills"), CharacterProfileRules.SectionMaxChars)?.Trim();
         var flaws = TextLimit.Truncate(
-            ReadString(item, "flaws") ?? ReadString(item, "conflicts"), 8000)?.Trim();
+            ReadString(item, "flaws") ?? ReadString(item, "conflicts"), CharacterProfileRules.SectionMaxChars)?.Trim();
         var keeperId = ReadGuid(item, "keeperId") ?? ReadGuid(item, "keepId");
         var entryId = ReadGuid(item, "entryId") ?? ReadGuid(item, "characterId") ?? ReadGuid(item, "id");
         var sourceIds = ReadGuidList(item, "sourceIds") ?? ReadGuidList(item, "fromIds");

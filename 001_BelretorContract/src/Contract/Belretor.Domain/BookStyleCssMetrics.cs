@@ -23,18 +23,18 @@ public static class BookStyleCssMetrics
         var bodySize = ReadPt(css, "--body-size") ?? style.BodySizePt;
         var leading = ReadNumber(css, "--body-leading") ?? style.LineHeight;
         if (PackFormats.IsEbook(format))
-            return style with { BodySizePt = Clamp(bodySize, 8m, 18m), LineHeight = Clamp(leading, 1.0m, 2.5m) };
+            return style with { BodySizePt = Clamp(bodySize, BookStyleRules.MinBodySizePt, BookStyleRules.MaxBodySizePt), LineHeight = Clamp(leading, BookStyleRules.MinLineHeight, BookStyleRules.MaxLineHeight) };
 
         var (pageWidth, pageHeight) = ReadAtPageSize(css);
         var width = ReadIn(css, "--print-page-width") ?? pageWidth;
         var height = ReadIn(css, "--print-page-height") ?? pageHeight;
 
-        var result = style with { BodySizePt = Clamp(bodySize, 8m, 18m), LineHeight = Clamp(leading, 1.0m, 2.5m) };
+        var result = style with { BodySizePt = Clamp(bodySize, BookStyleRules.MinBodySizePt, BookStyleRules.MaxBodySizePt), LineHeight = Clamp(leading, BookStyleRules.MinLineHeight, BookStyleRules.MaxLineHeight) };
         result = result with { PageSize = MatchPageSize(width, height) ?? style.PageSize };
-        result = result with { MarginTopIn = Clamp(ReadIn(css, "--print-margin-top") ?? style.MarginTopIn, 0.25m, 2.0m) };
-        result = result with { MarginBottomIn = Clamp(ReadIn(css, "--print-margin-bottom") ?? style.MarginBottomIn, 0.25m, 2.0m) };
-        result = result with { MarginInsideIn = Clamp(ReadIn(css, "--print-margin-inside") ?? style.MarginInsideIn, 0.25m, 2.0m) };
-        result = result with { MarginOutsideIn = Clamp(ReadIn(css, "--print-margin-outside") ?? style.MarginOutsideIn, 0.25m, 2.0m) };
+        result = result with { MarginTopIn = Clamp(ReadIn(css, "--print-margin-top") ?? style.MarginTopIn, BookStyleRules.MinMarginIn, BookStyleRules.MaxMarginIn) };
+        result = result with { MarginBottomIn = Clamp(ReadIn(css, "--print-margin-bottom") ?? style.MarginBottomIn, BookStyleRules.MinMarginIn, BookStyleRules.MaxMarginIn) };
+        result = result with { MarginInsideIn = Clamp(ReadIn(css, "--print-margin-inside") ?? style.MarginInsideIn, BookStyleRules.MinMarginIn, BookStyleRules.MaxMarginIn) };
+        result = result with { MarginOutsideIn = Clamp(ReadIn(css, "--print-margin-outside") ?? style.MarginOutsideIn, BookStyleRules.MinMarginIn, BookStyleRules.MaxMarginIn) };
         return result;
     }
 
