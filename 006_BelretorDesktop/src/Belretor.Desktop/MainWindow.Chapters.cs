@@ -141,7 +141,7 @@ public partial class MainWindow
             ShowBookMenu(book);
         };
         Bookshelf.BookContinuityRequested += async (book, area) => await OpenSeriesWorkspaceAsync(book.SeriesId, area);
-        BookTools.NavigationRequested = PullBookPageAsync;
+        BookTools.NavigationRequested = OpenBookAreaAsync;
         SelectionChat.ResultsAvailable += () =>
         {
             if (desk.Library is { } library && SelectionChat.Scope?.BookId is { } source)
@@ -179,7 +179,7 @@ public partial class MainWindow
         SelectionChat.SourceRequested += async (book, chapter) => { if (await CloseReportAsync()) await OpenContinuitySourceAsync(book, chapter, null, false); };
         Continuity.PrepareProposalSource = PrepareProposalSourceAsync;
         Continuity.OwnsLibrary = source => !closing && ReferenceEquals(source, desk.Library);
-        SelectionChat.ScopeRequested += async kind => await LaunchAsync(kind);
+        SelectionChat.ScopeRequested += async kind => await AttachRequestedScopeAsync(kind);
     }
 
     private async Task OpenContinuitySourceAsync(Guid bookId, Guid? chapterId, int? offset = null,
@@ -223,7 +223,7 @@ public partial class MainWindow
         bool guard = true, Control? surface = null)
     {
         if (book is not null && desk.Book?.Id != book.Id) await OpenShelfBookAsync(book);
-        if (area != "book") await PullBookPageAsync(area);
+        if (area != "book") await OpenBookAreaAsync(area);
         else { ShowDesk(); ShowBookMenu(null); }
     }
 

@@ -82,18 +82,18 @@ public partial class MainWindow : Window
 		foreach (var action in actions)
 		{
 			var command = DeskCommands.All.Single(command => command.Action == action);
-			var descriptor = new Button
+			var button = new Button
 			{
 				Content = action == DeskAction.Chapters ? L10n.T("Chapters") : command.Label,
 				Tag = action.ToString(),
 				Margin = new Thickness(0, 0, 8, 8),
 				IsEnabled = DeskCommands.CanExecute(action, CommandContext)
 			};
-			descriptor.Classes.Add(action == actions[0] ? "primary" : "quiet");
-			descriptor.Click += Command_Click;
-			WelcomeActions.Children.Add(descriptor);
-			commandButtons.Add(descriptor);
-			ToolTip.SetTip(descriptor, command.Hint(mac));
+			button.Classes.Add(action == actions[0] ? "primary" : "quiet");
+			button.Click += Command_Click;
+			WelcomeActions.Children.Add(button);
+			commandButtons.Add(button);
+			ToolTip.SetTip(button, command.Hint(mac));
 		}
 	}
 
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
 		}
 		if (e.Key == Key.Escape)
 		{
-			if (modal is not null) { await CloseReportAsync(); e.Handled = true; return; }
+			if (reportWindow is not null) { await CloseReportAsync(); e.Handled = true; return; }
 			if (Continuity.IsVisible) { ReturnFromContinuity(); e.Handled = true; return; }
 			if (Pulse.IsVisible) { ReturnFromPulse(); e.Handled = true; return; }
 			if (bookIndex.Area is { } area && bookIndex.IsOpen) { ReturnFromBookIndex(area); e.Handled = true; return; }
@@ -496,8 +496,6 @@ public partial class MainWindow : Window
 		action = command.Action;
 		return !Introduction.IsVisible;
 	}
-
-	private ReportWindow? modal => reportWindow;
 
 	private async void ReturnFromContinuity() { if (await Continuity.CanLeaveAsync()) ShowDesk(); }
 

@@ -270,8 +270,6 @@ public sealed partial class MainWindow : Window
     }
     #region Safe References
 
-    private Popup referencePopup => ReferencePopup;
-
     private void InitialiseReferences(EditorPreferences preferences)
     {
         editorPreferences = preferences;
@@ -283,18 +281,18 @@ public sealed partial class MainWindow : Window
         Editor.TextArea.TextView.ElementGenerators.Add(sceneBreaks);
         Editor.TextArea.TextView.ElementGenerators.Add(paragraphLayout);
         Editor.TextArea.TextView.ElementGenerators.Add(codeFences.Markers);
-        referencePopup.PlacementTarget = Editor;
+        ReferencePopup.PlacementTarget = Editor;
         Settings.EditorOptionsRequested += SetEditorOptions;
         Introduction.EditorOptionsRequested += SetEditorOptions;
         desk.ReferencesChanged += RefreshReferenceDecorations;
         Editor.TextChanged += (_, _) => ClearReferenceHover();
         Editor.AddHandler(InputElement.PointerPressedEvent, ReferencePointerPressed, RoutingStrategies.Tunnel);
         Editor.AddHandler(InputElement.PointerReleasedEvent, ReferencePointerReleased, RoutingStrategies.Bubble, true);
-        Editor.PointerMoved += (_, e) => { if (pendingReferenceClick is { } p && DistanceSquared(p.Position, e.GetPosition(Editor)) > 16) pendingReferenceClick = null; };
+        Editor.PointerMoved += (_, e) => { if (pendingReferenceClick is { } pending && DistanceSquared(pending.Position, e.GetPosition(Editor)) > 16) pendingReferenceClick = null; };
         Editor.TextArea.TextView.ScrollOffsetChanged += (_, _) => ClearReferenceHover();
-        AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Key.Escape && referencePopup.IsOpen) { referencePopup.IsOpen = false; e.Handled = true; } }, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Key.Escape && ReferencePopup.IsOpen) { ReferencePopup.IsOpen = false; e.Handled = true; } }, RoutingStrategies.Tunnel);
         ActualThemeVariantChanged += (_, _) => Editor.TextArea.TextView.Redraw();
-        Closed += (_, _) => { referencePopup.IsOpen = false; desk.ReferencesChanged -= RefreshReferenceDecorations; };
+        Closed += (_, _) => { ReferencePopup.IsOpen = false; desk.ReferencesChanged -= RefreshReferenceDecorations; };
         RefreshEditorChoices();
         RefreshReferenceDecorations();
     }

@@ -67,7 +67,7 @@ rollBodies[stored.Id]=stored.BodyMarkdown;
 }
 if(ticket==rollTicket&&!closing)ArrangeRoll();
 }
-async Task LaunchAsync(string kind)
+async Task AttachRequestedScopeAsync(string kind)
 {
 var library=desk.Library;
 if(library is null||SelectionChat.IsRunning)return;
@@ -89,7 +89,7 @@ if(series is null||(kind=="book"&&book is null))return;
 await SelectionChat.AttachScopeAsync(library,new(library.Info.Id,series.Value,kind,kind=="book"?book?.Id:null),null,false).ConfigureAwait(true);
 }
 }
-async Task<bool> PullBookPageAsync(string area)
+async Task<bool> OpenBookAreaAsync(string area)
 {
 if(desk.Busy||desk.Library is not {} library)return false;
 var book=desk.Book;

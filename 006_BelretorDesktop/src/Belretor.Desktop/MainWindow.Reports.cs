@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     void ClearReferenceHover()
     {
         pendingReferenceClick = null;
-        referencePopup.IsOpen = false;
+        ReferencePopup.IsOpen = false;
         ToolTip.SetIsOpen(Editor, false);
         ToolTip.SetTip(Editor, null);
     }
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 
     void ReferencePointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
     {
-        referencePopup.IsOpen = false; pendingReferenceClick = null;
+        ReferencePopup.IsOpen = false; pendingReferenceClick = null;
         if (e.ClickCount != 1 || e.KeyModifiers != Avalonia.Input.KeyModifiers.None) return;
         if (!e.GetCurrentPoint(Editor).Properties.IsLeftButtonPressed) return;
         if (desk.Library is not { } library) return;
@@ -93,19 +93,19 @@ public partial class MainWindow : Window
         if (hits.Count == 0 || desk.Library is not { } library || desk.Session?.Current is not { } chapter)
             return;
         var card = new ReferenceCard(hits.Select(h => h.Entry).ToArray());
-        card.CloseRequested += () => referencePopup.IsOpen = false;
+        card.CloseRequested += () => ReferencePopup.IsOpen = false;
         card.OpenRequested += async (entry, editable) =>
         {
-            referencePopup.IsOpen = false;
+            ReferencePopup.IsOpen = false;
             await RouteBookIndexAsync(entry.SeriesId, entry.EntryType == "character" ? BookIndexArea.Characters : BookIndexArea.Lore, entry.Id);
             if (editable && bookIndex.SelectedEntry?.Id == entry.Id) bookIndex.EditSelected();
         };
         card.DiscussRequested += entry =>
-        { referencePopup.IsOpen = false; _ = DiscussReferenceAsync(entry); };
-        referencePopup.Child = card;
-        referencePopup.Placement = PlacementMode.BottomEdgeAlignedLeft;
-        referencePopup.PlacementRect = new Avalonia.Rect(point, new Avalonia.Size(1, 6));
-        referencePopup.IsOpen = true;
+        { ReferencePopup.IsOpen = false; _ = DiscussReferenceAsync(entry); };
+        ReferencePopup.Child = card;
+        ReferencePopup.Placement = PlacementMode.BottomEdgeAlignedLeft;
+        ReferencePopup.PlacementRect = new Avalonia.Rect(point, new Avalonia.Size(1, 6));
+        ReferencePopup.IsOpen = true;
     }
 
     Task OpenSeriesReferenceAsync(Guid? seriesId = null) => RouteBookIndexAsync(seriesId, Belretor.Desktop.Views.BookIndexArea.Characters, null);

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             return false;
         if (library != desk.Library || !owns())
             return false;
-        var d = await library.ReadChapterAsync(evidence.ChapterId);
-        return library == desk.Library && owns() && d.ContentHash == evidence.SourceHash && LocalBookAnalysisRules.Exact(d.BodyMarkdown, evidence);
+        var chapter = await library.ReadChapterAsync(evidence.ChapterId);
+        return library == desk.Library && owns() && chapter.ContentHash == evidence.SourceHash && LocalBookAnalysisRules.Exact(chapter.BodyMarkdown, evidence);
     });
 }

@@ -73,7 +73,7 @@ public partial class MainWindow
     {
         if (Settings.IsVisible) ReturnFromSettings();
         else if (SeriesWorkspace.IsVisible) { if (await CanLeaveBookToolsAsync()) ShowDesk(); }
-        else if (BookTools.IsVisible) await PullBookPageAsync("write");
+        else if (BookTools.IsVisible) await OpenBookAreaAsync("write");
         else ShowDesk();
     }
 
