@@ -20,8 +20,8 @@ static class ContinuityDecisionResolution
                 .Union((rejected?.Proposals ?? Array.Empty<LocalReferenceProposal>()).Select(p => p.Id));
             foreach (var id in ids)
             {
-                var a = Proposal(chosen, id); var b = Proposal(rejected, id);
-                if (JsonSerializer.Serialize(a) != JsonSerializer.Serialize(b)) decisions = ExpandArtifacts(a, b, decisions, source, destination);
+                var chosenVersion = Proposal(chosen, id); var rejectedVersion = Proposal(rejected, id);
+                if (JsonSerializer.Serialize(chosenVersion) != JsonSerializer.Serialize(rejectedVersion)) decisions = ExpandArtifacts(chosenVersion, rejectedVersion, decisions, source, destination);
             }
             return decisions;
         }
@@ -92,8 +92,8 @@ static class ContinuityDecisionResolution
         if (p.Kind == "timeline-event" && key == "timeline-event/" + target) return p.TargetSnapshot;
         if (p.Kind is "character" or "place" or "lore" && key == "bible/" + target)
         {
-            var e = JsonSerializer.Deserialize<LocalBibleEntry>(p.TargetSnapshot)!;
-            return JsonSerializer.Serialize(new { id = e.Id, seriesId = e.SeriesId, kind = e.EntryType, title = e.Title, body = e.BodyMarkdown, aliases = e.Aliases });
+            var entry = JsonSerializer.Deserialize<LocalBibleEntry>(p.TargetSnapshot)!;
+            return JsonSerializer.Serialize(new { id = entry.Id, seriesId = entry.SeriesId, kind = entry.EntryType, title = entry.Title, body = entry.BodyMarkdown, aliases = entry.Aliases });
         }
         return null;
     }

@@ -18,7 +18,7 @@ public static class ContinuityPassageSegmenter
         for (var start = 0; start < body.Length;)
         {
             if (string.IsNullOrWhiteSpace(body[start..])) break;
-            var end = start; var break_ = -1;
+            var end = start; var lastBreak = -1;
             // Evaluate every character-safe prefix size in O(log N).
             var boundaries = new List<int> { start };
             for (var position = start; position < body.Length;)
@@ -35,10 +35,10 @@ public static class ContinuityPassageSegmenter
                 if (Tokens(body[start..boundaries[middle]]) <= 96) { end = boundaries[middle]; low = middle + 1; }
                 else high = middle - 1;
             }
-            for (var i = start; i < end; i++) if (body[i] is '\n' or '.' or '!' or '?' or '。' or '！' or '？') break_ = i + 1;
-            if (break_ > start && Tokens(body[start..break_]) < 40) break_ = -1;
+            for (var i = start; i < end; i++) if (body[i] is '\n' or '.' or '!' or '?' or '。' or '！' or '？') lastBreak = i + 1;
+            if (lastBreak > start && Tokens(body[start..lastBreak]) < 40) lastBreak = -1;
             if (end == start) throw new InvalidDataException("A source character cannot fit in the embedding window.");
-            if (end < body.Length && break_ > start) end = break_;
+            if (end < body.Length && lastBreak > start) end = lastBreak;
             result.Add(new(start, body[start..end]));
             if (end == body.Length) break;
             var next = end;
@@ -63,14 +63,14 @@ public static class ContinuityPassageSegmenter
             {
                 var boundary = body[i] is '\n' or '.' or '!' or '?' or '。' or '！' or '？';
                 if (!boundary && i != body.Length - 1) continue;
-                var e = i + 1;
-                while (sentenceStart < e && char.IsWhiteSpace(body[sentenceStart])) sentenceStart++;
-                if (e > sentenceStart)
+                var sentenceEnd = i + 1;
+                while (sentenceStart < sentenceEnd && char.IsWhiteSpace(body[sentenceStart])) sentenceStart++;
+                if (sentenceEnd > sentenceStart)
                 {
-                    var text = body[sentenceStart..e]; var tokens = Tokens(text);
+                    var text = body[sentenceStart..sentenceEnd]; var tokens = Tokens(text);
                     if (tokens >= 8 && tokens <= 96) result.Add(new(sentenceStart, text));
                 }
-                sentenceStart = e;
+                sentenceStart = sentenceEnd;
             }
         }
         return result.DistinctBy(w => (w.Offset, w.Text))
@@ -99,8 +99,8 @@ public sealed class ContinuitySearchController : IAsyncDisposable
 
     public async Task OpenAsync(Guid series, Guid? book = null)
     {
-        var series_ = await library.ListSeriesAsync();
-        if (!series_.Any(s => s.Id == series)) throw new InvalidDataException("Choose a series.");
+        var allSeries = await library.ListSeriesAsync();
+        if (!allSeries.Any(s => s.Id == series)) throw new InvalidDataException("Choose a series.");
         Cancel();
         seriesId = series; bookId = book; Lens = new(null, null, null); Result = null; Scope = null; Status = "";
         Changed?.Invoke();

@@ -59,7 +59,7 @@ public sealed class ProposalReviewCard : Border
     {
         this.library = library; drafts = ProposalReviewDrafts.For(library);
         if (proposal is { State: "pending" } &&
-            drafts.Edits.ContainsKey(proposal.Id) && drafts.Bases.TryGetValue(proposal.Id, out var base_)) proposal = base_;
+            drafts.Edits.ContainsKey(proposal.Id) && drafts.Bases.TryGetValue(proposal.Id, out var baseProposal)) proposal = baseProposal;
         durable = proposal; legacy = old; Classes.Add("chatProposal"); Padding = new(12);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
         var stack = new StackPanel { Spacing = 8 };
@@ -68,22 +68,22 @@ public sealed class ProposalReviewCard : Border
         var bodyValue = proposal?.Body ?? old!.Proposal.BodyMarkdown;
         var aliasesValue = proposal?.Aliases ?? old!.Proposal.Aliases;
         var edit = new LocalReferenceEdit(titleValue, bodyValue, aliasesValue);
-        var f = State == "pending" && drafts.Edits.TryGetValue(ProposalId, out var edited) ? edited : edit;
-        title = new TextBox { Text = f.Title, MaxLength = 240, IsReadOnly = State != "pending" };
-        aliases = new TextBox { Text = f.Aliases, MaxLength = 4000, IsReadOnly = State != "pending",
+        var shown = State == "pending" && drafts.Edits.TryGetValue(ProposalId, out var edited) ? edited : edit;
+        title = new TextBox { Text = shown.Title, MaxLength = 240, IsReadOnly = State != "pending" };
+        aliases = new TextBox { Text = shown.Aliases, MaxLength = 4000, IsReadOnly = State != "pending",
             IsVisible = Kind is "character" or "place" or "lore" };
         timeline = Kind == "timeline-event" && proposal is not null
-            ? JsonSerializer.Deserialize<LocalTimelineEvent>(f.BodyMarkdown) : null;
+            ? JsonSerializer.Deserialize<LocalTimelineEvent>(shown.BodyMarkdown) : null;
         source = Kind == "reference-source" && proposal is not null
-            ? JsonSerializer.Deserialize<LocalReferenceSource>(f.BodyMarkdown) : null;
-        body = new TextBox { Text = timeline?.Notes ?? source?.Note ?? f.BodyMarkdown,
+            ? JsonSerializer.Deserialize<LocalReferenceSource>(shown.BodyMarkdown) : null;
+        body = new TextBox { Text = timeline?.Notes ?? source?.Note ?? shown.BodyMarkdown,
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxHeight = 240,
             IsReadOnly = State != "pending",
             MaxLength = Kind is "character" or "place" or "lore" ? 32_000 : 180_000 };
         LiveTranslation.Name(title, () => L10n.T("Reference name"));
         LiveTranslation.Name(aliases, () => L10n.T("Aliases"));
         LiveTranslation.Name(body, () => L10n.T("Proposed reference"));
-        var heading = new TextBlock { Text = f.Title, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
+        var heading = new TextBlock { Text = shown.Title, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         string Summary() => L10n.T(State switch { "pending" => "Pending author approval", "accepted" => "Accepted", _ => "Denied" }) +
             " · " + L10n.T(Kind switch { "character" => "Character", "place" => "Place", "timeline-event" => "Timeline",
                 "reference-source" => "Reference context", _ => "Lore" }) + " · " + L10n.T(TargetId is null ? "Add" : "Update");
@@ -92,7 +92,7 @@ public sealed class ProposalReviewCard : Border
             stack.Children.Add(LiveTranslation.Text(new TextBlock { Text = L10n.T("Reconsidered proposal"), FontSize = 11 },
                 () => L10n.T("Reconsidered proposal")));
         stack.Children.Add(heading);
-        var preview = new SelectableTextBlock { Text = f.BodyMarkdown, TextWrapping = TextWrapping.Wrap, MaxHeight = 100 };
+        var preview = new SelectableTextBlock { Text = shown.BodyMarkdown, TextWrapping = TextWrapping.Wrap, MaxHeight = 100 };
         stack.Children.Add(preview);
         if (timeline is not null)
         {
@@ -128,8 +128,8 @@ public sealed class ProposalReviewCard : Border
                 snapshotText = JsonSerializer.Deserialize<LocalTimelineEvent>(snapshot)?.Notes;
             else
             {
-                var v = JsonSerializer.Deserialize<LocalBibleEntry>(snapshot);
-                snapshotText = v is null ? "" : $"{v.Title}\n{v.BodyMarkdown}";
+                var entry = JsonSerializer.Deserialize<LocalBibleEntry>(snapshot);
+                snapshotText = entry is null ? "" : $"{entry.Title}\n{entry.BodyMarkdown}";
             }
             details.Children.Add(LiveTranslation.Text(new SelectableTextBlock { Text = $"{L10n.T("Existing notes")}\n{snapshotText}", TextWrapping = TextWrapping.Wrap, MaxHeight = 160 },
                 () => $"{L10n.T("Existing notes")}\n{snapshotText}"));
@@ -137,10 +137,10 @@ public sealed class ProposalReviewCard : Border
         var beforeReference = legacy?.Proposal.TargetSnapshot;
         if (beforeReference is not null) details.Children.Add(LiveTranslation.Text(new SelectableTextBlock { Text = $"{L10n.T("Existing notes")}\n{beforeReference.Title}\n{beforeReference.BodyMarkdown}", TextWrapping = TextWrapping.Wrap, MaxHeight = 160 },
             () => $"{L10n.T("Existing notes")}\n{beforeReference.Title}\n{beforeReference.BodyMarkdown}"));
-        var preview_ = LiveTranslation.Header(new Expander { Header = L10n.T("Preview and edit"), Content = details,
+        var previewDisclosure = LiveTranslation.Header(new Expander { Header = L10n.T("Preview and edit"), Content = details,
             HorizontalContentAlignment = HorizontalAlignment.Stretch }, () => L10n.T("Preview and edit"));
-        preview_.Expanding += async (_, _) => await RefreshEvidenceAsync();
-        stack.Children.Add(preview_);
+        previewDisclosure.Expanding += async (_, _) => await RefreshEvidenceAsync();
+        stack.Children.Add(previewDisclosure);
         void SyncPreview(object? _ = null, EventArgs? __ = null)
         {
             heading.Text = title.Text;
@@ -244,10 +244,10 @@ public sealed class ProposalReviewCard : Border
     }
     private static Button Button(string label, Func<Task> action)
     {
-        var c = new Button { Content = L10n.T(label), Margin = new(0, 0, 7, 0) };
-        c.Classes.Add("quiet");
-        var b = LiveTranslation.Content(c, () => L10n.T(label));
-        b.Click += async (_, _) => await action(); return b;
+        var button = new Button { Content = L10n.T(label), Margin = new(0, 0, 7, 0) };
+        button.Classes.Add("quiet");
+        var translated = LiveTranslation.Content(button, () => L10n.T(label));
+        translated.Click += async (_, _) => await action(); return translated;
     }
     private async Task<LocalAgentTurn> OriginalAsync() => originalTurn ??= await ((ILocalAgentProposalLibrary)library).ReadAgentTurnAsync(legacy!.TurnId);
     private async Task RefreshEvidenceAsync()

@@ -186,17 +186,17 @@ public partial class PulseView : UserControl
                     Text = L10n.T("Out of date — the manuscript has changed since this analysis."), Classes = { "muted" },
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap
                 }, () => L10n.T("Out of date — the manuscript has changed since this analysis.")));
-            var gap = new WrapPanel { Classes = { "actions" } };
+            var actions = new WrapPanel { Classes = { "actions" } };
             var edit = LiveTranslation.Content(new Button { Content = L10n.T("Edit point"), Classes = { "quiet", "compact" } }, () => L10n.T("Edit point"));
             edit.Click += async (_, _) => { if (await CanLeaveAsync()) LoadPoint(point); };
-            gap.Children.Add(edit);
+            actions.Children.Add(edit);
             var source = LiveTranslation.Content(new Button { Content = L10n.T("Open source"), Classes = { "quiet", "compact" } }, () => L10n.T("Open source"));
             source.Click += async (_, _) => await OpenPointSourceAsync(renderBook.Id, point, chapterBodies.GetValueOrDefault(point.ChapterId));
-            gap.Children.Add(source);
+            actions.Children.Add(source);
             var remove = LiveTranslation.Content(new Button { Content = L10n.T("Remove point"), Classes = { "quiet", "compact" } }, () => L10n.T("Remove point"));
             remove.Click += async (_, _) => await RemovePointAsync(point);
-            gap.Children.Add(remove);
-            panel.Children.Add(gap);
+            actions.Children.Add(remove);
+            panel.Children.Add(actions);
             PulsePoints.Children.Add(new Border { Classes = { "settingsCard" }, Padding = new Avalonia.Thickness(14), Child = panel });
         }
     }

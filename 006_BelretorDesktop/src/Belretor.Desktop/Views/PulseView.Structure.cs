@@ -17,16 +17,16 @@ public partial class PulseView : UserControl {
 	private sealed class PointChoiceMatch {
 		public LocalPulsePoint? point;
 
-		internal bool MatchesChapter(PulseView.ChapterChoice c) {
-			return c.Chapter.Id == point!.ChapterId;
+		internal bool MatchesChapter(PulseView.ChapterChoice choice) {
+			return choice.Chapter.Id == point!.ChapterId;
 		}
 
-		internal bool MatchesChapterIfAny(PulseView.ChapterChoice c) {
-			return c.Chapter.Id == point?.ChapterId;
+		internal bool MatchesChapterIfAny(PulseView.ChapterChoice choice) {
+			return choice.Chapter.Id == point?.ChapterId;
 		}
 
-		internal bool MatchesTrack(PulseView.TrackChoice t) {
-			return t.Id == (point?.Track ?? "tension");
+		internal bool MatchesTrack(PulseView.TrackChoice choice) {
+			return choice.Id == (point?.Track ?? "tension");
 		}
 	}
 

@@ -50,7 +50,7 @@ public partial class ContinuityView
         }
     }
 
-    private async Task PickBookAndAreaAsync(ComboBox bookPicker, ComboBox chapterPicker)
+    private async Task LoadChapterChoicesAsync(ComboBox bookPicker, ComboBox chapterPicker)
     {
         var viewOwner = CaptureViewOwner();
         var selected = SelectedBook(bookPicker);
