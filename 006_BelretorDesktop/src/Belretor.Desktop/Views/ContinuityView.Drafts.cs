@@ -14,8 +14,8 @@ public partial class ContinuityView : UserControl
         Border Card,
         Func<bool> IsDirty,
         Action RefreshContext);
-    // P73: a model suggestion is a draft, not a fact; saving a correction is the commit.
-    // P294: multiple Known must survive beside correction and supersession fields.
+    // A model suggestion is a draft, not a fact; saving a correction is the commit.
+    // Multiple Known must survive beside correction and supersession fields.
     sealed class KnowledgeDraft
     {
         readonly string original;
@@ -27,7 +27,7 @@ public partial class ContinuityView : UserControl
         public Border? Card { get; set; }
         bool translating;
 
-        // P111: DynamicResource does not update C# ComboBox items or placeholders.
+        // DynamicResource does not update C# ComboBox items or placeholders.
         // Keep durable claim keys/values unchanged while the mounted choices
         // retranslate in place.
         public void RefreshPresentation()
@@ -92,9 +92,9 @@ public partial class ContinuityView : UserControl
             Supersedes.IsEnabled = (Truth.SelectedItem as KnowledgeChoice)?.Id == "reveal";
             if (!Supersedes.IsEnabled) Supersedes.SelectedIndex = 0;
         }
-        static string Entity(LocalKnowledgeEntity e, IReadOnlyList<LocalKnowledgeClaim> c)
-        { var q = c.FirstOrDefault(x => x.EntityId == e.Id)?.Evidence.FirstOrDefault()?.Quote;
-            return q is { Length: > 0 } ? $"{e.Name} · “{(q.Length > 80 ? q[..80] + "…" : q)}”" : e.Name; }
+        static string EntityLabel(LocalKnowledgeEntity entity, IReadOnlyList<LocalKnowledgeClaim> claims)
+        { var quote = claims.FirstOrDefault(x => x.EntityId == entity.Id)?.Evidence.FirstOrDefault()?.Quote;
+            return quote is { Length: > 0 } ? $"{entity.Name} · “{(quote.Length > 80 ? quote[..80] + "…" : quote)}”" : entity.Name; }
         public LocalKnowledgeAssertion Assertion() => new(
             (Truth.SelectedItem as KnowledgeChoice)?.Id ?? "unknown",
             Text.Text ?? "",
@@ -125,7 +125,7 @@ public partial class ContinuityView : UserControl
             var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch,
                 ItemsSource = new[] { new IdentityChoice(null, "Unknown") }
                 .Concat(entities.Where(e => !characters || e.Kind == "character")
-                    .Select(e => new IdentityChoice(e.Id, Entity(e, claims)))).ToArray() };
+                    .Select(e => new IdentityChoice(e.Id, EntityLabel(e, claims)))).ToArray() };
             Localization.LiveTranslation.Name(combo, () => Localization.L10n.T(label));
             combo.SelectedItem = combo.Items.OfType<IdentityChoice>().FirstOrDefault(x => x.Id == selected);
             return combo;
@@ -137,7 +137,7 @@ public partial class ContinuityView : UserControl
         public override string ToString() =>
             Id is null ? Localization.L10n.T(Label) : Label;
     }
-    // P97/P111: Title is the stable key for built-in sentinels; custom
+    // Title is the stable key for built-in sentinels; custom
     // ScriptBlock titles stay literal and are never consulted as localization keys.
     sealed record SourceChoice(Guid? Id, string Title)
     {
