@@ -45,15 +45,15 @@ internal static class LiveTranslation
                 if (listening && attachment == captured) refresh();
             }
         }
-        void Attach()
+        void Unhook()
         {
             attachment++;
             listening = false;
             L10n.Current.Changed -= Post;
             if (window is not null)
             {
-                window.Opened -= Reveal2;
-                window.Closed -= Detach;
+                window.Opened -= WindowOpened;
+                window.Closed -= WindowClosed;
                 window = null;
             }
         }
@@ -65,19 +65,19 @@ internal static class LiveTranslation
             L10n.Current.Changed += Post;
             Post();
         }
-        void Reveal2(object? sender, EventArgs e) { Reveal(); }
-        void Detach(object? sender, EventArgs e) { Attach(); }
+        void WindowOpened(object? sender, EventArgs e) { Reveal(); }
+        void WindowClosed(object? sender, EventArgs e) { Unhook(); }
         void AttachView()
         {
-            Attach();
+            Unhook();
             window = TopLevel.GetTopLevel(owner) as Window;
             if (window is null) return;
-            window.Opened += Reveal2;
-            window.Closed += Detach;
+            window.Opened += WindowOpened;
+            window.Closed += WindowClosed;
             Reveal();
         }
-        owner.AttachedToVisualTree += (a, b) => AttachView();
-        owner.DetachedFromVisualTree += (a, b) => Attach();
+        owner.AttachedToVisualTree += (_, _) => AttachView();
+        owner.DetachedFromVisualTree += (_, _) => Unhook();
         if (TopLevel.GetTopLevel(owner) is Window) AttachView();
     }
 
