@@ -98,7 +98,7 @@ public sealed class ContinuityAnalysisService
             if (run is not null)
             {
                 var state = cancellationToken.IsCancellationRequested ? "cancelled" :
-                    error is ContinuityHandoffException { State: not null } handoff ? (string)handoff.State! : "failed";
+                    error is ContinuityHandoffException { State: not null } handoff ? handoff.State! : "failed";
                 await _continuity.SavePulseRunAsync((await _continuity.ListPulseRunsAsync(run.BookId, CancellationToken.None))
                     .Single(x => x.Id == run.Id) with { State = state, Error = Failure(error) }, CancellationToken.None);
             }
@@ -171,7 +171,7 @@ public sealed class ContinuityAnalysisService
             if (run is not null)
             {
                 var state = cancellationToken.IsCancellationRequested ? "cancelled" :
-                    error is ContinuityHandoffException { State: not null } handoff ? (string)handoff.State! : "failed";
+                    error is ContinuityHandoffException { State: not null } handoff ? handoff.State! : "failed";
                 await _continuity.SaveTimelineRunAsync((await _continuity.ListTimelineRunsAsync(run.SeriesId, CancellationToken.None))
                     .Single(x => x.Id == run.Id) with { State = state, Error = Failure(error) }, CancellationToken.None);
             }

@@ -317,12 +317,12 @@ public sealed class ContinuityToolBroker : IAsyncDisposable
                         hit.Score,
                         hit.Generation,
                     }),
-                } : (object)retrieved,
+                } : retrieved,
                 "get_entity_evidence" => Page(grant.Context is null || contexts is null ? []
                     : (await contexts.EntityEvidenceAsync(grant.Context, Id(arguments, "id"), cancellationToken))
-                    .Select(projection => (object)ContinuityContextService.ModelProjection(grant.Context!, projection)), offset, limit),
+                    .Select(projection => ContinuityContextService.ModelProjection(grant.Context!, projection)), offset, limit),
                 "list_continuity_findings" => Page(grant.Context is null || contexts is null
-                    ? (IReadOnlyList<ContinuityFindingProjection>)[]
+                    ? []
                     : await contexts.FindingsAsync(grant.Context, cancellationToken), offset, limit),
                 "list_timeline_events" => Page((await EventsAsync(grant, cancellationToken)).Select(x =>
                     new { x.Id, x.Title, x.When, x.SortOrder, x.BookId, x.ChapterId, x.Revision,

@@ -71,7 +71,7 @@ public sealed class DeskViewModel : INotifyPropertyChanged
  public async Task RefreshBooksAsync()
  {
  var books = Library is null ? [] : await Library.ListBooksAsync();
- var series = Library is null ? (IReadOnlyList<LocalSeries>)[] : await Library.ListSeriesAsync();
+ var series = Library is null ? [] : await Library.ListSeriesAsync();
  Books.Clear(); foreach (var b in books) Books.Add(b);
  Series.Clear(); foreach (var s in series) Series.Add(s);
  if (Book is not null) Book = books.FirstOrDefault(b => b.Id == Book.Id) ?? Book;

@@ -31,10 +31,10 @@ public partial class PulseView : UserControl
         foreach (var chapter in currentChapters)
             currentBodies[chapter.Id] = await owner.ReadChapterAsync(chapter.Id);
         var sources = continuity is null
-            ? (IReadOnlyList<LocalContinuitySourceChunk>)[]
+            ? []
             : await continuity.ListContinuitySourceChunksAsync(renderRun.SeriesId, renderRun.Id);
         var decisions = continuity is null
-            ? (IReadOnlyList<LocalPulseDecision>)[]
+            ? []
             : await continuity.ListPulseDecisionsAsync(renderBook.Id);
         if (generation != renderGeneration || library != owner
             || book?.Id != renderBook.Id || run?.Id != renderRun.Id || Dirty) return;

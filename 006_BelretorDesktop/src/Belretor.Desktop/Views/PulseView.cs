@@ -72,7 +72,7 @@ public partial class PulseView : UserControl
         finally { changing = guard; }
     }
 
-    private bool Dirty => (PointNote.Text ?? "") != (editingPoint?.Note ?? "") || (PointValue.Value ?? 5) != (decimal)(editingPoint?.Value ?? 5) || (PointOffset.Value ?? 0) != (editingPoint?.OffsetWords ?? 0)
+    private bool Dirty => (PointNote.Text ?? "") != (editingPoint?.Note ?? "") || (PointValue.Value ?? 5) != (editingPoint?.Value ?? 5) || (PointOffset.Value ?? 0) != (editingPoint?.OffsetWords ?? 0)
         || editingPoint is not null && ((PointChapter.SelectedItem as ChapterChoice)?.Chapter.Id != editingPoint.ChapterId || (PointTrack.SelectedItem as TrackChoice)?.Id != editingPoint.Track);
 
     public async Task<bool> CanLeaveAsync()

@@ -75,7 +75,7 @@ public partial class SeriesReferenceWindow : Window
         {
             var saved = await library.SaveBibleEntryAsync(new LocalBibleDraft(selected?.Id, seriesId, EntryType, EntryTitle.Text ?? "", Notes.Text ?? "", Aliases.Text ?? "", selected?.Revision ?? 0));
             selected = saved; changing = true;
-            var items = ((ItemsControl)Entries).Items.OfType<LocalBibleEntry>().Where(entry => entry.Id != selected.Id).Append(selected).OrderBy(entry => entry.Title, StringComparer.OrdinalIgnoreCase).ToArray();
+            var items = Entries.Items.OfType<LocalBibleEntry>().Where(entry => entry.Id != selected.Id).Append(selected).OrderBy(entry => entry.Title, StringComparer.OrdinalIgnoreCase).ToArray();
             Entries.ItemsSource = items; Entries.SelectedItem = selected; Load(selected); changing = false;
             Status.Text = L10n.T("Reference saved."); Saved?.Invoke();
         }

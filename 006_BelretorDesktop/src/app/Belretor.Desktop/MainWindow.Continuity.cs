@@ -266,7 +266,7 @@ public partial class MainWindow
                 var configuredAdapter = BookAnalysisAdapter;
                 bookReview.BeginJob(library, job, L10n.T("Book analysis is running. Completed checkpoints are saved."));
                 if (!await desk.FlushAsync() || !ReferenceEquals(library, desk.Library)) return null;
-                var adapter = configuredAdapter ?? (IBookAnalysisAdapter)new BookAnalysisAgentAdapter(selectedHarness, configuredPath ?? "");
+                var adapter = configuredAdapter ?? new BookAnalysisAgentAdapter(selectedHarness, configuredPath ?? "");
                 var hasText = false;
                 foreach (var chapter in await library.ListChaptersAsync(book.Id))
                     if (!string.IsNullOrWhiteSpace((await library.ReadChapterAsync(chapter.Id)).BodyMarkdown))

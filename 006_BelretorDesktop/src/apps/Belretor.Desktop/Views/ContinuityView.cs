@@ -343,7 +343,7 @@ public partial class ContinuityView : UserControl
         {
             try
             {
-                var linked = (List<LocalTimelineBookLink>)(await continuity.ListTimelineBookLinksAsync(timelineEvent.Id)).ToList();
+                var linked = (await continuity.ListTimelineBookLinksAsync(timelineEvent.Id)).ToList();
                 var selected = boxes.Where(c => c.IsChecked == true).Select(c => books[boxes.IndexOf(c)].Id).ToHashSet();
                 foreach (var removed in linked.Where(l => !selected.Contains(l.BookId)).ToArray()) { if (removed.Revision > 0) await continuity.DeleteTimelineBookLinkAsync(removed.Id, removed.Revision); linked.Remove(removed); }
                 foreach (var id in selected.Where(id => linked.All(l => l.BookId != id))) await continuity.SaveTimelineBookLinkAsync(new LocalTimelineBookLink(Guid.NewGuid(), seriesId, timelineEvent.Id, id));
