@@ -189,15 +189,15 @@ public sealed partial class MainWindow : Window
         var leftWidth = library ? chaptersWidth : 0;
         var rightWidth = tools ? toolsWidth : 0;
         var available = Math.Max(0, (Bounds.Width > 0 ? Bounds.Width : Width) - 480 - (library ? 6 : 0) - (tools ? 6 : 0));
-        if (library) leftWidth = Math.Max(220, Math.Min(leftWidth, available - rightWidth));
-        if (tools) rightWidth = Math.Max(330, Math.Min(rightWidth, available - leftWidth));
+        if (library) leftWidth = Math.Max(WorkspacePreferences.MinChaptersWidth, Math.Min(leftWidth, available - rightWidth));
+        if (tools) rightWidth = Math.Max(WorkspacePreferences.MinToolsWidth, Math.Min(rightWidth, available - leftWidth));
         applyingPaneSizes = true;
         try
         {
-            SetPane(0, leftWidth, library, 220, 420);
+            SetPane(0, leftWidth, library, WorkspacePreferences.MinChaptersWidth, WorkspacePreferences.MaxChaptersWidth);
             DeskGrid.ColumnDefinitions[1].Width = new GridLength(library ? 6 : 0);
             DeskGrid.ColumnDefinitions[3].Width = new GridLength(tools ? 6 : 0);
-            SetPane(4, rightWidth, tools, 330, 600);
+            SetPane(4, rightWidth, tools, WorkspacePreferences.MinToolsWidth, WorkspacePreferences.MaxToolsWidth);
         }
         finally { applyingPaneSizes = false; }
     }
@@ -335,7 +335,7 @@ public sealed partial class MainWindow : Window
             Editor.Options.LineHeightFactor = 1.4;
             Editor.ShowLineNumbers = true;
             paragraphLayout.Configure(new EditorOptions(false, true, true, true, true, false,
-                "en-GB", false, "off", 60, "novel", 1.4, 0, 0, 18, "Georgia", 656));
+                "en-GB", false, "off", 60, "novel", EditorTypography.DefaultLineHeight, 0, 0, EditorTypography.DefaultFontSize, "Georgia", EditorTypography.DefaultColumnWidth));
             if (ManuscriptColumn is not null) ManuscriptColumn.MaxWidth = double.PositiveInfinity;
         }
         else

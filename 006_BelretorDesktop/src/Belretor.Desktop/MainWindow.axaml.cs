@@ -83,13 +83,13 @@ public partial class MainWindow : Window
             ExtendClientAreaToDecorationsHint = true;
             ExtendClientAreaTitleBarHeightHint = 60;
             MacWritingChrome.Attach(this);
-            WindowHeader.MinHeight = 60;
+            WindowHeader.MinHeight = MacWritingChrome.HeaderHeight;
             WindowHeader.Padding = new(112, 12, 24, 12);
         }
         else if (OperatingSystem.IsWindows())
         {
-            WindowsWritingChrome.Attach(this, 52);
-            WindowHeader.Padding = new(22, 8, 150, 8);
+            WindowsWritingChrome.Attach(this, WindowsWritingChrome.HeaderHeight);
+            WindowHeader.Padding = new(22, 8, WindowsWritingChrome.CaptionReserve, 8);
         }
         Settings.SetAppearance(appearance.Current);
         Introduction.SetAppearance(appearance.Current);

@@ -79,7 +79,7 @@ public sealed record AgentWritingRequest(
 
     internal static string AuthorPreferencesPrompt(string preferences, string seriesGuidance = "")
     {
-        if (preferences.Length > 8000)
+        if (preferences.Length > AgentPreferences.MaximumWritingPreferencesLength)
             throw new ArgumentException(L10n.T("Keep your AI preferences within 8,000 characters."));
         LocalSeriesGuidance.ValidateText(seriesGuidance);
         return (string.IsNullOrWhiteSpace(preferences) ? "" :
@@ -135,7 +135,7 @@ public sealed record AgentWritingRequest(
             throw new ArgumentException(L10n.T("Write a question for your agent."));
         if (Passage.Length > 120_000 || Question.Length > 8000)
             throw new ArgumentException(L10n.T("This request is too long. Select a shorter passage or shorten your question."));
-        if (WritingPreferences.Length > 8000)
+        if (WritingPreferences.Length > AgentPreferences.MaximumWritingPreferencesLength)
             throw new ArgumentException(L10n.T("Keep your AI preferences within 8,000 characters."));
         if (RequireReplacement && SelectionLength == 0)
             throw new ArgumentException(L10n.T("Select a non-empty passage in the manuscript first."));

@@ -28,7 +28,7 @@ internal sealed class MiniAudioTypingDevice : ITypingOutput
     // Throws when no native backend or converter is available.
     public static MiniAudioTypingDevice Open(TypingMixer mixer)
     {
-        AudioContext.Initialize(48_000, 2);
+        AudioContext.Initialize(TypingMixer.SampleRate, 2);
         try
         {
             var source = new AudioSource(16);

@@ -127,9 +127,9 @@ public partial class ContinuityView : UserControl
         foreach (var choice in choices) panel.Children.Add(choice.box);
         var queue = LiveTranslation.Content(new Button { Content = L10n.T("Suggest from novels…"), IsEnabled = books.Count > 0 }, () => L10n.T("Suggest from novels…"));
         panel.Children.Add(queue);
-        var dialog = new Window { Title = L10n.T("Timeline"), Width = 440, MaxHeight = 580, Content = new ScrollViewer { Content = panel, Margin = OperatingSystem.IsWindows() ? new Thickness(0, 40, 0, 0) : default } };
+        var dialog = new Window { Title = L10n.T("Timeline"), Width = 440, MaxHeight = 580, Content = new ScrollViewer { Content = panel, Margin = OperatingSystem.IsWindows() ? new Thickness(0, Belretor.Desktop.Appearance.WindowsWritingChrome.DialogHeight, 0, 0) : default } };
         dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        if (OperatingSystem.IsWindows()) Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(dialog, 40);
+        if (OperatingSystem.IsWindows()) Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(dialog, Belretor.Desktop.Appearance.WindowsWritingChrome.DialogHeight);
         queue.Click += (_, _) =>
         {
             var selectedBooks = choices.Where(choice => choice.box.IsChecked == true).Select(choice => choice.b).ToArray();

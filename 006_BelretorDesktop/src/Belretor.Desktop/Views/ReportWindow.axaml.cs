@@ -31,7 +31,7 @@ public sealed partial class ReportWindow : Window
         Title = title;
         this.canClose = canClose;
         ReportBody.Content = body;
-        if (OperatingSystem.IsWindows()) { WindowsWritingChrome.Attach(this, 40); ReportLayout.Margin = new Avalonia.Thickness(20, 48, 20, 20); }
+        if (OperatingSystem.IsWindows()) { WindowsWritingChrome.Attach(this, WindowsWritingChrome.DialogHeight); ReportLayout.Margin = new Avalonia.Thickness(20, 48, 20, 20); }
         LiveTranslation.Name(ReportCloseButton, () => L10n.T("Close"));
 
         Opened += (_, _) =>

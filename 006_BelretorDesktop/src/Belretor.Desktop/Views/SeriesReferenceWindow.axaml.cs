@@ -19,7 +19,7 @@ public partial class SeriesReferenceWindow : Window
         InitializeComponent();
         SaveButton.IsEnabled = false;
         if (OperatingSystem.IsMacOS()) { ExtendClientAreaToDecorationsHint = true; ExtendClientAreaTitleBarHeightHint = 38; ReferenceLayout.Margin = new(28, 52, 28, 28); }
-        else if (OperatingSystem.IsWindows()) Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(this, 28);
+        else if (OperatingSystem.IsWindows()) Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(this, Belretor.Desktop.Appearance.WindowsWritingChrome.CompactDialogHeight);
         Kind.SelectedIndex = 0;
         Closing += async (_, e) =>
         {

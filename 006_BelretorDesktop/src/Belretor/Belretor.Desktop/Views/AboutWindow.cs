@@ -25,8 +25,8 @@ public sealed class AboutWindow : Window
         };
         if (OperatingSystem.IsWindows())
         {
-            Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(this, 40);
-            scroll.Margin = new Avalonia.Thickness(0, 40, 0, 0);
+            Belretor.Desktop.Appearance.WindowsWritingChrome.Attach(this, Belretor.Desktop.Appearance.WindowsWritingChrome.DialogHeight);
+            scroll.Margin = new Avalonia.Thickness(0, Belretor.Desktop.Appearance.WindowsWritingChrome.DialogHeight, 0, 0);
         }
 
         Content = scroll;
