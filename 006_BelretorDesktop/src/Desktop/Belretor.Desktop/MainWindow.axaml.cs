@@ -112,9 +112,9 @@ public partial class MainWindow : Window
 
     private void OnEditorKeyDownCloseReferencePopup(object? sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Escape && this.referencePopup.IsOpen)
+        if (e.Key == Key.Escape && this.ReferencePopup.IsOpen)
         {
-            this.referencePopup.IsOpen = false;
+            this.ReferencePopup.IsOpen = false;
             e.Handled = true;
         }
     }
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
 
     private void OnClosedReleaseReferences(object? sender, EventArgs e)
     {
-        this.referencePopup.IsOpen = false;
+        this.ReferencePopup.IsOpen = false;
         this.desk.ReferencesChanged -= RefreshReferenceDecorations;
     }
 

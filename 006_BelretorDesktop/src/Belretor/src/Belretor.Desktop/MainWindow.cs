@@ -221,14 +221,14 @@ public partial class MainWindow : Window
 
         internal void Close()
         {
-            window.referencePopup.IsOpen = false;
+            window.ReferencePopup.IsOpen = false;
         }
 
         internal async void OpenEntry(LocalBibleEntry entry, bool edit)
         {
             if (IsCurrent())
             {
-                window.referencePopup.IsOpen = false;
+                window.ReferencePopup.IsOpen = false;
                 await window.OpenBookIndexAsync((entry.EntryType == "character") ? BookIndexArea.Characters : BookIndexArea.Terms, entry.Id, entry.SeriesId);
                 if (edit && IsCurrent() && window.bookIndex.SelectedEntry?.Id == entry.Id)
                 {
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         {
             if (IsCurrent())
             {
-                window.referencePopup.IsOpen = false;
+                window.ReferencePopup.IsOpen = false;
                 await window.DiscussReferenceAsync(entry);
             }
         }
