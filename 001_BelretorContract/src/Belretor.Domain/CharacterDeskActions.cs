@@ -161,9 +161,7 @@ public static class CharacterDeskActionRules
             string.IsNullOrWhiteSpace(flaws))
             return null;
 
-        var status = item.TryGetProperty("status", out var statusEl)
-            ? (statusEl.ValueKind == JsonValueKind.String ? statusEl.GetString() : null)
-            : "pending";
+        var status = ReadString(item, "status") ?? "pending";
         if (status is not ("applied" or "failed")) status = "pending";
 
         return new CharacterDeskAction(

@@ -147,7 +147,7 @@ public static class CharacterSweepPrompt
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
             {
-                return new CharacterSweepPayload("Belretor could not finish this sweep. The sheets were not changed.", Array.Empty<CharacterSweepDraft>());
+                return new CharacterSweepPayload(TaskCopy.SweepFailed, Array.Empty<CharacterSweepDraft>());
             }
 
             var summary = root.TryGetProperty("summary", out var rawSummary) && rawSummary.ValueKind == JsonValueKind.String
@@ -175,7 +175,7 @@ public static class CharacterSweepPrompt
         }
         catch (JsonException)
         {
-            return new CharacterSweepPayload("Belretor could not finish this sweep. The sheets were not changed.", Array.Empty<CharacterSweepDraft>());
+            return new CharacterSweepPayload(TaskCopy.SweepFailed, Array.Empty<CharacterSweepDraft>());
         }
     }
 

@@ -803,6 +803,7 @@ internal static partial class EpubStyleImport
         if (raw.EndsWith("px", StringComparison.OrdinalIgnoreCase)
             && TryNumber(raw[..^2], out var px))
         {
+            // CSS px -> pt at 96dpi: 1px = 0.75pt.
             return px * 0.75m;
         }
         if (raw.EndsWith("em", StringComparison.OrdinalIgnoreCase)
@@ -861,31 +862,7 @@ internal static partial class EpubStyleImport
     }
 
     private static decimal? ParsePt(string value, decimal emBase)
-    {
-        var raw = value.Trim();
-        if (raw.EndsWith("pt", StringComparison.OrdinalIgnoreCase)
-            && TryNumber(raw[..^2], out var pt))
-        {
-            return Clamp(pt, 8m, 18m);
-        }
-        if (raw.EndsWith("px", StringComparison.OrdinalIgnoreCase)
-            && TryNumber(raw[..^2], out var px))
-        {
-            // CSS px -> pt at 96dpi: 1px = 0.75pt.
-            return Clamp(px * 0.75m, 8m, 18m);
-        }
-        if (raw.EndsWith("em", StringComparison.OrdinalIgnoreCase)
-            && TryNumber(raw[..^2], out var em))
-        {
-            return Clamp(em * emBase, 8m, 18m);
-        }
-        if (raw.EndsWith("rem", StringComparison.OrdinalIgnoreCase)
-            && TryNumber(raw[..^3], out var rem))
-        {
-            return Clamp(rem * emBase, 8m, 18m);
-        }
-        return null;
-    }
+        => LengthPt(value, emBase) is { } pt ? Clamp(pt, 8m, 18m) : null;
 
     private static decimal? ParseEm(string value)
     {
