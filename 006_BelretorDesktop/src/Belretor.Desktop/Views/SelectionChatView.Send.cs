@@ -181,7 +181,7 @@ public partial class SelectionChatView : UserControl
         connection?.Cancel();
         using var cancel = new CancellationTokenSource();
         connection = cancel;
-        if (AgentPicker.SelectedItem is not AgentHarness agent) return;
+        if (AgentPicker.SelectedItem is not AgentHarness agent) { connection = null; return; }
         probeKey = (agent.Id, preferences.PathFor(agent.Id));
         checking = true; installation = null;
         ConnectionText.IsVisible = true;
