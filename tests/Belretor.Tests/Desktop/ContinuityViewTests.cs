@@ -262,11 +262,11 @@ public sealed class ContinuityViewTests
     }
 
     [AvaloniaFact]
-    public async Task ReportsADamagedModelAndRefusesAMismatchedDownload()
+    public async Task ReportsADamagedModelStopsADownloadAndRefusesAMismatchedOne()
     {
         await using var temp = await TempLibrary.CreateAsync();
         var (window, _, _, _) = await DeskAsync(temp, "Mara hid the key.");
-        var models = new LocalEmbeddingModelManager(Path.Combine(temp.Root, "models"), null, new HttpClient(new Serves([1, 2, 3])));
+        var models = new LocalEmbeddingModelManager(Path.Combine(temp.Root, "models"), null, new HttpClient(new Serves([1, 2, 3], holdFirst: true)));
         Directory.CreateDirectory(models.ModelDirectory);
         File.WriteAllBytes(Path.Combine(models.ModelDirectory, models.Manifest.Files[0].Name), [0]);
         window.ConfigureContinuitySearch(models, new LocalSemanticSearchPreferences(null));
@@ -275,14 +275,24 @@ public sealed class ContinuityViewTests
         await Until(() => search.FindControl<TextBlock>("ContinuityModelStatus")!.Text?.Contains(L10n.T("Missing or damaged; download or retry")) == true);
         await Until(() => search.FindControl<Button>("ContinuityModelDownload")!.IsEnabled);
         Press(search.FindControl<Button>("ContinuityModelDownload")!);
+        await Until(() => search.FindControl<Button>("ContinuitySearchCancel")!.IsEnabled);
+        Assert.False(search.FindControl<Button>("ContinuityModelDownload")!.IsEnabled);
+        Press(search.FindControl<Button>("ContinuitySearchCancel")!);
+        await Until(() => search.FindControl<Button>("ContinuityModelDownload")!.IsEnabled);
+        Press(search.FindControl<Button>("ContinuityModelDownload")!);
         await Until(() => search.FindControl<TextBlock>("ContinuitySearchStatus")!.Text?.Contains("does not match the pinned model manifest") == true);
         window.Close();
     }
 
-    sealed class Serves(byte[] bytes) : HttpMessageHandler
+    // With holdFirst, the first request waits until it is cancelled.
+    sealed class Serves(byte[] bytes, bool holdFirst = false) : HttpMessageHandler
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage { Content = new ByteArrayContent(bytes) });
+        int requests;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (holdFirst && Interlocked.Increment(ref requests) == 1) await Task.Delay(Timeout.Infinite, ct);
+            return new HttpResponseMessage { Content = new ByteArrayContent(bytes) };
+        }
     }
 
     // The writing desk on a book whose one chapter holds this text, after `stage` has put into the library what an agent would.
