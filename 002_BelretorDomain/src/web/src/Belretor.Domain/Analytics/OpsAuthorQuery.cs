@@ -80,7 +80,7 @@ public static class OpsAuthorQuery
             SortWords => "WordCount",
             SortTokens => "Tokens",
             SortCalls => "AiCalls",
-            SortScore => "u.created_at",
+            SortScore => "EngagementScore",
             _ => "u.created_at",
         };
         var direction = descending ? "DESC" : "ASC";
