@@ -41,14 +41,17 @@ public class ManuscriptImportTests
     }
 
     [Fact]
-    public void An_epub_with_a_repeated_manifest_item_imports_with_its_fixed_leading()
+    public void An_epub_with_a_repeated_manifest_item_imports_with_its_fixed_leading_and_font_weights()
     {
         var built = BookFiles.Epub("Salt and Iron", "body{font-size:11pt;line-height:22pt}", ("The Road", "Mara left at dawn."));
         using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(built));
         var item = """<item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/>""";
-        var epub = BookFiles.Zip([.. zip.Entries.Select(e => (e.FullName, new StreamReader(e.Open()).ReadToEnd().Replace(item, item + item)))]);
+        var epub = BookFiles.Zip([.. zip.Entries.Select(e => (e.FullName, new StreamReader(e.Open()).ReadToEnd().Replace(item, item + item))),
+            ("OEBPS/fonts/Lora-SemiBold.ttf", "true")]);
 
-        Assert.Equal(2m, Imported(epub, "salt.epub", "epub").Style!.LineHeight);
+        var style = Imported(epub, "salt.epub", "epub").Style!;
+        Assert.Equal(2m, style.LineHeight);
+        Assert.Equal(600, Assert.Single(Assert.Single(style.Fonts).Faces).Weight);
         Assert.Equal(["The Road"], PublicationReferenceImport.ReadEpub(epub, "salt.epub").Headings.Select(h => h.Title));
     }
 

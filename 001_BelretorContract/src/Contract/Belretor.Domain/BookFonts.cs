@@ -125,8 +125,8 @@ public static partial class BookFontRules
         var f = (fileName ?? "").ToLowerInvariant();
         if (f.Contains("black") || f.Contains("heavy")) return 900;
         if (f.Contains("extrabold") || f.Contains("extra-bold") || f.Contains("ultrabold")) return 800;
-        if (f.Contains("bold")) return 700;
         if (f.Contains("semibold") || f.Contains("semi-bold") || f.Contains("demi")) return 600;
+        if (f.Contains("bold")) return 700;
         if (f.Contains("medium")) return 500;
         if (f.Contains("light")) return 300;
         if (f.Contains("thin") || f.Contains("hairline")) return 100;
