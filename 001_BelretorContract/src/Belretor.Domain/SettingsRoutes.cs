@@ -104,7 +104,8 @@ public static class SettingsRoutes
             // A section inside a page the user may already be *on* - those return null when they are, which
             // is what stops a returning visit to the old URL from parking them on the page they were reading.
             "credits" => $"{Billing}#credits",
-            "account" or "security" => Account,
+            "account" => Account,
+            "security" => Security,
             "about" => About,
             "appearance" => Appearance,
             "spelling" or "dictionary" => Dictionary,
